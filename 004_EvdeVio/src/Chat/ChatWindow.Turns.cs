@@ -1,0 +1,8 @@
+using SharedChat = SelvaVia.Shared.Chat;
+
+namespace EvdeVio.Chat;
+
+/// <summary>
+/// IsStart and IsEnd are independent, so both or neither may be set.
+/// </summary>
+internal readonly record struct ChatAssistantRunPosition(bool IsStart, bool IsEnd);
