@@ -9,7 +9,12 @@ public enum ChatActivity
     Working,
     AwaitingInput,
     AwaitingPermission,
-    Error
+    Error,
+    Thinking,
+    None = Idle,
+    Streaming = Working,
+    Question = AwaitingInput,
+    Permission = AwaitingPermission
 }
 
 public enum ChatProviderNotificationKind

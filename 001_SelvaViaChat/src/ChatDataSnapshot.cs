@@ -22,5 +22,10 @@ public record ChatDataSnapshot(
     IReadOnlyDictionary<string, IReadOnlyList<ChatQueuedMessage>>? QueuedMessagesByThread = null,
     IReadOnlySet<string>? CurrentHistoryThreads = null,
     IReadOnlySet<string>? FailedHistoryThreads = null,
-    IReadOnlySet<string>? OlderHistoryThreads = null
+    IReadOnlySet<string>? OlderHistoryThreads = null,
+    IReadOnlyList<ThinkingLevelOption>? ThinkingLevels = null,
+    bool ThinkingLevelFree = false,
+    IReadOnlyDictionary<string, int>? UnreadCounts = null,
+    IReadOnlyDictionary<string, long>? CounterWriteIds = null,
+    IReadOnlySet<string>? HistoryLoaded = null
 );

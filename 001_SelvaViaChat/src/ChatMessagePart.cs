@@ -10,7 +10,16 @@ public enum ChatTimelineItemKind
     Reasoning,
     Status,
     Raw,
-    PermissionRequest
+    PermissionRequest,
+    Stream,
+    LoadEarlier,
+    UserMessage = User,
+    AssistantMessage = Assistant,
+    Tool = ToolCall,
+    ToolResult = ToolCall,
+    Thinking = Reasoning,
+    SystemMessage = Status,
+    Notice = Status
 }
 
 public enum ChatTone
@@ -36,7 +45,14 @@ public enum ChatToolCallStatus
     InProgress,
     Success,
     Error,
-    Interrupted
+    Interrupted,
+    NotStarted,
+    Blocked,
+    Running = InProgress,
+    Pending = InProgress,
+    Complete = Success,
+    Succeeded = Success,
+    Failed = Error
 }
 
 /// <summary>
@@ -48,7 +64,8 @@ public enum ChatToolIdentityStrength
     Fallback,
     Heuristic,
     Specific,
-    Explicit
+    Explicit,
+    Resolved = Explicit
 }
 
 /// <summary>

@@ -8,5 +8,6 @@ public enum ChatThreadStatus
     Created,
     Running,
     Suspended,
-    Ended
+    Ended,
+    Idle
 }

@@ -9,7 +9,16 @@ public enum ChatEnvironmentUnavailable : byte
     /// Zero is the enum default, so an uninitialized reason reads as usable.
     /// </summary>
     None = 0,
-    LocalRuntimeUnavailable = 1
+    LocalRuntimeUnavailable = 1,
+    Offline = 2,
+    HostingDisabled = 3,
+    CapacityUnknown = 4,
+    NoCapacity = 5,
+    CommandUnavailable = 6,
+    RuntimeUnsupported = 7,
+    UpdateRequired = 8,
+    UnavailableOnThisComputer = 9,
+    Stale = Offline
 }
 
 /// <summary>

@@ -17,7 +17,11 @@ public sealed record SystemAgentChatStep(
     bool Sensitive,
     bool ClientExecutes,
     Uri? ExternalUrl,
-    SystemAgentChatDeviceCode? DeviceCode);
+    SystemAgentChatDeviceCode? DeviceCode)
+{
+    /// <summary>The action a review step asks the user to take; empty when none is given.</summary>
+    public string Action { get; init; } = "";
+}
 
 /// <summary>Result returned by the hidden system-agent chat surface.</summary>
 public sealed record SystemAgentChatResult(
@@ -66,6 +70,8 @@ public sealed partial class SystemAgentChatRequest
     public bool HasWizardValue { get; private init; }
     public JsonNode? WizardValue { get; private init; }
     public bool IsWizardCancel { get; private init; }
+    /// <summary>A continue that also accepts an import the wizard step offers.</summary>
+    public bool ImportIfOffered { get; private init; }
     public bool Reset { get; private init; }
     /// <summary>Short page id.</summary>
     public string? Page { get; private init; }
@@ -86,8 +92,11 @@ public sealed partial class SystemAgentChatRequest
     public static SystemAgentChatRequest ForWizardAnswer(string sessionId, string stepId, JsonNode value) =>
         ForWizardAnswer(sessionId, stepId, value, hasValue: true);
 
-    public static SystemAgentChatRequest ForWizardContinue(string sessionId, string stepId) =>
-        ForWizardAnswer(sessionId, stepId, null, hasValue: false);
+    public static SystemAgentChatRequest ForWizardContinue(string sessionId, string stepId, bool importIfOffered = false)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(stepId);
+        return new(sessionId) { WizardStepId = stepId, ImportIfOffered = importIfOffered };
+    }
 
     public static SystemAgentChatRequest ForWizardCancel(string sessionId, string stepId)
     {
@@ -119,6 +128,7 @@ public sealed partial class SystemAgentChatRequest
             // ToParameters call would then throw. HasWizardValue set with a null value still
             // writes "value": null.
             if (HasWizardValue) wizardAnswer["value"] = WizardValue?.DeepClone();
+            if (ImportIfOffered) wizardAnswer["importIfOffered"] = true;
             parameters["wizardAnswer"] = wizardAnswer;
         }
         if (Reset) parameters["reset"] = true;

@@ -189,8 +189,8 @@ public sealed class SystemAgentChatClient
                 ? DateTimeOffset.FromUnixTimeMilliseconds((long)millis)
                 : DateTimeOffset.MinValue;
             turns.Add(new SystemAgentChatHistoryTurn(
-                isUser: role == "user",
-                text: textElement.GetString() ?? string.Empty,
+                FromUser: role == "user",
+                Text: textElement.GetString() ?? string.Empty,
                 timestamp));
         }
         return turns;
@@ -271,7 +271,8 @@ public sealed class SystemAgentChatClient
             OptionalBool(step, "sensitive"),
             OptionalString(step, "executor") == "client",
             WebUrl(OptionalString(step, "externalUrl")),
-            deviceCode);
+            deviceCode)
+        { Action = OptionalString(step, "action") ?? "" };
     }
 
     private static SystemAgentChatQuestion? ParseQuestion(JsonElement question)

@@ -34,7 +34,7 @@ internal sealed class FileWorkerEngine
             request = ApplyTransferBudget(admission, request);
             using var fs = new RetainedFileSystem(admission);
             cancellationToken.ThrowIfCancellationRequested();
-            if (request.Operation is FileOperation.Upload or FileOperation.Upload2) return new UploadStore(fs, admission, cancellationToken).Execute(request);
+            if (request.Operation is FileOperation.Upload or FileOperation.ReapUploads) return new UploadStore(fs, admission, cancellationToken).Execute(request);
             if (request.Operation is FileOperation.Create or FileOperation.Write) return Write(fs, request, messages, cancellationToken);
             // An empty path for ListDirectories means the admission's home directory.
             var target = request.Operation == FileOperation.ListDirectories && string.IsNullOrEmpty(request.Path)

@@ -203,7 +203,7 @@ public sealed record AutomationsSnapshot
     public string DefaultAgentId => AgentFilter ?? AgentId;
 
     /// <summary>Whether the list has narrowed from the plain default view (query and/or a non-All status OR any advanced facet) — selects the "No matching jobs." empty copy only.</summary>
-    public bool IsFiltered => ListQuery.Query.Trim().Length > 0 || ListQuery.Enabled != CronListEnabledFilter.All || ListQuery.HasAdvancedFilters;
+    public bool IsFiltered => ListQuery.Query.Trim().Length > 0 || ListQuery.Enabled != CronEnabledFilter.All || ListQuery.HasAdvancedFilters;
 
     /// <summary>Whether Run Now is in flight for one job.</summary>
     public bool IsRunning(string jobId) => RunningJobIds.Contains(jobId);

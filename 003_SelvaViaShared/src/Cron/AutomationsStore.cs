@@ -871,7 +871,7 @@ public sealed class AutomationsStore : IDisposable
                     ClearRunning(jobId);
                     Notify(new AutomationsNotice(
                         AutomationsNoticeKind.RunNotStarted, job.Title,
-                        reason: result.Reason, detail: result.Error));
+                        Reason: result.Reason, Detail: result.Error));
                     // Invalid specs can touch their own bookkeeping row.
                     if (result.Reason == "invalid-spec") _ = LoadRunsAsync(quiet: true);
                     // Another run already owns the job: adopt its state. An invalid
@@ -880,7 +880,7 @@ public sealed class AutomationsStore : IDisposable
                     return;
                 }
                 Notify(new AutomationsNotice(
-                    AutomationsNoticeKind.RunQueued, job.Title, runId: result.RunId));
+                    AutomationsNoticeKind.RunQueued, job.Title, RunId: result.RunId));
                 // A blank run id is stored as null. The watcher then cannot match a run-log entry,
                 // so it ends only by the attempt cap or the timeout, about 90 seconds later.
                 invocation.RunId = string.IsNullOrWhiteSpace(result.RunId)
@@ -896,7 +896,7 @@ public sealed class AutomationsStore : IDisposable
                 EndMutation(jobId);
                 ClearRunning(jobId);
                 Notify(new AutomationsNotice(
-                    AutomationsNoticeKind.RunFailed, job.Title, detail: ex.Message));
+                    AutomationsNoticeKind.RunFailed, job.Title, Detail: ex.Message));
             });
         }
     }
@@ -1064,7 +1064,7 @@ public sealed class AutomationsStore : IDisposable
             {
                 EndMutation(job.Id);
                 Notify(new AutomationsNotice(
-                    AutomationsNoticeKind.OperationFailed, job.Title, detail: ex.Message));
+                    AutomationsNoticeKind.OperationFailed, job.Title, Detail: ex.Message));
             });
             return;
         }

@@ -23,6 +23,14 @@ public enum CronScheduleKind
     Stream,
     Event,
     OnExit,
+    Hook,
+    Boot,
+    Startup,
+    Condition,
+    Signal,
+    UnixInterval,
+    Webhook,
+    Unknown,
 }
 
 /// <summary>Editing model for an agent turn or system event. Other payload kinds stay read-only.</summary>
@@ -32,6 +40,12 @@ public enum CronPayloadKind
     AgentTurn,
     Command,
     Script,
+    SpawnAgent,
+    QueryLoop,
+    DeadlineTask,
+    PreAgentScript,
+    ScriptFile,
+    Unknown,
 }
 
 /// <summary>Immutable value model for the cron job form. Validation is independent from rendering.</summary>
@@ -493,6 +507,58 @@ public sealed record CronJobForm
             {
                 errors[CronFormField.FailureAlertCooldown] = CronFormError.FailureAlertCooldownInvalid;
             }
+        }
+
+        return errors;
+    }
+
+    /// <summary>
+    /// Validate, keyed by the native editor's fields. Timing settings the editor has no control
+    /// for, and a schedule it cannot write, report TimingWebManaged; a changed web-managed delivery
+    /// reports DeliveryWebManaged.
+    /// </summary>
+    public IReadOnlyDictionary<CronFormField, CronFormError> ValidateForNative(CronJob? editing, CronJob? cloneSource)
+    {
+        var errors = new Dictionary<CronFormField, CronFormError>();
+        foreach (var (field, error) in Validate())
+        {
+            switch (field)
+            {
+                case CronFormField.PayloadText:
+                    errors[CronFormField.Prompt] = error;
+                    break;
+                case CronFormField.ScheduleAt:
+                    errors[CronFormField.RunDate] = CronFormError.DateRequired;
+                    break;
+                case CronFormField.ScheduleTime:
+                    errors[CronFormField.RunTime] = error;
+                    break;
+                case CronFormField.ScheduleDay:
+                    errors[CronFormField.CalendarDay] = CronFormError.DayRequired;
+                    break;
+                case CronFormField.CronExpr:
+                    errors[CronFormField.Kind] = error;
+                    break;
+                case CronFormField.StaggerAmount or CronFormField.ActiveHoursStart or CronFormField.ActiveHoursEnd
+                    or CronFormField.ActiveHoursTimezone or CronFormField.TriggerScript:
+                    errors[CronFormField.Timing] = CronFormError.TimingWebManaged;
+                    break;
+                default:
+                    errors[field] = error;
+                    break;
+            }
+        }
+
+        var original = editing ?? cloneSource;
+        if (ScheduleKind is not (CronScheduleKind.At or CronScheduleKind.Every or CronScheduleKind.Cron)
+            && original?.Schedule.Kind != ScheduleKind)
+        {
+            errors[CronFormField.Timing] = CronFormError.TimingWebManaged;
+        }
+
+        if (editing is not null && HasWebManagedDelivery(editing) && !PreservesSavedDelivery(editing))
+        {
+            errors[CronFormField.DeliveryMode] = CronFormError.DeliveryWebManaged;
         }
 
         return errors;

@@ -194,7 +194,7 @@ public static class CronJsonReader
             EventSource: kind == CronScheduleKind.Event ? Str(schedule, "source") : null,
             EventServer: eventServer,
             EventName: eventName,
-            EventArgs: eventArgs,
+            EventArgumentsJson: eventArgs,
             Command: commandText,
             Cwd: Str(schedule, "cwd"))
         { Raw = schedule.Clone() };

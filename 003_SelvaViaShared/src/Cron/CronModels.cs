@@ -131,7 +131,7 @@ public sealed record CronListPage(
 /// Every field is nullable; a missing value reads as null rather than false or zero.
 /// </summary>
 public sealed record CronSchedulerStatus(
-    bool? Enabled,
-    long? NextWakeAtMs,
-    int? JobCount,
-    string? StorePath);
+    bool? Enabled = null,
+    long? NextWakeAtMs = null,
+    int? JobCount = null,
+    string? StorePath = null);

@@ -107,10 +107,10 @@ public sealed class FileOperations : IUploadRetentionOperations
     {
         var input = io.StandardInput ?? throw new IOException("The fixed worker has no input pipe.");
         var output = io.StandardOutput ?? throw new IOException("The fixed worker has no output pipe.");
-        // The upload root is resolved only for Upload and Remove. The invocation's expected root
+        // The upload root is resolved only for Upload and ReapUploads. The invocation's expected root
         // takes precedence over reapRoot.
         var admission = CreateAdmission(io, reapRoot!,
-            command.Operation is FileOperation.Upload or FileOperation.Remove);
+            command.Operation is FileOperation.Upload or FileOperation.ReapUploads);
         // Capacity 1 gives backpressure in both directions. Writes has several producers (the
         // request and the listener callback) but one pipe writer. Reads has exactly one producer,
         // the reader thread.
@@ -297,7 +297,7 @@ public sealed class FileOperations : IUploadRetentionOperations
         var invocation = io.FileInvocation;
         if (resolveUploadRoot && invocation == null)
         {
-            // Upload and Remove cannot proceed without the upload storage chosen for this
+            // Upload and ReapUploads cannot proceed without the upload storage chosen for this
             // invocation.
             throw new IOException("Upload storage was not selected by the executor.");
         }

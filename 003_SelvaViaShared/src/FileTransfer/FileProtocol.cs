@@ -24,24 +24,4 @@ namespace SelvaVia.Shared.FileTransfer
         string? ExpectedSha256 = null,
         long SizeBytes = 0,
         string? Name = null);
-
-    public sealed class FileCommandException : Exception
-    {
-        public FileCommandException(string code, string message, bool retryable = false)
-            : this(new FileCommandError(code, message, retryable))
-        {
-        }
-
-        /// <summary>
-        /// The base message reads "CODE: message", while Error keeps the structured code and
-        /// retryable flag for callers.
-        /// </summary>
-        public FileCommandException(FileCommandError error, Exception? inner = null)
-            : base($"{error.Code}: {error.Message}", inner)
-        {
-            Error = error;
-        }
-
-        public FileCommandError Error { get; }
-    }
 }

@@ -171,6 +171,8 @@ public sealed partial class NodeSandboxExecutor : IDisposable
                 CompleteOwnedOperation(completion);
                 throw;
             }
+            _ = owned.ContinueWith(_ => { stop.Dispose(); CompleteOwnedOperation(completion); },
+                CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
             // At the deadline the caller stops waiting, but the owned task keeps running until it
             // observes the stop token.
             try { return await owned.WaitAsync(deadline.Token).ConfigureAwait(false); }

@@ -5,16 +5,19 @@ namespace SelvaVia.Shared.Systems;
 /// </summary>
 public enum SessionPlacementState
 {
-    /// No surface bound anywhere.
-    Unassigned,
-    /// Placed on a kiosk device.
-    Device,
-    /// Placed on an agent-bridge device.
-    AgentBridge,
-    /// Suspended after being idle.
-    IdleSuspended,
-    /// Subscription only, no surface binding.
-    Headless
+    Unknown,
+    NotRequested,
+    Local,
+    Requested,
+    Provisioning,
+    Syncing,
+    Starting,
+    Active,
+    Transitioning,
+    Draining,
+    Reconciling,
+    Reclaimed,
+    Failed
 }
 
 /// <summary>
@@ -22,13 +25,9 @@ public enum SessionPlacementState
 /// </summary>
 public enum SessionRelationKind
 {
-    /// <summary>
-    /// Parent has value zero and so is the default; reordering members changes their numeric
-    /// values.
-    /// </summary>
-    Parent,
-    Manages,
-    Worktree,
-    Issue,
-    Todo
+    Gateway,
+    ExecBinding,
+    Placement,
+    Move,
+    Runner
 }

@@ -1,4 +1,3 @@
-using SelvaVia.Shared.Nodes;
 using SelvaVia.Shared.Sessions;
 
 namespace SelvaVia.Shared.Systems;

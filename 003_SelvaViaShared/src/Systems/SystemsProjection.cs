@@ -177,15 +177,18 @@ public static class SystemsProjection
             {
                 continue;
             }
-            var row = new SystemRow { Id = ClientIdPrefix + orphan.Key };
-            row.Kind = SystemKind.Client;
-            // Only Connected and ObservedActivity count as online. Every other presence status
-            // shows offline.
-            row.Status = orphan.Status is PresenceStatus.Connected or PresenceStatus.ObservedActivity ? SystemStatus.Online : SystemStatus.Offline;
-            row.Instance = orphan;
-            row.Name = orphan.DisplayName;
-            row.Platform = PlatformLabels.Pretty(orphan.Platform, orphan.DeviceFamily);
-            row.IsThisDevice = orphan.IsThisInstance;
+            var row = new SystemRow
+            {
+                Id = ClientIdPrefix + orphan.Key,
+                Kind = SystemKind.Client,
+                // Only Connected and ObservedActivity count as online. Every other presence status
+                // shows offline.
+                Status = orphan.Status is PresenceStatus.Connected or PresenceStatus.ObservedActivity ? SystemStatus.Online : SystemStatus.Offline,
+                Instance = orphan,
+                Name = orphan.DisplayName,
+                Platform = PlatformLabels.Pretty(orphan.Platform, orphan.DeviceFamily),
+                IsThisDevice = orphan.IsThisInstance,
+            };
             rows.Add(row);
         }
 

@@ -35,8 +35,8 @@ public sealed record AppearanceSettings
     public string? FollowedAccent { get; init; }
 
     /// <summary>The provider-neutral UI background id, e.g. "default-glass".</summary>
-    public BackgroundPreference Background { get; init; } = new();
+    public BackgroundPreference Background { get; init; } = BackgroundPreference.Default;
 
     /// <summary>Gateway-advertised background paired with <see cref="FollowedTheme"/>.</summary>
-    public BackgroundPreference FollowedBackground { get; init; } = new();
+    public BackgroundPreference FollowedBackground { get; init; } = BackgroundPreference.Default;
 }

@@ -46,8 +46,8 @@ public static class ThemeBackgrounds
     public static string? ArtworkFamily(ResolvedTheme? theme) =>
         theme switch
         {
-            { Source: ThemeSource.BuiltIn } when s_builtinFamilies.Contains(theme.Id) => theme.Id,
-            { Source: not ThemeSource.BuiltIn } => "custom",
+            { Source: GatewayThemeSource.Builtin } when s_builtinFamilies.Contains(theme.Id) => theme.Id,
+            { Source: not GatewayThemeSource.Builtin } => "custom",
             _ => null,
         };
 

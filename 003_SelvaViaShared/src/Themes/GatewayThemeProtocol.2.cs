@@ -4,6 +4,8 @@ namespace SelvaVia.Shared.Themes;
 
 public static partial class GatewayThemeProtocol
 {
+    public const string BuiltinSource = "builtin";
+
     /// <summary>Canonical gateway theme token names.</summary>
     public static readonly System.Collections.Immutable.ImmutableArray<string> ColorKeys =
     [

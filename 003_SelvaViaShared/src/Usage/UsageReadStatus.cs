@@ -9,5 +9,8 @@ public enum UsageReadStatus
     Unsupported,
     Forbidden,
     Failed,
-    Disconnected
+    Disconnected,
+    NoAnalysisProvider,
+    Unavailable = Forbidden,
+    ConnectionReplaced = Disconnected
 }

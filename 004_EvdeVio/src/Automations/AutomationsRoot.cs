@@ -13,9 +13,10 @@ using SelvaVia.Shared.Cron;
 using EvdeVio.Helpers;
 using EvdeVio.Presentation;
 using static Microsoft.UI.Reactor.Factories;
-using Controls = Microsoft.UI.Xaml.Controls;
 
 namespace EvdeVio.Automations;
+
+using Controls = Microsoft.UI.Xaml.Controls;
 
 /// <summary>
 /// Full redesigned cron automation surface. The component renders immutable data

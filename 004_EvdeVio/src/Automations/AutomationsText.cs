@@ -131,9 +131,9 @@ internal sealed class AutomationsText(Func<string, string> lookup, Func<DateTime
         var (count, unit) = CronDurations.Split(everyMs);
         var unitName = unit switch
         {
-            CronDurationUnit.Day => "Day",
-            CronDurationUnit.Hour => "Hour",
-            CronDurationUnit.Minute => "Minute",
+            CronDurationUnit.Days => "Day",
+            CronDurationUnit.Hours => "Hour",
+            CronDurationUnit.Minutes => "Minute",
             _ => "Second",
         };
         // Split returns the count as a string, so it is compared with "1" rather than with a

@@ -387,7 +387,7 @@ internal sealed class ChatHistoryNavigation : IDisposable
 
             var offset = element.ActualOffset;
             var bounds = repeaterToScrollView.TransformBounds(
-                new Windows.Foundation.Rect(offset.X, offset.Y, element.ActualWidth, element.ActualHeight));
+                new global::Windows.Foundation.Rect(offset.X, offset.Y, element.ActualWidth, element.ActualHeight));
             if (bounds.Bottom > 0 && bounds.Top < viewportHeight)
             {
                 _visibleRows.Add(index);
@@ -491,7 +491,7 @@ internal sealed class ChatHistoryNavigation : IDisposable
     }
 
     internal static int KeyboardIndex(
-        Windows.System.VirtualKey key,
+        global::Windows.System.VirtualKey key,
         IReadOnlyList<ChatHistoryAnchor> anchors,
         string? selectedKey,
         IReadOnlySet<int> visibleRows)
@@ -522,11 +522,11 @@ internal sealed class ChatHistoryNavigation : IDisposable
         }
         return key switch
         {
-            Windows.System.VirtualKey.Home => 0,
-            Windows.System.VirtualKey.End => anchors.Count - 1,
-            Windows.System.VirtualKey.Up => Math.Max(0, selectedIndex - 1),
-            Windows.System.VirtualKey.Down => Math.Min(anchors.Count - 1, selectedIndex + 1),
-            Windows.System.VirtualKey.Enter or Windows.System.VirtualKey.Space => selectedIndex,
+            global::Windows.System.VirtualKey.Home => 0,
+            global::Windows.System.VirtualKey.End => anchors.Count - 1,
+            global::Windows.System.VirtualKey.Up => Math.Max(0, selectedIndex - 1),
+            global::Windows.System.VirtualKey.Down => Math.Min(anchors.Count - 1, selectedIndex + 1),
+            global::Windows.System.VirtualKey.Enter or global::Windows.System.VirtualKey.Space => selectedIndex,
             _ => -1
         };
     }

@@ -25,5 +25,5 @@ internal sealed class ChatMotionHost : ContentControl
 }
 
 [GenerateReactorWrapper(typeof(ChatMotionHost), AutoDiscover = false, RegisterAssembly = false)]
-[WrapContent(nameof(ChatMotionHost.Content))]
+[WrapContent("Content")]
 internal sealed partial record ChatMotionHostElement;

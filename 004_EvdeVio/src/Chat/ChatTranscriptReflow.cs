@@ -3,7 +3,7 @@ namespace EvdeVio.Chat;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Windows.Foundation;
+using global::Windows.Foundation;
 
 /// <summary>One-shot reflow tween for transcript rows whose position changed.</summary>
 internal sealed class ChatTranscriptReflow

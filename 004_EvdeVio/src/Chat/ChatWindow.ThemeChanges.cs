@@ -1,7 +1,7 @@
 namespace EvdeVio.Chat;
 
 using Microsoft.UI.Dispatching;
-using Windows.UI.ViewManagement;
+using global::Windows.UI.ViewManagement;
 
 /// <summary>
 /// Observes only the theme properties consumed by chat adaptive surfaces,

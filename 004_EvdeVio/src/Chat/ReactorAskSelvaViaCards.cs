@@ -343,7 +343,7 @@ internal sealed class ReactorAskSelvaViaCards : Component<ReactorAskSelvaViaCard
                 // Enter sends, and Shift+Enter is left to the box. Handled stops the Enter from
                 // also reaching other handlers. SubmitSecretAsync ignores the press when input is
                 // disabled or blank.
-                if (args.Key != Windows.System.VirtualKey.Enter || KeyDown(Windows.System.VirtualKey.Shift)) return;
+                if (args.Key != global::Windows.System.VirtualKey.Enter || KeyDown(global::Windows.System.VirtualKey.Shift)) return;
                 args.Handled = true;
                 send();
             });
@@ -436,7 +436,7 @@ internal sealed class ReactorAskSelvaViaCards : Component<ReactorAskSelvaViaCard
                     {
                         // A false result from the launcher counts as a failure, and so does a
                         // thrown exception. The flag is reset when the prompt changes.
-                        try { setLinkFailed(!await Windows.System.Launcher.LaunchUriAsync(url)); }
+                        try { setLinkFailed(!await global::Windows.System.Launcher.LaunchUriAsync(url)); }
                         catch (Exception) { setLinkFailed(true); }
                     })
                 .AutomationName(openLink)
@@ -667,7 +667,7 @@ internal sealed class ReactorAskSelvaViaCards : Component<ReactorAskSelvaViaCard
     /// Reads the live key state, so Shift counts only while it is physically held during the Enter
     /// press.
     /// </summary>
-    private static bool KeyDown(Windows.System.VirtualKey key) =>
+    private static bool KeyDown(global::Windows.System.VirtualKey key) =>
         InputKeyboardSource.GetKeyStateForCurrentThread(key)
             .HasFlag(global::Windows.UI.Core.CoreVirtualKeyStates.Down);
 }

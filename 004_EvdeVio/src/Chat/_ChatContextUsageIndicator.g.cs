@@ -167,7 +167,7 @@ internal sealed class ChatContextUsageIndicator : Component<ChatContextUsageIndi
         {
             return new Microsoft.UI.Xaml.Media.EllipseGeometry
             {
-                Center = new Windows.Foundation.Point(8, 8),
+                Center = new global::Windows.Foundation.Point(8, 8),
                 RadiusX = RingRadius,
                 RadiusY = RingRadius,
             };
@@ -176,14 +176,14 @@ internal sealed class ChatContextUsageIndicator : Component<ChatContextUsageIndi
         var angle = (percent / 100.0) * 2 * Math.PI;
         var figure = new Microsoft.UI.Xaml.Media.PathFigure
         {
-            StartPoint = new Windows.Foundation.Point(8, 8 - RingRadius),
+            StartPoint = new global::Windows.Foundation.Point(8, 8 - RingRadius),
             IsClosed = false,
             IsFilled = false,
         };
         figure.Segments.Add(new Microsoft.UI.Xaml.Media.ArcSegment
         {
-            Point = new Windows.Foundation.Point(8 + (RingRadius * Math.Sin(angle)), 8 - (RingRadius * Math.Cos(angle))),
-            Size = new Windows.Foundation.Size(RingRadius, RingRadius),
+            Point = new global::Windows.Foundation.Point(8 + (RingRadius * Math.Sin(angle)), 8 - (RingRadius * Math.Cos(angle))),
+            Size = new global::Windows.Foundation.Size(RingRadius, RingRadius),
             IsLargeArc = percent > 50,
             SweepDirection = Microsoft.UI.Xaml.Media.SweepDirection.Clockwise,
         });

@@ -13,8 +13,8 @@ using Microsoft.UI.Xaml.Media;
 using EvdeVio.Helpers;
 using EvdeVio.Presentation;
 using System.Linq;
-using Windows.System;
-using Windows.UI.Core;
+using global::Windows.System;
+using global::Windows.UI.Core;
 
 public sealed partial class SearchHost : UserControl
 {

@@ -183,7 +183,7 @@ public sealed partial class UsagePage : Page, ISettingsPageContentInset
             StorageFolder folder = await StorageFolder.GetFolderFromPathAsync(path);
             // LaunchFolderAsync reports failure by returning false, so throwing here sends that
             // case through the same catch and notice.
-            if (!await Windows.System.Launcher.LaunchFolderAsync(folder))
+            if (!await global::Windows.System.Launcher.LaunchFolderAsync(folder))
                 throw new InvalidOperationException("Windows did not open the saved export folder.");
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException

@@ -25,7 +25,7 @@ internal static class MxcWindowsRequestContext
     private static IEnumerable<MxcCompanionPackage> EnumeratePackages()
     {
         // An empty user SID selects the current user's packages.
-        foreach (var package in new Windows.Management.Deployment.PackageManager()
+        foreach (var package in new global::Windows.Management.Deployment.PackageManager()
             .FindPackagesForUser(string.Empty))
         {
             // Framework and resource packages are filtered here as well as in the caller.

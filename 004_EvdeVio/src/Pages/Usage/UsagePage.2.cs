@@ -54,7 +54,7 @@ internal sealed class UsageColumnChart : Component<UsageColumnChartProps>
             setSelected,
             (index, _, args) =>
             {
-                if (args.Key is not (Windows.System.VirtualKey.Left or Windows.System.VirtualKey.Right) ||
+                if (args.Key is not (global::Windows.System.VirtualKey.Left or global::Windows.System.VirtualKey.Right) ||
                     Props.Columns.Count == 0)
                 {
                     return;
@@ -62,7 +62,7 @@ internal sealed class UsageColumnChart : Component<UsageColumnChartProps>
 
                 // Clamping keeps the edge bars in place. With 5 columns, Left on index 0 gives 0
                 // and Right on index 4 gives 4, so the same bar is refocused.
-                var nextIndex = Math.Clamp(index + (args.Key == Windows.System.VirtualKey.Left ? -1 : 1), 0, Props.Columns.Count - 1);
+                var nextIndex = Math.Clamp(index + (args.Key == global::Windows.System.VirtualKey.Left ? -1 : 1), 0, Props.Columns.Count - 1);
                 var nextKey = Props.Columns[nextIndex].Key;
                 if (!buttons.Current.TryGetValue(nextKey, out var button))
                 {

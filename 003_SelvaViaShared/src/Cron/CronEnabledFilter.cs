@@ -1,0 +1,8 @@
+namespace SelvaVia.Shared.Cron;
+
+public enum CronEnabledFilter
+{
+    All,
+    Enabled,
+    Disabled,
+}

@@ -1,0 +1,8 @@
+namespace SelvaVia.Shared.Cron;
+
+public enum CronFailureAlertMode
+{
+    NotifyOnFailure,
+    Disabled,
+    Custom,
+}

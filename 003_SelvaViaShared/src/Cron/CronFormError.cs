@@ -1,0 +1,33 @@
+namespace SelvaVia.Shared.Cron;
+
+public enum CronFormError
+{
+    ActiveHoursTimeInvalid,
+    ActiveHoursTimezoneInvalid,
+    AgentTurnTextRequired,
+    CronExprRequired,
+    DeliveryModeRequired,
+    EventAgentTurnRequired,
+    EveryAmountInvalid,
+    FailureAlertAfterInvalid,
+    FailureAlertCooldownInvalid,
+    NameRequired,
+    ScheduleAtInvalid,
+    StaggerAmountInvalid,
+    SystemEventTextRequired,
+    TimeRequired,
+    TimeoutInvalid,
+    TimezoneInvalid,
+    TriggerIntervalTooShort,
+    TriggerScheduleUnsupported,
+    TriggerScriptPayloadUnsupported,
+    TriggerScriptRequired,
+    WebhookUrlInvalid,
+    WebhookUrlRequired,
+    WeekdayRequired,
+    DateRequired,
+    DayRequired,
+    ToRequired,
+    TimingWebManaged,
+    DeliveryWebManaged,
+}

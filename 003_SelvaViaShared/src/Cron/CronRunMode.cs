@@ -1,0 +1,7 @@
+namespace SelvaVia.Shared.Cron;
+
+public enum CronRunMode
+{
+    Due,
+    Force,
+}

@@ -1,0 +1,7 @@
+namespace SelvaVia.Shared;
+
+public interface ISelvaViaLogger
+{
+    void Info(string message);
+    void Warn(string message);
+}

@@ -1,0 +1,6 @@
+namespace SelvaVia.Shared.Mxc;
+
+public interface IFixedFileWorkerResolver
+{
+    FixedFileWorkerLease? Resolve(string payloadCacheRoot, CancellationToken cancellationToken);
+}

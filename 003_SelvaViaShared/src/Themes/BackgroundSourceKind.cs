@@ -1,0 +1,8 @@
+namespace SelvaVia.Shared.Themes;
+
+public enum BackgroundSourceKind
+{
+    None,
+    Theme,
+    Custom,
+}

@@ -1,0 +1,4 @@
+namespace SelvaVia.Shared.Themes;
+
+public delegate Task<string?> ControlUiTextReader(
+    string path, string contentType, int maxBytes, CancellationToken cancellationToken);

@@ -1,0 +1,8 @@
+namespace SelvaVia.Shared.Themes;
+
+public enum GatewayThemeSource
+{
+    Builtin,
+    Plugin,
+    User,
+}

@@ -1,0 +1,6 @@
+namespace SelvaVia.Shared.Themes;
+
+public interface IBuiltinThemeSource
+{
+    bool TryGet(string id, out ResolvedTheme theme);
+}

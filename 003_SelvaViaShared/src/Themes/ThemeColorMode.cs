@@ -1,0 +1,7 @@
+namespace SelvaVia.Shared.Themes;
+
+public enum ThemeColorMode
+{
+    Light,
+    Dark,
+}

@@ -1,0 +1,9 @@
+namespace SelvaVia.Shared.Themes;
+
+public enum ThemeWorkingIndicator
+{
+    Claw,
+    Dots,
+    Brand,
+    None,
+}

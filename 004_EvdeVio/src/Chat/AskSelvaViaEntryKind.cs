@@ -1,0 +1,15 @@
+namespace EvdeVio.Chat;
+
+public enum AskSelvaViaEntryKind
+{
+    User,
+    Assistant,
+    SensitiveReply,
+    StepContinue,
+    StepConfirmYes,
+    StepConfirmNo,
+    StepNone,
+    StepCancel,
+    StepYes,
+    StepNo,
+}

@@ -1,0 +1,11 @@
+namespace EvdeVio.Chat;
+
+public enum AskSelvaViaFailureOperation
+{
+    None,
+    Action,
+    StartConversation,
+    LoadHistory,
+    Rejoin,
+    RejoinConversation,
+}

@@ -1,0 +1,11 @@
+namespace EvdeVio.Chat;
+
+internal enum AskSelvaViaNotice
+{
+    None,
+    NotSent,
+    AiUnavailable,
+    ReplyUnknown,
+    Failed,
+    SessionRestarted,
+}

@@ -1,0 +1,42 @@
+#nullable enable
+#pragma warning disable
+using System;
+using System.Collections.Generic;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Core.V1Protocol;
+using Microsoft.UI.Reactor.Core.V1Protocol.Descriptor;
+namespace EvdeVio.Chat;
+/// <summary>Typed Reactor element for <see cref="ChatMotionHost"/>.</summary>
+internal sealed partial record ChatMotionHostElement : Element
+{
+    /// <summary>v1 descriptor — handler is wired by <see cref="ControlRegistry.Register{TElement,TControl}(Func{IElementHandler{TElement, TControl}})"/> below.</summary>
+    public static readonly ControlDescriptor<ChatMotionHostElement, ChatMotionHost> Descriptor =
+        new() { GetSetters = static e => e.Setters };
+
+    static ChatMotionHostElement()
+    {
+        ControlRegistry.Register<ChatMotionHostElement, ChatMotionHost>(static () => new DescriptorHandler<ChatMotionHostElement, ChatMotionHost>(Descriptor));
+    }
+
+    /// <summary>Platform setters accumulated via the <see cref="Set"/> fluent method.</summary>
+    public Action<ChatMotionHost>[] Setters { get; init; } = [];
+
+    /// <summary>The element shown as the control's <c>Content</c>.</summary>
+    public Element? Content { get; init; }
+
+    /// <summary>The content as the element's one child.</summary>
+    public override IReadOnlyList<Element?> Children => [Content];
+
+    /// <summary>A copy holding the given child as content.</summary>
+    public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Content = children[0] };
+
+    /// <summary>Creates a new <see cref="ChatMotionHostElement"/> around <paramref name="content"/>.</summary>
+    public static ChatMotionHostElement ChatMotionHost(Element? content) => new() { Content = content };
+
+    /// <summary>Adds a platform setter.</summary>
+    public ChatMotionHostElement Set(Action<ChatMotionHost> configure) => this with
+    {
+        Setters = [.. this.Setters, configure]
+    };
+}

@@ -1,0 +1,11 @@
+namespace EvdeVio.Dashboards;
+
+public enum BoardWidgetWebHostStatus
+{
+    Ready,
+    Loading,
+    Unauthorized,
+    Failed,
+    Slow,
+    SandboxUnreachable,
+}

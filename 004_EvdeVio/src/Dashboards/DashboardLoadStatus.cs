@@ -1,0 +1,10 @@
+namespace EvdeVio.Dashboards;
+
+internal enum DashboardLoadStatus
+{
+    Disconnected,
+    Unavailable,
+    Error,
+    Ready,
+    Loading,
+}

@@ -1,0 +1,5 @@
+namespace EvdeVio.FunctionalUI;
+
+internal static class AppTheme
+{
+}

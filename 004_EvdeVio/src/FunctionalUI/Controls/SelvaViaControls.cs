@@ -1,0 +1,5 @@
+namespace EvdeVio.FunctionalUI.Controls;
+
+internal static class SelvaViaControls
+{
+}

@@ -1,0 +1,10 @@
+namespace EvdeVio.Presentation;
+
+public enum PageHeroTone
+{
+    Neutral,
+    Accent,
+    Success,
+    Caution,
+    Critical,
+}

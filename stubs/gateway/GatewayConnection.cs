@@ -1,0 +1,122 @@
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace SelvaVia.GatewayStub;
+
+internal sealed class GatewayError(string code, string message, string? detailCode = null) : Exception(message)
+{
+    public string Code { get; } = code;
+    public string? DetailCode { get; } = detailCode;
+}
+
+internal sealed class EventHub
+{
+    private readonly List<GatewayConnection> _connections = [];
+
+    public void Add(GatewayConnection connection) { lock (_connections) _connections.Add(connection); }
+
+    public void Remove(GatewayConnection connection) { lock (_connections) _connections.Remove(connection); }
+
+    public async Task BroadcastAsync(IEnumerable<(string Name, JsonNode Payload)> events)
+    {
+        GatewayConnection[] targets;
+        lock (_connections) targets = [.. _connections];
+        foreach (var (name, payload) in events)
+            foreach (var target in targets)
+                await target.SendAsync(new JsonObject { ["type"] = "event", ["event"] = name, ["payload"] = payload.DeepClone() });
+    }
+}
+
+internal sealed class GatewayConnection(WebSocket socket, GatewayState state, EventHub hub, string? token)
+{
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
+    private bool _connected;
+
+    public async Task RunAsync(CancellationToken cancellationToken)
+    {
+        var buffer = new byte[64 * 1024];
+        using var message = new MemoryStream();
+        try
+        {
+            while (socket.State == WebSocketState.Open)
+            {
+                var result = await socket.ReceiveAsync(buffer, cancellationToken);
+                if (result.MessageType == WebSocketMessageType.Close) break;
+                message.Write(buffer, 0, result.Count);
+                if (!result.EndOfMessage) continue;
+                var text = Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length);
+                message.SetLength(0);
+                await HandleAsync(text);
+            }
+        }
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException)
+        {
+        }
+        finally
+        {
+            hub.Remove(this);
+        }
+        if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+        {
+            try { await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None); }
+            catch (WebSocketException) { }
+        }
+    }
+
+    public async Task SendAsync(JsonObject frame)
+    {
+        var bytes = Encoding.UTF8.GetBytes(frame.ToJsonString());
+        await _sendLock.WaitAsync();
+        try
+        {
+            if (socket.State == WebSocketState.Open)
+                await socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+        catch (WebSocketException) { }
+        finally { _sendLock.Release(); }
+    }
+
+    private async Task HandleAsync(string text)
+    {
+        JsonObject? frame;
+        try { frame = JsonNode.Parse(text) as JsonObject; }
+        catch (JsonException) { return; }
+        if (frame is null || (string?)frame["type"] != "req") return;
+        var id = frame["id"]?.ToString();
+        var method = (string?)frame["method"] ?? "";
+        var parameters = frame["params"] as JsonObject ?? new JsonObject();
+        var events = new List<(string, JsonNode)>();
+        JsonObject reply;
+        try
+        {
+            JsonNode? payload;
+            if (method == "connect")
+            {
+                if (token is not null && (string?)parameters["token"] != token)
+                    throw new GatewayError("UNAUTHORIZED", "gateway token mismatch");
+                payload = state.Hello();
+                _connected = true;
+                hub.Add(this);
+            }
+            else if (!_connected)
+                throw new GatewayError("UNAUTHORIZED", "connect first");
+            else
+                payload = state.Handle(method, parameters, events);
+            reply = new JsonObject { ["type"] = "res", ["id"] = id, ["ok"] = true, ["payload"] = payload };
+        }
+        catch (GatewayError error)
+        {
+            var body = new JsonObject { ["code"] = error.Code, ["message"] = error.Message };
+            if (error.DetailCode is not null) body["details"] = new JsonObject { ["code"] = error.DetailCode };
+            reply = new JsonObject { ["type"] = "res", ["id"] = id, ["ok"] = false, ["error"] = body };
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException or ArgumentException)
+        {
+            reply = new JsonObject { ["type"] = "res", ["id"] = id, ["ok"] = false, ["error"] = new JsonObject { ["code"] = "INVALID_REQUEST", ["message"] = ex.Message } };
+        }
+        await SendAsync(reply);
+        if (events.Count > 0) await hub.BroadcastAsync(events);
+    }
+}

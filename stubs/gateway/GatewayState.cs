@@ -1,0 +1,534 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace SelvaVia.GatewayStub;
+
+/// <summary>The stand-in's in-memory state and the methods that read and change it.</summary>
+internal sealed class GatewayState
+{
+    private static readonly string[] DefaultScopes =
+        ["operator.read", "operator.write", "operator.admin", "operator.approvals", "operator.pairing", "operator.sessions.write"];
+
+    private readonly object _gate = new();
+    private readonly JsonObject _seed;
+    private readonly List<JsonObject> _cronJobs = [];
+    private readonly List<JsonObject> _cronRuns = [];
+    private readonly List<JsonObject> _sessions = [];
+    private readonly List<JsonObject> _nodes = [];
+    private readonly JsonObject _boards;
+    private readonly List<JsonObject> _systemChat = [];
+    private JsonObject _config;
+    private long _sequence;
+
+    private readonly Dictionary<string, Func<JsonObject, List<(string, JsonNode)>, JsonNode?>> _methods;
+
+    public GatewayState(JsonObject seed)
+    {
+        _seed = seed;
+        _cronJobs.AddRange(Objects(seed["cronJobs"]));
+        _sessions.AddRange(Objects(seed["sessions"]));
+        _nodes.AddRange(Objects(seed["nodes"]));
+        _boards = seed["boards"]?.DeepClone() as JsonObject ?? new JsonObject();
+        _config = seed["config"]?.DeepClone() as JsonObject ?? new JsonObject();
+        _methods = new(StringComparer.Ordinal)
+        {
+            ["cron.list"] = (p, _) => CronList(p),
+            ["cron.status"] = (_, _) => CronStatus(),
+            ["cron.get"] = (p, _) => FindJob(p).DeepClone(),
+            ["cron.add"] = CronAdd,
+            ["cron.update"] = CronUpdate,
+            ["cron.remove"] = CronRemove,
+            ["cron.run"] = CronRun,
+            ["cron.runs"] = (p, _) => CronRuns(p),
+            ["sessions.list"] = (p, _) => SessionsList(p),
+            ["sessions.search"] = (p, _) => SessionsSearch(p),
+            ["sessions.patch"] = SessionsPatch,
+            ["sessions.create"] = SessionsCreate,
+            ["sessions.reset"] = SessionsReset,
+            ["sessions.delete"] = SessionsDelete,
+            ["sessions.usage"] = (p, _) => SessionsUsage(p),
+            ["chat.history"] = (p, _) => ChatHistory(p),
+            ["chat.send"] = ChatSend,
+            ["selvavia.chat"] = (p, _) => SystemChat(p),
+            ["selvavia.chat.history"] = (p, _) => SystemChatHistory(p),
+            ["usage.status"] = (_, _) => new JsonObject { ["updatedAt"] = Now(), ["providers"] = Seeded("providers") },
+            ["node.list"] = (_, _) => new JsonObject { ["nodes"] = new JsonArray([.. _nodes.Select(n => n.DeepClone())]) },
+            ["node.rename"] = NodeRename,
+            ["node.pair.remove"] = NodePairRemove,
+            ["board.get"] = (p, _) => BoardGet(p),
+            ["config.get"] = (_, _) => new JsonObject { ["config"] = _config.DeepClone(), ["hash"] = ConfigHash() },
+            ["config.patch"] = ConfigPatch,
+            ["models.list"] = (_, _) => new JsonObject { ["models"] = Seeded("models") },
+            ["agents.list"] = (_, _) => new JsonObject { ["defaultId"] = "main", ["agents"] = Seeded("agents") },
+        };
+        if (seed["systemInfo"] is JsonObject systemInfo)
+            _methods["system.info"] = (_, _) => systemInfo.DeepClone();
+    }
+
+    public JsonObject Hello() => new()
+    {
+        ["protocol"] = 1,
+        ["methods"] = new JsonArray([.. _methods.Keys.Order(StringComparer.Ordinal).Select(m => (JsonNode?)m)]),
+        ["capabilities"] = Seeded("capabilities"),
+        ["scopes"] = _seed["scopes"]?.DeepClone() ?? new JsonArray([.. DefaultScopes.Select(s => (JsonNode?)s)]),
+        ["mainSessionKey"] = (string?)_seed["mainSessionKey"] ?? "agent:main:main",
+        ["deviceId"] = "stub-device",
+        ["controlUiWidgetKinds"] = new JsonArray(),
+    };
+
+    public JsonNode? Handle(string method, JsonObject parameters, List<(string, JsonNode)> events)
+    {
+        if (!_methods.TryGetValue(method, out var handler))
+            throw new GatewayError("METHOD_NOT_FOUND", $"unknown method: {method}");
+        lock (_gate) return handler(parameters, events);
+    }
+
+    private JsonObject CronList(JsonObject p)
+    {
+        IEnumerable<JsonObject> jobs = _cronJobs;
+        if (Str(p, "agentId") is { } agent) jobs = jobs.Where(j => Str(j, "agentId") == agent);
+        jobs = Str(p, "enabled") switch
+        {
+            "enabled" => jobs.Where(j => Flag(j, "enabled")),
+            "disabled" => jobs.Where(j => !Flag(j, "enabled")),
+            _ => jobs,
+        };
+        if (Str(p, "query") is { } query)
+            jobs = jobs.Where(j => (Str(j, "name") ?? "").Contains(query, StringComparison.OrdinalIgnoreCase));
+        if (Str(p, "lastRunStatus") is { } status and not "all")
+            jobs = jobs.Where(j => Str(j["state"] as JsonObject, "lastRunStatus") == status);
+        return Page("jobs", jobs.ToList(), p);
+    }
+
+    private JsonObject CronStatus() => new()
+    {
+        ["enabled"] = true,
+        ["nextWakeAtMs"] = _cronJobs.Select(j => Long(j["state"] as JsonObject, "nextRunAtMs")).Where(v => v is not null).Min(),
+        ["jobs"] = _cronJobs.Count,
+        ["storePath"] = "memory",
+    };
+
+    private JsonNode CronAdd(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var job = p.DeepClone().AsObject();
+        var id = $"job-{++_sequence}";
+        var now = Now();
+        job["id"] = id;
+        job["enabled"] = p["enabled"] is null || Flag(p, "enabled");
+        job["configRevision"] = $"rev-{++_sequence}";
+        job["createdAtMs"] = now;
+        job["updatedAtMs"] = now;
+        job["state"] = new JsonObject { ["nextRunAtMs"] = NextRun(job, now) };
+        _cronJobs.Add(job);
+        events.Add(("cron", new JsonObject { ["action"] = "added", ["jobId"] = id }));
+        return job.DeepClone();
+    }
+
+    private JsonNode CronUpdate(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var job = FindJob(p);
+        if (Str(p, "expectedConfigRevision") is { } expected && expected != Str(job, "configRevision"))
+            throw new GatewayError("INVALID_REQUEST", "cron job changed since it was loaded", "CRON_JOB_CHANGED");
+        foreach (var (key, value) in p["patch"] as JsonObject ?? new JsonObject())
+        {
+            if (key is "id" or "state" or "configRevision") continue;
+            if (value is null) job.Remove(key);
+            else job[key] = value.DeepClone();
+        }
+        job["configRevision"] = $"rev-{++_sequence}";
+        job["updatedAtMs"] = Now();
+        job["state"]!["nextRunAtMs"] = NextRun(job, Now());
+        events.Add(("cron", new JsonObject { ["action"] = "updated", ["jobId"] = Str(job, "id") }));
+        return job.DeepClone();
+    }
+
+    private JsonNode CronRemove(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var job = FindJob(p);
+        _cronJobs.Remove(job);
+        events.Add(("cron", new JsonObject { ["action"] = "removed", ["jobId"] = Str(job, "id") }));
+        return new JsonObject { ["ok"] = true, ["removed"] = true };
+    }
+
+    /// <summary>A forced run or a due job runs at once; the run just records the job's payload text.</summary>
+    private JsonNode CronRun(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var job = FindJob(p);
+        var now = Now();
+        if (Str(p, "mode") != "force" && !(Long(job["state"] as JsonObject, "nextRunAtMs") <= now))
+            return new JsonObject { ["accepted"] = true, ["enqueued"] = false, ["reason"] = "not-due" };
+        var runId = $"run-{++_sequence}";
+        var id = Str(job, "id");
+        var payload = job["payload"] as JsonObject;
+        _cronRuns.Add(new JsonObject
+        {
+            ["jobId"] = id,
+            ["jobName"] = Str(job, "name"),
+            ["runId"] = runId,
+            ["ts"] = now,
+            ["runAtMs"] = now,
+            ["status"] = "ok",
+            ["summary"] = Str(payload, "message") ?? Str(payload, "text") ?? Str(payload, "script") ?? "",
+            ["durationMs"] = 0,
+            ["sessionKey"] = Str(job, "sessionKey"),
+        });
+        var jobState = job["state"] as JsonObject ?? new JsonObject();
+        jobState["lastRunAtMs"] = now;
+        jobState["lastRunStatus"] = "ok";
+        jobState["lastDurationMs"] = 0;
+        job["state"] = jobState;
+        events.Add(("cron", new JsonObject { ["action"] = "started", ["jobId"] = id, ["runId"] = runId }));
+        events.Add(("cron", new JsonObject { ["action"] = "finished", ["jobId"] = id, ["runId"] = runId, ["status"] = "ok" }));
+        return new JsonObject { ["accepted"] = true, ["enqueued"] = true, ["runId"] = runId };
+    }
+
+    private JsonObject CronRuns(JsonObject p)
+    {
+        IEnumerable<JsonObject> runs = _cronRuns;
+        if (Str(p, "scope") == "job" && Str(p, "id") is { } id) runs = runs.Where(r => Str(r, "jobId") == id);
+        if (Str(p, "runId") is { } runId) runs = runs.Where(r => Str(r, "runId") == runId);
+        if (p["statuses"] is JsonArray statuses && statuses.Count > 0)
+            runs = runs.Where(r => statuses.Any(s => (string?)s == Str(r, "status")));
+        runs = Str(p, "sortDir") == "asc" ? runs.OrderBy(r => Long(r, "ts")) : runs.OrderByDescending(r => Long(r, "ts"));
+        return Page("entries", runs.ToList(), p);
+    }
+
+    private JsonObject SessionsList(JsonObject p)
+    {
+        IEnumerable<JsonObject> rows = _sessions;
+        if (Str(p, "agentId") is { } agent) rows = rows.Where(s => Str(s, "agentId") == agent);
+        if (Str(p, "search") is { } search) rows = rows.Where(s => Matches(s, search));
+        if (Flag(p, "hasBoard")) rows = rows.Where(s => _boards.ContainsKey(Str(s, "key")!));
+        var archived = p["archived"];
+        if (archived is null) rows = rows.Where(s => !Flag(s, "archived"));
+        else if (archived.GetValueKind() == System.Text.Json.JsonValueKind.True) rows = rows.Where(s => Flag(s, "archived"));
+        var list = rows.OrderByDescending(s => Long(s, "updatedAt") ?? 0).ToList();
+        var page = Page("sessions", list.Select(SessionRow).ToList(), p);
+        page["count"] = page["sessions"]!.AsArray().Count;
+        return page;
+    }
+
+    private JsonObject SessionsSearch(JsonObject p)
+    {
+        var query = Str(p, "query") ?? "";
+        var hits = new JsonArray();
+        if (Flag(p, "messages"))
+        {
+            foreach (var session in _sessions)
+                foreach (var message in Objects(session["messages"]))
+                    if ((Str(message, "text") ?? "").Contains(query, StringComparison.OrdinalIgnoreCase))
+                        hits.Add(new JsonObject
+                        {
+                            ["sessionKey"] = Str(session, "key"),
+                            ["messageId"] = Str(message, "id") ?? "",
+                            ["role"] = Str(message, "role") ?? "",
+                            ["timestamp"] = Long(message, "timestamp") ?? 0,
+                            ["snippet"] = Str(message, "text"),
+                        });
+        }
+        return new JsonObject
+        {
+            ["sessions"] = new JsonArray([.. _sessions.Where(s => Matches(s, query)).Select(SessionRow)]),
+            ["hits"] = hits,
+        };
+    }
+
+    private JsonNode SessionsPatch(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "key"));
+        foreach (var (key, value) in p)
+        {
+            if (key is "key" or "messages" or "usage") continue;
+            if (value is null) session.Remove(key);
+            else session[key] = value.DeepClone();
+        }
+        session["updatedAt"] = Now();
+        SessionsChanged(events, Str(session, "key")!, "patch");
+        return new JsonObject { ["ok"] = true, ["key"] = Str(session, "key"), ["entry"] = SessionRow(session) };
+    }
+
+    private JsonNode SessionsCreate(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var key = Str(p, "key") ?? throw new GatewayError("INVALID_REQUEST", "key is required");
+        if (_sessions.Any(s => Str(s, "key") == key)) throw new GatewayError("INVALID_REQUEST", $"session {key} exists");
+        var session = new JsonObject
+        {
+            ["key"] = key,
+            ["sessionId"] = $"sess-{++_sequence}",
+            ["agentId"] = Str(p, "agentId") ?? "main",
+            ["updatedAt"] = Now(),
+            ["createdAt"] = Now(),
+        };
+        if (Str(p, "parentSessionKey") is { } parent) session["parentSessionKey"] = parent;
+        _sessions.Add(session);
+        SessionsChanged(events, key, "create");
+        return new JsonObject { ["ok"] = true, ["key"] = key, ["sessionId"] = Str(session, "sessionId") };
+    }
+
+    private JsonNode SessionsReset(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "key"));
+        session.Remove("messages");
+        session["sessionId"] = $"sess-{++_sequence}";
+        session["updatedAt"] = Now();
+        SessionsChanged(events, Str(session, "key")!, "reset");
+        return new JsonObject { ["ok"] = true, ["key"] = Str(session, "key") };
+    }
+
+    private JsonNode SessionsDelete(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "key"));
+        _sessions.Remove(session);
+        SessionsChanged(events, Str(session, "key")!, "delete");
+        return new JsonObject { ["key"] = Str(session, "key"), ["deleted"] = true };
+    }
+
+    /// <summary>Usage is summed from the sessions held, so a patched or added session shows at once.</summary>
+    private JsonObject SessionsUsage(JsonObject p)
+    {
+        IEnumerable<JsonObject> rows = _sessions;
+        if (Str(p, "agentId") is { } agent) rows = rows.Where(s => Str(s, "agentId") == agent);
+        if (Str(p, "key") is { } key) rows = rows.Where(s => Str(s, "key") == key);
+        var selected = rows.ToList();
+        var totals = new UsageSum();
+        var sessions = new JsonArray();
+        foreach (var session in selected)
+        {
+            var sum = new UsageSum();
+            sum.Add(session["usage"] as JsonObject);
+            totals.Add(session["usage"] as JsonObject);
+            sessions.Add(new JsonObject
+            {
+                ["key"] = Str(session, "key"),
+                ["label"] = Str(session, "label"),
+                ["agentId"] = Str(session, "agentId"),
+                ["model"] = Str(session, "model"),
+                ["updatedAt"] = Long(session, "updatedAt"),
+                ["usage"] = sum.ToJson(),
+            });
+        }
+        var limit = (int?)Long(p, "limit") ?? 1000;
+        return new JsonObject
+        {
+            ["updatedAt"] = Now(),
+            ["startDate"] = Str(p, "startDate"),
+            ["endDate"] = Str(p, "endDate"),
+            ["sessions"] = new JsonArray([.. sessions.Take(limit).Select(s => s!.DeepClone())]),
+            ["totals"] = totals.ToJson(),
+            ["aggregates"] = new JsonObject { ["sessionCount"] = selected.Count },
+        };
+    }
+
+    private JsonObject ChatHistory(JsonObject p)
+    {
+        var session = FindSession(Str(p, "sessionKey"));
+        return new JsonObject
+        {
+            ["sessionKey"] = Str(session, "key"),
+            ["sessionId"] = Str(session, "sessionId"),
+            ["messages"] = new JsonArray([.. Objects(session["messages"]).Select(m => m.DeepClone())]),
+        };
+    }
+
+    /// <summary>The stand-in has no agent: a chat message is answered by echoing its text.</summary>
+    private JsonNode ChatSend(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "sessionKey"));
+        var text = Str(p, "message") ?? "";
+        var messages = session["messages"] as JsonArray ?? [];
+        session["messages"] = messages;
+        var now = Now();
+        messages.Add(new JsonObject { ["id"] = $"msg-{++_sequence}", ["role"] = "user", ["text"] = text, ["timestamp"] = now });
+        messages.Add(new JsonObject { ["id"] = $"msg-{++_sequence}", ["role"] = "assistant", ["text"] = text, ["timestamp"] = now });
+        session["updatedAt"] = now;
+        var runId = $"run-{++_sequence}";
+        events.Add(("chat", new JsonObject { ["sessionKey"] = Str(session, "key"), ["runId"] = runId, ["state"] = "final", ["message"] = new JsonObject { ["role"] = "assistant", ["text"] = text } }));
+        SessionsChanged(events, Str(session, "key")!, "agent.input.settled");
+        return new JsonObject { ["ok"] = true, ["runId"] = runId };
+    }
+
+    private JsonObject SystemChat(JsonObject p)
+    {
+        var sessionId = Str(p, "sessionId") ?? $"sys-{++_sequence}";
+        if (Flag(p, "reset")) _systemChat.Clear();
+        var text = Str(p, "message") ?? "";
+        var now = Now();
+        if (text.Length > 0)
+        {
+            _systemChat.Add(new JsonObject { ["role"] = "user", ["text"] = text, ["at"] = now });
+            _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = text, ["at"] = now });
+        }
+        return new JsonObject { ["sessionId"] = sessionId, ["reply"] = text };
+    }
+
+    private JsonObject SystemChatHistory(JsonObject p)
+    {
+        var limit = (int?)Long(p, "limit") ?? 50;
+        return new JsonObject { ["turns"] = new JsonArray([.. _systemChat.TakeLast(limit).Select(t => t.DeepClone())]) };
+    }
+
+    private JsonNode NodeRename(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var node = FindNode(p);
+        node["displayName"] = Str(p, "displayName");
+        events.Add(("node.changed", new JsonObject { ["nodeId"] = Str(node, "nodeId") }));
+        return new JsonObject { ["ok"] = true };
+    }
+
+    private JsonNode NodePairRemove(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var node = FindNode(p);
+        _nodes.Remove(node);
+        events.Add(("node.pair.resolved", new JsonObject { ["nodeId"] = Str(node, "nodeId"), ["decision"] = "removed" }));
+        return new JsonObject { ["ok"] = true };
+    }
+
+    private JsonNode BoardGet(JsonObject p)
+    {
+        var key = Str(p, "sessionKey") ?? "";
+        if (_boards[key] is not JsonObject board) throw new GatewayError("INVALID_REQUEST", $"no board for {key}");
+        var reply = board.DeepClone().AsObject();
+        reply["sessionKey"] = key;
+        reply["tabs"] ??= new JsonArray();
+        reply["widgets"] ??= new JsonArray();
+        return reply;
+    }
+
+    private JsonNode ConfigPatch(JsonObject p, List<(string, JsonNode)> events)
+    {
+        if (Str(p, "baseHash") is { } baseHash && baseHash != ConfigHash())
+            throw new GatewayError("INVALID_REQUEST", "config changed since last load; re-run config.get (baseHash mismatch)");
+        Merge(_config, p["patch"] as JsonObject ?? new JsonObject());
+        events.Add(("config.changed", new JsonObject { ["hash"] = ConfigHash() }));
+        return new JsonObject { ["ok"] = true, ["hash"] = ConfigHash() };
+    }
+
+    private static void Merge(JsonObject target, JsonObject patch)
+    {
+        foreach (var (key, value) in patch)
+        {
+            if (value is null) target.Remove(key);
+            else if (value is JsonObject child && target[key] is JsonObject existing) Merge(existing, child);
+            else target[key] = value.DeepClone();
+        }
+    }
+
+    private void SessionsChanged(List<(string, JsonNode)> events, string key, string reason)
+    {
+        events.Add(("sessions.changed", new JsonObject { ["sessionKey"] = key, ["reason"] = reason }));
+        events.Add(("sessions.updated", new JsonObject { ["sessions"] = new JsonArray([.. _sessions.Select(SessionRow)]) }));
+    }
+
+    private static JsonNode SessionRow(JsonObject session)
+    {
+        var row = session.DeepClone().AsObject();
+        row.Remove("messages");
+        if (row["usage"] is JsonObject usage)
+        {
+            var sum = new UsageSum();
+            sum.Add(usage);
+            row["inputTokens"] = sum.Input;
+            row["outputTokens"] = sum.Output;
+            row["totalTokens"] = sum.Input + sum.Output + sum.CacheRead + sum.CacheWrite;
+            row.Remove("usage");
+        }
+        return row;
+    }
+
+    private static bool Matches(JsonObject session, string text)
+        => new[] { Str(session, "key"), Str(session, "label"), Str(session, "displayName") }
+            .Any(value => value?.Contains(text, StringComparison.OrdinalIgnoreCase) == true);
+
+    private JsonObject FindJob(JsonObject p)
+        => _cronJobs.FirstOrDefault(j => Str(j, "id") == Str(p, "id"))
+           ?? throw new GatewayError("INVALID_REQUEST", $"cron job {Str(p, "id")} not found", "CRON_JOB_NOT_FOUND");
+
+    private JsonObject FindSession(string? key)
+        => _sessions.FirstOrDefault(s => Str(s, "key") == key)
+           ?? throw new GatewayError("INVALID_REQUEST", $"session {key} not found");
+
+    private JsonObject FindNode(JsonObject p)
+        => _nodes.FirstOrDefault(n => Str(n, "nodeId") == Str(p, "nodeId"))
+           ?? throw new GatewayError("INVALID_REQUEST", $"node {Str(p, "nodeId")} not found");
+
+    private static long? NextRun(JsonObject job, long now)
+    {
+        if (!Flag(job, "enabled") || job["schedule"] is not JsonObject schedule) return null;
+        return Str(schedule, "kind") switch
+        {
+            "every" when Long(schedule, "everyMs") is > 0 and var every => now + every,
+            "at" when DateTimeOffset.TryParse(Str(schedule, "at"), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var at)
+                => at.ToUnixTimeMilliseconds(),
+            _ => null,
+        };
+    }
+
+    private static JsonObject Page(string name, List<JsonObject> items, JsonObject p)
+        => Page(name, items.Cast<JsonNode>().ToList(), p);
+
+    private static JsonObject Page(string name, List<JsonNode> items, JsonObject p)
+    {
+        var offset = (int)Math.Max(0, Long(p, "offset") ?? 0);
+        var limit = (int)Math.Max(1, Long(p, "limit") ?? 50);
+        var slice = items.Skip(offset).Take(limit).Select(i => i.DeepClone()).ToList();
+        var hasMore = offset + slice.Count < items.Count;
+        var page = new JsonObject
+        {
+            [name] = new JsonArray([.. slice]),
+            ["total"] = items.Count,
+            ["offset"] = offset,
+            ["limit"] = limit,
+            ["hasMore"] = hasMore,
+        };
+        if (hasMore) page["nextOffset"] = offset + slice.Count;
+        return page;
+    }
+
+    private JsonNode Seeded(string name) => _seed[name]?.DeepClone() ?? new JsonArray();
+
+    private string ConfigHash()
+        => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(_config.ToJsonString())))[..16];
+
+    private static IEnumerable<JsonObject> Objects(JsonNode? node)
+        => node is JsonArray array ? array.OfType<JsonObject>().Select(o => o.DeepClone().AsObject()).ToList() : [];
+
+    private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+    private static string? Str(JsonObject? o, string name)
+        => o?[name] is JsonValue value && value.TryGetValue<string>(out var text) && text.Length > 0 ? text : null;
+
+    private static long? Long(JsonObject? o, string name)
+        => o?[name] is JsonValue value && value.GetValueKind() == System.Text.Json.JsonValueKind.Number
+           && double.TryParse(value.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? (long)number : null;
+
+    private static bool Flag(JsonObject? o, string name)
+        => o?[name] is JsonValue value && value.TryGetValue<bool>(out var flag) && flag;
+
+    private sealed class UsageSum
+    {
+        public long Input, Output, CacheRead, CacheWrite;
+        public double Cost;
+
+        public void Add(JsonObject? usage)
+        {
+            Input += Long(usage, "input") ?? 0;
+            Output += Long(usage, "output") ?? 0;
+            CacheRead += Long(usage, "cacheRead") ?? 0;
+            CacheWrite += Long(usage, "cacheWrite") ?? 0;
+            Cost += usage?["totalCost"] is JsonValue value && value.GetValueKind() == System.Text.Json.JsonValueKind.Number
+                && double.TryParse(value.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var cost) ? cost : 0;
+        }
+
+        public JsonObject ToJson() => new()
+        {
+            ["input"] = Input,
+            ["output"] = Output,
+            ["cacheRead"] = CacheRead,
+            ["cacheWrite"] = CacheWrite,
+            ["totalTokens"] = Input + Output + CacheRead + CacheWrite,
+            ["totalCost"] = Cost,
+        };
+    }
+}

@@ -1,0 +1,289 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using SelvaVia.Connection;
+using SelvaVia.Shared;
+using SelvaVia.Shared.Cron;
+using SelvaVia.Shared.Sessions;
+using SelvaVia.Shared.Systems;
+using SelvaVia.Shared.Usage;
+using Xunit;
+
+namespace SelvaVia.Tests;
+
+public sealed class GatewayClientTests
+{
+    private const string Seed = """
+    {
+      "mainSessionKey": "agent:main:main",
+      "sessions": [
+        { "key": "agent:main:main", "agentId": "main", "label": "Main", "updatedAt": 1700000003000,
+          "usage": { "input": 100, "output": 40, "totalCost": 0.5 },
+          "messages": [ { "id": "m1", "role": "user", "text": "deploy the site", "timestamp": 1700000001000 } ] },
+        { "key": "agent:main:notes", "agentId": "main", "label": "Notes", "updatedAt": 1700000002000,
+          "usage": { "input": 10, "output": 5, "totalCost": 0.25 } },
+        { "key": "agent:ops:daily", "agentId": "ops", "label": "Daily", "updatedAt": 1700000001000,
+          "usage": { "input": 7, "output": 3 } }
+      ],
+      "nodes": [
+        { "nodeId": "node-1", "displayName": "Desk PC", "platform": "windows", "connected": true, "caps": ["file"], "commands": ["file.stat"] },
+        { "nodeId": "node-2", "platform": "linux", "connected": false }
+      ]
+    }
+    """;
+
+    [Fact]
+    public async Task HandshakeExposesWhatTheGatewayGranted()
+    {
+        await using var gateway = await StubGateway.StartAsync();
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        var statuses = new List<ConnectionStatus>();
+        client.StatusChanged += (_, status) => statuses.Add(status);
+
+        await client.ConnectAsync();
+
+        Assert.True(client.IsConnectedToGateway);
+        Assert.True(client.HasHandshakeSnapshot);
+        Assert.Equal(1, client.ServerHandshakeGeneration);
+        Assert.NotNull(client.SessionMutationConnectionEpoch);
+        Assert.Contains("operator.admin", client.GrantedOperatorScopes);
+        Assert.Contains("cron.list", client.AdvertisedServerMethods);
+        Assert.Equal("agent:main:main", client.MainSessionKey);
+        Assert.Equal([ConnectionStatus.Connecting, ConnectionStatus.Connected], statuses);
+    }
+
+    [Fact]
+    public async Task GatewayErrorsSurfaceAsTheCodesExceptions()
+    {
+        await using var gateway = await StubGateway.StartAsync(token: "secret");
+        await using (var intruder = new SelvaViaGatewayClient(gateway.Url, "wrong"))
+        {
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => intruder.ConnectAsync());
+            Assert.Equal("UNAUTHORIZED", GatewayRequestErrors.Code(refused));
+            Assert.Equal(ConnectionStatus.Error, intruder.Status);
+        }
+        await using var client = new SelvaViaGatewayClient(gateway.Url, "secret");
+        await client.ConnectAsync();
+
+        var unknown = await Assert.ThrowsAsync<InvalidOperationException>(() => client.SendWizardRequestAsync("no.such", null, 5000));
+        Assert.Equal("METHOD_NOT_FOUND", GatewayRequestErrors.Code(unknown));
+        Assert.True(SelvaViaGatewayClient.IsUnknownMethodError(unknown.Message));
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => client.GetCronJobAsync("job-x"));
+        Assert.True(CronGatewayRequests.IsJobNotFound(missing));
+        var job = await client.AddCronJobDetailedAsync(new JsonObject { ["name"] = "n", ["payload"] = new JsonObject { ["kind"] = "systemEvent", ["text"] = "t" } });
+        var stale = await Assert.ThrowsAsync<InvalidOperationException>(() => client.UpdateCronJobDetailedAsync(job.Id, "rev-old", new JsonObject { ["name"] = "m" }));
+        Assert.True(CronGatewayRequests.IsRevisionConflict(stale));
+        Assert.False(SelvaViaGatewayClient.IsUnknownMethodError(stale.Message));
+
+        await client.DisconnectAsync();
+        await Assert.ThrowsAsync<GatewayRequestNotSentException>(() => client.SendWizardRequestAsync("cron.list", null, 5000));
+    }
+
+    [Fact]
+    public async Task ManagerReconnectsAfterTheGatewayRestarts()
+    {
+        var directory = Directory.CreateTempSubdirectory("hf-registry").FullName;
+        var gateway = await StubGateway.StartAsync();
+        var port = gateway.Port;
+        var registry = new GatewayRegistry(Path.Combine(directory, "gateways.json"));
+        registry.Save(new GatewayRecord { Id = "home", Url = gateway.Url, FriendlyName = "Home" });
+        registry.SetActive("home");
+        await using var manager = new GatewayConnectionManager(new GatewayRegistry(Path.Combine(directory, "gateways.json")));
+        await manager.ConnectActiveAsync();
+        var first = manager.OperatorClient!;
+        var firstEpoch = first.SessionMutationConnectionEpoch;
+        var changed = new TaskCompletionSource<OperatorClientChangedEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        manager.OperatorClientChanged += (_, e) => changed.TrySetResult(e);
+
+        await gateway.DisposeAsync();
+        await Eventually(() => !first.IsConnectedToGateway);
+        await using var restarted = await StubGateway.StartAsync(port: port);
+        var args = await changed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Same(first, args.OldClient);
+        Assert.NotNull(args.NewClient);
+        Assert.NotSame(first, args.NewClient);
+        Assert.True(args.NewClient!.IsConnectedToGateway);
+        Assert.NotEqual(firstEpoch, args.NewClient.SessionMutationConnectionEpoch);
+        Assert.Equal(("home", "Home", RoleConnectionState.Connected),
+            (manager.CurrentSnapshot.GatewayId, manager.CurrentSnapshot.GatewayName, manager.CurrentSnapshot.OperatorState));
+    }
+
+    [Fact]
+    public async Task AutomationsStoreSavesListsRunsAndRemovesAJob()
+    {
+        await using var gateway = await StubGateway.StartAsync();
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        var cronEvents = new List<string?>();
+        client.CronEventReceived += (_, payload) => { lock (cronEvents) cronEvents.Add(payload.GetProperty("action").GetString()); };
+        using var store = new AutomationsStore("main", () => client, action => action(), (_, ct) => Task.Delay(20, ct));
+        store.Refresh();
+        await Eventually(() => store.State.Connected && store.State.CanManage);
+
+        var form = CronJobForm.CreateDefault("main") with { Name = "Inbox digest", PayloadText = "Summarise the inbox" };
+        var saved = Assert.IsType<AutomationsSaveResult.Saved>(await store.SaveAsync(form, null));
+        await Eventually(() => store.State.Jobs.Any(job => job.Id == saved.Job.Id && job.Name == "Inbox digest"));
+
+        await store.RunNowAsync(saved.Job.Id);
+        var runs = await client.ListCronRunsAsync(new CronRunsQuery { JobId = saved.Job.Id });
+        Assert.Equal("Summarise the inbox", Assert.Single(runs.Entries).Summary);
+        await Eventually(() => !store.State.RunningJobIds.Contains(saved.Job.Id));
+
+        await store.RemoveAsync(saved.Job.Id);
+        await Eventually(() => store.State.Jobs.Count == 0);
+        Assert.Empty((await client.ListCronJobsAsync(new CronListQuery { AgentId = "main" })).Jobs);
+        await Eventually(() => { lock (cronEvents) return cronEvents.Contains("removed"); });
+        lock (cronEvents) Assert.Equal(["added", "started", "finished", "removed"], cronEvents);
+    }
+
+    [Fact]
+    public async Task SessionsHubProjectsTheListedPageAndFollowsPatches()
+    {
+        await using var gateway = await StubGateway.StartAsync(Seed);
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        var updated = new TaskCompletionSource<SessionInfo[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var changed = new TaskCompletionSource<SessionListChange>(TaskCreationOptions.RunContinuationsAsynchronously);
+        client.SessionsUpdated += (_, sessions) => updated.TrySetResult(sessions);
+        client.SessionListChanged += (_, change) => changed.TrySetResult(change);
+
+        var page = await client.ListSessionsPageAsync(new SessionListQuery { IncludeUnknown = true, Limit = 2 });
+        Assert.True(page.HasMore);
+        Assert.Equal((3, 2), (page.TotalCount, page.NextOffset));
+        var groups = SessionsHubProjection.Group(
+            SessionsHubProjection.Sort(page.Sessions, SessionsSortColumn.UpdatedAt, true, s => s.Label ?? s.Key), SessionsGroupBy.Agent);
+        Assert.Equal(["agent:main:main", "agent:main:notes"], Assert.Single(groups).Rows.Select(s => s.Key));
+        Assert.Equal(140, page.Sessions[0].TotalTokens);
+
+        var before = SessionsHubProjection.LiveSignature(page.Sessions);
+        await client.SendWizardRequestAsync("sessions.patch", new { key = "agent:main:notes", label = "Renamed" }, 5000);
+        var sessions = await updated.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("Renamed", sessions.Single(s => s.Key == "agent:main:notes").Label);
+        var change = await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(("agent:main:notes", "patch"), (change.SessionKey, change.Reason));
+        Assert.NotEqual(before, SessionsHubProjection.LiveSignature(sessions.Where(s => s.AgentId == "main")));
+    }
+
+    [Fact]
+    public async Task UsageIsComputedFromTheGatewaySessions()
+    {
+        await using var gateway = await StubGateway.StartAsync(Seed);
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        var query = new SessionsUsageQuery { StartDate = "2023-11-01", EndDate = "2023-11-30", AgentId = "main" };
+
+        var result = await client.GetSessionsUsageAsync(query, 10_000, CancellationToken.None);
+
+        Assert.True(result.IsOk);
+        Assert.Equal((110L, 45L, 155L), (result.Value!.Totals.Input, result.Value.Totals.Output, result.Value.Totals.TotalTokens));
+        Assert.Equal(0.75, result.Value.Totals.TotalCost, 6);
+        Assert.Equal(["agent:main:main", "agent:main:notes"], result.Value.Sessions.Select(s => s.Key));
+        Assert.Equal(UsageReadStatus.Ok, (await client.GetProviderUsageAsync(10_000, CancellationToken.None)).Status);
+        await client.DisconnectAsync();
+        Assert.Equal(UsageReadStatus.Disconnected, (await client.GetSessionsUsageAsync(query, 10_000, CancellationToken.None)).Status);
+    }
+
+    [Fact]
+    public async Task SystemsInventoryReadsNodesAndTreatsMissingMethodsAsAbsent()
+    {
+        await using var gateway = await StubGateway.StartAsync(Seed);
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        var inventoryEvents = new List<string>();
+        client.SystemsInventoryChanged += (_, name) => { lock (inventoryEvents) inventoryEvents.Add(name); };
+        var systems = SystemsGatewayClient.For(client);
+
+        var inventory = await systems.LoadInventoryAsync(CancellationToken.None);
+        Assert.Null(inventory.Environments);
+        Assert.Null(inventory.SystemInfo);
+        Assert.Equal((null, null), (inventory.Errors.Nodes, inventory.Errors.SystemInfo));
+        Assert.Equal([("node-1", "Desk PC", true), ("node-2", null, false)],
+            inventory.Nodes.Select(n => (n.NodeId, n.DisplayName, n.IsOnline)));
+
+        Assert.True((await client.NodeRenameAsync("node-2", "Build box")).Success);
+        Assert.False((await client.NodeRenameAsync("node-9", "Nobody")).Success);
+        Assert.Equal("Build box", (await systems.ReadNodesAsync(CancellationToken.None)).Single(n => n.NodeId == "node-2").DisplayName);
+        await Eventually(() => { lock (inventoryEvents) return inventoryEvents.Contains("node.changed"); });
+    }
+
+    private static async Task Eventually(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The condition did not become true.");
+            await Task.Delay(20);
+        }
+    }
+
+    private sealed class StubGateway : IAsyncDisposable
+    {
+        private readonly Process _process;
+        private readonly string? _seedPath;
+
+        private StubGateway(Process process, int port, string? seedPath)
+        {
+            _process = process;
+            Port = port;
+            _seedPath = seedPath;
+        }
+
+        public int Port { get; }
+        public string Url => $"ws://127.0.0.1:{Port}/";
+
+        public static async Task<StubGateway> StartAsync(string? seed = null, string? token = null, int? port = null)
+        {
+            var dll = typeof(GatewayClientTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+                .Single(a => a.Key == "GatewayStubPath").Value!;
+            var chosen = port ?? FreePort();
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (var arg in new[] { dll, "--port", chosen.ToString(System.Globalization.CultureInfo.InvariantCulture) }) start.ArgumentList.Add(arg);
+            string? seedPath = null;
+            if (seed is not null)
+            {
+                seedPath = Path.GetTempFileName();
+                await File.WriteAllTextAsync(seedPath, seed);
+                start.ArgumentList.Add("--seed");
+                start.ArgumentList.Add(seedPath);
+            }
+            if (token is not null)
+            {
+                start.ArgumentList.Add("--token");
+                start.ArgumentList.Add(token);
+            }
+            var process = Process.Start(start)!;
+            var gateway = new StubGateway(process, chosen, seedPath);
+            var ready = Task.Run(async () =>
+            {
+                while (await process.StandardOutput.ReadLineAsync() is { } line)
+                    if (line.StartsWith("listening on", StringComparison.Ordinal)) return true;
+                return false;
+            });
+            if (!await ready.WaitAsync(TimeSpan.FromSeconds(30)))
+            {
+                var error = await process.StandardError.ReadToEndAsync();
+                await gateway.DisposeAsync();
+                throw new InvalidOperationException("The stand-in gateway did not start: " + error);
+            }
+            return gateway;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            if (!_process.HasExited) _process.Kill(entireProcessTree: true);
+            await _process.WaitForExitAsync();
+            _process.Dispose();
+            if (_seedPath is not null) File.Delete(_seedPath);
+        }
+
+        private static int FreePort()
+        {
+            using var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+    }
+}
