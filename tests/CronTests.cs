@@ -59,6 +59,7 @@ public sealed class CronTests
     [InlineData("60", CronDurationUnit.Minutes, true)]
     [InlineData("1", CronDurationUnit.Hours, true)]
     [InlineData("3600", CronDurationUnit.Seconds, true)]
+    [InlineData("3600000", CronDurationUnit.Milliseconds, true)]
     [InlineData("2", CronDurationUnit.Hours, false)]
     public void EveryScheduleComparesParsedInterval(string amount, CronDurationUnit unit, bool unchanged)
     {

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -35,9 +36,9 @@ public sealed class GatewayClientTests
     """;
 
     [Fact]
-    public async Task HandshakeExposesWhatTheGatewayGranted()
+    public async Task HandshakeWaitsOutStartupAndExposesWhatTheGatewayGranted()
     {
-        await using var gateway = await StubGateway.StartAsync();
+        await using var gateway = await StubGateway.StartAsync(warmupMs: 1500);
         await using var client = new SelvaViaGatewayClient(gateway.Url);
         var statuses = new List<ConnectionStatus>();
         client.StatusChanged += (_, status) => statuses.Add(status);
@@ -85,7 +86,7 @@ public sealed class GatewayClientTests
     public async Task ManagerReconnectsAfterTheGatewayRestarts()
     {
         var directory = Directory.CreateTempSubdirectory("hf-registry").FullName;
-        var gateway = await StubGateway.StartAsync();
+        await using var gateway = await StubGateway.StartAsync();
         var port = gateway.Port;
         var registry = new GatewayRegistry(Path.Combine(directory, "gateways.json"));
         registry.Save(new GatewayRecord { Id = "home", Url = gateway.Url, FriendlyName = "Home" });
@@ -223,6 +224,7 @@ public sealed class GatewayClientTests
     {
         private readonly Process _process;
         private readonly string? _seedPath;
+        private bool _disposed;
 
         private StubGateway(Process process, int port, string? seedPath)
         {
@@ -234,13 +236,14 @@ public sealed class GatewayClientTests
         public int Port { get; }
         public string Url => $"ws://127.0.0.1:{Port}/";
 
-        public static async Task<StubGateway> StartAsync(string? seed = null, string? token = null, int? port = null)
+        public static async Task<StubGateway> StartAsync(string? seed = null, string? token = null, int? port = null, int warmupMs = 0)
         {
             var dll = typeof(GatewayClientTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .Single(a => a.Key == "GatewayStubPath").Value!;
             var chosen = port ?? FreePort();
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            foreach (var arg in new[] { dll, "--port", chosen.ToString(System.Globalization.CultureInfo.InvariantCulture) }) start.ArgumentList.Add(arg);
+            foreach (var arg in new[] { dll, "--port", chosen.ToString(CultureInfo.InvariantCulture), "--warmup-ms", warmupMs.ToString(CultureInfo.InvariantCulture) })
+                start.ArgumentList.Add(arg);
             string? seedPath = null;
             if (seed is not null)
             {
@@ -273,6 +276,8 @@ public sealed class GatewayClientTests
 
         public async ValueTask DisposeAsync()
         {
+            if (_disposed) return;
+            _disposed = true;
             if (!_process.HasExited) _process.Kill(entireProcessTree: true);
             await _process.WaitForExitAsync();
             _process.Dispose();

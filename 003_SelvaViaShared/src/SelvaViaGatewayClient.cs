@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
 using SelvaVia.Shared.Dashboards;
-using SelvaVia.Shared.Systems;
 
 namespace SelvaVia.Shared;
 

@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 namespace CommunityToolkit.WinUI.Controls;
 
 /// <summary>A clickable settings row: header and description on the left, its content (the action) on the right.</summary>
-public class SettingsCard : Button
+public sealed class SettingsCard : Button
 {
     private readonly TextBlock _header = new() { TextWrapping = TextWrapping.Wrap };
     private readonly TextBlock _description = new() { TextWrapping = TextWrapping.Wrap, Opacity = 0.7, Visibility = Visibility.Collapsed };

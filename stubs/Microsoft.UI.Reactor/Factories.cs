@@ -39,9 +39,9 @@ public static class Factories
     public static HyperlinkButtonElement HyperlinkButton(Element content, Uri? navigateUri = null, Action? onClick = null) => new(content, navigateUri, onClick);
     public static ToggleButtonElement ToggleButton(Element content, bool isChecked, Action<bool> onChanged) => new(content, isChecked, onChanged);
     public static DropDownButtonElement DropDownButton(string label, MenuFlyoutItemBase[]? items = null) => new(TextBlock(label), items ?? []);
-    public static AppBarButtonElement AppBarButton(string label, Action onClick, string icon) => new(label, icon, Run(onClick));
-    public static AppBarButtonElement AppBarButton(string label, Func<Task> onClick, string icon) => new(label, icon, onClick);
-    public static AppBarSeparatorElement AppBarSeparator() => new();
+    public static AppBarButtonData AppBarButton(string label, Action onClick, string? icon) => new(label, icon, Run(onClick));
+    public static AppBarButtonData AppBarButton(string label, Func<Task> onClick, string? icon) => new(label, icon, onClick);
+    public static AppBarSeparatorData AppBarSeparator() => new();
     public static CommandBarElement CommandBar(AppBarItemBase[]? primary, AppBarItemBase[]? secondary = null) => new(primary ?? [], secondary ?? []);
 
     public static MenuFlyoutItemBase MenuItem(string text, Action? onClick = null) => new(MenuItemKind.Item, text, onClick is null ? null : Run(onClick));
@@ -79,7 +79,8 @@ public static class Factories
     public static TimePickerElement TimePicker(TimeSpan time, Action<TimeSpan> onChanged) => new(time, onChanged);
     public static CalendarDatePickerElement CalendarDatePicker(DateTimeOffset? date, Action<DateTimeOffset?> onChanged) => new(date, onChanged);
 
-    public static ProgressRingElement ProgressRing() => new();
+    public static ProgressRingElement ProgressRing() => new((double?)null);
+    public static ProgressRingElement ProgressRing(double value) => new(value);
     public static FontIconElement FontIcon(string glyph, double? size = null, ThemeRef? foreground = null) => new(glyph, size, foreground);
     public static FontIconElement Icon(FontIconElement icon) => icon;
     public static ImageElement Image(string source) => new(source);

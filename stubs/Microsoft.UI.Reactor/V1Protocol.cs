@@ -9,16 +9,11 @@ namespace Microsoft.UI.Reactor.Core.V1Protocol.Descriptor
         public Func<TElement, Action<TControl>[]> GetSetters { get; init; } = static _ => [];
     }
 
-    /// <summary>Creates the control with its parameterless constructor and runs the element's setters on it.</summary>
+    /// <summary>Creates the control with its parameterless constructor; updating runs the element's setters on it.</summary>
     public sealed class DescriptorHandler<TElement, TControl>(ControlDescriptor<TElement, TControl> descriptor) : IElementHandler<TElement, TControl>
         where TElement : Element where TControl : FrameworkElement
     {
-        public TControl Create(TElement element)
-        {
-            var control = Activator.CreateInstance<TControl>();
-            Update(control, element);
-            return control;
-        }
+        public TControl Create(TElement element) => Activator.CreateInstance<TControl>();
 
         public void Update(TControl control, TElement element)
         {

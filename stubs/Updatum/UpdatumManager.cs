@@ -7,7 +7,7 @@ public sealed record UpdatumRelease(string TagName, string Name, string Body, Da
 
 public sealed record UpdatumDownloadedAsset(UpdatumRelease Release, string FilePath);
 
-public class UpdatumManager(string owner, string repository, Version? currentVersion = null)
+public sealed class UpdatumManager(string owner, string repository, Version? currentVersion = null)
 {
     public string Owner { get; } = owner;
     public string Repository { get; } = repository;

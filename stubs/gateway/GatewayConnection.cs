@@ -9,6 +9,8 @@ internal sealed class GatewayError(string code, string message, string? detailCo
 {
     public string Code { get; } = code;
     public string? DetailCode { get; } = detailCode;
+    public JsonObject? Details { get; init; }
+    public int? RetryAfterMs { get; init; }
 }
 
 internal sealed class EventHub
@@ -29,7 +31,7 @@ internal sealed class EventHub
     }
 }
 
-internal sealed class GatewayConnection(WebSocket socket, GatewayState state, EventHub hub, string? token)
+internal sealed class GatewayConnection(WebSocket socket, GatewayState state, EventHub hub, string? token, DateTimeOffset warmUntil)
 {
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private bool _connected;
@@ -94,6 +96,12 @@ internal sealed class GatewayConnection(WebSocket socket, GatewayState state, Ev
             JsonNode? payload;
             if (method == "connect")
             {
+                if (DateTimeOffset.UtcNow < warmUntil)
+                    throw new GatewayError("UNAVAILABLE", "gateway is starting")
+                    {
+                        Details = new JsonObject { ["reason"] = "startup-sidecars" },
+                        RetryAfterMs = 100,
+                    };
                 if (token is not null && (string?)parameters["token"] != token)
                     throw new GatewayError("UNAUTHORIZED", "gateway token mismatch");
                 payload = state.Hello();
@@ -110,6 +118,12 @@ internal sealed class GatewayConnection(WebSocket socket, GatewayState state, Ev
         {
             var body = new JsonObject { ["code"] = error.Code, ["message"] = error.Message };
             if (error.DetailCode is not null) body["details"] = new JsonObject { ["code"] = error.DetailCode };
+            if (error.Details is not null) body["details"] = error.Details;
+            if (error.RetryAfterMs is { } retryAfter)
+            {
+                body["retryable"] = true;
+                body["retryAfterMs"] = retryAfter;
+            }
             reply = new JsonObject { ["type"] = "res", ["id"] = id, ["ok"] = false, ["error"] = body };
         }
         catch (Exception ex) when (ex is InvalidOperationException or FormatException or ArgumentException)

@@ -6,7 +6,8 @@
 //   event    {"type":"event","event":"cron","payload":{...}}
 // The first request of a connection is "connect" {token?}; its reply carries methods, capabilities,
 // scopes, mainSessionKey and deviceId. Answers come from in-memory state that the requests change.
-// Usage: SelvaVia.GatewayStub --port <port> [--seed <file.json>] [--token <token>]
+// Usage: SelvaVia.GatewayStub --port <port> [--seed <file.json>] [--token <token>] [--warmup-ms <ms>]
+// During the warm-up a connect is refused as the real gateway refuses it while its sidecars start.
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -15,6 +16,7 @@ using System.Text.Json.Nodes;
 using SelvaVia.GatewayStub;
 
 var port = 0;
+var warmupMs = 0;
 string? seedPath = null, token = null;
 for (var i = 0; i + 1 < args.Length; i += 2)
 {
@@ -23,17 +25,19 @@ for (var i = 0; i + 1 < args.Length; i += 2)
         case "--port": port = int.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture); break;
         case "--seed": seedPath = args[i + 1]; break;
         case "--token": token = args[i + 1]; break;
+        case "--warmup-ms": warmupMs = int.Parse(args[i + 1], System.Globalization.CultureInfo.InvariantCulture); break;
         default: Console.Error.WriteLine($"unknown option {args[i]}"); return 2;
     }
 }
 if (port is <= 0 or > 65535)
 {
-    Console.Error.WriteLine("usage: SelvaVia.GatewayStub --port <port> [--seed <file.json>] [--token <token>]");
+    Console.Error.WriteLine("usage: SelvaVia.GatewayStub --port <port> [--seed <file.json>] [--token <token>] [--warmup-ms <ms>]");
     return 2;
 }
 
 var seed = seedPath is null ? new JsonObject() : JsonNode.Parse(File.ReadAllText(seedPath))?.AsObject() ?? new JsonObject();
 var state = new GatewayState(seed);
+var warmUntil = DateTimeOffset.UtcNow.AddMilliseconds(warmupMs);
 var hub = new EventHub();
 
 var builder = WebApplication.CreateBuilder();
@@ -49,7 +53,7 @@ app.Run(async context =>
         return;
     }
     using var socket = await context.WebSockets.AcceptWebSocketAsync();
-    await new GatewayConnection(socket, state, hub, token).RunAsync(context.RequestAborted);
+    await new GatewayConnection(socket, state, hub, token, warmUntil).RunAsync(context.RequestAborted);
 });
 await app.StartAsync();
 Console.WriteLine($"listening on ws://127.0.0.1:{port}");

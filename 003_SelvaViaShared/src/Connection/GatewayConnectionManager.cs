@@ -168,12 +168,13 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
 
     private void OnClientStatusChanged(object? sender, ConnectionStatus status)
     {
-        if (status != ConnectionStatus.Disconnected || !ReferenceEquals(sender, _client) || _gateway is not { } gateway) return;
+        if (status != ConnectionStatus.Disconnected || sender is not SelvaViaGatewayClient lost || !ReferenceEquals(lost, _client)
+            || _gateway is not { } gateway) return;
         Publish(RoleConnectionState.Connecting);
         var retry = new CancellationTokenSource();
         var previous = Interlocked.Exchange(ref _retry, retry);
         previous?.Cancel();
-        _ = RetryAsync(gateway, (SelvaViaGatewayClient)sender, retry.Token);
+        _ = RetryAsync(gateway, lost, retry.Token);
     }
 
     private async Task RetryAsync(GatewayRecord gateway, SelvaViaGatewayClient lost, CancellationToken cancellationToken)

@@ -102,3 +102,21 @@ public sealed class GatewayRegistry
 
     private sealed record StoredRegistry(string? ActiveGatewayId, List<GatewayRecord>? Gateways);
 }
+
+public static class GatewayRecordEditing
+{
+    /// <summary>
+    /// True when both URLs point at the same port on this machine's loopback, whatever loopback
+    /// name each one uses.
+    /// </summary>
+    public static bool AreEquivalentLoopbackEndpoints(string? first, string? second)
+        => Uri.TryCreate(first, UriKind.Absolute, out var a)
+           && Uri.TryCreate(second, UriKind.Absolute, out var b)
+           && a.IsLoopback && b.IsLoopback
+           && a.Port == b.Port
+           && Secure(a.Scheme) == Secure(b.Scheme);
+
+    public static string ResolveManagedDistroName(GatewayRecord gateway) => gateway.SetupManagedDistroName ?? string.Empty;
+
+    private static bool Secure(string scheme) => scheme is "wss" or "https";
+}

@@ -19,6 +19,7 @@ public static class CronDurations
         CronDurationUnit.Seconds => 1000,
         CronDurationUnit.Minutes => 60000,
         CronDurationUnit.Hours => 3600000,
+        CronDurationUnit.Milliseconds => 1,
         _ => 86400000,
     };
 

@@ -12,6 +12,7 @@ public enum CronDurationUnit
     Minutes,
     Hours,
     Days,
+    Milliseconds,
 }
 
 /// <summary>The primary schedule picker selection. Stream/onExit are exposed but outside these UI semantics.</summary>

@@ -1,6 +1,6 @@
 namespace EvdeVio.Chat;
 
-internal enum AskSelvaViaNotice
+public enum AskSelvaViaNotice
 {
     None,
     NotSent,

@@ -6,7 +6,7 @@ using SelvaVia.Shared;
 using SelvaVia.Shared.Dashboards;
 using EvdeVio.Dashboards;
 using EvdeVio.Services;
-using Reactor;
+using Reactor = Microsoft.UI.Reactor;
 
 namespace EvdeVio.Chat;
 

@@ -1,5 +1,5 @@
-using Reactor;
-using Reactor.Wrappers;
+using Reactor = Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Wrappers;
 using Microsoft.Win32;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Composition.SystemBackdrops;

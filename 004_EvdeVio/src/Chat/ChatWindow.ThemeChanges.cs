@@ -1,6 +1,7 @@
 namespace EvdeVio.Chat;
 
 using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
 using global::Windows.UI.ViewManagement;
 
 /// <summary>

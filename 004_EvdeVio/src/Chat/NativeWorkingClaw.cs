@@ -1,4 +1,7 @@
 using System.Numerics;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Reactor.Wrappers;
 using UiControl = Microsoft.UI.Xaml.Controls.Control;
 using UiMarkup = Microsoft.UI.Xaml.Markup.XamlReader;

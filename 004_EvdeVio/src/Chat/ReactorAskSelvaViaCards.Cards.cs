@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml.Media.Imaging;
 using EvdeVio.FunctionalUI;
-using Reactor;
-using Reactor.Wrappers.Abstractions;
+using Reactor = Microsoft.UI.Reactor;
 using WinUIOrientation = Microsoft.UI.Xaml.Controls.Orientation;
 using WinUITextAlignment = Microsoft.UI.Xaml.TextAlignment;
 

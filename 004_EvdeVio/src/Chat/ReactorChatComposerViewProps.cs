@@ -1,5 +1,5 @@
 using SelvaVia.Chat;
-using Reactor;
+using Reactor = Microsoft.UI.Reactor;
 
 namespace EvdeVio.Chat;
 

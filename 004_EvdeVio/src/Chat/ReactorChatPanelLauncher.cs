@@ -85,8 +85,8 @@ internal static class ReactorChatPanelLauncher
         string automationId,
         Action open) =>
         Button(Grid(
-            [Reactor.GridSize.Auto, Reactor.GridSize.Star(1)],
-            [Reactor.GridSize.Auto],
+            [Reactor.Core.GridSize.Auto, Reactor.Core.GridSize.Star(1)],
+            [Reactor.Core.GridSize.Auto],
             TextBlock(glyph)
                 .FontFamily(FluentIconCatalog.SymbolThemeFontFamily)
                 .FontSize(16)

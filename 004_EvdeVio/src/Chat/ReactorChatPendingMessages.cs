@@ -119,8 +119,8 @@ internal static class ReactorChatPendingMessages
         // Only rows after the first get a top border, so the first row adds no extra line under
         // the container's border. The polite live region announces status changes.
         return Border(Grid(
-                [Reactor.GridSize.Auto, Reactor.GridSize.Auto, Reactor.GridSize.Star(1), Reactor.GridSize.Auto],
-                [Reactor.GridSize.Auto],
+                [Reactor.Core.GridSize.Auto, Reactor.Core.GridSize.Auto, Reactor.Core.GridSize.Star(1), Reactor.Core.GridSize.Auto],
+                [Reactor.Core.GridSize.Auto],
                 OutlineIcon(WaitingIconData, "ChatQueueIconStyle", $"ChatQueueWaitingIcon_{message.Id}")
                     .VAlign(U.VerticalAlignment.Center)
                     .Margin(0, 0, columnSpacing, 0)

@@ -61,8 +61,8 @@ internal sealed class ReactorChatSubagentWait : Microsoft.UI.Reactor.Core.Compon
         // empty list gives a grid with no rows.
         return Microsoft.UI.Reactor.ElementExtensions.Set(
             Microsoft.UI.Reactor.Factories.Grid(
-                [Microsoft.UI.Reactor.GridSize.Star(1)],
-                Enumerable.Repeat(Microsoft.UI.Reactor.GridSize.Auto, sessions.Count).ToArray(),
+                [Microsoft.UI.Reactor.Core.GridSize.Star(1)],
+                Enumerable.Repeat(Microsoft.UI.Reactor.Core.GridSize.Auto, sessions.Count).ToArray(),
                 children),
             grid => grid.RowSpacing = 4);
     }
@@ -138,8 +138,8 @@ internal sealed class ReactorChatSubagentWait : Microsoft.UI.Reactor.Core.Compon
         return Microsoft.UI.Reactor.ElementExtensions.ItemStatus(
             Microsoft.UI.Reactor.ElementExtensions.AutomationId(
                 Microsoft.UI.Reactor.Factories.Grid(
-                    [Microsoft.UI.Reactor.GridSize.Star(1), Microsoft.UI.Reactor.GridSize.Auto],
-                    [Microsoft.UI.Reactor.GridSize.Auto],
+                    [Microsoft.UI.Reactor.Core.GridSize.Star(1), Microsoft.UI.Reactor.Core.GridSize.Auto],
+                    [Microsoft.UI.Reactor.Core.GridSize.Auto],
                     [
                         Microsoft.UI.Reactor.ElementExtensions.VAlign(
                             Microsoft.UI.Reactor.GridExtensions.Grid(control, 0, 0),

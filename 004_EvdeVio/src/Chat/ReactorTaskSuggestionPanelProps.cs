@@ -1,6 +1,6 @@
 using System;
 using SelvaVia.Chat;
-using Reactor;
+using Reactor = Microsoft.UI.Reactor;
 
 namespace EvdeVio.Chat;
 

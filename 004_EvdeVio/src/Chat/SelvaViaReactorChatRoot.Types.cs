@@ -6,7 +6,7 @@ using MsText = Microsoft.UI.Text;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Reactor;
 using static SelvaVia.Shared.Core.SafeLog;
-using static Microsoft.UI.Reactor.Hooks;
+using Microsoft.UI.Reactor.Hooks;
 using AlignmentX = Microsoft.UI.Xaml.HorizontalAlignment;
 using AlignmentY = Microsoft.UI.Xaml.VerticalAlignment;
 using CornerRadius = Microsoft.UI.Xaml.CornerRadius;

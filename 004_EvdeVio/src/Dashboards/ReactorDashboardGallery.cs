@@ -14,6 +14,7 @@ using EvdeVio.Helpers;
 using EvdeVio.Presentation;
 using System.Collections.Immutable;
 using System.Globalization;
+using Reactor = Microsoft.UI.Reactor;
 
 namespace EvdeVio.Dashboards;
 

@@ -12,6 +12,7 @@ using EvdeVio.Helpers;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
 using Microsoft.UI.Dispatching;
+using Microsoft.UI.Reactor.Hosting;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;

@@ -2,9 +2,8 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using SelvaVia.Shared;
-using Reactor;
-using Reactor.Widgets;
-using Reactor.Wrappers;
+using Reactor = Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Wrappers;
 using static EvdeVio.FunctionalUI.Controls.SelvaViaControls;
 
 namespace EvdeVio.Presentation;

@@ -1,5 +1,5 @@
 using System.Windows.Input;
-using Reactor;
+using Reactor = Microsoft.UI.Reactor;
 using SelvaVia.Shared;
 using static EvdeVio.FunctionalUI.Controls.SelvaViaControls;
 

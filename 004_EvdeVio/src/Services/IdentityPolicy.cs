@@ -2,18 +2,6 @@ using System;
 using System.Buffers.Binary;
 namespace EvdeVio.Services;
 
-public enum AccountFieldStatus
-{
-    Available,
-    Unavailable,
-    AccessDenied,
-    TimedOut,
-    Unsupported,
-    Unknown,
-    Empty,
-    TooLarge
-}
-
 internal sealed record AccountPhotoDraft(byte[] Bytes, string Mime);
 
 internal sealed record AccountIdentityResult(

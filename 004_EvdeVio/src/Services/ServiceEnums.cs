@@ -101,13 +101,6 @@ internal enum GatewayFileAccessSyncStatus
     Failed = 5,
 }
 
-internal enum GatewayNavVisibilityDecision
-{
-    ShowNow = 0,
-    HideNow = 1,
-    ScheduleHide = 2,
-}
-
 /// <summary>
 /// Connected and PairingRequired share values 0 and 1 with GatewayDirectConnectOutcome, but Failed
 /// is 4 here and 2 there. Map between them by name.

@@ -1,5 +1,5 @@
 using Microsoft.UI.Reactor.Core;
-using Microsoft.UI.Reactor.Factories;
+using static Microsoft.UI.Reactor.Factories;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Sessions;
 using EvdeVio.Helpers;

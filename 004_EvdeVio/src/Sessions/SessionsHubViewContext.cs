@@ -1,6 +1,6 @@
 using Microsoft.UI.Xaml;
 using EvdeVio.Presentation;
-using Reactor;
+using Reactor = Microsoft.UI.Reactor;
 using System.Collections.Immutable;
 
 namespace EvdeVio.Sessions;

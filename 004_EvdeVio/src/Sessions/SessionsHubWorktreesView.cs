@@ -79,7 +79,7 @@ internal static class SessionsHubWorktreesView
     {
         // Each row is keyed by record id, so its element identity follows the record rather than
         // its position in the group.
-        return VStack(10.0, SectionTitle(title, rows.Count, tone: "blue"), VStack(8.0, rows.Select(record => Row(context, record, sessionTitle).WithKey(record.Id)).ToArray()));
+        return VStack(10.0, SectionTitle(title, rows.Count, countColor: "blue"), VStack(8.0, rows.Select(record => Row(context, record, sessionTitle).WithKey(record.Id)).ToArray()));
     }
     private static Element Row(SessionsHubViewContext context, WorktreeRecord record, System.Func<string, string?> sessionTitle)
     {

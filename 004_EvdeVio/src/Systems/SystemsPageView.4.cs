@@ -9,7 +9,7 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
-using Reactor.Wrappers;
+using Microsoft.UI.Reactor.Wrappers;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Systems;

@@ -59,8 +59,8 @@ internal sealed partial class SystemsPageView
                     R.ElementExtensions.TextWrapping(R.Factories.TextBlock(SystemsText.F("ForgetConsequence", value.GatewayName)), TextWrapping.WrapWholeWords),
                     R.ElementExtensions.AutomationId(R.ElementExtensions.Background(R.ElementExtensions.CornerRadius(R.ElementExtensions.Padding(
                         R.Factories.Border(R.ElementExtensions.AutomationId(R.Factories.Grid(
-                            [R.GridSize.Px(120), R.GridSize.Star(1)],
-                            [R.GridSize.Auto, R.GridSize.Auto, R.GridSize.Auto],
+                            [RC.GridSize.Px(120), RC.GridSize.Star(1)],
+                            [RC.GridSize.Auto, RC.GridSize.Auto, RC.GridSize.Auto],
                             R.GridExtensions.Grid(Note(SystemsText.S("Field_Platform")), 0, 0),
                             R.GridExtensions.Grid(Value(SystemsText.PlatformName(value.Node.Platform)), 0, 1),
                             R.GridExtensions.Grid(R.ElementExtensions.Margin(Note(SystemsText.S("Field_LastSeen")), 0, 8, 0, 0), 1, 0),
@@ -305,7 +305,7 @@ internal sealed partial class SystemsPageView
 
     private static RC.Element Section(string title, RC.Element content, RC.Element action, string automationId, RC.Element? badge = null) =>
         R.Factories.VStack(10,
-            R.Factories.Grid([R.GridSize.Star(1), R.GridSize.Auto], [R.GridSize.Auto],
+            R.Factories.Grid([RC.GridSize.Star(1), RC.GridSize.Auto], [RC.GridSize.Auto],
                 R.GridExtensions.Grid(
                     R.ElementExtensions.VAlign(WrapRow(8,
                         R.ElementExtensions.AutomationId(R.ElementExtensions.HeadingLevel(R.ElementExtensions.TextWrapping(

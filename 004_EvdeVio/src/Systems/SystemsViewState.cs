@@ -3,7 +3,7 @@ using Microsoft.UI.Input;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Systems;
-using Reactor;
+using Reactor = Microsoft.UI.Reactor;
 
 namespace EvdeVio.Systems;
 

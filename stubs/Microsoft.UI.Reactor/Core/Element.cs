@@ -9,7 +9,7 @@ public abstract record Element
 {
     public string? Key { get; init; }
     public ImmutableDictionary<string, object?> Modifiers { get; init; } = ImmutableDictionary<string, object?>.Empty;
-    public ImmutableList<Delegate> Setters { get; init; } = [];
+    public ImmutableList<Delegate> NativeSetters { get; init; } = [];
     public ImmutableList<Action<FrameworkElement>> MountActions { get; init; } = [];
     public ImmutableList<Action<FrameworkElement>> UnmountActions { get; init; } = [];
 
@@ -25,7 +25,7 @@ public abstract record Element
 
     internal Element With(string modifier, object? value) => this with { Modifiers = Modifiers.SetItem(modifier, value) };
 
-    internal Element AddSetter(Delegate setter) => this with { Setters = Setters.Add(setter) };
+    internal Element AddSetter(Delegate setter) => this with { NativeSetters = NativeSetters.Add(setter) };
 }
 
 /// <summary>Renders nothing.</summary>

@@ -104,6 +104,8 @@ public static class ElementModifiers
     public static T Header<T>(this T e, string header) where T : Element => e is TextBoxElement box ? (T)(Element)(box with { Header = header }) : M(e, nameof(Header), header);
     public static T PlaceholderText<T>(this T e, string text) where T : Element =>
         e is AutoSuggestBoxElement box ? (T)(Element)(box with { PlaceholderText = text }) : M(e, nameof(PlaceholderText), text);
+    public static AutoSuggestBoxElement QueryIcon(this AutoSuggestBoxElement e, FontIconElement icon) => e with { QueryIcon = icon };
+    public static TextBoxElement SearchInput(this TextBoxElement e) => M(e, nameof(SearchInput), true);
     public static T MaxLength<T>(this T e, int length) where T : Element => M(e, nameof(MaxLength), length);
     public static T AcceptsReturn<T>(this T e, bool accepts) where T : Element => M(e, nameof(AcceptsReturn), accepts);
     public static T IsActive<T>(this T e, bool active = true) where T : Element => M(e, nameof(IsActive), active);

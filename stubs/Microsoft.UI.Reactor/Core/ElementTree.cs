@@ -36,7 +36,7 @@ public static class ElementTree
         SelectorBarItemElement item => item.Text,
         CheckBoxElement box => box.Label ?? "",
         RadioButtonElement button => button.Label ?? "",
-        AppBarButtonElement button => button.Label,
+        AppBarButtonData button => button.Label,
         ExpanderElement expander when expander.HeaderContent is null => string.Join(" ", new[] { expander.Header, expander.Content?.TextOf() }.Where(s => !string.IsNullOrEmpty(s))),
         TabViewItemElement tab => tab.Header,
         _ => string.Join(" ", element.Children.Where(child => child is not null).Select(child => child!.TextOf()).Where(s => s.Length > 0)),
@@ -49,7 +49,7 @@ public static class ElementTree
         {
             case ButtonElement { OnClick: { } click }:
                 return click();
-            case AppBarButtonElement { OnClick: { } click }:
+            case AppBarButtonData { OnClick: { } click }:
                 return click();
             case MenuFlyoutItemBase { OnClick: { } click }:
                 return click();

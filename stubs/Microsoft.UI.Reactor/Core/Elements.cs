@@ -129,6 +129,7 @@ public sealed record ContentDialogElement(string Title, Element? Body, string Pr
     public ContentDialogButton DefaultButton { get; init; }
     public string? CloseButtonText { get; init; }
     public bool IsPrimaryButtonEnabled { get; init; } = true;
+    public Action? OnOpened { get; init; }
     public Action<ContentDialogResult>? OnClosed { get; init; }
     public ContentDialogElement Set(Action<ContentDialog> configure) => (ContentDialogElement)AddSetter(configure);
 }
@@ -162,7 +163,7 @@ public sealed record MenuFlyoutItemBase(MenuItemKind Kind, string Text, Func<Tas
     public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = [.. children.OfType<MenuFlyoutItemBase>()] };
 }
 
-public sealed record ProgressRingElement : Element
+public sealed record ProgressRingElement(double? Value) : Element
 {
     public ProgressRingElement Set(Action<ProgressRing> configure) => (ProgressRingElement)AddSetter(configure);
 }
@@ -284,13 +285,13 @@ public sealed record ItemsViewElement(IReadOnlyList<Element?> Items) : Element
 /// <summary>Base of the command bar's items.</summary>
 public abstract record AppBarItemBase : Element;
 
-public sealed record AppBarButtonElement(string Label, string? Icon, Func<Task>? OnClick) : AppBarItemBase
+public sealed record AppBarButtonData(string Label, string? Icon, Func<Task>? OnClick) : AppBarItemBase
 {
     public bool IsEnabled { get; init; } = true;
-    public AppBarButtonElement Set(Action<AppBarButton> configure) => (AppBarButtonElement)AddSetter(configure);
+    public AppBarButtonData Set(Action<AppBarButton> configure) => (AppBarButtonData)AddSetter(configure);
 }
 
-public sealed record AppBarSeparatorElement : AppBarItemBase;
+public sealed record AppBarSeparatorData : AppBarItemBase;
 
 public sealed record CommandBarElement(IReadOnlyList<AppBarItemBase> PrimaryCommands, IReadOnlyList<AppBarItemBase> SecondaryCommands) : Element
 {

@@ -137,7 +137,7 @@ public sealed class ReactorRoot : IDisposable
             {
                 Key = component.Key ?? resolved.Key,
                 Modifiers = resolved.Modifiers.SetItems(component.Modifiers),
-                Setters = resolved.Setters.AddRange(component.Setters),
+                NativeSetters = resolved.NativeSetters.AddRange(component.NativeSetters),
                 MountActions = resolved.MountActions.AddRange(component.MountActions),
                 UnmountActions = resolved.UnmountActions.AddRange(component.UnmountActions),
             };

@@ -388,6 +388,8 @@ internal static class XamlMapper
                 if (c.Child is FrameworkElement menuTarget) Attach(menuTarget, Menu(e.Items));
                 break;
             case (ProgressRingElement e, ProgressRing c):
+                c.IsIndeterminate = e.Value is null;
+                c.Value = e.Value ?? 0;
                 c.IsActive = e.Modifiers.TryGetValue(nameof(ElementModifiers.IsActive), out var active) ? (bool)active! : true;
                 break;
             case (FontIconElement e, FontIcon c):
@@ -464,6 +466,10 @@ internal static class XamlMapper
                 break;
             case (_, var registered) when ControlRegistry.Resolve(element.GetType()) is { } handler:
                 handler.GetType().GetMethod("Update")!.Invoke(handler, [registered, element]);
+                if (element.Children is [var content] && registered is ContentControl wrapper)
+                {
+                    wrapper.Content = Child(wrapper.Content as UIElement, content);
+                }
                 break;
         }
     }
@@ -511,7 +517,8 @@ internal static class XamlMapper
             DefaultButton = e.DefaultButton,
             IsPrimaryButtonEnabled = e.IsPrimaryButtonEnabled,
         };
-        foreach (var setter in e.Setters) Invoke(setter, dialog);
+        foreach (var setter in e.NativeSetters) Invoke(setter, dialog);
+        if (e.OnOpened is { } opened) dialog.Opened += (_, _) => opened();
         var result = await dialog.ShowAsync();
         e.OnClosed?.Invoke(result);
     }
@@ -554,7 +561,7 @@ internal static class XamlMapper
 
     private static ICommandBarElement Command(AppBarItemBase item)
     {
-        if (item is not AppBarButtonElement e)
+        if (item is not AppBarButtonData e)
         {
             return new AppBarSeparator();
         }
@@ -566,7 +573,7 @@ internal static class XamlMapper
         }
 
         button.Click += (_, _) => _ = e.OnClick?.Invoke();
-        foreach (var setter in e.Setters) Invoke(setter, button);
+        foreach (var setter in e.NativeSetters) Invoke(setter, button);
         Common(button, e);
         return button;
     }
@@ -701,6 +708,9 @@ internal static class XamlMapper
                 case (nameof(ElementModifiers.IsTextSelectionEnabled), TextBlock c): c.IsTextSelectionEnabled = (bool)value!; break;
                 case (nameof(ElementModifiers.MaxLength), TextBox c): c.MaxLength = (int)value!; break;
                 case (nameof(ElementModifiers.AcceptsReturn), TextBox c): c.AcceptsReturn = (bool)value!; break;
+                case (nameof(ElementModifiers.SearchInput), TextBox c):
+                    c.InputScope = new InputScope { Names = { new InputScopeName(InputScopeNameValue.Search) } };
+                    break;
                 case (nameof(ElementModifiers.Header), ComboBox c): c.Header = value; break;
                 case (nameof(ElementModifiers.PlaceholderText), CalendarDatePicker c): c.PlaceholderText = (string)value!; break;
                 case (nameof(ElementModifiers.IconSource), InfoBar c): c.IconSource = new FontIconSource { Glyph = ((FontIconElement)value!).Glyph }; break;
@@ -719,7 +729,7 @@ internal static class XamlMapper
             }
         }
 
-        foreach (var setter in element.Setters)
+        foreach (var setter in element.NativeSetters)
         {
             Invoke(setter, control);
         }

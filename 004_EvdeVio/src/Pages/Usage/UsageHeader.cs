@@ -73,9 +73,9 @@ internal static class UsageHeader
         // Reads the system animation setting on every render, so a change applies on the next
         // render.
         var mast = PageHero.Header(
-            marker: "UsageMast", glyph: "\uE9D2", title: UsageUi.S("Usage_Title"), titleAutomationId: "UsagePageMarker",
+            automationId: "UsageMast", glyph: "\uE9D2", title: UsageUi.S("Usage_Title"), titleAutomationId: "UsagePageMarker",
             cost2Line.AutomationId("UsageHeadline"), left, estateState ? (Element)Empty() : actionModules.AutomationId("UsageMastActions"),
-            narrow: layout.Narrow, reduceMotion: !new global::Windows.UI.ViewManagement.UISettings().AnimationsEnabled,
+            narrow: layout.Narrow, reducedMotion: !new global::Windows.UI.ViewManagement.UISettings().AnimationsEnabled,
             highContrast: highContrast, null, null, "usage", false);
         return VStack(16, mast,
             estateState ? null : RangeRow(state, actions.Controller, layout)).AutomationId("UsageHeader");

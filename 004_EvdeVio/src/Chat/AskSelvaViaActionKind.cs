@@ -1,0 +1,8 @@
+namespace EvdeVio.Chat;
+
+public enum AskSelvaViaActionKind
+{
+    ModelAccounts,
+    OpenAgent,
+    Exit,
+}

@@ -1,0 +1,10 @@
+namespace EvdeVio.Chat;
+
+internal enum ChatSessionFilesStatus
+{
+    Idle,
+    Unsupported,
+    Loading,
+    Loaded,
+    Failed,
+}

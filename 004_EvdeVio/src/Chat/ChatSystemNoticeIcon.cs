@@ -1,0 +1,7 @@
+namespace EvdeVio.Chat;
+
+public enum ChatSystemNoticeIcon
+{
+    Cpu,
+    Compass,
+}

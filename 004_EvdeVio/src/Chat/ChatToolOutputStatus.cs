@@ -1,0 +1,8 @@
+namespace EvdeVio.Chat;
+
+public enum ChatToolOutputStatus
+{
+    Stale,
+    Unavailable,
+    Error,
+}

@@ -1,0 +1,11 @@
+namespace EvdeVio.Chat;
+
+internal enum ChatWorkspaceFileStatus
+{
+    Unavailable,
+    Loaded,
+    Missing,
+    NotPreviewable,
+    Unsupported,
+    Stale,
+}

@@ -1,0 +1,10 @@
+namespace EvdeVio.Chat;
+
+public enum GatewaySpeechPhase
+{
+    Idle,
+    Failed,
+    Synthesizing,
+    Playing,
+    Completed,
+}

@@ -1,0 +1,10 @@
+namespace EvdeVio.Chat;
+
+public enum InitialTailLanding
+{
+    GiveUp,
+    Wait,
+    Landed,
+    CorrectOffset,
+    Retry,
+}

@@ -1,0 +1,9 @@
+namespace EvdeVio.Chat;
+
+public enum InitialTailVerdict
+{
+    Done,
+    Exhausted,
+    Wait,
+    Reissue,
+}

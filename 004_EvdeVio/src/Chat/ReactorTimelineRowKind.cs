@@ -1,0 +1,11 @@
+namespace EvdeVio.Chat;
+
+internal enum ReactorTimelineRowKind
+{
+    Entry,
+    Activity,
+    Thinking,
+    LoadEarlier,
+    Loading,
+    HistoryUnavailable,
+}

@@ -1,0 +1,10 @@
+namespace EvdeVio.Dashboards;
+
+internal enum BoardProgressLoadStatus
+{
+    Loading,
+    Unavailable,
+    Ready,
+    Error,
+    Denied,
+}

@@ -1,0 +1,15 @@
+namespace EvdeVio.Dashboards;
+
+internal enum BoardWidgetBodyKind
+{
+    Progress,
+    OpaqueReport,
+    Frame,
+    Chart,
+    Markdown,
+    NeedsApproval,
+    Rejected,
+    McpApp,
+    DisabledPlugin,
+    Unsupported,
+}

@@ -1,0 +1,8 @@
+namespace EvdeVio.Dashboards;
+
+internal enum BoardWidgetTicketFailure
+{
+    RefreshUnavailable,
+    RepeatedRejection,
+    FrameUnavailable,
+}

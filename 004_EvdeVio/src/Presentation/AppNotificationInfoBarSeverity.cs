@@ -1,0 +1,9 @@
+namespace EvdeVio.Presentation;
+
+internal enum AppNotificationInfoBarSeverity
+{
+    Success,
+    Warning,
+    Error,
+    Informational,
+}

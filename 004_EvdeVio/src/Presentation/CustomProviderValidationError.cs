@@ -1,0 +1,13 @@
+namespace EvdeVio.Presentation;
+
+public enum CustomProviderValidationError
+{
+    None,
+    InvalidProviderId,
+    ProviderIdReserved,
+    ProviderIdInUse,
+    InvalidBaseUrl,
+    ApiKeyRequired,
+    MissingModels,
+    InvalidModelId,
+}

@@ -1,0 +1,8 @@
+namespace EvdeVio.Presentation;
+
+public enum GatewayAiSetupPhase
+{
+    Failed,
+    Waiting,
+    Idle,
+}

@@ -1,0 +1,8 @@
+namespace EvdeVio.Presentation;
+
+internal enum HubCommandActionKind
+{
+    Navigate,
+    OpenDashboard,
+    ToggleSetting,
+}

@@ -1,0 +1,7 @@
+namespace EvdeVio.Presentation;
+
+public enum HubSearchTargetKind
+{
+    Dashboard,
+    Session,
+}

@@ -1,0 +1,10 @@
+namespace EvdeVio.Presentation;
+
+internal enum InboxAgeUnit
+{
+    Now,
+    Minutes,
+    Hours,
+    Days,
+    Date,
+}

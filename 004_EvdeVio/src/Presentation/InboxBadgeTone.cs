@@ -1,0 +1,9 @@
+namespace EvdeVio.Presentation;
+
+internal enum InboxBadgeTone
+{
+    None,
+    Attention,
+    Warning,
+    Accent,
+}

@@ -1,0 +1,9 @@
+namespace EvdeVio.Presentation;
+
+internal enum InboxCategory
+{
+    Approvals,
+    Mentions,
+    Automations,
+    System,
+}

@@ -1,0 +1,13 @@
+namespace EvdeVio.Presentation;
+
+public enum InboxEntryKind
+{
+    Mention,
+    Approval,
+    Error,
+    Warning,
+    Outbox,
+    UpdateError,
+    UpdateWarning,
+    AccessRequest,
+}

@@ -1,0 +1,9 @@
+namespace EvdeVio.Presentation;
+
+internal enum InboxGatewayItemKind
+{
+    Approval,
+    AutomationFailed,
+    AutomationOverdue,
+    ModelAuth,
+}

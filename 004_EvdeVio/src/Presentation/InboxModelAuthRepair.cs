@@ -1,0 +1,8 @@
+namespace EvdeVio.Presentation;
+
+internal enum InboxModelAuthRepair
+{
+    SignIn,
+    ApiKey,
+    Review,
+}

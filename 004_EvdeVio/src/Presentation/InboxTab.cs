@@ -1,0 +1,10 @@
+namespace EvdeVio.Presentation;
+
+public enum InboxTab
+{
+    All,
+    Approvals,
+    Mentions,
+    Automations,
+    System,
+}

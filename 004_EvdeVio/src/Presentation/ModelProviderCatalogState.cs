@@ -1,0 +1,11 @@
+namespace EvdeVio.Presentation;
+
+public enum ModelProviderCatalogState
+{
+    Ready,
+    Loading,
+    Empty,
+    Failed,
+    Unavailable,
+    Loaded,
+}

@@ -1,0 +1,10 @@
+namespace EvdeVio.Presentation;
+
+public enum ModelProviderLoginError
+{
+    None,
+    Request,
+    TimedOut,
+    UnsupportedStep,
+    CancelUnconfirmed,
+}

@@ -1,0 +1,8 @@
+namespace EvdeVio.Systems;
+
+internal enum DesktopSectionKind
+{
+    Available,
+    Offline,
+    NotReady,
+}
