@@ -120,20 +120,21 @@ public sealed class GatewayClientTests
         await client.ConnectAsync();
         var cronEvents = new List<string?>();
         client.CronEventReceived += (_, payload) => { lock (cronEvents) cronEvents.Add(payload.GetProperty("action").GetString()); };
-        using var store = new AutomationsStore("main", () => client, action => action(), (_, ct) => Task.Delay(20, ct));
-        store.Refresh();
+        using var ui = new UiThread();
+        using var store = new AutomationsStore("main", () => client, ui.Post, (_, ct) => Task.Delay(20, ct));
+        await ui.Run(() => { store.Refresh(); return Task.FromResult(0); });
         await Eventually(() => store.State.Connected && store.State.CanManage);
 
         var form = CronJobForm.CreateDefault("main") with { Name = "Inbox digest", PayloadText = "Summarise the inbox" };
-        var saved = Assert.IsType<AutomationsSaveResult.Saved>(await store.SaveAsync(form, null));
+        var saved = Assert.IsType<AutomationsSaveResult.Saved>(await ui.Run(() => store.SaveAsync(form, null)));
         await Eventually(() => store.State.Jobs.Any(job => job.Id == saved.Job.Id && job.Name == "Inbox digest"));
 
-        await store.RunNowAsync(saved.Job.Id);
+        await ui.Run(async () => { await store.RunNowAsync(saved.Job.Id); return 0; });
         var runs = await client.ListCronRunsAsync(new CronRunsQuery { JobId = saved.Job.Id });
         Assert.Equal("Summarise the inbox", Assert.Single(runs.Entries).Summary);
         await Eventually(() => !store.State.RunningJobIds.Contains(saved.Job.Id));
 
-        await store.RemoveAsync(saved.Job.Id);
+        await ui.Run(async () => { await store.RemoveAsync(saved.Job.Id); return 0; });
         await Eventually(() => store.State.Jobs.Count == 0);
         Assert.Empty((await client.ListCronJobsAsync(new CronListQuery { AgentId = "main" })).Jobs);
         await Eventually(() => { lock (cronEvents) return cronEvents.Contains("removed"); });
@@ -208,6 +209,29 @@ public sealed class GatewayClientTests
         Assert.False((await client.NodeRenameAsync("node-9", "Nobody")).Success);
         Assert.Equal("Build box", (await systems.ReadNodesAsync(CancellationToken.None)).Single(n => n.NodeId == "node-2").DisplayName);
         await Eventually(() => { lock (inventoryEvents) return inventoryEvents.Contains("node.changed"); });
+    }
+
+    /// <summary>The store's single owner thread, as the app's UI dispatcher is.</summary>
+    private sealed class UiThread : IDisposable
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<Action> _queue = new();
+
+        public UiThread() => new Thread(() => { foreach (var action in _queue.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
+
+        public void Post(Action action) => _queue.Add(action);
+
+        public Task<T> Run<T>(Func<Task<T>> work)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Post(async () =>
+            {
+                try { done.SetResult(await work()); }
+                catch (Exception ex) { done.SetException(ex); }
+            });
+            return done.Task;
+        }
+
+        public void Dispose() => _queue.CompleteAdding();
     }
 
     private static async Task Eventually(Func<bool> condition)
