@@ -267,4 +267,14 @@ public sealed class CronTests
             """{"includeDisabled":true,"includeDeliveryPreviews":false,"limit":1,"offset":0,"enabled":"all","sortBy":"nextRunAtMs","sortDir":"asc"}""",
             plain.ToJsonString());
     }
+
+    [Theory]
+    [InlineData("""{"status":"error","error":"Timed  out\nafter 90s","summary":"partial"}""", true, "Timed out after 90s", "Timed  out\nafter 90s")]
+    [InlineData("""{"status":"ok","error":"ignored","summary":[{"type":"text","text":"One"},{"text":"Two"}]}""", false, "One Two", "One\n\nTwo")]
+    [InlineData("""{"status":"ok","summary":"   "}""", false, null, null)]
+    public void RunHistoryShowsErrorForFailedRunsAndSummaryOtherwise(string json, bool isError, string? preview, string? full)
+    {
+        var display = CronRunHistoryDisplay.ExtractText(JsonDocument.Parse(json).RootElement, isError);
+        Assert.Equal((preview, full), (display.PreviewText, display.FullText));
+    }
 }

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
+using EvdeVio.Chat;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Cron;
@@ -209,6 +210,66 @@ public sealed class GatewayClientTests
         Assert.False((await client.NodeRenameAsync("node-9", "Nobody")).Success);
         Assert.Equal("Build box", (await systems.ReadNodesAsync(CancellationToken.None)).Single(n => n.NodeId == "node-2").DisplayName);
         await Eventually(() => { lock (inventoryEvents) return inventoryEvents.Contains("node.changed"); });
+    }
+
+    [Fact]
+    public async Task AQuestionRaisedAtTheGatewayIsAnsweredThroughTheChatCoordinator()
+    {
+        await using var gateway = await StubGateway.StartAsync();
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        using var coordinator = new ChatQuestionCoordinator(client);
+        coordinator.Start();
+        await coordinator.RefreshAsync();
+
+        var asked = await client.SendWizardRequestAsync("question.ask", new JsonObject
+        {
+            ["sessionKey"] = "agent:main:main",
+            ["agentId"] = "main",
+            ["questions"] = new JsonArray(new JsonObject
+            {
+                ["questionId"] = "pick_branch",
+                ["question"] = "Which branch?",
+                ["options"] = new JsonArray(new JsonObject { ["label"] = "main" }, new JsonObject { ["label"] = "dev" }),
+            }),
+        }, 5000);
+        var id = asked.GetProperty("id").GetString()!;
+        await Eventually(() => coordinator.Snapshot().Prompts.Any(p => p.Request.Id == id && p.Request.Status == "pending"));
+        await coordinator.SubmitAsync("agent:main:main", "main", id, new Dictionary<string, string[]> { ["pick_branch"] = ["dev"] });
+
+        Assert.Equal("answered", Assert.Single(coordinator.Snapshot().Prompts).Request.Status);
+        var atGateway = await client.SendWizardRequestAsync("question.get", new { id }, 5000);
+        Assert.Equal(("answered", "dev"), (atGateway.GetProperty("status").GetString(), atGateway.GetProperty("answers").GetProperty("pick_branch")[0].GetString()));
+        await Assert.ThrowsAsync<GatewayQuestionAlreadyTerminalException>(() => client.ResolveQuestionAsync(id, null));
+        await Assert.ThrowsAsync<GatewayQuestionUnavailableException>(() => client.GetQuestionAsync("q-none"));
+    }
+
+    [Fact]
+    public async Task TaskSuggestionsAreListedAcceptedAndDismissedThroughTheChatCoordinator()
+    {
+        const string seed = """
+        { "taskSuggestions": [
+          { "id": "task-1", "title": "Fix the flaky test", "prompt": "Make the upload test deterministic", "tldr": "flaky test",
+            "cwd": "/repo", "sessionKey": "agent:main:main", "agentId": "main", "createdAt": 1700000002000 },
+          { "id": "task-2", "title": "Tidy the README", "prompt": "Shorten the README", "tldr": "docs",
+            "cwd": "/repo", "sessionKey": "agent:main:main", "createdAt": 1700000001000 } ] }
+        """;
+        await using var gateway = await StubGateway.StartAsync(seed);
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        using var coordinator = new ChatTaskSuggestionCoordinator(new ChatTaskSuggestionGateway(client));
+        coordinator.Start();
+        await Eventually(() => coordinator.Snapshot().Cards.Count == 2);
+        Assert.True(coordinator.Snapshot() is { CanAccept: true, CanDismiss: true, AdministratorRequired: false });
+
+        await coordinator.AcceptAsync(new GatewayTaskAcceptance("task-1", "local"));
+        var started = coordinator.Snapshot().Cards.Single(card => card.Suggestion.Id == "task-1").StartedKey;
+        Assert.StartsWith("agent:main:task-", started);
+        Assert.Equal("Make the upload test deterministic", Assert.Single((await client.RequestChatHistoryAsync(started!)).Messages).Text);
+
+        await coordinator.DismissAsync("task-2");
+        await Eventually(() => coordinator.Snapshot().Cards.Count == 0);
+        Assert.Empty((await client.ListTaskSuggestionsAsync(client.TaskConnectionEpoch!.Value)).Suggestions);
     }
 
     /// <summary>The store's single owner thread, as the app's UI dispatcher is.</summary>

@@ -165,4 +165,44 @@ public sealed class GatewayProtocolTests
     [InlineData("", false)]
     public void CanvasHostGuardReadsNumericHostsAsBrowsersDo(string host, bool blocked)
         => Assert.Equal(blocked, CanvasUrlSafety.IsPrivateOrLoopbackHost(host));
+
+    [Theory]
+    [InlineData("operator.read", new[] { "operator.write" }, true)]
+    [InlineData("operator.pairing", new[] { "operator.admin" }, true)]
+    [InlineData("operator.pairing", new[] { "operator.write", "operator.read" }, false)]
+    [InlineData("operator.write", new[] { "operator.read" }, false)]
+    public void OperatorScopesGrantAdminEverythingAndWriteRead(string scope, string[] granted, bool expected) =>
+        Assert.Equal(expected, OperatorScopeHelper.Satisfies(granted, scope));
+
+    [Theory]
+    [InlineData("https://gw.example:8443/path", "wss://gw.example:8443/path", "wss://gw.example:8443/path")]
+    [InlineData(" 127.0.0.1:18789 ", "ws://127.0.0.1:18789", "ws://127.0.0.1:18789")]
+    [InlineData("ws://user:secret@host:1/?token=abc", "ws://user:secret@host:1/?token=abc", "ws://host:1")]
+    public void GatewayUrlsNormalizeToWebSocketAndDisplayWithoutSecrets(string raw, string normalized, string display)
+    {
+        Assert.Equal(normalized, GatewayUrlHelper.NormalizeForWebSocket(raw));
+        Assert.Equal(display, GatewayUrlHelper.SanitizeForDisplay(raw));
+    }
+
+    [Fact]
+    public async Task EventHandlerGuardLogsAFaultInsteadOfThrowing()
+    {
+        var logger = new ListLogger();
+        var failed = new TaskCompletionSource<Exception>();
+        AsyncEventHandlerGuard.Run(async () =>
+        {
+            await Task.Yield();
+            throw new InvalidOperationException("store down");
+        }, logger, "Remove automation", failed.SetResult);
+
+        Assert.Equal("store down", (await failed.Task.WaitAsync(TimeSpan.FromSeconds(5))).Message);
+        Assert.Equal(["Remove automation failed: store down"], logger.Warnings);
+    }
+
+    private sealed class ListLogger : ISelvaViaLogger
+    {
+        public List<string> Warnings { get; } = [];
+        public void Info(string message) { }
+        public void Warn(string message) => Warnings.Add(message);
+    }
 }

@@ -152,4 +152,31 @@ public sealed class SessionsTests
         Assert.Null(SessionCheckpointSelection.ResolveUnambiguousLatest([C("a", t), C("b", t)]));
         Assert.Null(SessionCheckpointSelection.ResolveUnambiguousLatest([C("a", t), C("b", null)]));
     }
+
+    [Theory]
+    [InlineData("running", null, SessionDisplayState.Working, false)]
+    [InlineData("active", true, SessionDisplayState.Working, false)]
+    [InlineData("timeout", null, SessionDisplayState.NeedsAttention, false)]
+    [InlineData("killed", false, SessionDisplayState.NeedsAttention, false)]
+    [InlineData("done", false, SessionDisplayState.Ready, true)]
+    [InlineData("done", true, SessionDisplayState.Working, false)]
+    [InlineData(null, null, SessionDisplayState.Ready, false)]
+    public void RunStateDerivesDisplayStateFromStatusAndActiveRun(string? status, bool? active, SessionDisplayState expected, bool completed)
+    {
+        var row = new SessionInfo { Key = "agent:main:x", Status = status, HasActiveRun = active };
+        Assert.Equal((expected, completed), (SessionRunState.GetDisplayState(row), SessionRunState.IsCompleted(row)));
+    }
+
+    [Theory]
+    [InlineData("agent:main:main", null, SessionMainState.Yes)]
+    [InlineData("agent:main:main", "agent:main:home", SessionMainState.No)]
+    [InlineData("agent:main:home", "agent:main:home", SessionMainState.Yes)]
+    [InlineData("agent:main:scratch", null, SessionMainState.No)]
+    public void OnlyTheMainSessionIsRefusedDeletion(string key, string? mainKey, SessionMainState expected)
+    {
+        var state = SessionActionPlanner.ResolveMainState(key, false, mainKey, []);
+        Assert.Equal(expected, state);
+        Assert.Equal(expected == SessionMainState.No, SessionActionPlanner.IsAllowed(SessionActionKind.Delete, state, out var reason));
+        Assert.Equal(expected == SessionMainState.No, reason is null);
+    }
 }

@@ -157,4 +157,17 @@ public sealed class SystemsTests
     {
         Assert.Equal(expected, SystemsParser.ParseSessionPlacement(JsonDocument.Parse(json).RootElement)!.State);
     }
+
+    [Theory]
+    [InlineData(true, false, SystemStatus.Online, 1, false)]
+    [InlineData(false, false, SystemStatus.Online, 1, true)]
+    [InlineData(true, true, SystemStatus.Online, 1, true)]
+    [InlineData(true, false, SystemStatus.Offline, 1, true)]
+    [InlineData(true, false, SystemStatus.Online, 6, true)]
+    public void MeasurementsAreLastKnownWhenTheirSourceIsNotLive(bool connected, bool sourceFailed, SystemStatus status, int ageMinutes, bool expected)
+    {
+        var now = new DateTimeOffset(Now);
+        var row = new SystemRow { Id = "n1", Kind = SystemKind.Node, Status = status, MeasuredAt = now.AddMinutes(-ageMinutes) };
+        Assert.Equal(expected, SystemsFreshness.IsLastKnown(row, connected, sourceFailed, now));
+    }
 }

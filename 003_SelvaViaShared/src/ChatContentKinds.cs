@@ -47,3 +47,9 @@ public enum ChatMessageReadStatus
     NotFound,
     Unavailable
 }
+
+public enum ChatSkillUndoOutcome
+{
+    Updated,
+    Conflict
+}

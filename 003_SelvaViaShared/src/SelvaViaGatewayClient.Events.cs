@@ -48,6 +48,12 @@ public sealed partial class SelvaViaGatewayClient
             case "progressCard.changed":
                 if (DashboardProtocol.ParseProgressCardChanged(payload) is { } progress) ProgressCardChanged?.Invoke(this, progress);
                 return;
+            case "question.requested" or "question.resolved":
+                RaiseQuestion(name, payload);
+                return;
+            case "taskSuggestions.changed":
+                TaskSuggestionsInvalidated?.Invoke(this, EventArgs.Empty);
+                return;
         }
         if (GatewayPendingApprovalParser.TryGetEventKind(name, out var kind, out var requested))
         {

@@ -226,6 +226,7 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
         }
         if (code == "METHOD_NOT_FOUND" && (message is null || !IsUnknownMethodError(message)))
             message = $"unknown method: {method}";
+        if (QuestionFailure(detail) is { } questionFailure) throw questionFailure;
         throw GatewayRequestErrors.Create(message ?? $"{method} failed ({code ?? "UNKNOWN"}).", code, detail);
     }
 

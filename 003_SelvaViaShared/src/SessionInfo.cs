@@ -16,7 +16,7 @@ public sealed class SessionInfo
     public bool IsBackground { get; set; }
     public string? Category { get; set; }
     public string? Status { get; set; }
-    public bool HasActiveRun { get; set; }
+    public bool? HasActiveRun { get; set; }
     public bool AbortedLastRun { get; set; }
     public string? LastRunError { get; set; }
     public DateTime? UpdatedAt { get; set; }

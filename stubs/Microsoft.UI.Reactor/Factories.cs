@@ -32,6 +32,7 @@ public static class Factories
 
     public static ButtonElement Button(string label, Action onClick) => Button(TextBlock(label), onClick);
     public static ButtonElement Button(string label, Func<Task> onClick) => Button(TextBlock(label), onClick);
+    public static ButtonElement Button(Element content) => new(content, null);
     public static ButtonElement Button(Element content, Action onClick) => new(content, Run(onClick));
     public static ButtonElement Button(Element content, Func<Task> onClick) => new(content, onClick);
     public static ButtonElement SubtleButton(ButtonElement button) => button.SubtleButton();
@@ -44,20 +45,19 @@ public static class Factories
     public static AppBarSeparatorData AppBarSeparator() => new();
     public static CommandBarElement CommandBar(AppBarItemBase[]? primary, AppBarItemBase[]? secondary = null) => new(primary ?? [], secondary ?? []);
 
-    public static MenuFlyoutItemBase MenuItem(string text, Action? onClick = null) => new(MenuItemKind.Item, text, onClick is null ? null : Run(onClick));
-    public static MenuFlyoutItemBase MenuItem(string text, Func<Task> onClick) => new(MenuItemKind.Item, text, onClick);
+    public static MenuFlyoutItemData MenuItem(string text, Action? onClick = null) => new(text, onClick is null ? null : Run(onClick));
+    public static MenuFlyoutItemData MenuItem(string text, Func<Task> onClick) => new(text, onClick);
     public static MenuFlyoutItemBase[] MenuItems(params MenuFlyoutItemBase[] items) => items;
     public static MenuFlyoutItemBase MenuSeparator() => new(MenuItemKind.Separator, "", null);
     public static MenuFlyoutItemBase MenuSubItem(string text, params MenuFlyoutItemBase[] items) => new(MenuItemKind.SubItem, text, null) { Items = items };
     public static MenuFlyoutItemBase ToggleMenuItem(string text, bool isChecked, Action<bool> onChanged) =>
         new(MenuItemKind.Toggle, text, Run(() => onChanged(!isChecked))) { IsChecked = isChecked, OnCheckedChanged = onChanged };
-    public static MenuFlyoutItemBase RadioMenuItem(string text, string group, bool isChecked, Action onClick) =>
-        new(MenuItemKind.Radio, text, Run(onClick)) { Group = group, IsChecked = isChecked };
+    public static RadioMenuFlyoutItemData RadioMenuItem(string text, string group, bool isChecked, Action onClick) => new(text, group, isChecked, onClick);
     public static MenuFlyoutElement MenuFlyout(Element target, params MenuFlyoutItemBase[] items) => new(target, items);
     public static FlyoutElement Flyout(Element target, Element content) => new(target, content);
 
     public static InfoBarElement InfoBar(string? title = null, string? message = null) => new(title, message);
-    public static ExpanderElement Expander(string header, Element content, bool isExpanded, Action<bool>? onExpandedChanged = null) =>
+    public static ExpanderElement Expander(string header, Element content, bool isExpanded = false, Action<bool>? onExpandedChanged = null) =>
         new(header, content, isExpanded, onExpandedChanged);
     public static ContentDialogElement ContentDialog(string title, Element content, string primaryButtonText) => new(title, content, primaryButtonText);
     public static TabViewItemElement Tab(string header, Element content) => new(header, content);
@@ -81,6 +81,7 @@ public static class Factories
 
     public static ProgressRingElement ProgressRing() => new((double?)null);
     public static ProgressRingElement ProgressRing(double value) => new(value);
+    public static ProgressBarElement Progress(double value) => new(value);
     public static FontIconElement FontIcon(string glyph, double? size = null, ThemeRef? foreground = null) => new(glyph, size, foreground);
     public static FontIconElement Icon(FontIconElement icon) => icon;
     public static ImageElement Image(string source) => new(source);
@@ -149,7 +150,3 @@ public readonly record struct Optional<T>(bool HasValue, T? Value)
     public static implicit operator Optional<T>(T value) => new(true, value);
 }
 
-public static class Optional
-{
-    public static Optional<T> Some<T>(T value) => new(true, value);
-}

@@ -8,3 +8,4 @@ namespace Microsoft.UI.Reactor.Core.Facts { internal static class NamespaceMarke
 namespace Microsoft.UI.Reactor.Core.Hooks { internal static class NamespaceMarker; }
 namespace Microsoft.UI.Reactor.Wrappers.TextBlocks { internal static class NamespaceMarker; }
 namespace Microsoft.UI.Reactor.Wrappers.Expanders { internal static class NamespaceMarker; }
+namespace Microsoft.UI.Reactor.Panel { internal static class NamespaceMarker; }

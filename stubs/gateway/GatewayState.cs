@@ -17,6 +17,8 @@ internal sealed class GatewayState
     private readonly List<JsonObject> _cronRuns = [];
     private readonly List<JsonObject> _sessions = [];
     private readonly List<JsonObject> _nodes = [];
+    private readonly List<JsonObject> _questions = [];
+    private readonly List<JsonObject> _taskSuggestions = [];
     private readonly JsonObject _boards;
     private readonly List<JsonObject> _systemChat = [];
     private JsonObject _config;
@@ -30,6 +32,8 @@ internal sealed class GatewayState
         _cronJobs.AddRange(Objects(seed["cronJobs"]));
         _sessions.AddRange(Objects(seed["sessions"]));
         _nodes.AddRange(Objects(seed["nodes"]));
+        _questions.AddRange(Objects(seed["questions"]));
+        _taskSuggestions.AddRange(Objects(seed["taskSuggestions"]));
         _boards = seed["boards"]?.DeepClone() as JsonObject ?? new JsonObject();
         _config = seed["config"]?.DeepClone() as JsonObject ?? new JsonObject();
         _methods = new(StringComparer.Ordinal)
@@ -62,6 +66,16 @@ internal sealed class GatewayState
             ["config.patch"] = ConfigPatch,
             ["models.list"] = (_, _) => new JsonObject { ["models"] = Seeded("models") },
             ["agents.list"] = (_, _) => new JsonObject { ["defaultId"] = "main", ["agents"] = Seeded("agents") },
+            ["question.ask"] = QuestionAsk,
+            ["question.list"] = (_, _) => new JsonObject
+            {
+                ["questions"] = new JsonArray([.. _questions.Where(q => Str(q, "status") == "pending").Select(q => q.DeepClone())]),
+            },
+            ["question.get"] = (p, _) => FindQuestion(p).DeepClone(),
+            ["question.resolve"] = QuestionResolve,
+            ["taskSuggestions.list"] = (_, _) => new JsonObject { ["suggestions"] = new JsonArray([.. _taskSuggestions.Select(t => t.DeepClone())]) },
+            ["taskSuggestions.accept"] = TaskSuggestionAccept,
+            ["taskSuggestions.dismiss"] = TaskSuggestionDismiss,
         };
         if (seed["systemInfo"] is JsonObject systemInfo)
             _methods["system.info"] = (_, _) => systemInfo.DeepClone();
@@ -385,6 +399,75 @@ internal sealed class GatewayState
         return new JsonObject { ["ok"] = true };
     }
 
+    /// <summary>Plays the agent's part: raises a question for the operator, pending until resolved or past its expiry.</summary>
+    private JsonNode QuestionAsk(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var question = p.DeepClone().AsObject();
+        var now = Now();
+        question["id"] = $"q-{++_sequence}";
+        question["status"] = "pending";
+        question["createdAtMs"] = now;
+        question["expiresAtMs"] = Long(p, "expiresAtMs") ?? now + 600_000;
+        _questions.Add(question);
+        events.Add(("question.requested", question.DeepClone()));
+        return new JsonObject { ["id"] = Str(question, "id") };
+    }
+
+    /// <summary>Answers (or, without answers, cancels) a pending question; the answers stay on it for question.get.</summary>
+    private JsonNode QuestionResolve(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var question = FindQuestion(p);
+        var id = Str(question, "id");
+        if (Str(question, "status") == "pending" && Long(question, "expiresAtMs") <= Now())
+        {
+            question["status"] = "expired";
+            events.Add(("question.resolved", new JsonObject { ["id"] = id, ["status"] = "expired" }));
+        }
+        if (Str(question, "status") != "pending")
+            throw new GatewayError("INVALID_REQUEST", $"question {id} is already {Str(question, "status")}", "QUESTION_ALREADY_TERMINAL");
+        var answers = p["answers"] as JsonObject;
+        var questionIds = Objects(question["questions"]).Select(q => Str(q, "questionId")).ToHashSet();
+        if (answers is not null && answers.Any(a => !questionIds.Contains(a.Key) || a.Value is not JsonArray))
+            throw new GatewayError("INVALID_REQUEST", "the answers do not match the questions", "QUESTION_INVALID_ANSWER");
+        var status = answers is null ? "cancelled" : "answered";
+        question["status"] = status;
+        question["answers"] = answers?.DeepClone();
+        events.Add(("question.resolved", new JsonObject { ["id"] = id, ["status"] = status }));
+        return new JsonObject { ["id"] = id, ["status"] = status };
+    }
+
+    /// <summary>Starts the suggested task as a new session whose first message is the task's prompt.</summary>
+    private JsonNode TaskSuggestionAccept(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var suggestion = _taskSuggestions.FirstOrDefault(t => Str(t, "id") == Str(p, "taskId"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"task suggestion {Str(p, "taskId")} not found");
+        var agentId = Str(suggestion, "agentId") ?? "main";
+        var key = $"agent:{agentId}:task-{++_sequence}";
+        var now = Now();
+        _sessions.Add(new JsonObject
+        {
+            ["key"] = key,
+            ["sessionId"] = $"sess-{++_sequence}",
+            ["agentId"] = agentId,
+            ["label"] = Str(suggestion, "title"),
+            ["cwd"] = Str(p, "cwd") ?? Str(suggestion, "cwd"),
+            ["updatedAt"] = now,
+            ["createdAt"] = now,
+            ["messages"] = new JsonArray(new JsonObject { ["id"] = $"msg-{++_sequence}", ["role"] = "user", ["text"] = Str(suggestion, "prompt"), ["timestamp"] = now }),
+        });
+        _taskSuggestions.Remove(suggestion);
+        SessionsChanged(events, key, "create");
+        events.Add(("taskSuggestions.changed", new JsonObject { ["taskId"] = Str(suggestion, "id") }));
+        return new JsonObject { ["taskId"] = Str(suggestion, "id"), ["key"] = key };
+    }
+
+    private JsonNode TaskSuggestionDismiss(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var dismissed = _taskSuggestions.RemoveAll(t => Str(t, "id") == Str(p, "taskId")) > 0;
+        if (dismissed) events.Add(("taskSuggestions.changed", new JsonObject { ["taskId"] = Str(p, "taskId") }));
+        return new JsonObject { ["dismissed"] = dismissed };
+    }
+
     private JsonNode BoardGet(JsonObject p)
     {
         var key = Str(p, "sessionKey") ?? "";
@@ -448,6 +531,10 @@ internal sealed class GatewayState
     private JsonObject FindSession(string? key)
         => _sessions.FirstOrDefault(s => Str(s, "key") == key)
            ?? throw new GatewayError("INVALID_REQUEST", $"session {key} not found");
+
+    private JsonObject FindQuestion(JsonObject p)
+        => _questions.FirstOrDefault(q => Str(q, "id") == Str(p, "id"))
+           ?? throw new GatewayError("INVALID_REQUEST", $"question {Str(p, "id")} not found", "QUESTION_UNAVAILABLE");
 
     private JsonObject FindNode(JsonObject p)
         => _nodes.FirstOrDefault(n => Str(n, "nodeId") == Str(p, "nodeId"))

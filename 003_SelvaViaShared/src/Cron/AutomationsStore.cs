@@ -23,6 +23,7 @@ public sealed class AutomationsStore : IDisposable
     private readonly Func<IOperatorGatewayClient?> _client;
     private readonly Action<Action> _post;
     private readonly Func<TimeSpan, CancellationToken, Task> _delay;
+    private readonly Func<Task>? _afterSuccessfulMutationAsync;
     private readonly AutomationsOverviewSource _overviewSource;
     /// <summary>
     /// Only an overview source created here is disposed with the store.
@@ -66,8 +67,20 @@ public sealed class AutomationsStore : IDisposable
         Action<Action> post,
         Func<TimeSpan, CancellationToken, Task>? delay = null,
         AutomationsOverviewSource? overviewSource = null)
+        : this(agentId, client, post, null, overviewSource, delay)
+    {
+    }
+
+    public AutomationsStore(
+        string? agentId,
+        Func<IOperatorGatewayClient?> client,
+        Action<Action> post,
+        Func<Task>? afterSuccessfulMutationAsync,
+        AutomationsOverviewSource? overviewSource = null,
+        Func<TimeSpan, CancellationToken, Task>? delay = null)
     {
         _client = client;
+        _afterSuccessfulMutationAsync = afterSuccessfulMutationAsync;
         _post = post;
         // The delay is injectable; it defaults to Task.Delay.
         _delay = delay ?? Task.Delay;
@@ -1024,6 +1037,11 @@ public sealed class AutomationsStore : IDisposable
         foreach (var id in _runWatchers.Keys.ToList()) CancelRunWatcher(id);
     }
 
+    private void AfterSuccessfulMutation()
+    {
+        if (_afterSuccessfulMutationAsync is { } after) _ = after();
+    }
+
     public Task SetEnabledAsync(string jobId, bool enabled) =>
         UpdateAsync(
             jobId, new JsonObject { ["enabled"] = enabled },
@@ -1047,6 +1065,7 @@ public sealed class AutomationsStore : IDisposable
                 Notify(new AutomationsNotice(successNotice, updated.Title));
                 _ = LoadListAsync();
                 _ = LoadStatsAsync();
+                AfterSuccessfulMutation();
             });
         }
         catch (Exception ex)
@@ -1137,6 +1156,7 @@ public sealed class AutomationsStore : IDisposable
                 Notify(new AutomationsNotice(AutomationsNoticeKind.Removed, job.Title));
                 _ = LoadListAsync();
                 _ = LoadStatsAsync();
+                AfterSuccessfulMutation();
             });
         }
         catch (Exception ex) when (CronGatewayRequests.IsJobNotFound(ex))
@@ -1157,6 +1177,7 @@ public sealed class AutomationsStore : IDisposable
                 Notify(new AutomationsNotice(AutomationsNoticeKind.Removed, job.Title));
                 _ = LoadListAsync();
                 _ = LoadStatsAsync();
+                AfterSuccessfulMutation();
             });
         }
         catch (Exception ex)
@@ -1226,6 +1247,7 @@ public sealed class AutomationsStore : IDisposable
                 ShowRecentRuns(saved.Id);
                 _ = LoadListAsync();
                 _ = LoadStatsAsync();
+                AfterSuccessfulMutation();
                 if (runAfterCreate && editing is null)
                     _ = RunNowAsync(saved.Id);
             });

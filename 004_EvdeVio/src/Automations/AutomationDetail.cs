@@ -134,7 +134,7 @@ internal sealed class AutomationDetail : Component<AutomationDetailProps>
                     .Reverse()
                     .Select(run =>
                     {
-                        var color = AutomationsVisuals.RunTone(run.Status).Color;
+                        var color = AutomationsVisuals.RunTone(run.Status).Foreground;
                         return (Element)Border(Empty())
                             .Size(12, 8)
                             .CornerRadius(4)

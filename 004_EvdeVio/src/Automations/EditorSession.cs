@@ -65,5 +65,5 @@ internal sealed record EditorSession(
     /// <summary>
     /// Null means no banner.
     /// </summary>
-    public (string, string, InfoBarSeverity)? Banner { get; init; }
+    public (string Title, string Message, InfoBarSeverity Severity)? Banner { get; init; }
 }

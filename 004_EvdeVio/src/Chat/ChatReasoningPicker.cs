@@ -2,6 +2,7 @@ namespace EvdeVio.Chat;
 
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
+using F = Microsoft.UI.Reactor.Factories;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;

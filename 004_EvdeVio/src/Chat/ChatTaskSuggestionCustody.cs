@@ -30,7 +30,7 @@ internal sealed class ChatTaskSuggestionCustody
         }
     }
 
-    internal (ChatTaskCard[] Receipts, string[] Hidden) Restore(string gatewayId, string identity)
+    internal (ChatTaskCard[] Cards, string[] LocallyHidden) Restore(string gatewayId, string identity)
     {
         lock (_gate)
         {

@@ -53,7 +53,7 @@ internal sealed class ReactorChatFiles : Component<ReactorChatFilesProps>
                 .ToolTip(model.WorkspacePath)
                 .VAlign(VerticalAlignment.Center)
                 .AutomationId("ChatFilesRoot")
-                .Grid(0, 0, rowSpan: 1, colSpan: 1),
+                .Grid(0, 0, rowSpan: 1, columnSpan: 1),
             Factories.Button(
                 Factories.TextBlock("\uE72C")
                     .FontFamily(FluentIconCatalog.SymbolThemeFontFamily)
@@ -65,7 +65,7 @@ internal sealed class ReactorChatFiles : Component<ReactorChatFilesProps>
                 .ToolTip(refresh)
                 .AutomationName(refresh)
                 .AutomationId("ChatFilesRefresh")
-                .Grid(0, 1, rowSpan: 1, colSpan: 1),
+                .Grid(0, 1, rowSpan: 1, columnSpan: 1),
         ]);
 
         var elements = new List<Microsoft.UI.Reactor.Core.Element> { toolbar };
@@ -113,7 +113,7 @@ internal sealed class ReactorChatFiles : Component<ReactorChatFilesProps>
                     secondary.Length == 0 ? Empty() : Factories.TextBlock(secondary).FontSize(12)
                         .Set(ChatVisuals.StyleSecondaryText)
                         .TextTrimming(TextTrimming.CharacterEllipsis),
-                ]).VAlign(VerticalAlignment.Center).Grid(0, 0, rowSpan: 1, colSpan: 1),
+                ]).VAlign(VerticalAlignment.Center).Grid(0, 0, rowSpan: 1, columnSpan: 1),
                 badge is null ? Empty() :
                     Factories.Border(Factories.TextBlock(badge).FontSize(11)
                         .Foreground(Theme.Ref(entry.Exists ? "ChatTextBrush" : "SystemFillColorCriticalBrush")))
@@ -122,7 +122,7 @@ internal sealed class ReactorChatFiles : Component<ReactorChatFilesProps>
                         .Background(Theme.Ref("SubtleFillColorSecondaryBrush"))
                         .VAlign(VerticalAlignment.Center)
                         .Margin(4, 0, 0, 0)
-                        .Grid(0, 1, rowSpan: 1, colSpan: 1),
+                        .Grid(0, 1, rowSpan: 1, columnSpan: 1),
             ]).Padding(8, 4),
             () => openFile?.Invoke(entry.RequestPath))
                 .HAlign(HorizontalAlignment.Stretch)

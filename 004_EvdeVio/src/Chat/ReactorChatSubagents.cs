@@ -1,6 +1,7 @@
 using System.Globalization;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
+using static Microsoft.UI.Reactor.Factories;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation.Peers;
@@ -19,7 +20,7 @@ internal sealed class ReactorChatSubagents : Component<ReactorChatSubagentsProps
         var (tick, setTick) = UseState(0L);
         // The value is never read; setting a new revision only forces a re-render when the panel
         // state raises Changed.
-        var (_, setPanelRevision) = UseState(0L, keepAlive: true);
+        var (_, setPanelRevision) = UseState(0L, true);
         var panels = Props.Panels;
         UseEffect(() =>
         {
@@ -232,8 +233,8 @@ internal sealed class ReactorChatSubagentsPill : Component<ReactorChatSubagentsP
 {
     public override Element Render()
     {
-        var (_, setRevision) = UseState(0L, keepAlive: true);
-        var (_, setThemeRevision) = UseState(0L, keepAlive: true);
+        var (_, setRevision) = UseState(0L, true);
+        var (_, setThemeRevision) = UseState(0L, true);
         // The Watch callback is built once at mount. A ref keeps its increments rising, while a
         // captured local would repeat the same value and not re-render.
         var themeRevision = UseRef(0L);

@@ -244,7 +244,7 @@ internal sealed class ReactorRunProgress : Component<ReactorRunProgressProps>
         (Element element, string name) = indicator switch
         {
             ThemeWorkingIndicator.Dots => (
-                NativeWorkingDotsElement.NativeWorkingDots().Set(dots => dots.Update(progress.IsInProgress)).Size(18, 18),
+                (Element)NativeWorkingDotsElement.NativeWorkingDots().Set(dots => dots.Update(progress.IsInProgress)).Size(18, 18),
                 "ChatRunProgressDots"),
             ThemeWorkingIndicator.Brand => (
                 NativeWorkingBrandElement.NativeWorkingBrand().Set(brand =>

@@ -305,7 +305,7 @@ internal sealed class ReactorTaskSuggestionPanel : Component<ReactorTaskSuggesti
     {
         if (ReferenceEquals(root, excluded)) return false;
         // A ScrollViewer is not a target by itself, but its children are searched.
-        if (root is Control control && control is not ScrollViewer && TryFocus(control)) return true;
+        if (root is Control control && control is not Microsoft.UI.Xaml.Controls.ScrollViewer && TryFocus(control)) return true;
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
             if (FocusFirst(VisualTreeHelper.GetChild(root, i), excluded)) return true;
         return false;

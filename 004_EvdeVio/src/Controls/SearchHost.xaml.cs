@@ -478,7 +478,7 @@ public sealed partial class SearchHost : UserControl
         ResultsList.SelectedItem = first;
         // Deferred at low priority so the new rows are laid out. A rebuild or changed selection in
         // between cancels the focus move.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
         {
             if (_controller?.IsOwner(this) != true
                 || _displayedGeneration != first.Generation

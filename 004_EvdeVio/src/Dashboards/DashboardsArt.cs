@@ -126,7 +126,7 @@ internal static class DashboardsArt
     /// <summary>
     /// With reduced motion the element is returned untouched, with no fade or slide.
     /// </summary>
-    public static T Enter<T>(T element, bool reducedMotion)
+    public static T Enter<T>(this T element, bool reducedMotion)
         where T : Element =>
         reducedMotion
             ? element

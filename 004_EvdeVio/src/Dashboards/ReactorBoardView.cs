@@ -4,6 +4,7 @@ using System.Collections.Immutable;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
+using static Microsoft.UI.Reactor.Factories;
 using Microsoft.UI.Reactor.Wrappers;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

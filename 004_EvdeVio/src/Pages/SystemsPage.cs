@@ -119,7 +119,7 @@ public sealed partial class SystemsPage : Page, IDisposable, ISettingsPageConten
                 VerticalContentAlignment = Microsoft.UI.Xaml.VerticalAlignment.Stretch,
             };
             var props = new SystemsPageProps(_controller, CreateActions()) { Viewport = _viewport };
-            _host.Mount(_ => Factories.Component<SystemsPageView, SystemsPageProps>(props));
+            _host.Mount(_ => Microsoft.UI.Reactor.Factories.Component<SystemsPageView, SystemsPageProps>(props));
             ReactorHost.Child = _host;
         }
 

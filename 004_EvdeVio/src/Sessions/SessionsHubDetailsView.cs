@@ -99,7 +99,7 @@ internal static class SessionsHubDetailsView
                 state, tooltip ?? label);
         }
 
-        Element menu = R.MenuItems(SessionsHubMenus.SessionMenu(context, row, title));
+        var menu = R.MenuItems(SessionsHubMenus.SessionMenu(context, row, title));
         // The row wraps on narrow widths. The flexible empty border takes the leftover space so
         // the More button sits at the far end.
         Element visibleCommands = R.FlexRow(

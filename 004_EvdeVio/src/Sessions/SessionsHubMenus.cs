@@ -1,5 +1,5 @@
 using Microsoft.UI.Reactor.Core;
-using static Microsoft.UI.Reactor.Factories;
+using Microsoft.UI.Reactor;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Sessions;
 using EvdeVio.Helpers;

@@ -82,7 +82,7 @@ internal sealed record SessionsHubFilters(
 internal sealed record SessionsHubNotice(
     string Title,
     string Message,
-    Controls.InfoBarSeverity Severity,
+    Microsoft.UI.Xaml.Controls.InfoBarSeverity Severity,
     string? ActionLabel = null,
     Action? Action = null);
 

@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Reactor.Core;
 using SelvaVia.Shared;
 using EvdeVio.Helpers;
 using EvdeVio.Presentation;
@@ -37,7 +38,7 @@ internal sealed partial class SystemsPageView
                 SystemsText.S("OpenConnection")) with
             {
                 DefaultButton = ContentDialogButton.Primary,
-                OnClosed = R.Optional.Some<Action>(() => setDialog(null))
+                OnClosed = _ => setDialog(null)
             }).Set(native => ConfigureDialog(native, "SystemsAddDialogTitleTemplate", primaryFocus: true)),
             RenameNodeDialog value => (R.Factories.ContentDialog(
                 LocalizationHelper.GetString("NodesPage_Rename_Title"),
@@ -51,7 +52,7 @@ internal sealed partial class SystemsPageView
                 LocalizationHelper.GetString("NodesPage_Rename_Primary")) with
             {
                 DefaultButton = ContentDialogButton.Primary,
-                OnClosed = R.Optional.Some<Action>(() => setDialog(null))
+                OnClosed = _ => setDialog(null)
             }).Set(ConfigureDialogSizing),
             ForgetNodeDialog value => (R.Factories.ContentDialog(
                 SystemsText.F("ForgetTitle", NodeName(value.Node)),
@@ -76,7 +77,7 @@ internal sealed partial class SystemsPageView
                 SystemsText.S("ForgetAction")) with
             {
                 DefaultButton = ContentDialogButton.None,
-                OnClosed = R.Optional.Some<Action>(() => setDialog(null))
+                OnClosed = _ => setDialog(null)
             }).Set(native => ConfigureDialog(native, "SystemsForgetDialogTitleTemplate", primaryFocus: false)),
             _ => null,
         };
@@ -86,7 +87,7 @@ internal sealed partial class SystemsPageView
         // A busy dialog renders nothing, so the open ContentDialog leaves the tree until Busy
         // clears, and then it is rebuilt.
         if (dialog.Busy) return R.Factories.Empty();
-        RC.ContentDialogElement opened = rendered.Value with
+        RC.ContentDialogElement opened = rendered with
         {
             IsOpen = true,
             CloseButtonText = dialog is AddSystemDialog ? SystemsText.S("Close") : LocalizationHelper.GetString("NodesPage_Common_Cancel"),

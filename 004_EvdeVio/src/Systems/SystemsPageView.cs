@@ -241,7 +241,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
     private static Element RefreshButton(SystemsViewState state, SystemsController controller)
     {
         var loading = state.Loading;
-        var content = loading
+        Element content = loading
             ? ProgressRing().IsActive(true).Size(16, 16).AccessibilityView(AccessibilityView.Raw)
             : Glyph("\uE72C", 16);
         return SubtleButton(Button(content, () => _ = controller.RefreshAsync()))

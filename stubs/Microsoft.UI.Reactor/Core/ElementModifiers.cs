@@ -45,7 +45,7 @@ public static class ElementModifiers
     public static T VerticalContentAlignment<T>(this T e, VerticalAlignment alignment) where T : Element => M(e, nameof(VerticalContentAlignment), alignment);
     public static T Margin<T>(this T e, double uniform) where T : Element => M(e, nameof(Margin), new Thickness(uniform));
     public static T Margin<T>(this T e, double horizontal, double vertical) where T : Element => M(e, nameof(Margin), new Thickness(horizontal, vertical, horizontal, vertical));
-    public static T Margin<T>(this T e, double left, double top, double right, double bottom) where T : Element => M(e, nameof(Margin), new Thickness(left, top, right, bottom));
+    public static T Margin<T>(this T e, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : Element => M(e, nameof(Margin), new Thickness(left, top, right, bottom));
     public static T Margin<T>(this T e, Thickness margin) where T : Element => M(e, nameof(Margin), margin);
     public static T Padding<T>(this T e, Thickness padding) where T : Element => M(e, nameof(Padding), padding);
     public static T Padding<T>(this T e, double uniform) where T : Element => M(e, nameof(Padding), new Thickness(uniform));
@@ -145,6 +145,7 @@ public static class ElementModifiers
     public static T Transition<T>(this T e, Transition transition, Curve? curve = null) where T : Element => M(e, nameof(Transition), (transition, curve));
     public static T OpacityTransition<T>(this T e) where T : Element => M(e, nameof(OpacityTransition), true);
     public static T WithMotion<T>(this T e, bool enabled) where T : Element => M(e, nameof(WithMotion), enabled);
+    public static T Stagger<T>(this T e, TimeSpan interval) where T : Element => M(e, nameof(Stagger), interval);
     public static T Keyframes<T>(this T e, string name, bool loop, Func<KeyframesBuilder, KeyframesBuilder> build) where T : Element =>
         M(e, "Keyframes:" + name, build(new KeyframesBuilder(loop, 0)));
     public static T Keyframes<T>(this T e, string name, int delay, Func<KeyframesBuilder, KeyframesBuilder> build) where T : Element =>

@@ -146,11 +146,12 @@ public sealed record MenuFlyoutElement(Element Target, IReadOnlyList<MenuFlyoutI
     public override IReadOnlyList<Element?> Children => [Target, .. Items];
     public override Element WithChildren(IReadOnlyList<Element?> children) =>
         this with { Target = children[0]!, Items = [.. children.Skip(1).OfType<MenuFlyoutItemBase>()] };
+    public MenuFlyoutElement Set(Action<MenuFlyout> configure) => (MenuFlyoutElement)AddSetter(configure);
 }
 
 public enum MenuItemKind { Item, Separator, SubItem, Toggle, Radio }
 
-public sealed record MenuFlyoutItemBase(MenuItemKind Kind, string Text, Func<Task>? OnClick) : Element
+public record MenuFlyoutItemBase(MenuItemKind Kind, string Text, Func<Task>? OnClick) : Element
 {
     public bool IsEnabled { get; init; } = true;
     public bool IsChecked { get; init; }
@@ -163,9 +164,35 @@ public sealed record MenuFlyoutItemBase(MenuItemKind Kind, string Text, Func<Tas
     public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = [.. children.OfType<MenuFlyoutItemBase>()] };
 }
 
+/// <summary>A plain menu item; <see cref="Description"/> is shown as its tooltip.</summary>
+public sealed record MenuFlyoutItemData : MenuFlyoutItemBase
+{
+    public MenuFlyoutItemData(string text, Func<Task>? onClick) : base(MenuItemKind.Item, text, onClick) { }
+    public string? Description { get; init; }
+}
+
+public sealed record RadioMenuFlyoutItemData : MenuFlyoutItemBase
+{
+    public RadioMenuFlyoutItemData(string text, string group, bool isChecked, Action onClick)
+        : base(MenuItemKind.Radio, text, () =>
+        {
+            onClick();
+            return Task.CompletedTask;
+        })
+    {
+        Group = group;
+        IsChecked = isChecked;
+    }
+}
+
 public sealed record ProgressRingElement(double? Value) : Element
 {
     public ProgressRingElement Set(Action<ProgressRing> configure) => (ProgressRingElement)AddSetter(configure);
+}
+
+public sealed record ProgressBarElement(double Value) : Element
+{
+    public ProgressBarElement Set(Action<ProgressBar> configure) => (ProgressBarElement)AddSetter(configure);
 }
 
 public sealed record FontIconElement(string Glyph, double? Size, ThemeRef? Foreground) : Element
@@ -270,12 +297,12 @@ public sealed record ListViewElement(IReadOnlyList<Element?> Items) : Element
     public ListViewElement Set(Action<ListView> configure) => (ListViewElement)AddSetter(configure);
 }
 
-public enum ItemsLayoutKind { StackLayout, LinedFlowLayout, UniformGridLayout }
+public enum ItemsViewLayoutKind { Stack }
 
 public sealed record ItemsViewElement(IReadOnlyList<Element?> Items) : Element
 {
     public ItemsViewSelectionMode SelectionMode { get; init; } = ItemsViewSelectionMode.None;
-    public ItemsLayoutKind LayoutKind { get; init; }
+    public ItemsViewLayoutKind LayoutKind { get; init; }
     public bool IsItemInvokedEnabled { get; init; }
     public override IReadOnlyList<Element?> Children => Items;
     public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = children };

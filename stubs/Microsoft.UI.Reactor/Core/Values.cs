@@ -35,6 +35,15 @@ public static class Theme
     public static ThemeRef SystemNeutralBackground { get; } = new("SystemFillColorNeutralBackgroundBrush");
 }
 
+/// <summary>Reads non-brush values from the app's theme resources.</summary>
+public static class ThemeResource
+{
+    public static Thickness Thickness(string resourceKey) =>
+        OperatingSystem.IsWindows() && Application.Current?.Resources.TryGetValue(resourceKey, out var value) == true && value is Thickness thickness
+            ? thickness
+            : default;
+}
+
 public sealed class Ref<T>(T current)
 {
     public T Current { get; set; } = current;

@@ -69,7 +69,7 @@ internal static class XamlMapper
 
         switch (control)
         {
-            case Panel panel:
+            case Microsoft.UI.Xaml.Controls.Panel panel:
                 foreach (var child in panel.Children)
                 {
                     Release(child);
@@ -118,6 +118,7 @@ internal static class XamlMapper
             ContentDialogElement => new Border(),
             FlyoutElement or MenuFlyoutElement => new Border(),
             ProgressRingElement => new ProgressRing(),
+            ProgressBarElement => new ProgressBar(),
             FontIconElement => new FontIcon(),
             ImageElement => new Image(),
             PersonPictureElement => new PersonPicture(),
@@ -255,7 +256,7 @@ internal static class XamlMapper
 
     private static UIElement? Child(UIElement? current, Element? element) => Update(current, element);
 
-    private static void Children(Panel panel, IEnumerable<Element?> elements)
+    private static void Children(Microsoft.UI.Xaml.Controls.Panel panel, IEnumerable<Element?> elements)
     {
         var old = panel.Children.ToList();
         panel.Children.Clear();
@@ -385,12 +386,20 @@ internal static class XamlMapper
                 break;
             case (MenuFlyoutElement e, Border c):
                 c.Child = Child(c.Child, e.Target);
-                if (c.Child is FrameworkElement menuTarget) Attach(menuTarget, Menu(e.Items));
+                if (c.Child is FrameworkElement menuTarget)
+                {
+                    var menu = Menu(e.Items);
+                    foreach (var setter in e.NativeSetters) Invoke(setter, menu);
+                    Attach(menuTarget, menu);
+                }
                 break;
             case (ProgressRingElement e, ProgressRing c):
                 c.IsIndeterminate = e.Value is null;
                 c.Value = e.Value ?? 0;
                 c.IsActive = e.Modifiers.TryGetValue(nameof(ElementModifiers.IsActive), out var active) ? (bool)active! : true;
+                break;
+            case (ProgressBarElement e, ProgressBar c):
+                c.Value = e.Value;
                 break;
             case (FontIconElement e, FontIcon c):
                 c.Glyph = e.Glyph;
@@ -545,6 +554,7 @@ internal static class XamlMapper
         if (control is MenuFlyoutItem clickable)
         {
             if (item.IconElement is { } icon) clickable.Icon = new FontIcon { Glyph = icon.Glyph };
+            if (item is MenuFlyoutItemData { Description: { } description }) ToolTipService.SetToolTip(clickable, description);
             clickable.Click += (_, _) => _ = item.OnClick?.Invoke();
         }
 
@@ -677,7 +687,7 @@ internal static class XamlMapper
                 case (nameof(ElementModifiers.Padding), TextBlock c): c.Padding = (Thickness)value!; break;
                 case (nameof(ElementModifiers.Background), Control c): c.Background = Brush(value); break;
                 case (nameof(ElementModifiers.Background), Border c): c.Background = Brush(value); break;
-                case (nameof(ElementModifiers.Background), Panel c): c.Background = Brush(value); break;
+                case (nameof(ElementModifiers.Background), Microsoft.UI.Xaml.Controls.Panel c): c.Background = Brush(value); break;
                 case (nameof(ElementModifiers.Foreground), Control c): c.Foreground = Brush(value); break;
                 case (nameof(ElementModifiers.Foreground), TextBlock c): c.Foreground = Brush(value); break;
                 case (nameof(ElementModifiers.Foreground), FontIcon c): c.Foreground = Brush(value); break;

@@ -38,7 +38,7 @@ internal sealed class ReactorUsagePage : Component<UsagePageProps>
             // a null check.
             if (state.ExportNotice is { } notice)
             {
-                controller.PostUi(() => announce(
+                controller.PostUi(() => announce.Announce(
                     notice.Succeeded
                         ? UsageUi.F(
                             "Usage_Export_Success_AnnouncementFormat",

@@ -186,7 +186,7 @@ internal static class UsageSessionsSection
     internal static Element ChatButton(string key, string title, UsagePageProps props, bool compact)
     {
         var icon = Factories.TextBlock("\uE8BD").FontFamily(FluentIconCatalog.SymbolThemeFontFamily).FontSize(14).VAlign(VerticalAlignment.Center);
-        var content = compact ? icon : Factories.HStack(8, icon, Factories.TextBlock(UsageUi.S("Usage_OpenChat")).TextWrapping(TextWrapping.NoWrap).VAlign(VerticalAlignment.Center));
+        Element content = compact ? icon : Factories.HStack(8, icon, Factories.TextBlock(UsageUi.S("Usage_OpenChat")).TextWrapping(TextWrapping.NoWrap).VAlign(VerticalAlignment.Center));
         var button = Factories.Button(content, () => props.OpenConversation(key))
             .IsEnabled(props.Controller.State.Availability == UsageAvailability.Connected)
             .AutomationName(UsageUi.F("Usage_OpenChatForFormat", title))

@@ -1,0 +1,8 @@
+namespace SelvaVia.Chat;
+
+public enum ChatModelCatalogStatus
+{
+    Loading,
+    Loaded,
+    Unavailable
+}

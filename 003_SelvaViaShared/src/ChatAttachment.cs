@@ -1,0 +1,3 @@
+namespace SelvaVia.Shared;
+
+public sealed record ChatAttachment(string MimeType, string Content);
