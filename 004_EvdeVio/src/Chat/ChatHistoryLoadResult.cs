@@ -13,7 +13,6 @@ using EvdeVio.Helpers;
 using EvdeVio.Services;
 using WinRT.Interop;
 using SelvaVia.Chat;
-using SelvaVia.Shared.Diagnostics;
 
 namespace EvdeVio.Chat;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using SelvaVia.Shared.Telemetry;
-using SharedChat = SelvaVia.Shared.Chat;
 
 namespace EvdeVio.Chat;
 

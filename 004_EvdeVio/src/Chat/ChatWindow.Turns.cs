@@ -1,4 +1,3 @@
-using SharedChat = SelvaVia.Shared.Chat;
 
 namespace EvdeVio.Chat;
 
