@@ -1,3 +1,4 @@
+// Stand-in for the SelvaVia gateway: one client connection (envelope and dispatch); see Program.cs.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;

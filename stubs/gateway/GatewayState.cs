@@ -1,3 +1,4 @@
+// Stand-in for the SelvaVia gateway: the in-memory state its methods read and change; see Program.cs.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
