@@ -16,9 +16,10 @@ public sealed partial class SelvaViaGatewayClient : IChatQuestionGateway
 
     public long? TaskConnectionEpoch => SessionMutationConnectionEpoch;
     public bool TaskSuggestionsSupported => AdvertisedServerMethods.Contains(TaskSuggestionsListMethod, StringComparer.Ordinal);
-    public bool TaskAcceptanceSupported => AdvertisedServerMethods.Contains(TaskSuggestionsAcceptMethod, StringComparer.Ordinal) && !TaskAdministratorRequired;
+    public bool TaskAcceptanceSupported => AdvertisedServerMethods.Contains(TaskSuggestionsAcceptMethod, StringComparer.Ordinal)
+        && OperatorScopeHelper.HasAdminScope(GrantedOperatorScopes);
     public bool TaskAdministratorRequired => AdvertisedServerMethods.Contains(TaskSuggestionsAcceptMethod, StringComparer.Ordinal)
-        && !GrantedOperatorScopes.Contains("operator.admin", StringComparer.Ordinal);
+        && !OperatorScopeHelper.HasAdminScope(GrantedOperatorScopes);
     public bool TaskDismissalSupported => AdvertisedServerMethods.Contains(TaskSuggestionsDismissMethod, StringComparer.Ordinal);
 
     public async Task<GatewayQuestionList> ListQuestionsAsync()
@@ -40,15 +41,10 @@ public sealed partial class SelvaViaGatewayClient : IChatQuestionGateway
 
     public async Task<GatewayTaskSuggestionList> ListTaskSuggestionsAsync(long epoch)
     {
-        try
-        {
-            return GatewayTaskSuggestions.ParseList(await SendWizardRequestOnConnectionAsync(TaskSuggestionsListMethod,
-                new Dictionary<string, object?>(), epoch, DefaultTimeoutMs).ConfigureAwait(false));
-        }
-        catch (InvalidOperationException ex) when (IsUnknownMethodError(ex.Message))
-        {
-            return new GatewayTaskSuggestionList(false, Array.Empty<GatewayTaskSuggestion>());
-        }
+        var payload = await OptionalAsync(TaskSuggestionsListMethod, new Dictionary<string, object?>(), epoch).ConfigureAwait(false);
+        return payload is { } value
+            ? GatewayTaskSuggestions.ParseList(value)
+            : new GatewayTaskSuggestionList(false, Array.Empty<GatewayTaskSuggestion>());
     }
 
     /// <summary>Returns the key of the session the accepted task started.</summary>

@@ -166,10 +166,7 @@ public sealed partial class SelvaViaGatewayClient
         return session;
     }
 
-    private static bool? Flag(JsonElement element, string name)
-        => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value)
-            ? value.ValueKind switch { JsonValueKind.True => true, JsonValueKind.False => false, _ => null }
-            : null;
+    private static bool? Flag(JsonElement element, string name) => Cron.CronJsonReader.Bool(element, name);
 
     private static long? Number(JsonElement element, string name)
         => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value)

@@ -39,15 +39,8 @@ public sealed partial class SelvaViaGatewayClient
 
     public async Task<SessionListPage> ListSessionsPageAsync(SessionListQuery query)
     {
-        JsonElement payload;
-        try
-        {
-            payload = await SendWizardRequestAsync("sessions.list", query.ToParameters(), DefaultTimeoutMs).ConfigureAwait(false);
-        }
-        catch (InvalidOperationException ex) when (IsUnknownMethodError(ex.Message))
-        {
+        if (await OptionalAsync("sessions.list", query.ToParameters()).ConfigureAwait(false) is not { } payload)
             return new SessionListPage { IsSupported = false };
-        }
         var sessions = ParseSessions(payload, "sessions");
         var total = Number(payload, "total") ?? Number(payload, "count");
         var nextOffset = Number(payload, "nextOffset");
@@ -84,15 +77,8 @@ public sealed partial class SelvaViaGatewayClient
 
     private async Task<SessionSearchResult> SearchAsync(Dictionary<string, object?> parameters, CancellationToken cancellationToken)
     {
-        JsonElement payload;
-        try
-        {
-            payload = await SendRequestAsync("sessions.search", parameters, null, TimeSpan.FromMilliseconds(DefaultTimeoutMs), cancellationToken).ConfigureAwait(false);
-        }
-        catch (InvalidOperationException ex) when (IsUnknownMethodError(ex.Message))
-        {
+        if (await OptionalAsync("sessions.search", parameters, cancellationToken: cancellationToken).ConfigureAwait(false) is not { } payload)
             return new SessionSearchResult { IsSupported = false };
-        }
         var hits = payload.TryGetProperty("hits", out var list) && list.ValueKind == JsonValueKind.Array
             ? list.EnumerateArray()
                 .Where(static hit => Text(hit, "sessionKey") is { Length: > 0 })
@@ -371,11 +357,12 @@ public sealed partial class SelvaViaGatewayClient
         return DashboardProtocol.ParseProgressCard(payload, target.SessionKey.Trim());
     }
 
-    private async Task<JsonElement?> OptionalAsync(string method, object parameters)
+    /// <summary>Null when the gateway does not know the method.</summary>
+    private async Task<JsonElement?> OptionalAsync(string method, object parameters, long? connectionEpoch = null, CancellationToken cancellationToken = default)
     {
         try
         {
-            return await SendWizardRequestAsync(method, parameters, DefaultTimeoutMs).ConfigureAwait(false);
+            return await SendRequestAsync(method, parameters, connectionEpoch, TimeSpan.FromMilliseconds(DefaultTimeoutMs), cancellationToken).ConfigureAwait(false);
         }
         catch (InvalidOperationException ex) when (IsUnknownMethodError(ex.Message))
         {

@@ -268,7 +268,7 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
                 message.Write(chunk, 0, result.Count);
                 if (!result.EndOfMessage) continue;
                 if (result.MessageType == WebSocketMessageType.Text)
-                    Dispatch(message.GetBuffer().AsSpan(0, (int)message.Length));
+                    Dispatch(message.GetBuffer().AsMemory(0, (int)message.Length));
                 message.SetLength(0);
             }
         }
@@ -278,12 +278,12 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
         OnSocketLost(socket);
     }
 
-    private void Dispatch(ReadOnlySpan<byte> utf8)
+    private void Dispatch(ReadOnlyMemory<byte> utf8)
     {
         JsonElement frame;
         try
         {
-            using var document = JsonDocument.Parse(utf8.ToArray());
+            using var document = JsonDocument.Parse(utf8);
             frame = document.RootElement.Clone();
         }
         catch (JsonException)
@@ -371,10 +371,7 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
         StatusChanged?.Invoke(this, status);
     }
 
-    private static string? Text(JsonElement element, string name)
-        => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-            ? value.GetString()
-            : null;
+    private static string? Text(JsonElement element, string name) => Cron.CronJsonReader.Str(element, name);
 
     private static IReadOnlyList<string> Strings(JsonElement element, string name)
         => element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Array

@@ -343,7 +343,7 @@ internal sealed class GatewayState
         {
             ["sessionKey"] = Str(session, "key"),
             ["sessionId"] = Str(session, "sessionId"),
-            ["messages"] = new JsonArray([.. Objects(session["messages"]).Select(m => m.DeepClone())]),
+            ["messages"] = new JsonArray([.. Objects(session["messages"])]),
         };
     }
 
@@ -553,10 +553,7 @@ internal sealed class GatewayState
         };
     }
 
-    private static JsonObject Page(string name, List<JsonObject> items, JsonObject p)
-        => Page(name, items.Cast<JsonNode>().ToList(), p);
-
-    private static JsonObject Page(string name, List<JsonNode> items, JsonObject p)
+    private static JsonObject Page(string name, IReadOnlyList<JsonNode> items, JsonObject p)
     {
         var offset = (int)Math.Max(0, Long(p, "offset") ?? 0);
         var limit = (int)Math.Max(1, Long(p, "limit") ?? 50);
@@ -587,9 +584,11 @@ internal sealed class GatewayState
     private static string? Str(JsonObject? o, string name)
         => o?[name] is JsonValue value && value.TryGetValue<string>(out var text) && text.Length > 0 ? text : null;
 
-    private static long? Long(JsonObject? o, string name)
+    private static long? Long(JsonObject? o, string name) => Number(o, name) is { } number ? (long)number : null;
+
+    private static double? Number(JsonObject? o, string name)
         => o?[name] is JsonValue value && value.GetValueKind() == System.Text.Json.JsonValueKind.Number
-           && double.TryParse(value.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? (long)number : null;
+           && double.TryParse(value.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : null;
 
     private static bool Flag(JsonObject? o, string name)
         => o?[name] is JsonValue value && value.TryGetValue<bool>(out var flag) && flag;
@@ -605,8 +604,7 @@ internal sealed class GatewayState
             Output += Long(usage, "output") ?? 0;
             CacheRead += Long(usage, "cacheRead") ?? 0;
             CacheWrite += Long(usage, "cacheWrite") ?? 0;
-            Cost += usage?["totalCost"] is JsonValue value && value.GetValueKind() == System.Text.Json.JsonValueKind.Number
-                && double.TryParse(value.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var cost) ? cost : 0;
+            Cost += Number(usage, "totalCost") ?? 0;
         }
 
         public JsonObject ToJson() => new()
