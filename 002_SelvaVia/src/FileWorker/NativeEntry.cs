@@ -44,7 +44,7 @@ internal sealed class NativeEntry : IDisposable
     {
         if (expected is null) return;
         expected.Validate();
-        if (expected.Kind != "existing" || expected.Device != Device || expected.Inode != Inode)
+        if (expected != Binding)
             throw new FileCommandException("CANONICAL_PATH_CHANGED", "The authorized file identity changed.");
     }
 

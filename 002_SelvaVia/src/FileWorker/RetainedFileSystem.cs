@@ -33,10 +33,7 @@ internal sealed class RetainedFileSystem(FileWorkerAdmission admission) : IDispo
         {
             if (expected is null) return;
             expected.Validate();
-            var current = Binding;
-            if (expected.Kind != "write" || expected.AnchorPath != current.AnchorPath ||
-                expected.AnchorDevice != current.AnchorDevice || expected.AnchorInode != current.AnchorInode ||
-                expected.TargetDevice != current.TargetDevice || expected.TargetInode != current.TargetInode)
+            if (expected != Binding)
                 throw new FileCommandException("CANONICAL_PATH_CHANGED", "The authorized write target changed.");
         }
     }
@@ -67,7 +64,7 @@ internal sealed class RetainedFileSystem(FileWorkerAdmission admission) : IDispo
         var full = ValidatePath(path);
         Demand(full, write);
         var parts = Parts(full);
-        if (parts.Length == 0) return new NativeEntry(Native.Open(null, "/", Native.O_PATH | Native.O_DIRECTORY), "/", null, "");
+        if (parts.Length == 0) return OpenRoot();
         using var parent = Walk(parts[..^1], false, out _);
         return OpenChild(parent, parts[^1], read, write);
     }
@@ -189,7 +186,7 @@ internal sealed class RetainedFileSystem(FileWorkerAdmission admission) : IDispo
     private NativeEntry Walk(string[] parts, bool createParents, out string[] missing)
     {
         missing = [];
-        var current = new NativeEntry(Native.Open(null, "/", Native.O_PATH | Native.O_DIRECTORY), "/", null, "");
+        var current = OpenRoot();
         for (var i = 0; i < parts.Length; i++)
         {
             try
@@ -208,6 +205,8 @@ internal sealed class RetainedFileSystem(FileWorkerAdmission admission) : IDispo
         }
         return current;
     }
+
+    private static NativeEntry OpenRoot() => new(Native.Open(null, "/", Native.O_PATH | Native.O_DIRECTORY), "/", null, "");
 
     private static void RequireSupported(int kind)
     {

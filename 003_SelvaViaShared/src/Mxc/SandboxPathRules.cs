@@ -8,10 +8,7 @@ public static class SandboxPathRules
     {
         if (string.IsNullOrEmpty(path) || !Path.IsPathFullyQualified(path))
             throw new NotSupportedException("Sandbox paths must be fully qualified.");
-        var full = Path.GetFullPath(path);
-        var root = Path.GetPathRoot(full) ?? "";
-        var trimmed = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        return trimmed.Length < root.Length ? root : trimmed;
+        return MxcFolderAdmission.NormalizeIdentity(path);
     }
 
     public static bool Within(string path, string root)
