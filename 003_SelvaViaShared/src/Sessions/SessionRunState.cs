@@ -29,15 +29,18 @@ internal static class SessionRunState
         _ => SessionRunStatus.Unknown
     };
 
-    public static bool IsWorking(SessionInfo row) =>
-        row.HasActiveRun == true || ResolveStatus(row.Status) == SessionRunStatus.Running;
+    public static bool IsWorking(SessionInfo row) => EffectiveStatus(row) == SessionRunStatus.Running;
 
-    public static bool IsCompleted(SessionInfo row) =>
-        !IsWorking(row) && ResolveStatus(row.Status) == SessionRunStatus.Success;
+    public static bool IsCompleted(SessionInfo row) => EffectiveStatus(row) == SessionRunStatus.Success;
 
-    public static SessionDisplayState GetDisplayState(SessionInfo row) =>
-        IsWorking(row) ? SessionDisplayState.Working
-        : ResolveStatus(row.Status) is SessionRunStatus.Error or SessionRunStatus.Timeout or SessionRunStatus.Failed
-            ? SessionDisplayState.NeedsAttention
-            : SessionDisplayState.Ready;
+    public static SessionDisplayState GetDisplayState(SessionInfo row) => EffectiveStatus(row) switch
+    {
+        SessionRunStatus.Running => SessionDisplayState.Working,
+        SessionRunStatus.Error or SessionRunStatus.Timeout or SessionRunStatus.Failed => SessionDisplayState.NeedsAttention,
+        _ => SessionDisplayState.Ready
+    };
+
+    /// <summary>An active run reads as running whatever the row's status text says.</summary>
+    private static SessionRunStatus EffectiveStatus(SessionInfo row) =>
+        row.HasActiveRun == true ? SessionRunStatus.Running : ResolveStatus(row.Status);
 }

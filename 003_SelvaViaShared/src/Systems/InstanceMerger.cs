@@ -124,11 +124,12 @@ public static class InstanceMerger
     private static MergedInstance FromPresence(PresenceEntry entry, GatewayNodeInfo? node, DateTime now, InstanceMergeOptions options)
     {
         bool isGateway = string.Equals(entry.Mode, "gateway", StringComparison.OrdinalIgnoreCase) || HasRole(entry, "gateway");
+        string key = BeaconKey(entry)!;
         return new MergedInstance
         {
-            Key = BeaconKey(entry)!,
+            Key = key,
             DisplayName = (node?.HasExplicitDisplayName == true ? NonEmpty(node.DisplayName) : null)
-                ?? NonEmpty(entry.Host) ?? NonEmpty(node?.DisplayName) ?? BeaconKey(entry)!,
+                ?? NonEmpty(entry.Host) ?? NonEmpty(node?.DisplayName) ?? key,
             Platform = NonEmpty(entry.Platform) ?? node?.Platform,
             DeviceFamily = NonEmpty(entry.DeviceFamily) ?? node?.DeviceFamily,
             ModelIdentifier = NonEmpty(entry.ModelIdentifier) ?? node?.ModelIdentifier,

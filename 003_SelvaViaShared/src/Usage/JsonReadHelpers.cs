@@ -1,4 +1,5 @@
 using System.Text.Json;
+using SelvaVia.Shared.Cron;
 
 namespace SelvaVia.Shared.Usage;
 
@@ -19,9 +20,5 @@ internal static class JsonReadHelpers
     /// Only a JSON string counts; anything else, or a missing property, reads as null.
     /// </summary>
     public static string? GetString(JsonElement parent, string property)
-        => parent.ValueKind == JsonValueKind.Object
-            && parent.TryGetProperty(property, out var value)
-            && value.ValueKind == JsonValueKind.String
-                ? value.GetString()
-                : null;
+        => CronJsonReader.Str(parent, property);
 }

@@ -73,15 +73,7 @@ internal static class Md4cParser
         MarkdownTextCallback text)
     {
         public int Container(MarkdownBlockType type, object? detail, ContainerBlock container)
-        {
-            int result = enterBlock(type, detail);
-            foreach (Block child in container)
-            {
-                if (result != 0) return result;
-                result = Block(child);
-            }
-            return result != 0 ? result : leaveBlock(type, detail);
-        }
+            => Pair(type, detail, () => Children(container));
 
         private int Block(Block block)
         {
@@ -154,33 +146,32 @@ internal static class Md4cParser
         }
 
         private int Table(Table table)
+            => Pair(MarkdownBlockType.Table, null, () =>
+                TableSection(table, header: true) is var result and not 0 ? result : TableSection(table, header: false));
+
+        /// <summary>The header or body rows in their section; a section with no rows is not reported.</summary>
+        private int TableSection(Table table, bool header)
         {
-            int result = enterBlock(MarkdownBlockType.Table, null);
-            foreach (bool header in new[] { true, false })
+            var rows = table.OfType<TableRow>().Where(row => row.IsHeader == header).ToList();
+            if (rows.Count == 0) return 0;
+            return Pair(header ? MarkdownBlockType.TableHead : MarkdownBlockType.TableBody, null, () =>
             {
-                var rows = table.OfType<TableRow>().Where(row => row.IsHeader == header).ToList();
-                if (result != 0) break;
-                if (rows.Count == 0) continue;
-                MarkdownBlockType section = header ? MarkdownBlockType.TableHead : MarkdownBlockType.TableBody;
-                result = Pair(section, null, () =>
+                foreach (TableRow row in rows)
                 {
-                    foreach (TableRow row in rows)
-                    {
-                        int rowResult = Pair(MarkdownBlockType.TableRow, null, () =>
-                        {
-                            foreach (TableCell cell in row.OfType<TableCell>())
-                            {
-                                int cellResult = Pair(header ? MarkdownBlockType.TableHeaderCell : MarkdownBlockType.TableCell, null, () => CellContent(cell));
-                                if (cellResult != 0) return cellResult;
-                            }
-                            return 0;
-                        });
-                        if (rowResult != 0) return rowResult;
-                    }
-                    return 0;
-                });
+                    if (Pair(MarkdownBlockType.TableRow, null, () => TableCells(row, header)) is var result and not 0) return result;
+                }
+                return 0;
+            });
+        }
+
+        private int TableCells(TableRow row, bool header)
+        {
+            MarkdownBlockType cellType = header ? MarkdownBlockType.TableHeaderCell : MarkdownBlockType.TableCell;
+            foreach (TableCell cell in row.OfType<TableCell>())
+            {
+                if (Pair(cellType, null, () => CellContent(cell)) is var result and not 0) return result;
             }
-            return result != 0 ? result : leaveBlock(MarkdownBlockType.Table, null);
+            return 0;
         }
 
         /// <summary>Cell text is reported directly in the cell, with no paragraph around it.</summary>
