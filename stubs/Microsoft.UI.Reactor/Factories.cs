@@ -88,7 +88,7 @@ public static class Factories
     public static PersonPictureElement PersonPicture() => new();
     public static PathElement Path2D() => new();
 
-    private static Func<Task> Run(Action action) => () =>
+    internal static Func<Task> Run(Action action) => () =>
     {
         action();
         return Task.CompletedTask;

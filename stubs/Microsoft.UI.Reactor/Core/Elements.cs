@@ -12,37 +12,34 @@ public sealed record TextBlockElement(string Text) : Element
     public TextBlockElement Set(Action<TextBlock> configure) => (TextBlockElement)AddSetter(configure);
 }
 
-public sealed record StackElement(Orientation Orientation, double Spacing, IReadOnlyList<Element?> Items) : Element
+/// <summary>Base of the elements that hold a list of child elements.</summary>
+public abstract record ItemsElement(IReadOnlyList<Element?> Items) : Element
 {
     public override IReadOnlyList<Element?> Children => Items;
     public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = children };
+}
+
+public sealed record StackElement(Orientation Orientation, double Spacing, IReadOnlyList<Element?> Items) : ItemsElement(Items)
+{
     public StackElement Set(Action<StackPanel> configure) => (StackElement)AddSetter(configure);
 }
 
-public sealed record GridElement(IReadOnlyList<GridSize> Columns, IReadOnlyList<GridSize> Rows, IReadOnlyList<Element?> Items) : Element
+public sealed record GridElement(IReadOnlyList<GridSize> Columns, IReadOnlyList<GridSize> Rows, IReadOnlyList<Element?> Items) : ItemsElement(Items)
 {
     public double ColumnSpacing { get; init; }
     public double RowSpacing { get; init; }
-    public override IReadOnlyList<Element?> Children => Items;
-    public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = children };
     public GridElement Set(Action<Grid> configure) => (GridElement)AddSetter(configure);
 }
 
-public sealed record FlexElement(IReadOnlyList<Element?> Items) : Element
+public sealed record FlexElement(IReadOnlyList<Element?> Items) : ItemsElement(Items)
 {
     public FlexWrap Wrap { get; init; }
     public double ColumnGap { get; init; }
     public double RowGap { get; init; }
     public FlexAlign AlignItems { get; init; } = FlexAlign.Stretch;
-    public override IReadOnlyList<Element?> Children => Items;
-    public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = children };
 }
 
-public sealed record CanvasElement(IReadOnlyList<Element?> Items) : Element
-{
-    public override IReadOnlyList<Element?> Children => Items;
-    public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = children };
-}
+public sealed record CanvasElement(IReadOnlyList<Element?> Items) : ItemsElement(Items);
 
 /// <summary>Base of the elements that hold one content element.</summary>
 public abstract record ContentElement(Element? Content) : Element
@@ -174,11 +171,7 @@ public sealed record MenuFlyoutItemData : MenuFlyoutItemBase
 public sealed record RadioMenuFlyoutItemData : MenuFlyoutItemBase
 {
     public RadioMenuFlyoutItemData(string text, string group, bool isChecked, Action onClick)
-        : base(MenuItemKind.Radio, text, () =>
-        {
-            onClick();
-            return Task.CompletedTask;
-        })
+        : base(MenuItemKind.Radio, text, Factories.Run(onClick))
     {
         Group = group;
         IsChecked = isChecked;
@@ -289,23 +282,19 @@ public sealed record TabViewElement(int SelectedIndex, Action<int>? OnSelected, 
     public TabViewElement Set(Action<TabView> configure) => (TabViewElement)AddSetter(configure);
 }
 
-public sealed record ListViewElement(IReadOnlyList<Element?> Items) : Element
+public sealed record ListViewElement(IReadOnlyList<Element?> Items) : ItemsElement(Items)
 {
     public ListViewSelectionMode SelectionMode { get; init; } = ListViewSelectionMode.None;
-    public override IReadOnlyList<Element?> Children => Items;
-    public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = children };
     public ListViewElement Set(Action<ListView> configure) => (ListViewElement)AddSetter(configure);
 }
 
 public enum ItemsViewLayoutKind { Stack }
 
-public sealed record ItemsViewElement(IReadOnlyList<Element?> Items) : Element
+public sealed record ItemsViewElement(IReadOnlyList<Element?> Items) : ItemsElement(Items)
 {
     public ItemsViewSelectionMode SelectionMode { get; init; } = ItemsViewSelectionMode.None;
     public ItemsViewLayoutKind LayoutKind { get; init; }
     public bool IsItemInvokedEnabled { get; init; }
-    public override IReadOnlyList<Element?> Children => Items;
-    public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Items = children };
     public ItemsViewElement Set(Action<ItemsView> configure) => (ItemsViewElement)AddSetter(configure);
 }
 
