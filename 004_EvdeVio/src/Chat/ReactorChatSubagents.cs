@@ -20,7 +20,7 @@ internal sealed class ReactorChatSubagents : Component<ReactorChatSubagentsProps
         var (tick, setTick) = UseState(0L);
         // The value is never read; setting a new revision only forces a re-render when the panel
         // state raises Changed.
-        var (_, setPanelRevision) = UseState(0L, true);
+        var (_, setPanelRevision) = UseState(0L);
         var panels = Props.Panels;
         UseEffect(() =>
         {
@@ -233,8 +233,8 @@ internal sealed class ReactorChatSubagentsPill : Component<ReactorChatSubagentsP
 {
     public override Element Render()
     {
-        var (_, setRevision) = UseState(0L, true);
-        var (_, setThemeRevision) = UseState(0L, true);
+        var (_, setRevision) = UseState(0L);
+        var (_, setThemeRevision) = UseState(0L);
         // The Watch callback is built once at mount. A ref keeps its increments rising, while a
         // captured local would repeat the same value and not re-render.
         var themeRevision = UseRef(0L);

@@ -29,7 +29,7 @@ internal sealed class ReactorDashboardGallery : Component<DashboardGalleryProps>
     public override Element Render()
     {
         var props = Props;
-        var (snapshot, setSnapshot) = UseState(DashboardGallerySnapshot.Initial, true);
+        var (snapshot, setSnapshot) = UseState(DashboardGallerySnapshot.Initial, compare: false);
         var (query, updateQuery) = UseState(props.State.GalleryQuery);
         var (sort, updateSort) = UseState(props.State.GallerySort);
         var (shown, updateShown) = UseState(props.State.GalleryShown);
