@@ -1,8 +1,12 @@
 using EvdeVio.Automations;
 using EvdeVio.Helpers;
+using EvdeVio.Presentation;
+using EvdeVio.Services;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Xaml.Controls;
+using SelvaVia.Connection;
+using SelvaVia.Shared;
 using SelvaVia.Shared.Cron;
 using Xunit;
 
@@ -70,5 +74,95 @@ public sealed class AppTests
         {
             SynchronizationContext.SetSynchronizationContext(previous);
         }
+    }
+
+    [Fact]
+    public async Task AppStateFollowsTheOperatorClientOfTheConnectionManager()
+    {
+        await using var gateway = await StubGateway.StartAsync("""
+            { "sessions": [ { "key": "agent:main:main", "agentId": "main", "label": "Main", "updatedAt": 1700000003000 } ],
+              "agents": [ { "id": "main" }, { "id": "ops" } ],
+              "nodes": [ { "nodeId": "node-1", "displayName": "Desk PC", "connected": true } ] }
+            """);
+        var directory = Directory.CreateTempSubdirectory();
+        var registry = new GatewayRegistry(Path.Combine(directory.FullName, "gateways.json"));
+        registry.Save(new GatewayRecord { Id = "stub", Url = gateway.Url });
+        registry.SetActive("stub");
+        await using var manager = new GatewayConnectionManager(registry, new DeviceIdentityStore(Path.Combine(directory.FullName, "device.json")));
+        var state = new AppState();
+        manager.OperatorClientChanged += (_, e) => state.Attach(e.NewClient);
+
+        await manager.ConnectActiveAsync();
+        await Wait.Eventually(() => state.Sessions.Length == 1 && state.Nodes?.Count == 1 && state.AgentsList is not null);
+        Assert.Equal(ConnectionStatus.Connected, state.Status);
+        Assert.Equal("agent:main:main", state.Sessions[0].Key);
+        Assert.Equal(["main", "ops"], state.GetAgentIds());
+
+        await gateway.DisposeAsync();
+        await Wait.Eventually(() => state.Status != ConnectionStatus.Connected);
+    }
+
+    [Fact]
+    public void SettingsSurviveASaveAndTheStoreAnnouncesEachSave()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json");
+        var settings = SettingsManager.Load(path);
+        var store = new SettingsStore(settings);
+        SettingsChangedEventArgs? changed = null;
+        store.Changed += (_, e) => changed = e;
+
+        settings.HubNavPaneOpen = false;
+        settings.ShowCompletedSessions = true;
+        settings.Sandbox.SandboxTimeoutMs = 5_000;
+        settings.Save();
+
+        var reloaded = SettingsManager.Load(path);
+        Assert.False(reloaded.HubNavPaneOpen);
+        Assert.True(reloaded.ShowCompletedSessions);
+        Assert.Equal(5_000, reloaded.Sandbox.SandboxTimeoutMs);
+        Assert.Equal(1, changed?.Version);
+        Assert.Equal(5_000, store.Current.Sandbox.SandboxTimeoutMs);
+    }
+
+    [Fact]
+    public void ASaveThatCannotWriteThrowsInvalidOperationAndAnnouncesNothing()
+    {
+        var settings = SettingsManager.Load(Directory.CreateTempSubdirectory().FullName);
+        var store = new SettingsStore(settings);
+        store.Changed += (_, _) => Assert.Fail("a failed save was announced");
+
+        Assert.Throws<InvalidOperationException>(settings.Save);
+        Assert.Equal(0, store.Current.Version);
+    }
+
+    [Fact]
+    public async Task NotificationsDedupeShowInTheBarAndTheirChatRouteReachesNavigation()
+    {
+        var service = new AppNotificationService();
+        var presenter = new AppNotificationInfoBarPresenter();
+        var route = AppNotificationActionRoutes.Chat("agent:main:x");
+        service.Show(new AppNotification { Title = "Run failed", DedupeKey = "cron:1", ActionRoute = route, ActionLabel = "Open", Severity = AppNotificationSeverity.Error });
+        service.Show(new AppNotification { Title = "Run failed again", DedupeKey = "cron:1", ActionRoute = route, ActionLabel = "Open", Severity = AppNotificationSeverity.Error });
+
+        var shown = Assert.Single(service.Snapshot.ActiveNotifications);
+        Assert.Equal(2, shown.OccurrenceCount);
+        var bar = presenter.Present(service.Snapshot, null, false, "sessions", "More");
+        Assert.Equal(AppNotificationInfoBarActionKind.NotificationRoute, bar.Action.Kind);
+        Assert.Equal(AppNotificationInfoBarSeverity.Error, bar.Severity);
+
+        (string Tag, string? Key)? navigated = null;
+        Assert.True(await service.NavigateActionAsync(shown.Id, (tag, key) => { navigated = (tag, key); return Task.FromResult(true); }));
+        Assert.Equal(("chat", "agent:main:x"), navigated);
+
+        service.Show(new AppNotification { Title = "Update ready" });
+        bar = presenter.Present(service.Snapshot, null, false, "notifications", "More");
+        Assert.Equal("Update ready", bar.Notification?.Title);
+        Assert.Equal(AppNotificationInfoBarActionKind.ShowMore, bar.Action.Kind);
+        Assert.False(bar.Action.IsEnabled);
+
+        presenter.HideActiveNotifications(service.Snapshot);
+        Assert.False(presenter.Present(service.Snapshot, null, false, "sessions", "More").IsVisible);
+        service.Dismiss(shown.Id);
+        Assert.Equal("Update ready", Assert.Single(service.Snapshot.ActiveNotifications).Title);
     }
 }

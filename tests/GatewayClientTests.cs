@@ -1,8 +1,3 @@
-using System.Diagnostics;
-using System.Globalization;
-using System.Net;
-using System.Net.Sockets;
-using System.Reflection;
 using System.Text.Json.Nodes;
 using EvdeVio.Chat;
 using SelvaVia.Connection;
@@ -100,7 +95,7 @@ public sealed class GatewayClientTests
         manager.OperatorClientChanged += (_, e) => changed.TrySetResult(e);
 
         await gateway.DisposeAsync();
-        await Eventually(() => !first.IsConnectedToGateway);
+        await Wait.Eventually(() => !first.IsConnectedToGateway);
         await using var restarted = await StubGateway.StartAsync(port: port);
         var args = await changed.Task.WaitAsync(TimeSpan.FromSeconds(20));
 
@@ -124,21 +119,21 @@ public sealed class GatewayClientTests
         using var ui = new UiThread();
         using var store = new AutomationsStore("main", () => client, ui.Post, (_, ct) => Task.Delay(20, ct));
         await ui.Run(() => { store.Refresh(); return Task.FromResult(0); });
-        await Eventually(() => store.State.Connected && store.State.CanManage);
+        await Wait.Eventually(() => store.State.Connected && store.State.CanManage);
 
         var form = CronJobForm.CreateDefault("main") with { Name = "Inbox digest", PayloadText = "Summarise the inbox" };
         var saved = Assert.IsType<AutomationsSaveResult.Saved>(await ui.Run(() => store.SaveAsync(form, null)));
-        await Eventually(() => store.State.Jobs.Any(job => job.Id == saved.Job.Id && job.Name == "Inbox digest"));
+        await Wait.Eventually(() => store.State.Jobs.Any(job => job.Id == saved.Job.Id && job.Name == "Inbox digest"));
 
         await ui.Run(async () => { await store.RunNowAsync(saved.Job.Id); return 0; });
         var runs = await client.ListCronRunsAsync(new CronRunsQuery { JobId = saved.Job.Id });
         Assert.Equal("Summarise the inbox", Assert.Single(runs.Entries).Summary);
-        await Eventually(() => !store.State.RunningJobIds.Contains(saved.Job.Id));
+        await Wait.Eventually(() => !store.State.RunningJobIds.Contains(saved.Job.Id));
 
         await ui.Run(async () => { await store.RemoveAsync(saved.Job.Id); return 0; });
-        await Eventually(() => store.State.Jobs.Count == 0);
+        await Wait.Eventually(() => store.State.Jobs.Count == 0);
         Assert.Empty((await client.ListCronJobsAsync(new CronListQuery { AgentId = "main" })).Jobs);
-        await Eventually(() => { lock (cronEvents) return cronEvents.Contains("removed"); });
+        await Wait.Eventually(() => { lock (cronEvents) return cronEvents.Contains("removed"); });
         lock (cronEvents) Assert.Equal(["added", "started", "finished", "removed"], cronEvents);
     }
 
@@ -209,7 +204,7 @@ public sealed class GatewayClientTests
         Assert.True((await client.NodeRenameAsync("node-2", "Build box")).Success);
         Assert.False((await client.NodeRenameAsync("node-9", "Nobody")).Success);
         Assert.Equal("Build box", (await systems.ReadNodesAsync(CancellationToken.None)).Single(n => n.NodeId == "node-2").DisplayName);
-        await Eventually(() => { lock (inventoryEvents) return inventoryEvents.Contains("node.changed"); });
+        await Wait.Eventually(() => { lock (inventoryEvents) return inventoryEvents.Contains("node.changed"); });
     }
 
     [Fact]
@@ -234,7 +229,7 @@ public sealed class GatewayClientTests
             }),
         }, 5000);
         var id = asked.GetProperty("id").GetString()!;
-        await Eventually(() => coordinator.Snapshot().Prompts.Any(p => p.Request.Id == id && p.Request.Status == "pending"));
+        await Wait.Eventually(() => coordinator.Snapshot().Prompts.Any(p => p.Request.Id == id && p.Request.Status == "pending"));
         await coordinator.SubmitAsync("agent:main:main", "main", id, new Dictionary<string, string[]> { ["pick_branch"] = ["dev"] });
 
         Assert.Equal("answered", Assert.Single(coordinator.Snapshot().Prompts).Request.Status);
@@ -259,7 +254,7 @@ public sealed class GatewayClientTests
         await client.ConnectAsync();
         using var coordinator = new ChatTaskSuggestionCoordinator(new ChatTaskSuggestionGateway(client));
         coordinator.Start();
-        await Eventually(() => coordinator.Snapshot().Cards.Count == 2);
+        await Wait.Eventually(() => coordinator.Snapshot().Cards.Count == 2);
         Assert.True(coordinator.Snapshot() is { CanAccept: true, CanDismiss: true, AdministratorRequired: false });
 
         await coordinator.AcceptAsync(new GatewayTaskAcceptance("task-1", "local"));
@@ -268,112 +263,7 @@ public sealed class GatewayClientTests
         Assert.Equal("Make the upload test deterministic", Assert.Single((await client.RequestChatHistoryAsync(started!)).Messages).Text);
 
         await coordinator.DismissAsync("task-2");
-        await Eventually(() => coordinator.Snapshot().Cards.Count == 0);
+        await Wait.Eventually(() => coordinator.Snapshot().Cards.Count == 0);
         Assert.Empty((await client.ListTaskSuggestionsAsync(client.TaskConnectionEpoch!.Value)).Suggestions);
-    }
-
-    /// <summary>The store's single owner thread, as the app's UI dispatcher is.</summary>
-    private sealed class UiThread : IDisposable
-    {
-        private readonly System.Collections.Concurrent.BlockingCollection<Action> _queue = new();
-
-        public UiThread() => new Thread(() => { foreach (var action in _queue.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
-
-        public void Post(Action action) => _queue.Add(action);
-
-        public Task<T> Run<T>(Func<Task<T>> work)
-        {
-            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Post(async () =>
-            {
-                try { done.SetResult(await work()); }
-                catch (Exception ex) { done.SetException(ex); }
-            });
-            return done.Task;
-        }
-
-        public void Dispose() => _queue.CompleteAdding();
-    }
-
-    private static async Task Eventually(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The condition did not become true.");
-            await Task.Delay(20);
-        }
-    }
-
-    private sealed class StubGateway : IAsyncDisposable
-    {
-        private readonly Process _process;
-        private readonly string? _seedPath;
-        private bool _disposed;
-
-        private StubGateway(Process process, int port, string? seedPath)
-        {
-            _process = process;
-            Port = port;
-            _seedPath = seedPath;
-        }
-
-        public int Port { get; }
-        public string Url => $"ws://127.0.0.1:{Port}/";
-
-        public static async Task<StubGateway> StartAsync(string? seed = null, string? token = null, int? port = null, int warmupMs = 0)
-        {
-            var dll = typeof(GatewayClientTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-                .Single(a => a.Key == "GatewayStubPath").Value!;
-            var chosen = port ?? FreePort();
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            foreach (var arg in new[] { dll, "--port", chosen.ToString(CultureInfo.InvariantCulture), "--warmup-ms", warmupMs.ToString(CultureInfo.InvariantCulture) })
-                start.ArgumentList.Add(arg);
-            string? seedPath = null;
-            if (seed is not null)
-            {
-                seedPath = Path.GetTempFileName();
-                await File.WriteAllTextAsync(seedPath, seed);
-                start.ArgumentList.Add("--seed");
-                start.ArgumentList.Add(seedPath);
-            }
-            if (token is not null)
-            {
-                start.ArgumentList.Add("--token");
-                start.ArgumentList.Add(token);
-            }
-            var process = Process.Start(start)!;
-            var gateway = new StubGateway(process, chosen, seedPath);
-            var ready = Task.Run(async () =>
-            {
-                while (await process.StandardOutput.ReadLineAsync() is { } line)
-                    if (line.StartsWith("listening on", StringComparison.Ordinal)) return true;
-                return false;
-            });
-            if (!await ready.WaitAsync(TimeSpan.FromSeconds(30)))
-            {
-                var error = await process.StandardError.ReadToEndAsync();
-                await gateway.DisposeAsync();
-                throw new InvalidOperationException("The stand-in gateway did not start: " + error);
-            }
-            return gateway;
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            if (_disposed) return;
-            _disposed = true;
-            if (!_process.HasExited) _process.Kill(entireProcessTree: true);
-            await _process.WaitForExitAsync();
-            _process.Dispose();
-            if (_seedPath is not null) File.Delete(_seedPath);
-        }
-
-        private static int FreePort()
-        {
-            using var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            return ((IPEndPoint)listener.LocalEndpoint).Port;
-        }
     }
 }

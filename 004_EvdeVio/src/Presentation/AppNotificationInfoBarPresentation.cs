@@ -7,6 +7,8 @@ internal enum AppNotificationInfoBarActionKind
     Category,
     OpenChat,
     Dismiss,
+    ShowMore,
+    NotificationRoute,
 }
 
 internal sealed record AppNotificationInfoBarAction(

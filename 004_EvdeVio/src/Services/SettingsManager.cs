@@ -1,0 +1,53 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using SelvaVia.Shared;
+
+namespace EvdeVio.Services;
+
+/// <summary>The app's settings, kept as one JSON file in the app's data folder.</summary>
+internal sealed class SettingsManager
+{
+    private static readonly JsonSerializerOptions FileOptions = new() { WriteIndented = true };
+
+    [JsonIgnore]
+    public string FilePath { get; private set; } = string.Empty;
+
+    public bool HubNavPaneOpen { get; set; } = true;
+    public bool ShowCompletedSessions { get; set; }
+    public SettingsData Sandbox { get; set; } = new();
+
+    /// <summary>Raised after each successful Save.</summary>
+    public event EventHandler? Saved;
+
+    /// <summary>A missing or unreadable file gives the defaults.</summary>
+    public static SettingsManager Load(string path)
+    {
+        SettingsManager? settings = null;
+        try
+        {
+            if (File.Exists(path))
+                settings = JsonSerializer.Deserialize<SettingsManager>(File.ReadAllText(path), FileOptions);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+        }
+        settings ??= new SettingsManager();
+        settings.FilePath = path;
+        return settings;
+    }
+
+    /// <summary>Throws InvalidOperationException when the file cannot be written.</summary>
+    public void Save()
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
+            File.WriteAllText(FilePath, JsonSerializer.Serialize(this, FileOptions));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            throw new InvalidOperationException($"Settings could not be saved to {FilePath}: {ex.Message}", ex);
+        }
+        Saved?.Invoke(this, EventArgs.Empty);
+    }
+}
