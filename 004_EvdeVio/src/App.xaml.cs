@@ -32,6 +32,9 @@ public partial class App : Application
     internal string? PendingChatSessionKey { get; set; }
     internal string? PendingChatDashboardSessionKey { get; set; }
 
+    /// <summary>The window that hosts the hub pages while it is open.</summary>
+    internal Window? ActiveHubWindow { get; set; }
+
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
         Environment.GetEnvironmentVariable("SELVAVIA_TRAY_DATA_DIR") is { Length: > 0 } dir
