@@ -1,0 +1,6 @@
+namespace EvdeVio.Presentation;
+
+internal sealed class PermissionsRuntimeSourceChangedEventArgs(PermissionsRuntimeSnapshot snapshot) : EventArgs
+{
+    public PermissionsRuntimeSnapshot Snapshot { get; } = snapshot;
+}
