@@ -305,7 +305,7 @@ public sealed class GatewayClientTests
         }
     }
 
-    private sealed class StubGateway : IAsyncDisposable
+    internal sealed class StubGateway : IAsyncDisposable
     {
         private readonly Process _process;
         private readonly string? _seedPath;

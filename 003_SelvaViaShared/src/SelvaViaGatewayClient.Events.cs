@@ -51,6 +51,12 @@ public sealed partial class SelvaViaGatewayClient
             case "question.requested" or "question.resolved":
                 RaiseQuestion(name, payload);
                 return;
+            case "node.invoke.request":
+                NodeInvokeRequested?.Invoke(this, payload);
+                return;
+            case "node.pair.resolved":
+                NodePairingResolved?.Invoke(this, payload);
+                break;
             case "taskSuggestions.changed":
                 TaskSuggestionsInvalidated?.Invoke(this, EventArgs.Empty);
                 return;

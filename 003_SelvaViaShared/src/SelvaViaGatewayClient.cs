@@ -17,6 +17,7 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
     private readonly Uri _gatewayUri;
     private readonly string? _token;
     private readonly string? _deviceId;
+    private readonly GatewayNodeHello? _node;
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly ConcurrentDictionary<string, PendingRequest> _pending = new(StringComparer.Ordinal);
     private readonly object _gate = new();
@@ -27,8 +28,10 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
     private long _handshakeGeneration;
     private ConnectionStatus _status = ConnectionStatus.Disconnected;
 
-    public SelvaViaGatewayClient(string gatewayUrl, string? token = null, string? deviceId = null)
+    /// <summary>With a node hello the connection takes the node role and announces what it serves.</summary>
+    public SelvaViaGatewayClient(string gatewayUrl, string? token = null, string? deviceId = null, GatewayNodeHello? node = null)
     {
+        _node = node;
         _gatewayUri = new Uri(gatewayUrl, UriKind.Absolute);
         if (_gatewayUri.Scheme is not ("ws" or "wss"))
             throw new ArgumentException("The gateway URL must use ws:// or wss://.", nameof(gatewayUrl));
@@ -50,7 +53,12 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
     public ImmutableArray<PluginWidgetKind> PluginWidgetKinds { get; private set; } = ImmutableArray<PluginWidgetKind>.Empty;
     public Uri? GatewayHttpOrigin => new UriBuilder(_gatewayUri.Scheme == "wss" ? "https" : "http", _gatewayUri.Host, _gatewayUri.Port).Uri;
 
+    /// <summary>A node-role connection's pairing as the handshake reported it ("pending", "paired").</summary>
+    public string? NodePairing { get; private set; }
+
     public event EventHandler<ConnectionStatus>? StatusChanged;
+    public event EventHandler<JsonElement>? NodeInvokeRequested;
+    public event EventHandler<JsonElement>? NodePairingResolved;
     public event EventHandler<JsonElement>? CronEventReceived;
     public event EventHandler<JsonElement>? CronListUpdated;
     public event EventHandler<JsonElement>? CronStatusUpdated;
@@ -234,9 +242,16 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
     {
         var parameters = new Dictionary<string, object?>
         {
-            ["role"] = "operator",
-            ["client"] = new Dictionary<string, object?> { ["id"] = "selvavia-tray", ["mode"] = "operator" },
+            ["role"] = _node is null ? "operator" : "node",
+            ["client"] = new Dictionary<string, object?> { ["id"] = "selvavia-tray", ["mode"] = _node is null ? "operator" : "node" },
         };
+        if (_node is not null)
+        {
+            parameters["displayName"] = _node.DisplayName;
+            parameters["platform"] = _node.Platform;
+            parameters["caps"] = _node.Caps;
+            parameters["commands"] = _node.Commands;
+        }
         if (!string.IsNullOrEmpty(_token)) parameters["token"] = _token;
         if (!string.IsNullOrEmpty(_deviceId)) parameters["deviceId"] = _deviceId;
         return parameters;
@@ -249,6 +264,7 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
         AdvertisedServerCapabilities = Strings(hello, "capabilities");
         AuthenticatedSigningDeviceId = Text(hello, "deviceId");
         MainSessionKey = Text(hello, "mainSessionKey");
+        NodePairing = Text(hello, "pairing");
         PluginWidgetKinds = DashboardProtocol.ParsePluginWidgetKinds(hello);
         lock (_gate) _epoch = Interlocked.Increment(ref s_connectionEpochs);
         Interlocked.Increment(ref _handshakeGeneration);

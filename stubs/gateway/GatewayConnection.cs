@@ -17,6 +17,15 @@ internal sealed class GatewayError(string code, string message, string? detailCo
 internal sealed class EventHub
 {
     private readonly List<GatewayConnection> _connections = [];
+    private long _invokeSequence;
+
+    /// <summary>Connected node-role connections by node id.</summary>
+    public Dictionary<string, GatewayConnection> Nodes { get; } = new(StringComparer.Ordinal);
+
+    /// <summary>node.invoke calls forwarded to a node and waiting for its node.invoke.result, by invoke id.</summary>
+    public Dictionary<string, TaskCompletionSource<JsonObject>> Invocations { get; } = new(StringComparer.Ordinal);
+
+    public string NextInvokeId() => $"invoke-{Interlocked.Increment(ref _invokeSequence)}";
 
     public void Add(GatewayConnection connection) { lock (_connections) _connections.Add(connection); }
 
@@ -36,6 +45,7 @@ internal sealed class GatewayConnection(WebSocket socket, GatewayState state, Ev
 {
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private bool _connected;
+    private string? _nodeId;
 
     public async Task RunAsync(CancellationToken cancellationToken)
     {
@@ -60,6 +70,14 @@ internal sealed class GatewayConnection(WebSocket socket, GatewayState state, Ev
         finally
         {
             hub.Remove(this);
+            if (_nodeId is { } nodeId)
+            {
+                lock (hub.Nodes)
+                    if (hub.Nodes.TryGetValue(nodeId, out var current) && current == this) hub.Nodes.Remove(nodeId);
+                var events = new List<(string, JsonNode)>();
+                state.NodeDisconnected(nodeId, events);
+                await hub.BroadcastAsync(events);
+            }
         }
         if (socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
         {
@@ -106,11 +124,28 @@ internal sealed class GatewayConnection(WebSocket socket, GatewayState state, Ev
                 if (token is not null && (string?)parameters["token"] != token)
                     throw new GatewayError("UNAUTHORIZED", "gateway token mismatch");
                 payload = state.Hello();
+                if ((string?)parameters["role"] == "node")
+                {
+                    _nodeId = (string?)parameters["deviceId"] ?? throw new GatewayError("INVALID_REQUEST", "a node connects with its deviceId");
+                    lock (hub.Nodes) hub.Nodes[_nodeId] = this;
+                    payload["pairing"] = state.NodeConnected(_nodeId, parameters, events);
+                }
                 _connected = true;
                 hub.Add(this);
             }
             else if (!_connected)
                 throw new GatewayError("UNAUTHORIZED", "connect first");
+            else if (method == "node.invoke")
+                payload = await InvokeNodeAsync(parameters);
+            else if (method == "node.invoke.result")
+            {
+                TaskCompletionSource<JsonObject>? waiting;
+                lock (hub.Invocations)
+                    if (hub.Invocations.Remove((string?)parameters["id"] ?? "", out waiting) is false)
+                        throw new GatewayError("INVALID_REQUEST", "unknown invocation");
+                waiting!.TrySetResult(parameters);
+                payload = new JsonObject { ["ok"] = true };
+            }
             else
                 payload = state.Handle(method, parameters, events);
             reply = new JsonObject { ["type"] = "res", ["id"] = id, ["ok"] = true, ["payload"] = payload };
@@ -133,5 +168,37 @@ internal sealed class GatewayConnection(WebSocket socket, GatewayState state, Ev
         }
         await SendAsync(reply);
         if (events.Count > 0) await hub.BroadcastAsync(events);
+    }
+
+    /// <summary>
+    /// Forwards an operator's node.invoke to the paired, connected node as a node.invoke.request
+    /// event and answers with the node's node.invoke.result.
+    /// </summary>
+    private async Task<JsonNode?> InvokeNodeAsync(JsonObject parameters)
+    {
+        var nodeId = (string?)parameters["nodeId"] ?? throw new GatewayError("INVALID_REQUEST", "nodeId is required");
+        var command = (string?)parameters["command"] ?? throw new GatewayError("INVALID_REQUEST", "command is required");
+        GatewayConnection? node;
+        lock (hub.Nodes) hub.Nodes.TryGetValue(nodeId, out node);
+        if (node is null) throw new GatewayError("UNAVAILABLE", "node not connected");
+        if (!state.NodePaired(nodeId)) throw new GatewayError("NOT_PAIRED", "node is not paired");
+        var id = hub.NextInvokeId();
+        var result = new TaskCompletionSource<JsonObject>(TaskCreationOptions.RunContinuationsAsynchronously);
+        lock (hub.Invocations) hub.Invocations[id] = result;
+        await node.SendAsync(new JsonObject
+        {
+            ["type"] = "event", ["event"] = "node.invoke.request",
+            ["payload"] = new JsonObject { ["id"] = id, ["nodeId"] = nodeId, ["command"] = command, ["params"] = parameters["params"]?.DeepClone() },
+        });
+        JsonObject answer;
+        try { answer = await result.Task.WaitAsync(TimeSpan.FromMilliseconds((int?)parameters["timeoutMs"] ?? 30_000)); }
+        catch (TimeoutException)
+        {
+            lock (hub.Invocations) hub.Invocations.Remove(id);
+            throw new GatewayError("TIMEOUT", "node did not answer");
+        }
+        if ((bool?)answer["ok"] != true)
+            throw new GatewayError((string?)answer["error"]?["code"] ?? "UNAVAILABLE", (string?)answer["error"]?["message"] ?? "node invoke failed");
+        return new JsonObject { ["ok"] = true, ["nodeId"] = nodeId, ["command"] = command, ["payload"] = answer["payload"]?.DeepClone() };
     }
 }

@@ -62,6 +62,8 @@ internal sealed class GatewayState
             ["node.list"] = (_, _) => new JsonObject { ["nodes"] = new JsonArray([.. _nodes.Select(n => n.DeepClone())]) },
             ["node.rename"] = NodeRename,
             ["node.pair.remove"] = NodePairRemove,
+            ["node.pair.list"] = (_, _) => NodePairList(),
+            ["node.pair.approve"] = NodePairApprove,
             ["board.get"] = (p, _) => BoardGet(p),
             ["config.get"] = (_, _) => new JsonObject { ["config"] = _config.DeepClone(), ["hash"] = ConfigHash() },
             ["config.patch"] = ConfigPatch,
@@ -85,7 +87,7 @@ internal sealed class GatewayState
     public JsonObject Hello() => new()
     {
         ["protocol"] = 1,
-        ["methods"] = new JsonArray([.. _methods.Keys.Order(StringComparer.Ordinal).Select(m => (JsonNode?)m)]),
+        ["methods"] = new JsonArray([.. _methods.Keys.Concat(["node.invoke", "node.invoke.result"]).Order(StringComparer.Ordinal).Select(m => (JsonNode?)m)]),
         ["capabilities"] = Seeded("capabilities"),
         ["scopes"] = _seed["scopes"]?.DeepClone() ?? new JsonArray([.. DefaultScopes.Select(s => (JsonNode?)s)]),
         ["mainSessionKey"] = (string?)_seed["mainSessionKey"] ?? "agent:main:main",
@@ -390,6 +392,66 @@ internal sealed class GatewayState
         node["displayName"] = Str(p, "displayName");
         events.Add(("node.changed", new JsonObject { ["nodeId"] = Str(node, "nodeId") }));
         return new JsonObject { ["ok"] = true };
+    }
+
+    /// <summary>
+    /// A node-role connect: a node seen for the first time is pending until an operator approves it;
+    /// either way it is listed as connected with what it announced. Returns its pairing state.
+    /// </summary>
+    public string NodeConnected(string nodeId, JsonObject p, List<(string, JsonNode)> events)
+    {
+        lock (_gate)
+        {
+            var node = _nodes.FirstOrDefault(n => Str(n, "nodeId") == nodeId);
+            if (node is null)
+            {
+                node = new JsonObject { ["nodeId"] = nodeId, ["approval"] = "pending", ["requestId"] = $"pair-{++_sequence}" };
+                _nodes.Add(node);
+                events.Add(("node.pair.requested", new JsonObject { ["requestId"] = Str(node, "requestId"), ["nodeId"] = nodeId }));
+            }
+            node["displayName"] = Str(p, "displayName") ?? Str(node, "displayName");
+            node["platform"] = Str(p, "platform");
+            node["caps"] = p["caps"]?.DeepClone() ?? new JsonArray();
+            node["commands"] = p["commands"]?.DeepClone() ?? new JsonArray();
+            node["connected"] = true;
+            node["connectedAtMs"] = Now();
+            events.Add(("node.changed", new JsonObject { ["nodeId"] = nodeId }));
+            return Str(node, "approval") ?? "pending";
+        }
+    }
+
+    public void NodeDisconnected(string nodeId, List<(string, JsonNode)> events)
+    {
+        lock (_gate)
+        {
+            if (_nodes.FirstOrDefault(n => Str(n, "nodeId") == nodeId) is not { } node) return;
+            node["connected"] = false;
+            node["lastSeenAtMs"] = Now();
+            events.Add(("node.changed", new JsonObject { ["nodeId"] = nodeId }));
+        }
+    }
+
+    public bool NodePaired(string nodeId)
+    {
+        lock (_gate) return _nodes.Any(n => Str(n, "nodeId") == nodeId && Str(n, "approval") == "paired");
+    }
+
+    private JsonObject NodePairList() => new()
+    {
+        ["pending"] = new JsonArray([.. _nodes.Where(n => Str(n, "approval") == "pending").Select(n => (JsonNode?)new JsonObject
+        {
+            ["requestId"] = Str(n, "requestId"), ["nodeId"] = Str(n, "nodeId"), ["displayName"] = Str(n, "displayName"),
+        })]),
+        ["paired"] = new JsonArray([.. _nodes.Where(n => Str(n, "approval") == "paired").Select(n => n.DeepClone())]),
+    };
+
+    private JsonNode NodePairApprove(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var node = _nodes.FirstOrDefault(n => Str(n, "approval") == "pending" && Str(n, "requestId") == Str(p, "requestId"))
+            ?? throw new GatewayError("INVALID_REQUEST", "unknown pairing request");
+        node["approval"] = "paired";
+        events.Add(("node.pair.resolved", new JsonObject { ["requestId"] = Str(p, "requestId"), ["nodeId"] = Str(node, "nodeId"), ["decision"] = "approved" }));
+        return new JsonObject { ["ok"] = true, ["nodeId"] = Str(node, "nodeId") };
     }
 
     private JsonNode NodePairRemove(JsonObject p, List<(string, JsonNode)> events)

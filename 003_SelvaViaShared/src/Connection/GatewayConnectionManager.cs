@@ -71,6 +71,8 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
     private GatewayRecord? _gateway;
     private SelvaViaGatewayClient? _client;
     private CancellationTokenSource? _retry;
+    private RoleConnectionState _nodeState;
+    private PairingStatus _nodePairing;
 
     public GatewayConnectionManager(GatewayRegistry? registry = null, DeviceIdentityStore? identity = null)
     {
@@ -218,6 +220,15 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
         }
     }
 
+    /// <summary>Records the node role's connection; the snapshot carries it beside the operator's.</summary>
+    public void PublishNode(RoleConnectionState state, PairingStatus pairing)
+    {
+        _nodeState = state;
+        _nodePairing = pairing;
+        CurrentSnapshot = CurrentSnapshot with { NodeState = state, NodePairingStatus = pairing, NodeDeviceId = _identity?.DeviceId };
+        SnapshotChanged?.Invoke(this, CurrentSnapshot);
+    }
+
     private void StopRetry() => Interlocked.Exchange(ref _retry, null)?.Cancel();
 
     private void Publish(RoleConnectionState state, string? error = null)
@@ -229,6 +240,8 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
             GatewayUrl = gateway?.Url,
             GatewayName = gateway?.FriendlyName,
             OperatorState = state,
+            NodeState = _nodeState,
+            NodePairingStatus = _nodePairing,
             NodeDeviceId = _identity?.DeviceId,
             Error = error,
         };
