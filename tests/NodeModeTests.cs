@@ -42,7 +42,7 @@ public sealed class NodeModeTests : IAsyncDisposable
     [Fact]
     public async Task AnOperatorsInvokeRunsOnTheWorkerOnceTheNodeIsPaired()
     {
-        await using var gateway = await GatewayClientTests.StubGateway.StartAsync();
+        await using var gateway = await StubGateway.StartAsync();
         await using var op = new SelvaViaGatewayClient(gateway.Url);
         await op.ConnectAsync();
         await node.ConnectAsync(gateway.Url, "device-token", "");

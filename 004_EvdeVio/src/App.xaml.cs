@@ -3,6 +3,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
+using SelvaVia.Shared.FileTransfer;
+using SelvaVia.Shared.Mxc;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
 
@@ -27,6 +29,9 @@ public partial class App : Application
     internal GatewayConnectionManager? ConnectionManager { get; private set; }
     internal GatewayRegistry? Registry { get; private set; }
     internal SettingsManager Settings { get; private set; } = new();
+    internal NodeService? NodeService { get; private set; }
+    internal string? NodeFullDeviceId => NodeService?.FullDeviceId;
+    internal IReadOnlyList<string> OwnNodeIds => NodeFullDeviceId is { } id ? [id] : [];
     internal AppNotificationService? Notifications { get; private set; }
     internal IUiDispatcher? Dispatcher { get; private set; }
     internal string? PendingChatSessionKey { get; set; }
@@ -63,7 +68,11 @@ public partial class App : Application
         Directory.CreateDirectory(dataDirectory);
         Settings = SettingsManager.Load(Path.Combine(dataDirectory, "settings.json"));
         Registry = new GatewayRegistry(Path.Combine(dataDirectory, "gateways.json"));
-        ConnectionManager = new GatewayConnectionManager(Registry, new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json")));
+        var identity = new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json"));
+        ConnectionManager = new GatewayConnectionManager(Registry, identity);
+        var executor = new NodeSandboxExecutor(new NodeSandboxPolicyStore(() => Settings.Sandbox), () => dataDirectory,
+            logger: new AppLogger(), fileWorker: new BuiltFileWorkerResolver());
+        NodeService = new NodeService(Registry, identity, ConnectionManager, new FileCapability(new AppLogger(), new FileOperations(executor)), new AppLogger());
         Dispatcher = new DispatcherQueueUiDispatcher(DispatcherQueue.GetForCurrentThread());
         AppState = new AppState();
         Notifications = new AppNotificationService();
@@ -71,6 +80,8 @@ public partial class App : Application
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
+        if (Settings.NodeMode && Registry.GetActive() is not null)
+            AsyncEventHandlerGuard.Run(() => NodeService.StartAsync(), new AppLogger(), nameof(OnLaunched));
     }
 
     /// <summary>Every App-owned part that follows the operator client gets the new one.</summary>

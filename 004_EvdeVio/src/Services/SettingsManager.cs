@@ -15,6 +15,8 @@ internal sealed class SettingsManager
     public bool HubNavPaneOpen { get; set; } = true;
     public bool ShowCompletedSessions { get; set; }
     public SettingsData Sandbox { get; set; } = new();
+    /// <summary>Node mode: this PC also joins the gateway as a node and serves its file commands.</summary>
+    public bool NodeMode { get; set; }
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;
