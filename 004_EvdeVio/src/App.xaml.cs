@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
+using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
 using EvdeVio.Presentation;
@@ -32,6 +33,9 @@ public partial class App : Application
     internal NodeService? NodeService { get; private set; }
     internal string? NodeFullDeviceId => NodeService?.FullDeviceId;
     internal IReadOnlyList<string> OwnNodeIds => NodeFullDeviceId is { } id ? [id] : [];
+    internal PermissionsRuntimeHost? PermissionsRuntimeHost { get; private set; }
+    internal ExecApprovalsPresentationStore ExecApprovals { get; } = new();
+    internal GatewayFileAccessPolicySync? FileAccessPolicySync { get; private set; }
     internal AppNotificationService? Notifications { get; private set; }
     internal IUiDispatcher? Dispatcher { get; private set; }
     internal string? PendingChatSessionKey { get; set; }
@@ -73,6 +77,11 @@ public partial class App : Application
         var executor = new NodeSandboxExecutor(new NodeSandboxPolicyStore(() => Settings.Sandbox), () => dataDirectory,
             logger: new AppLogger(), fileWorker: new BuiltFileWorkerResolver());
         NodeService = new NodeService(Registry, identity, ConnectionManager, new FileCapability(new AppLogger(), new FileOperations(executor)), new AppLogger());
+        PermissionsRuntimeHost = new PermissionsRuntimeHost(NodeService);
+        FileAccessPolicySync = new GatewayFileAccessPolicySync(() => GatewayClient!, () => ConnectionManager.CurrentSnapshot, () =>
+            MxcAvailability.Probe(new AppLogger()) is var mxc && mxc.CanRunSystemRunSandbox ? true : mxc.IsWindowsUnsupported ? false : null, new AppLogger());
+        ConnectionManager.SnapshotChanged += (_, _) => FileAccessPolicySync.RequestSync();
+        Settings.Saved += (_, _) => ApplyNodeMode();
         Dispatcher = new DispatcherQueueUiDispatcher(DispatcherQueue.GetForCurrentThread());
         AppState = new AppState();
         Notifications = new AppNotificationService();
@@ -80,8 +89,16 @@ public partial class App : Application
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
-        if (Settings.NodeMode && Registry.GetActive() is not null)
-            AsyncEventHandlerGuard.Run(() => NodeService.StartAsync(), new AppLogger(), nameof(OnLaunched));
+        ApplyNodeMode();
+    }
+
+    /// <summary>Starts or stops the node to follow the node-mode setting.</summary>
+    private void ApplyNodeMode()
+    {
+        if (NodeService is not { } node || Settings.NodeMode == (node.State is RoleConnectionState.Connecting or RoleConnectionState.Connected))
+            return;
+        AsyncEventHandlerGuard.Run(() => Settings.NodeMode && Registry?.GetActive() is not null ? node.StartAsync() : node.StopAsync(),
+            new AppLogger(), nameof(ApplyNodeMode));
     }
 
     /// <summary>Every App-owned part that follows the operator client gets the new one.</summary>
@@ -89,6 +106,7 @@ public partial class App : Application
     {
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
+        ExecApprovals.Attach(e.NewClient);
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

@@ -6,8 +6,8 @@ namespace EvdeVio.Presentation;
 internal enum SandboxStatus
 {
     Checking = 0,
-    Available = 1,
-    Compatibility = 2,
+    Enabled = 1,
+    Unsupported = 2,
     Unavailable = 3,
     Disabled = 4,
 }
