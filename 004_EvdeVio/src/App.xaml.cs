@@ -34,6 +34,7 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    internal GatewayDirectConnectService? DirectConnect { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -68,6 +69,7 @@ public partial class App : Application
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
+        DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json"))));
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));

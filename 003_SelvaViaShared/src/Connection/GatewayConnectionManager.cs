@@ -34,6 +34,7 @@ public sealed record GatewayConnectionSnapshot
     public PairingStatus NodePairingStatus { get; init; }
     public string? NodeDeviceId { get; init; }
     public string? Error { get; init; }
+    public string? ErrorCode { get; init; }
 }
 
 public sealed class OperatorClientChangedEventArgs(IOperatorGatewayClient? oldClient, IOperatorGatewayClient? newClient) : EventArgs
@@ -143,7 +144,7 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
         catch (Exception ex)
         {
             await client.DisposeAsync().ConfigureAwait(false);
-            Publish(RoleConnectionState.Error, ex.Message);
+            Publish(RoleConnectionState.Error, ex);
             throw;
         }
     }
@@ -220,7 +221,7 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
 
     private void StopRetry() => Interlocked.Exchange(ref _retry, null)?.Cancel();
 
-    private void Publish(RoleConnectionState state, string? error = null)
+    private void Publish(RoleConnectionState state, Exception? error = null)
     {
         var gateway = _gateway;
         CurrentSnapshot = new GatewayConnectionSnapshot
@@ -230,7 +231,8 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
             GatewayName = gateway?.FriendlyName,
             OperatorState = state,
             NodeDeviceId = _identity?.DeviceId,
-            Error = error,
+            Error = error?.Message,
+            ErrorCode = error is null ? null : GatewayRequestErrors.Code(error),
         };
         SnapshotChanged?.Invoke(this, CurrentSnapshot);
     }
