@@ -24,9 +24,9 @@ public sealed partial class ConnectionPage : Page
 
     public void Initialize()
     {
+        if (_host is not null) return;
         var app = CurrentApp;
-        if (_host is not null || app.Registry is null || app.ConnectionManager is null || app.DirectConnect is null) return;
-        var props = new ConnectionPageProps(app.Registry, app.ConnectionManager, app.DirectConnect);
+        var props = new ConnectionPageProps(app.Registry!, app.ConnectionManager!, app.DirectConnect!);
         _host = new ReactorHostControl();
         _host.Mount(_ => Reactor.Factories.Component<ConnectionPageView, ConnectionPageProps>(props));
         ReactorTarget.Child = _host;
