@@ -3,6 +3,9 @@ using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
+using SelvaVia.Shared.ExecApprovals;
+using SelvaVia.Shared.FileTransfer;
+using SelvaVia.Shared.Mxc;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
 
@@ -27,6 +30,12 @@ public partial class App : Application
     internal GatewayConnectionManager? ConnectionManager { get; private set; }
     internal GatewayRegistry? Registry { get; private set; }
     internal SettingsManager Settings { get; private set; } = new();
+    internal NodeService? NodeService { get; private set; }
+    internal string? NodeFullDeviceId => NodeService?.FullDeviceId;
+    internal IReadOnlyList<string> OwnNodeIds => NodeFullDeviceId is { } id ? [id] : [];
+    internal PermissionsRuntimeHost? PermissionsRuntimeHost { get; private set; }
+    internal ExecApprovalsPresentationStore ExecApprovals { get; } = new();
+    internal GatewayFileAccessPolicySync? FileAccessPolicySync { get; private set; }
     internal AppNotificationService? Notifications { get; private set; }
     internal IUiDispatcher? Dispatcher { get; private set; }
     internal string? PendingChatSessionKey { get; set; }
@@ -34,6 +43,7 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    internal GatewayDirectConnectService? DirectConnect { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -63,14 +73,34 @@ public partial class App : Application
         Directory.CreateDirectory(dataDirectory);
         Settings = SettingsManager.Load(Path.Combine(dataDirectory, "settings.json"));
         Registry = new GatewayRegistry(Path.Combine(dataDirectory, "gateways.json"));
-        ConnectionManager = new GatewayConnectionManager(Registry, new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json")));
+        var identity = new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json"));
+        ConnectionManager = new GatewayConnectionManager(Registry, identity);
+        var executor = new NodeSandboxExecutor(new NodeSandboxPolicyStore(() => Settings.Sandbox), () => dataDirectory,
+            logger: new AppLogger(), fileWorker: new BuiltFileWorkerResolver());
+        NodeService = new NodeService(Registry, identity, ConnectionManager, new FileCapability(new AppLogger(), new FileOperations(executor)), new AppLogger());
+        PermissionsRuntimeHost = new PermissionsRuntimeHost(NodeService);
+        FileAccessPolicySync = new GatewayFileAccessPolicySync(() => GatewayClient!, () => ConnectionManager.CurrentSnapshot, () =>
+            MxcAvailability.Probe(new AppLogger()) is var mxc && mxc.CanRunSystemRunSandbox ? true : mxc.IsWindowsUnsupported ? false : null, new AppLogger());
+        ConnectionManager.SnapshotChanged += (_, _) => FileAccessPolicySync.RequestSync();
+        Settings.Saved += (_, _) => ApplyNodeMode();
         Dispatcher = new DispatcherQueueUiDispatcher(DispatcherQueue.GetForCurrentThread());
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
+        DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json"))));
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
+        ApplyNodeMode();
+    }
+
+    /// <summary>Starts or stops the node to follow the node-mode setting.</summary>
+    private void ApplyNodeMode()
+    {
+        if (NodeService is not { } node || Settings.NodeMode == (node.State is RoleConnectionState.Connecting or RoleConnectionState.Connected))
+            return;
+        AsyncEventHandlerGuard.Run(() => Settings.NodeMode && Registry?.GetActive() is not null ? node.StartAsync() : node.StopAsync(),
+            new AppLogger(), nameof(ApplyNodeMode));
     }
 
     /// <summary>Every App-owned part that follows the operator client gets the new one.</summary>
@@ -78,6 +108,7 @@ public partial class App : Application
     {
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
+        ExecApprovals.Attach(e.NewClient);
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

@@ -34,6 +34,7 @@ public sealed record GatewayConnectionSnapshot
     public PairingStatus NodePairingStatus { get; init; }
     public string? NodeDeviceId { get; init; }
     public string? Error { get; init; }
+    public string? ErrorCode { get; init; }
 }
 
 public sealed class OperatorClientChangedEventArgs(IOperatorGatewayClient? oldClient, IOperatorGatewayClient? newClient) : EventArgs
@@ -71,6 +72,8 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
     private GatewayRecord? _gateway;
     private SelvaViaGatewayClient? _client;
     private CancellationTokenSource? _retry;
+    private RoleConnectionState _nodeState;
+    private PairingStatus _nodePairing;
 
     public GatewayConnectionManager(GatewayRegistry? registry = null, DeviceIdentityStore? identity = null)
     {
@@ -143,7 +146,7 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
         catch (Exception ex)
         {
             await client.DisposeAsync().ConfigureAwait(false);
-            Publish(RoleConnectionState.Error, ex.Message);
+            Publish(RoleConnectionState.Error, ex);
             throw;
         }
     }
@@ -218,9 +221,18 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
         }
     }
 
+    /// <summary>Records the node role's connection; the snapshot carries it beside the operator's.</summary>
+    public void PublishNode(RoleConnectionState state, PairingStatus pairing)
+    {
+        _nodeState = state;
+        _nodePairing = pairing;
+        CurrentSnapshot = CurrentSnapshot with { NodeState = state, NodePairingStatus = pairing, NodeDeviceId = _identity?.DeviceId };
+        SnapshotChanged?.Invoke(this, CurrentSnapshot);
+    }
+
     private void StopRetry() => Interlocked.Exchange(ref _retry, null)?.Cancel();
 
-    private void Publish(RoleConnectionState state, string? error = null)
+    private void Publish(RoleConnectionState state, Exception? error = null)
     {
         var gateway = _gateway;
         CurrentSnapshot = new GatewayConnectionSnapshot
@@ -229,8 +241,11 @@ public sealed class GatewayConnectionManager : IGatewayConnectionManager, IAsync
             GatewayUrl = gateway?.Url,
             GatewayName = gateway?.FriendlyName,
             OperatorState = state,
+            NodeState = _nodeState,
+            NodePairingStatus = _nodePairing,
             NodeDeviceId = _identity?.DeviceId,
-            Error = error,
+            Error = error?.Message,
+            ErrorCode = error is null ? null : GatewayRequestErrors.Code(error),
         };
         SnapshotChanged?.Invoke(this, CurrentSnapshot);
     }
