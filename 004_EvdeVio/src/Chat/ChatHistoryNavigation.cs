@@ -66,7 +66,7 @@ internal sealed class ChatHistoryNavigation : IDisposable
                 : row.Props.AssistantIdentity?.DisplayName ?? row.Props.Timeline.AssistantSenderLabel;
             // Entries with empty text get a localized attachment label instead of a blank preview.
             string preview = length == 0
-                ? ChatAssistantMediaRenderer.LocalizedOrDefault("Chat_AssistantMedia_MediaAttachment", "Media attachment")
+                ? ChatMarkdownPresentation.Localized("Chat_AssistantMedia_MediaAttachment", "Media attachment")
                 : raw[..length];
             return new ChatHistoryAnchor(index, key, sender, preview);
         })

@@ -103,7 +103,7 @@ internal static class ChatMotion
     /// Runs <see cref="Enter"/> when the element mounts and clears its motion state when it
     /// unmounts.
     /// </summary>
-    internal static T EnterOnMount<T>(this T element, float rise, int milliseconds, bool fade = false, bool enabled = true)
+    internal static T EnterOnMount<T>(this T element, float rise = 8, int milliseconds = DisclosureRevealMilliseconds, bool fade = false, bool enabled = true)
         where T : Element => enabled
         ? element.OnMountAdd(control => Enter(control, rise, milliseconds, fade))
             .OnUnmountAdd(control => Reset(control))

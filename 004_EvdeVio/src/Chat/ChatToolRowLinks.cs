@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using SelvaVia.Chat;
-using EvdeVio.Chat.ToolProjection;
 
 namespace EvdeVio.Chat;
 

@@ -4,4 +4,4 @@ namespace EvdeVio.Chat;
 /// <summary>
 /// IsStart and IsEnd are independent, so both or neither may be set.
 /// </summary>
-internal readonly record struct ChatAssistantRunPosition(bool IsStart, bool IsEnd);
+internal record struct ChatAssistantRunPosition(bool IsStart, bool IsEnd);

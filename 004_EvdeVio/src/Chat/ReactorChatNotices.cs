@@ -262,5 +262,5 @@ internal static class ReactorChatNotices
     internal static string AutomationSuffix(string value) =>
         new(value.Select(character => char.IsLetterOrDigit(character) ? character : '_').ToArray());
 
-    internal static string L(string key, string fallback) => ReactorChatTimeline.LocalizedOrDefault(key, fallback);
+    internal static string L(string key, string fallback) => ChatMarkdownPresentation.Localized(key, fallback);
 }

@@ -11,7 +11,6 @@ using CT = Microsoft.UI.Xaml.Controls.Primitives;
 using MD = Microsoft.UI.Xaml.Media;
 using WU = Microsoft.UI;
 using Reactor = Microsoft.UI.Reactor;
-using AppSettings = EvdeVio.Settings.AppSettings;
 using EvdeVio.Helpers;
 
 /// <summary>

@@ -7,7 +7,6 @@ using SelvaVia.Connection;
 using SelvaVia.Shared;
 using static Microsoft.UI.Reactor.ElementExtensions;
 using static Microsoft.UI.Reactor.Factories;
-using LegacySettings = EvdeVio.Settings.AppSettings;
 using Reactor = Microsoft.UI.Reactor;
 using Microsoft.UI.Text;
 using MD = Microsoft.UI.Xaml.Media;

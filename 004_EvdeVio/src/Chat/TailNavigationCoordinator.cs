@@ -13,7 +13,7 @@ internal readonly record struct InitialTailDiagnosticSnapshot(
 /// Each field is nullable so a value never recorded during the attempt stays distinct from a real
 /// zero.
 /// </summary>
-internal readonly record struct InitialTailAttemptDiagnostics(
+internal record struct InitialTailAttemptDiagnostics(
     double? ProposedOffset,
     double? BringOffset,
     double? BringScrollableHeight,
