@@ -11,7 +11,7 @@ internal static class ChatToolActivityPresentation
     private static readonly HashSet<string> s_read = new(StringComparer.Ordinal)
     { "read", "read_file", "view", "view_file", "open_file", "cat" };
     private static readonly HashSet<string> s_edit = new(StringComparer.Ordinal)
-    { "edit", "edit_file", "multi_edit", "multiedit", "str_replace", "str_replace_editor", "str_replace_based_edit_tool", "replace", "apply_patch", "applypatch", "patch" };
+    { "edit", "edit_file", "multi_edit", "multiedit", "str_replace", "replace", "apply_patch", "applypatch", "patch" };
     private static readonly HashSet<string> s_write = new(StringComparer.Ordinal)
     { "write", "write_file", "create_file", "create" };
     private static readonly HashSet<string> s_search = new(StringComparer.Ordinal)
@@ -22,12 +22,20 @@ internal static class ChatToolActivityPresentation
     { "sessions_spawn", "task", "agent", "spawn_agent" };
 
     /// <summary>
-    /// By name first ("read_file" reads, "apply_patch" edits); a tool of unknown name that carries a
-    /// command argument runs a command, and anything else is generic.
+    /// By name first ("read_file" reads, "apply_patch" edits); the text editor tool by its command
+    /// (view reads, create writes, the rest edit); a tool of unknown name that carries a command
+    /// argument runs a command, and anything else is generic.
     /// </summary>
     internal static ChatToolActivityCategory Classify(string? toolName, JsonObject? args)
     {
         var name = ChatToolDiffStats.NormalizeToolName(toolName);
+        if (name is "str_replace_editor" or "str_replace_based_edit_tool")
+            return (args?["command"] as JsonValue)?.ToString() switch
+            {
+                "view" => ChatToolActivityCategory.Read,
+                "create" => ChatToolActivityCategory.Write,
+                _ => ChatToolActivityCategory.Edit,
+            };
         if (s_command.Contains(name)) return ChatToolActivityCategory.Command;
         if (s_read.Contains(name)) return ChatToolActivityCategory.Read;
         if (s_edit.Contains(name) || ChatToolDiffStats.IsPatchTool(name)) return ChatToolActivityCategory.Edit;
