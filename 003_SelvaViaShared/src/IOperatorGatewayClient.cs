@@ -70,7 +70,7 @@ public interface IOperatorGatewayClient
 
     Task<SessionListPage> ListSessionsPageAsync(SessionListQuery query);
     Task RequestSessionsAsync();
-    Task<SessionSearchResult> SearchSessionsAsync(string query, bool messages, CancellationToken cancellationToken);
+    Task<GatewaySearchResult> SearchSessionsAsync(string query, bool messages, CancellationToken cancellationToken);
     Task<SessionSearchResult> SearchSessionLogsAsync(SessionSearchRequest request);
     Task<ChatHistoryInfo> RequestChatHistoryAsync(string sessionKey);
     Task<SessionCreateResult> CreateSessionAsync(SessionCreateRequest request);

@@ -61,8 +61,18 @@ public sealed partial class SelvaViaGatewayClient
         SessionsUpdated?.Invoke(this, ParseSessions(payload, "sessions"));
     }
 
-    public Task<SessionSearchResult> SearchSessionsAsync(string query, bool messages, CancellationToken cancellationToken)
-        => SearchAsync(new Dictionary<string, object?> { ["query"] = query, ["messages"] = messages }, cancellationToken);
+    /// <summary>Sessions whose metadata matches (sessions.list), or message hits (sessions.search), in the search scope.</summary>
+    public async Task<GatewaySearchResult> SearchSessionsAsync(string query, bool messages, CancellationToken cancellationToken)
+    {
+        var parameters = JsonSerializer.SerializeToNode(GatewaySearchProtocol.Scope())!.AsObject();
+        parameters[messages ? "query" : "search"] = query;
+        parameters["limit"] = messages ? GatewaySearchProtocol.MessageLimit : GatewaySearchProtocol.CatalogPageSize;
+        var payload = await SearchRequestAsync(messages ? "sessions.search" : "sessions.list", parameters,
+            messages ? GatewaySearchProtocol.MessageTimeoutMilliseconds : GatewaySearchProtocol.CatalogTimeoutMilliseconds,
+            cancellationToken).ConfigureAwait(false);
+        var sessions = ParseSessions(payload, "sessions");
+        return messages ? GatewaySearchProtocol.ParseTranscript(payload, sessions) : new GatewaySearchResult(sessions, []);
+    }
 
     public Task<SessionSearchResult> SearchSessionLogsAsync(SessionSearchRequest request)
         => SearchAsync(new Dictionary<string, object?>
@@ -79,7 +89,7 @@ public sealed partial class SelvaViaGatewayClient
     {
         if (await OptionalAsync("sessions.search", parameters, cancellationToken: cancellationToken).ConfigureAwait(false) is not { } payload)
             return new SessionSearchResult { IsSupported = false };
-        var hits = payload.TryGetProperty("hits", out var list) && list.ValueKind == JsonValueKind.Array
+        var hits = payload.TryGetProperty("results", out var list) && list.ValueKind == JsonValueKind.Array
             ? list.EnumerateArray()
                 .Where(static hit => Text(hit, "sessionKey") is { Length: > 0 })
                 .Select(static hit => new SessionSearchHit(Text(hit, "sessionKey")!, Text(hit, "messageId") ?? "",

@@ -131,8 +131,26 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
     public Task<JsonElement> SendBoundedRequestOnConnectionAsync(string method, object? parameters, long connectionEpoch, TimeSpan timeout, CancellationToken cancellationToken)
         => SendRequestAsync(method, parameters, connectionEpoch, timeout, cancellationToken);
 
+    /// <summary>cron.list is read page by page into one list.</summary>
     public Task<JsonElement> ReadSearchCatalogAsync(string method, object? parameters, CancellationToken cancellationToken)
-        => SendRequestAsync(method, parameters, null, TimeSpan.FromMilliseconds(DefaultTimeoutMs), cancellationToken);
+        => method == "cron.list"
+            ? GatewaySearchProtocol.ReadAutomationPagesAsync(
+                (page, token) => SearchRequestAsync(method, page, GatewaySearchProtocol.CatalogTimeoutMilliseconds, token),
+                parameters ?? new { }, cancellationToken)
+            : SearchRequestAsync(method, parameters, GatewaySearchProtocol.CatalogTimeoutMilliseconds, cancellationToken);
+
+    /// <summary>A search read the client could not send reports the client unavailable.</summary>
+    private async Task<JsonElement> SearchRequestAsync(string method, object? parameters, int timeoutMs, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await SendRequestAsync(method, parameters, null, TimeSpan.FromMilliseconds(timeoutMs), cancellationToken).ConfigureAwait(false);
+        }
+        catch (GatewayRequestNotSentException ex)
+        {
+            throw new HubSearchClientUnavailableException(ex.Message, ex);
+        }
+    }
 
     /// <summary>
     /// Matches the message the client gives a METHOD_NOT_FOUND reply, so callers holding only the

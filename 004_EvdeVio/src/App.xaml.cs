@@ -3,8 +3,10 @@ using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
+using SelvaVia.Shared.Themes;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
+using EvdeVio.Theming;
 
 namespace EvdeVio;
 
@@ -34,6 +36,12 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    /// <summary>The hub's search, run by the shell's search flyout.</summary>
+    internal HubSearchController? SearchController { get; private set; }
+    internal GatewayThemeCatalog? ThemeCatalog { get; private set; }
+    internal GatewayBuiltinThemeResolver? BuiltinThemes { get; private set; }
+    private GatewayThemeFollower? _themeFollower;
+    private readonly AppThemeApplicator _themeApplicator = new();
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -68,6 +76,15 @@ public partial class App : Application
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
+        SearchController = new HubSearchController(CaptureSearchContext, Dispatcher, reason => Logger.Warn($"[Search] {reason}"));
+        ThemeCatalog = new GatewayThemeCatalog(Dispatcher);
+        BuiltinThemes = new GatewayBuiltinThemeResolver(Dispatcher, ThemeCatalog, new WebViewBuiltinThemeProbe(),
+            new ServedBuiltinThemeCache(Path.Combine(dataDirectory, "themes-cache.json")));
+        _themeFollower = new GatewayThemeFollower(ThemeCatalog, () => Settings.Appearance,
+            appearance => { Settings.Appearance = appearance; Settings.Save(); }, ApplyAppTheme, BuiltinThemes);
+        BuiltinThemes.Changed += (_, _) => ApplyAppTheme();
+        ApplyAppTheme();
+
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -78,6 +95,34 @@ public partial class App : Application
     {
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
+        var gatewayId = Registry?.GetActive()?.Id;
+        Dispatcher?.TryEnqueue(() =>
+        {
+            ThemeCatalog?.SetConnection(e.NewClient, gatewayId);
+            BuiltinThemes?.SetConnection(e.NewClient, gatewayId);
+            SearchController?.Refresh();
+        });
+    }
+
+    /// <summary>What the hub's search runs against now.</summary>
+    private HubSearchContext CaptureSearchContext() => new(
+        GatewayClient,
+        AppState?.GetAgentIds()[0] ?? "",
+        string.Join(" ", GatewayClient?.GrantedOperatorScopes ?? []),
+        GatewayClient?.IsConnectedToGateway == true,
+        0,
+        AppState?.Sessions ?? [],
+        []);
+
+    /// <summary>The ApplyTheme callback: a window takes the backdrop the applied theme calls for.</summary>
+    internal void ApplyTheme(Window window) => BackdropPolicy.Apply(window);
+
+    /// <summary>Applies the theme the appearance settings resolve to; the windows already open take its backdrop.</summary>
+    private void ApplyAppTheme()
+    {
+        var theme = AppearanceResolver.ResolveTheme(Settings.Appearance, BuiltinThemes);
+        _themeApplicator.Apply(theme, RequestedTheme == ApplicationTheme.Dark ? ThemeColorMode.Dark : ThemeColorMode.Light);
+        BackdropPolicy.Configure(Settings.Appearance.UseMica, theme);
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace SelvaVia.GatewayStub;
 
 /// <summary>The stand-in's in-memory state and the methods that read and change it.</summary>
-internal sealed class GatewayState
+internal sealed partial class GatewayState
 {
     private static readonly string[] DefaultScopes =
         ["operator.read", "operator.write", "operator.admin", "operator.approvals", "operator.pairing", "operator.sessions.write"];
@@ -37,6 +37,9 @@ internal sealed class GatewayState
         _taskSuggestions.AddRange(Objects(seed["taskSuggestions"]));
         _boards = seed["boards"]?.DeepClone() as JsonObject ?? new JsonObject();
         _config = seed["config"]?.DeepClone() as JsonObject ?? new JsonObject();
+        _themes.AddRange(Objects(seed["themes"]));
+        _currentTheme = (string?)seed["currentTheme"];
+        _prefs = seed["prefs"]?.DeepClone() as JsonObject ?? new JsonObject();
         _methods = new(StringComparer.Ordinal)
         {
             ["cron.list"] = (p, _) => CronList(p),
@@ -77,6 +80,12 @@ internal sealed class GatewayState
             ["taskSuggestions.list"] = (_, _) => new JsonObject { ["suggestions"] = new JsonArray([.. _taskSuggestions.Select(t => t.DeepClone())]) },
             ["taskSuggestions.accept"] = TaskSuggestionAccept,
             ["taskSuggestions.dismiss"] = TaskSuggestionDismiss,
+            ["config.schema"] = (_, _) => new JsonObject { ["schema"] = SchemaOf(_config) },
+            ["skills.status"] = (p, _) => SkillsStatus(p),
+            ["themes.list"] = (_, _) => ThemesList(),
+            ["themes.get"] = (p, _) => ThemeGet(Str(p, "id")),
+            ["users.prefs.get"] = (p, _) => PrefsGet(p),
+            ["users.prefs.set"] = PrefsSet,
         };
         if (seed["systemInfo"] is JsonObject systemInfo)
             _methods["system.info"] = (_, _) => systemInfo.DeepClone();
@@ -241,12 +250,13 @@ internal sealed class GatewayState
                             ["role"] = Str(message, "role") ?? "",
                             ["timestamp"] = Long(message, "timestamp") ?? 0,
                             ["snippet"] = Str(message, "text"),
+                            ["score"] = 1.0,
                         });
         }
         return new JsonObject
         {
             ["sessions"] = new JsonArray([.. _sessions.Where(s => Matches(s, query)).Select(SessionRow)]),
-            ["hits"] = hits,
+            ["results"] = hits,
         };
     }
 

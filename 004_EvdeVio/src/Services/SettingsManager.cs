@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SelvaVia.Shared;
+using SelvaVia.Shared.Themes;
 
 namespace EvdeVio.Services;
 
@@ -15,6 +16,8 @@ internal sealed class SettingsManager
     public bool HubNavPaneOpen { get; set; } = true;
     public bool ShowCompletedSessions { get; set; }
     public SettingsData Sandbox { get; set; } = new();
+    /// <summary>The app's theme, backdrop and whether it follows the connected gateway's theme.</summary>
+    public AppearanceSettings Appearance { get; set; } = AppearanceSettings.Default;
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;

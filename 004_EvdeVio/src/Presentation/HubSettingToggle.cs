@@ -1,0 +1,10 @@
+namespace EvdeVio.Presentation;
+
+internal enum HubSettingToggle
+{
+    NodeMode,
+    Camera,
+    Canvas,
+    ScreenCapture,
+    BrowserControl,
+}
