@@ -238,21 +238,18 @@ internal sealed partial class GatewayState
     {
         var query = Str(p, "query") ?? "";
         var hits = new JsonArray();
-        if (Flag(p, "messages"))
-        {
-            foreach (var session in _sessions)
-                foreach (var message in Objects(session["messages"]))
-                    if ((Str(message, "text") ?? "").Contains(query, StringComparison.OrdinalIgnoreCase))
-                        hits.Add(new JsonObject
-                        {
-                            ["sessionKey"] = Str(session, "key"),
-                            ["messageId"] = Str(message, "id") ?? "",
-                            ["role"] = Str(message, "role") ?? "",
-                            ["timestamp"] = Long(message, "timestamp") ?? 0,
-                            ["snippet"] = Str(message, "text"),
-                            ["score"] = 1.0,
-                        });
-        }
+        foreach (var session in _sessions)
+            foreach (var message in Objects(session["messages"]))
+                if ((Str(message, "text") ?? "").Contains(query, StringComparison.OrdinalIgnoreCase))
+                    hits.Add(new JsonObject
+                    {
+                        ["sessionKey"] = Str(session, "key"),
+                        ["messageId"] = Str(message, "id") ?? "",
+                        ["role"] = Str(message, "role") ?? "",
+                        ["timestamp"] = Long(message, "timestamp") ?? 0,
+                        ["snippet"] = Str(message, "text"),
+                        ["score"] = 1.0,
+                    });
         return new JsonObject
         {
             ["sessions"] = new JsonArray([.. _sessions.Where(s => Matches(s, query)).Select(SessionRow)]),
