@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SelvaVia.Shared;
+using SelvaVia.Shared.Themes;
 
 namespace EvdeVio.Services;
 
@@ -17,6 +18,8 @@ internal sealed class SettingsManager
     public SettingsData Sandbox { get; set; } = new();
     /// <summary>Node mode: this PC also joins the gateway as a node and serves its file commands.</summary>
     public bool NodeMode { get; set; }
+    /// <summary>The app's theme, backdrop and whether it follows the connected gateway's theme.</summary>
+    public AppearanceSettings Appearance { get; set; } = AppearanceSettings.Default;
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;
