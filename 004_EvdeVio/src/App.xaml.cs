@@ -4,6 +4,7 @@ using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
 using EvdeVio.Presentation;
+using EvdeVio.Presentation.Usage;
 using EvdeVio.Services;
 
 namespace EvdeVio;
@@ -34,6 +35,9 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+
+    /// <summary>The provider quota reads the usage page shows; they follow the operator client's status.</summary>
+    internal UsageProviderReadSource? UsageProviderReads { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -68,6 +72,11 @@ public partial class App : Application
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
+        UsageProviderReads = new UsageProviderReadSource(action => Dispatcher.TryEnqueue(action));
+        AppState.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AppState.Status)) Dispatcher.TryEnqueue(() => UsageProviderReads.SetConnection(GatewayClient, 0));
+        };
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));

@@ -87,7 +87,7 @@ internal static class BoardWebViewEnvironment
     private static async Task<CoreWebView2Environment> CreateAsync()
     {
         var userDataFolder = System.IO.Path.Combine(
-            AppIdentity.ResolveLocalDataDirectory(),
+            App.DataDirectory,
             "WebView2-Dashboards");
         // CreateDirectory does nothing if the folder already exists, so a retry after a failed
         // creation is harmless.

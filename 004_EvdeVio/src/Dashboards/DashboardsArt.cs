@@ -21,7 +21,7 @@ internal static class DashboardsArt
             .Background(Theme.Ref(DashboardHues.Strong(hue)))
             .AccessibilityView(Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
 
-    public static Element GlyphBadge(string glyph, string foregroundKey, string backgroundKey, double size) =>
+    public static Element GlyphBadge(string glyph, string foregroundKey, string backgroundKey, double size = 40) =>
         Factories.Border(DashboardsStates.Glyph(glyph, Math.Round(size * 0.45), foregroundKey)
                 .Center())
             .Size(size, size)
@@ -29,7 +29,7 @@ internal static class DashboardsArt
             .Background(Theme.Ref(backgroundKey))
             .AccessibilityView(Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
 
-    public static Element HueBadge(string glyph, int hue, double size) =>
+    public static Element HueBadge(string glyph, int hue, double size = 40) =>
         GlyphBadge(glyph, DashboardHues.Strong(hue), DashboardHues.Subtle(hue), size);
 
     public static Element LiveDot(bool reducedMotion)

@@ -538,7 +538,7 @@ internal sealed class ReactorBoardView : Component<BoardViewProps>
         var reportRows = rects
             .Where(rect =>
                 BoardWidgetBodyPolicy.Resolve(byName[rect.Name], kinds) ==
-                BoardWidgetBodyKind.OpaqueReport)
+                BoardWidgetBodyKind.Chart)
             .SelectMany(rect => Enumerable.Range(rect.Y, rect.H))
             .ToHashSet();
         var cells = rects.Select((rect, index) =>

@@ -185,7 +185,7 @@ internal sealed class ReactorUsagePage : Component<UsagePageProps>
         }
 
         // The partial, cache and query-warning banners need a report and Available status.
-        if (state.Report is not { } report || state.Availability != UsageAvailability.Available)
+        if (state.Report is not { } report || state.Availability != UsageAvailability.Connected)
         {
             yield break;
         }
@@ -252,7 +252,7 @@ internal sealed class ReactorUsagePage : Component<UsagePageProps>
                 yield return Loading().WithKey("loading");
             }
 
-            if (state.Providers.Phase != LimitsLoadPhase.Idle ||
+            if (state.Providers.Phase != UsageLoadPhase.Idle ||
                 state.Providers.Value is not null)
             {
                 yield return UsageSections.Providers(state, props.Controller).WithKey("providers");

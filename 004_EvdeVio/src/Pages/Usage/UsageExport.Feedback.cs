@@ -20,6 +20,25 @@ internal static class UsageExportFeedback
             : Component<UsageExportDialog, UsageExportDialogModel>(new UsageExportDialogModel(block, controller, viewport));
     }
 
+    /// <summary>
+    /// The export result over the page's bottom edge; a saved file offers its folder. The
+    /// controller dismisses the notice after its timeout.
+    /// </summary>
+    public static Element? Toast(UsagePageState state, UsagePageProps props)
+    {
+        if (state.ExportNotice is not { } notice) return null;
+        return (InfoBar(null, Message(notice)) with
+            {
+                Severity = notice.Succeeded ? InfoBarSeverity.Success : InfoBarSeverity.Error,
+                IsOpen = true,
+                ActionButtonContent = notice.Folder is null ? null : UsageUi.S("SessionsHub_OpenFolder"),
+                OnActionButtonClick = notice.Folder is not { } folder ? null : () => _ = props.OpenExportFolder(folder),
+                OnClosed = () => props.Controller.SetExportNotice(null),
+            })
+            .MaxWidth(520).HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Bottom).Margin(16)
+            .AutomationId("UsageExportToast");
+    }
+
     internal sealed class UsageExportDialogReference
     {
         public ContentDialog? Dialog { get; set; }

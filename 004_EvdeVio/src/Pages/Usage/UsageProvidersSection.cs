@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using EvdeVio.Presentation;
 using EvdeVio.Presentation.Usage;
+using SelvaVia.Shared.Usage;
 using Windows.UI.ViewManagement;
 using static Microsoft.UI.Reactor.Factories;
 using static Microsoft.UI.Reactor.ElementExtensions;
@@ -70,7 +71,9 @@ internal sealed class UsageProvidersSection : Component<UsageProvidersProps>
         }
         return UsageUi.Section(
             UsageUi.S("Usage_Providers_Title"),
-            content: VStack(spacing: 8, rows.ToArray()),
+            null,
+            null,
+            VStack(spacing: 8, rows.ToArray()),
             automationId: "UsageProviders");
     }
 
@@ -104,7 +107,7 @@ internal sealed class UsageProvidersSection : Component<UsageProvidersProps>
         foreach (var (window, index) in windows.Select((window, index) => (window, index)))
         {
             var reset = window.ResetAt is { } resetAt
-                ? UsageUi.F("Usage_ResetAtFormat", UsageUi.FriendlyDate(resetAt, relative: true))
+                ? UsageUi.F("Usage_ResetAtFormat", UsageUi.FriendlyDate(resetAt))
                 : "";
             // Empty parts are dropped so no stray separators appear, for example when a window has
             // no reset time.

@@ -95,7 +95,7 @@ internal static class UsageSessionsSection
                     UsageUi.S("Usage_Details_LoadFailedTitle"),
                     UsageUi.F("Usage_Details_LoadFailedFormat", UsageUi.S("Usage_Details_Summary"), UsageUi.ReadError(detail.Row)),
                     InfoBarSeverity.Error,
-                    id: "UsageDetailRowError")
+                    automationId: "UsageDetailRowError")
                 : null,
             detail.Row.IsLoading && session is null
                 ? UsageUi.Note(UsageUi.S("Usage_Loading"))
@@ -133,7 +133,7 @@ internal static class UsageSessionsSection
         var tokens = session?.Usage is null ? UsageUi.Dash : UsageUi.ReportedTokens(session.Usage.Totals, "totalTokens", row.Tokens);
         // Only non-empty parts are joined, and the error count appears only when above zero. The
         // result is an empty string when nothing is known.
-        var subtitle = string.Join(" · ", new[] { row.AgentId, row.Model, row.LastActivity is { } last ? UsageUi.FriendlyDate(last, compact: true) : null, row.Errors > 0 ? UsageUi.FN("Usage_Overview_ErrorsCountFormat", row.Errors) : null }.Where(value => !string.IsNullOrEmpty(value)));
+        var subtitle = string.Join(" · ", new[] { row.AgentId, row.Model, row.LastActivity is { } last ? UsageUi.FriendlyDate(last) : null, row.Errors > 0 ? UsageUi.FN("Usage_Overview_ErrorsCountFormat", row.Errors) : null }.Where(value => !string.IsNullOrEmpty(value)));
 
         // This inline summary is placed under the subtitle only in narrow layout. Wider layouts
         // use the right-aligned metrics column instead.
@@ -149,7 +149,7 @@ internal static class UsageSessionsSection
                     [GridSize.Auto],
                     Factories.TextBlock(row.Title).TextWrapping(TextWrapping.Wrap).TextTrimming(TextTrimming.CharacterEllipsis).ToolTip(row.Title).VAlign(VerticalAlignment.Center).AutomationId("UsageRowTitle_" + row.Key).Grid(row: 0, column: 0),
                     layout.Tier == PageWidthTier.Wide && UsageInsights.IsAutomation(row.Key)
-                        ? UsageUi.Pill(UsageUi.S("Usage_Automation"), "UsageAutomation_" + row.Key, compact: false).VAlign(VerticalAlignment.Center).Margin(8, -2, 0, -2).Grid(row: 0, column: 1)
+                        ? UsageUi.Pill(UsageUi.S("Usage_Automation"), "UsageAutomation_" + row.Key).VAlign(VerticalAlignment.Center).Margin(8, -2, 0, -2).Grid(row: 0, column: 1)
                         : null)
                     .MinHeight(TextRowHeight),
                 Factories.TextBlock(subtitle).FontSize(12).Foreground(UsageUi.SecondaryText)

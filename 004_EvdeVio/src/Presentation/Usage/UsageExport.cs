@@ -12,7 +12,7 @@ internal static class UsageExport
         var range = filters.Start == filters.End
             ? UsageFilters.Iso(filters.Start)
             : UsageFilters.Iso(filters.Start) + "_to_" + UsageFilters.Iso(filters.End);
-        return format == UsageExportFormat.Sessions ? $"usage-sessions-{range}.csv" : $"usage-daily-{range}.csv";
+        return format == UsageExportFormat.SessionsCsv ? $"usage-sessions-{range}.csv" : $"usage-daily-{range}.csv";
     }
 
     /// <summary>
@@ -37,7 +37,7 @@ internal static class UsageExport
     }
 
     public static string Build(UsageExportFormat format, SessionsUsageReport report)
-        => format == UsageExportFormat.Sessions
+        => format == UsageExportFormat.SessionsCsv
                ? SessionsCsv(report.Sessions)
                : DailyCsv(report.Aggregates.CostDaily);
 

@@ -1,5 +1,3 @@
-using EvdeVio.Adapters.Usage;
-
 namespace EvdeVio.Presentation.Usage;
 
 internal static class UsageInsights

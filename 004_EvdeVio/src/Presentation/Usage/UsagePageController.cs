@@ -359,10 +359,10 @@ internal sealed class UsagePageController : IDisposable
                 });
                 // Rejects reports the export cannot represent before any format-specific check.
                 if (!UsageExport.IsExportable(report)) return (null, UsageExportError.Incomplete);
-                if (format == UsageExportFormat.Csv && UsageExport.IsTruncated(report)) return (null, UsageExportError.TooMany);
+                if (format == UsageExportFormat.SessionsCsv && UsageExport.IsTruncated(report)) return (null, UsageExportError.TooMany);
                 // Per-session CSV needs every row final. A computing row, missing usage or a
                 // lower-bound total makes the file incomplete.
-                if (format == UsageExportFormat.Csv &&
+                if (format == UsageExportFormat.SessionsCsv &&
                         report.Sessions.Any(session => session.Computing || session.Usage is null || session.Usage.Totals.IsLowerBound))
                 {
                     return (null, UsageExportError.Incomplete);

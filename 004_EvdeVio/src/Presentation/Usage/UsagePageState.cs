@@ -1,5 +1,4 @@
 using SelvaVia.Shared.Usage;
-using EvdeVio.Adapters.Usage;
 
 namespace EvdeVio.Presentation.Usage;
 
@@ -66,9 +65,9 @@ internal sealed record UsagePageState
 
     public bool ExportInteraction { get; init; }
 
-    public UsageExportCoverage ExportCoverage { get; init; } = UsageExportCoverage.PendingReport;
+    public UsageExportCoverage? ExportCoverage { get; init; }
 
-    public UsageExportBlock ExportBlock { get; init; } = UsageExportBlock.ReportUnavailable;
+    public UsageExportBlock? ExportBlock { get; init; }
 
     public UsageExportNotice? ExportNotice { get; init; }
 }

@@ -30,6 +30,50 @@ internal sealed class UsageExportWorkflow
         _warn = warn;
     }
 
+    /// <summary>
+    /// Builds the file through the controller, offers the daily file when the sessions file would
+    /// be cut off, saves it while the connection captured first is still the page's, and reports
+    /// the result as the page's export notice.
+    /// </summary>
+    public async Task ExportAsync(UsageExportFormat format)
+    {
+        if (_running) return;
+        _running = true;
+        try
+        {
+            var connection = _controller.ExportConnectionIdentity;
+            var filters = _controller.State.Filters;
+            bool IsCurrent() => _isCurrent() && ReferenceEquals(_controller.ExportConnectionIdentity, connection);
+            var (content, error) = await _controller.ExportAsync(format, filters);
+            if (error == UsageExportError.TooMany && format == UsageExportFormat.SessionsCsv
+                && await _controller.OfferDailyExportAsync(filters))
+            {
+                format = UsageExportFormat.DailyCsv;
+                (content, error) = await _controller.ExportAsync(format, filters);
+            }
+            if (!IsCurrent()) return;
+            if (error is not null)
+            {
+                _controller.SetExportNotice(new(null, error));
+                return;
+            }
+            if (content is null) return;
+            var saved = await _save(UsageExport.FileName(format, filters), content, IsCurrent);
+            if (saved is not null && IsCurrent())
+                _controller.SetExportNotice(new(saved.Name, null, saved.Folder));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Runtime.InteropServices.COMException)
+        {
+            // Only the exception type is logged, not its message or the path.
+            _warn("[UsageExport] Save failed: " + ex.GetType().Name);
+            _controller.SetExportNotice(new(null, UsageExportError.Failed));
+        }
+        finally
+        {
+            _running = false;
+        }
+    }
+
     internal static async Task<UsageSavedExport> SaveAfterSelectionAsync<T>(Func<Task<T>> select, Func<T, Task<UsageSavedExport>> write, Func<bool> isCurrent) where T : class
     {
         // Currency is checked only after the prompt returns, so a connection change while the
