@@ -21,6 +21,8 @@ internal sealed class GatewayState
     private readonly List<JsonObject> _questions = [];
     private readonly List<JsonObject> _taskSuggestions = [];
     private readonly JsonObject _boards;
+    private readonly JsonObject _progressCards;
+    private readonly Dictionary<string, (string SessionKey, string Widget, int Revision)> _viewTickets = [];
     private readonly List<JsonObject> _systemChat = [];
     private JsonObject _config;
     private long _sequence;
@@ -36,6 +38,7 @@ internal sealed class GatewayState
         _questions.AddRange(Objects(seed["questions"]));
         _taskSuggestions.AddRange(Objects(seed["taskSuggestions"]));
         _boards = seed["boards"]?.DeepClone() as JsonObject ?? new JsonObject();
+        _progressCards = seed["progressCards"]?.DeepClone() as JsonObject ?? new JsonObject();
         _config = seed["config"]?.DeepClone() as JsonObject ?? new JsonObject();
         _methods = new(StringComparer.Ordinal)
         {
@@ -63,6 +66,8 @@ internal sealed class GatewayState
             ["node.rename"] = NodeRename,
             ["node.pair.remove"] = NodePairRemove,
             ["board.get"] = (p, _) => BoardGet(p),
+            ["board.update"] = BoardUpdate,
+            ["progressCard.get"] = (p, _) => new JsonObject { ["card"] = ProgressCard(p) },
             ["config.get"] = (_, _) => new JsonObject { ["config"] = _config.DeepClone(), ["hash"] = ConfigHash() },
             ["config.patch"] = ConfigPatch,
             ["models.list"] = (_, _) => new JsonObject { ["models"] = Seeded("models") },
@@ -306,6 +311,18 @@ internal sealed class GatewayState
         IEnumerable<JsonObject> rows = _sessions;
         if (Str(p, "agentId") is { } agent) rows = rows.Where(s => Str(s, "agentId") == agent);
         if (Str(p, "key") is { } key) rows = rows.Where(s => Str(s, "key") == key);
+        var start = DateOnly.TryParse(Str(p, "startDate"), CultureInfo.InvariantCulture, out var from) ? from : DateOnly.MinValue;
+        var end = DateOnly.TryParse(Str(p, "endDate"), CultureInfo.InvariantCulture, out var to) ? to : DateOnly.MaxValue;
+        rows = rows.Where(s => DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeMilliseconds(Long(s, "updatedAt") ?? 0).UtcDateTime) is var day && day >= start && day <= end);
+        var unfiltered = rows.Count();
+        if (Str(p, "query") is { } text) rows = rows.Where(s => Matches(s, text));
+        Func<JsonObject, double> sortKey = Str(p, "sort") switch
+        {
+            "cost" => s => Number(s["usage"] as JsonObject, "totalCost") ?? 0,
+            "recentlyactive" => s => Long(s, "updatedAt") ?? 0,
+            _ => s => new[] { "input", "output", "cacheRead", "cacheWrite" }.Sum(f => Long(s["usage"] as JsonObject, f) ?? 0),
+        };
+        rows = Str(p, "sortDirection") == "asc" ? rows.OrderBy(sortKey) : rows.OrderByDescending(sortKey);
         var selected = rows.ToList();
         var totals = new UsageSum();
         var sessions = new JsonArray();
@@ -325,12 +342,19 @@ internal sealed class GatewayState
             });
         }
         var limit = (int?)Long(p, "limit") ?? 1000;
+        var offset = (int?)Long(p, "offset") ?? 0;
+        var overview = Str(p, "projection") != "overview" ? null : new JsonObject
+        {
+            ["total"] = selected.Count, ["unfilteredSessionCount"] = unfiltered, ["offset"] = offset, ["limit"] = limit,
+            ["usageReport"] = new JsonObject { ["state"] = "available" },
+        };
         return new JsonObject
         {
+            ["overview"] = overview,
             ["updatedAt"] = Now(),
             ["startDate"] = Str(p, "startDate"),
             ["endDate"] = Str(p, "endDate"),
-            ["sessions"] = new JsonArray([.. sessions.Take(limit).Select(s => s!.DeepClone())]),
+            ["sessions"] = new JsonArray([.. sessions.Skip(offset).Take(limit).Select(s => s!.DeepClone())]),
             ["totals"] = totals.ToJson(),
             ["aggregates"] = new JsonObject { ["sessionCount"] = selected.Count },
         };
@@ -477,6 +501,60 @@ internal sealed class GatewayState
         reply["sessionKey"] = key;
         reply["tabs"] ??= new JsonArray();
         reply["widgets"] ??= new JsonArray();
+        // A widget with a document gets a fresh view ticket on each read, valid while the widget keeps its revision.
+        foreach (var widget in (reply["widgets"] as JsonArray ?? []).OfType<JsonObject>())
+        {
+            if (widget["html"] is null) continue;
+            widget.Remove("html");
+            var ticket = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
+            _viewTickets[ticket] = (key, Str(widget, "name")!, (int)(Long(widget, "revision") ?? 0));
+            widget["frameUrl"] = $"/__selvavia__/board/{Uri.EscapeDataString(key)}/{Str(widget, "name")}/index.html?bt={ticket}";
+            widget["viewTicket"] = ticket;
+        }
+        return reply;
+    }
+
+    /// <summary>Plays the agent's part: puts widgets on a board (a new revision each) and emits board.changed.</summary>
+    private JsonNode BoardUpdate(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var key = Str(p, "sessionKey") ?? "";
+        if (_boards[key] is not JsonObject board) _boards[key] = board = new JsonObject { ["tabs"] = new JsonArray(), ["widgets"] = new JsonArray() };
+        var widgets = board["widgets"] as JsonArray ?? [];
+        board["widgets"] = widgets;
+        foreach (var change in Objects(p["widgets"]))
+        {
+            var existing = widgets.OfType<JsonObject>().FirstOrDefault(w => Str(w, "name") == Str(change, "name"));
+            var revision = (Long(existing, "revision") ?? 0) + 1;
+            if (existing is not null) widgets.Remove(existing);
+            change["revision"] = revision;
+            widgets.Add(change);
+        }
+        if (p["tabs"] is JsonArray tabs) board["tabs"] = tabs.DeepClone();
+        board["revision"] = (Long(board, "revision") ?? 0) + 1;
+        events.Add(("board.changed", new JsonObject { ["sessionKey"] = key, ["revision"] = board["revision"]!.DeepClone() }));
+        return new JsonObject { ["revision"] = board["revision"]!.DeepClone() };
+    }
+
+    /// <summary>The HTML document of a widget, for a ticket minted for its current revision (else 401).</summary>
+    public (int Status, string? Html) WidgetDocument(string? ticket)
+    {
+        lock (_gate)
+        {
+            if (ticket is null || !_viewTickets.TryGetValue(ticket, out var issued)
+                || _boards[issued.SessionKey]?["widgets"] is not JsonArray widgets
+                || widgets.OfType<JsonObject>().FirstOrDefault(w => Str(w, "name") == issued.Widget) is not { } widget
+                || Long(widget, "revision") != issued.Revision)
+                return (401, null);
+            return (200, Str(widget, "html"));
+        }
+    }
+
+    private JsonNode? ProgressCard(JsonObject p)
+    {
+        var key = Str(p, "sessionKey") ?? "";
+        if (_progressCards[key] is not JsonObject card) return null;
+        var reply = card.DeepClone().AsObject();
+        reply["sessionKey"] = key;
         return reply;
     }
 

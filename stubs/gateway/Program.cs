@@ -49,6 +49,14 @@ app.Run(async context =>
 {
     if (!context.WebSockets.IsWebSocketRequest)
     {
+        if (context.Request.Path.StartsWithSegments("/__selvavia__/board"))
+        {
+            var (status, html) = state.WidgetDocument(context.Request.Query["bt"]);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "text/html";
+            if (html is not null) await context.Response.WriteAsync(html);
+            return;
+        }
         context.Response.StatusCode = context.Request.Path == "/health" ? 200 : 400;
         return;
     }
