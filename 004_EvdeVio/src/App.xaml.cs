@@ -8,6 +8,7 @@ using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
 using SelvaVia.Shared.Themes;
 using EvdeVio.Presentation;
+using EvdeVio.Presentation.Usage;
 using EvdeVio.Services;
 using EvdeVio.Theming;
 
@@ -52,6 +53,9 @@ public partial class App : Application
     internal GatewayBuiltinThemeResolver? BuiltinThemes { get; private set; }
     private GatewayThemeFollower? _themeFollower;
     private readonly AppThemeApplicator _themeApplicator = new();
+
+    /// <summary>The provider quota reads the usage page shows; they follow the operator client's status.</summary>
+    internal UsageProviderReadSource? UsageProviderReads { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -105,6 +109,11 @@ public partial class App : Application
         BuiltinThemes.Changed += (_, _) => ApplyAppTheme();
         ApplyAppTheme();
 
+        UsageProviderReads = new UsageProviderReadSource(action => Dispatcher.TryEnqueue(action));
+        AppState.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AppState.Status)) Dispatcher.TryEnqueue(() => UsageProviderReads.SetConnection(GatewayClient, 0));
+        };
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
