@@ -63,7 +63,7 @@ public sealed partial class SelvaViaGatewayClient
                 PendingApprovalResolved?.Invoke(this, id);
             return;
         }
-        if (name.StartsWith("node.", StringComparison.Ordinal) || name is "presence" || name.StartsWith("environments.", StringComparison.Ordinal))
+        if (name.StartsWith("node.", StringComparison.Ordinal) || name.StartsWith("device.pair.", StringComparison.Ordinal) || name is "presence" || name.StartsWith("environments.", StringComparison.Ordinal))
             SystemsInventoryChanged?.Invoke(this, name);
     }
 
@@ -158,6 +158,8 @@ public sealed partial class SelvaViaGatewayClient
             ContextTokens = Number(item, "contextTokens") ?? 0,
             PlacementState = Text(item, "placementState"),
             PlacementRecoveryAction = Text(item, "placementRecoveryAction"),
+            Placement = SystemsParser.ParseSessionPlacement(item),
+            ExecNode = Text(item, "execNode"),
         };
         if (item.TryGetProperty("owner", out var owner) && owner.ValueKind == JsonValueKind.Object)
             session.Owner = new SessionOwnerInfo { Type = Text(owner, "type"), Id = Text(owner, "id"), Label = Text(owner, "label") };

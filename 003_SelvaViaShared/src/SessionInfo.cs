@@ -49,6 +49,8 @@ public sealed class SessionInfo
     public long ContextTokens { get; set; }
     public string? PlacementState { get; set; }
     public string? PlacementRecoveryAction { get; set; }
+    public Systems.SessionPlacementInfo? Placement { get; set; }
+    public string? ExecNode { get; set; }
 
     public SessionInfo Clone() => (SessionInfo)MemberwiseClone();
 }

@@ -35,6 +35,17 @@ public partial class App : Application
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
 
+    internal PairingApprovalCoordinator? PairingApprovals { get; private set; }
+    internal InboxFeed? InboxFeed { get; private set; }
+    private InboxGatewaySource? _inboxGateway;
+
+    /// <summary>The chat surface's provider, when one is open; "Ask SelvaVia" sends through it.</summary>
+    internal SelvaVia.Chat.IChatDataProvider? ChatProvider { get; set; }
+
+    /// <summary>This machine's node id: the device identity the connection keeps.</summary>
+    internal string? NodeFullDeviceId => ConnectionManager?.CurrentSnapshot.NodeDeviceId;
+    internal IReadOnlyList<string> OwnNodeIds => NodeFullDeviceId is { } id ? [id] : [];
+
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
         Environment.GetEnvironmentVariable("SELVAVIA_TRAY_DATA_DIR") is { Length: > 0 } dir
@@ -68,6 +79,9 @@ public partial class App : Application
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
+        PairingApprovals = new PairingApprovalCoordinator(AppState, () => GatewayClient);
+        _inboxGateway = new InboxGatewaySource(Dispatcher);
+        InboxFeed = new InboxFeed(Notifications, _inboxGateway);
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -78,6 +92,7 @@ public partial class App : Application
     {
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
+        _inboxGateway?.AttachClient(e.NewClient);
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

@@ -63,12 +63,12 @@ public sealed partial class NotificationsPage : Page
 
         // Default commands are built only when the caller supplies none; openChat stays null.
         Inbox.Initialize(inbox, commands ?? new InboxViewCommands(
-            openGatewayRoute: OpenGatewayRoute,
-            tryOpenGatewayRouteAsync: ((IAppCommands)CurrentApp).TryNavigateAsync,
-            manageNotifications: () => ((IAppCommands)CurrentApp).Navigate("notification-preferences"),
-            openGateway: () => ((IAppCommands)CurrentApp).OpenDashboard(null),
-            openChat: null,
-            askSelvaVia: AskSelvaVia));
+            OpenGatewayRoute: OpenGatewayRoute,
+            TryNavigateAsync: ((IAppCommands)CurrentApp).TryNavigateAsync,
+            OpenSettings: () => ((IAppCommands)CurrentApp).Navigate("notification-preferences"),
+            OpenDashboard: () => ((IAppCommands)CurrentApp).OpenDashboard(null),
+            OpenPage: null,
+            AskSelvaVia: AskSelvaVia));
     }
 
     /// <summary>

@@ -6,4 +6,5 @@ internal enum InboxGatewayItemKind
     AutomationFailed,
     AutomationOverdue,
     ModelAuth,
+    SmsMessage,
 }

@@ -17,6 +17,9 @@ internal sealed class AppState : INotifyPropertyChanged
     private SessionInfo[] _sessions = [];
     private JsonElement? _agentsList;
     private IReadOnlyList<GatewayNodeInfo>? _nodes;
+    private IReadOnlyList<PresenceEntry> _presence = [];
+    private NodePairList? _nodePairList;
+    private DevicePairList? _devicePairList;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -24,6 +27,9 @@ internal sealed class AppState : INotifyPropertyChanged
     public SessionInfo[] Sessions { get => _sessions; set => Set(ref _sessions, value); }
     public JsonElement? AgentsList { get => _agentsList; set => Set(ref _agentsList, value); }
     public IReadOnlyList<GatewayNodeInfo>? Nodes { get => _nodes; private set => Set(ref _nodes, value); }
+    public IReadOnlyList<PresenceEntry> Presence { get => _presence; private set => Set(ref _presence, value); }
+    public NodePairList? NodePairList { get => _nodePairList; private set => Set(ref _nodePairList, value); }
+    public DevicePairList? DevicePairList { get => _devicePairList; private set => Set(ref _devicePairList, value); }
 
     /// <summary>The configured agents' ids, "main" when the gateway listed none.</summary>
     public List<string> GetAgentIds()
@@ -80,8 +86,14 @@ internal sealed class AppState : INotifyPropertyChanged
     private void OnSystemsInventoryChanged(object? sender, string kind)
     {
         if (ReferenceEquals(sender, _client))
-            _ = Guarded(() => RefreshNodesAsync((IOperatorGatewayClient)sender!));
+            _ = Task.WhenAll(
+                Guarded(() => RefreshNodesAsync((IOperatorGatewayClient)sender!)),
+                Guarded(() => RefreshPresenceAsync((IOperatorGatewayClient)sender!)),
+                Guarded(() => RefreshPairingAsync((IOperatorGatewayClient)sender!)));
     }
+
+    /// <summary>Reads the pending node and device pairing requests again.</summary>
+    public Task RefreshPairingAsync() => _client is { } client ? Guarded(() => RefreshPairingAsync(client)) : Task.CompletedTask;
 
     /// <summary>Sessions, agents and nodes are each read on their own; one failing leaves the others.</summary>
     private Task RefreshAsync(IOperatorGatewayClient client) => Task.WhenAll(
@@ -91,12 +103,48 @@ internal sealed class AppState : INotifyPropertyChanged
             var agents = await client.SendWizardRequestAsync("agents.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
             if (ReferenceEquals(client, _client)) AgentsList = agents.Clone();
         }),
-        Guarded(() => RefreshNodesAsync(client)));
+        Guarded(() => RefreshNodesAsync(client)),
+        Guarded(() => RefreshPresenceAsync(client)),
+        Guarded(() => RefreshPairingAsync(client)));
 
     private async Task RefreshNodesAsync(IOperatorGatewayClient client)
     {
         var payload = await client.SendWizardRequestAsync("node.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
         if (ReferenceEquals(client, _client)) Nodes = SelvaViaGatewayClient.ParseNodeListPayload(payload) ?? [];
+    }
+
+    private async Task RefreshPresenceAsync(IOperatorGatewayClient client)
+    {
+        var payload = await client.SendWizardRequestAsync("presence.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
+        if (!ReferenceEquals(client, _client)) return;
+        Presence = payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty("presence", out var entries) && entries.ValueKind == JsonValueKind.Array
+            ? entries.EnumerateArray().Where(entry => entry.ValueKind == JsonValueKind.Object).Select(entry => new PresenceEntry
+            {
+                InstanceId = PairingReply.Text(entry, "instanceId"),
+                DeviceId = PairingReply.Text(entry, "deviceId"),
+                Host = PairingReply.Text(entry, "host"),
+                Ip = PairingReply.Text(entry, "ip"),
+                Platform = PairingReply.Text(entry, "platform"),
+                DeviceFamily = PairingReply.Text(entry, "deviceFamily"),
+                ModelIdentifier = PairingReply.Text(entry, "modelIdentifier"),
+                Version = PairingReply.Text(entry, "version"),
+                Mode = PairingReply.Text(entry, "mode"),
+                Reason = PairingReply.Text(entry, "reason"),
+                Roles = entry.TryGetProperty("roles", out var roles) && roles.ValueKind == JsonValueKind.Array
+                    ? roles.EnumerateArray().Select(role => role.GetString()).OfType<string>().ToArray() : [],
+                LastInputSeconds = entry.TryGetProperty("lastInputSeconds", out var input) && input.TryGetInt32(out var seconds) ? seconds : null,
+                Timestamp = entry.TryGetProperty("ts", out var ts) && ts.TryGetInt64(out var ms) ? DateTimeOffset.FromUnixTimeMilliseconds(ms).UtcDateTime : null,
+            }).ToList()
+            : [];
+    }
+
+    private async Task RefreshPairingAsync(IOperatorGatewayClient client)
+    {
+        var nodes = await client.SendWizardRequestAsync("node.pair.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
+        var devices = await client.SendWizardRequestAsync("device.pair.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
+        if (!ReferenceEquals(client, _client)) return;
+        NodePairList = NodePairList.Parse(nodes);
+        DevicePairList = DevicePairList.Parse(devices);
     }
 
     private static async Task Guarded(Func<Task> read)

@@ -8,7 +8,6 @@ using EvdeVio.Presentation;
 
 namespace EvdeVio.Services;
 using SelvaVia.Shared;
-using SelvaVia.Shared.Diagnostics;
 
 internal sealed partial class InboxGatewaySource : IDisposable
 {
@@ -27,7 +26,7 @@ internal sealed partial class InboxGatewaySource : IDisposable
     {
         GatewayApprovalKind.Exec,
         GatewayApprovalKind.Plugin,
-        GatewayApprovalKind.Device
+        GatewayApprovalKind.SystemAgent
     };
 
     private readonly IUiDispatcher _dispatcher;
@@ -127,7 +126,7 @@ internal sealed partial class InboxGatewaySource : IDisposable
         // here.
         if (!InboxGatewayItems.IsGatewayItemId(id) ||
             _items.FirstOrDefault(item => item.Id == id) is not { } match ||
-            match.Kind == InboxItemKind.SmsMessage)
+            match.Kind == InboxGatewayItemKind.SmsMessage)
         {
             return;
         }

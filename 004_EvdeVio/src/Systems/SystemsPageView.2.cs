@@ -207,7 +207,7 @@ namespace EvdeVio.Systems
                         : error);
                 // Compact layouts stack the buttons vertically. Retry is disabled while
                 // disconnected or loading so refreshes do not overlap, and its task is discarded.
-                var detailAction = layout.Tier == SystemsLayout.SizeTier.Compact
+                var detailAction = layout.Tier == PageWidthTier.Narrow
                     ? VStack(8,
                         Button(SystemsText.S("Retry"), () => _ = controller.RefreshAsync())
                             .AutomationName(SystemsText.S("Retry")).AutomationId("SystemsRetry")

@@ -29,6 +29,10 @@ internal sealed partial class SystemsPageView
 
         // All ages in one render are measured against this single instant.
         DateTimeOffset now = DateTimeOffset.UtcNow;
+        // The message of the last failed submission, shown under the dialog's fields.
+        RC.Element Feedback() => dialog.Error is { Length: > 0 } error
+            ? R.ElementExtensions.AutomationId(R.Factories.TextBlock(error), "SystemsDialogError")
+            : R.Factories.Empty();
         RC.ContentDialogElement? rendered = dialog switch
         {
             AddSystemDialog => (R.Factories.ContentDialog(SystemsText.S("AddSystem"),
@@ -46,7 +50,7 @@ internal sealed partial class SystemsPageView
                     R.ElementExtensions.TextWrapping(R.Factories.TextBlock(
                         string.Format(LocalizationHelper.GetString("NodesPage_Rename_Body"), NodeName(value.Node))), TextWrapping.WrapWholeWords),
                     R.ElementExtensions.AutomationId(R.ElementExtensions.AutomationName(R.ElementExtensions.MaxLength(
-                        R.Factories.TextBox(value.Text.Value ?? "", v => setDialog(value with { Text = v }), LocalizationHelper.GetString("NodesPage_Rename_Placeholder")), 64),
+                        R.Factories.TextBox(value.Text.Value ?? "", v => value.Text.Value = v, LocalizationHelper.GetString("NodesPage_Rename_Placeholder")), 64),
                         LocalizationHelper.GetString("NodesPage_Rename_Title")), "SystemsRenameInput"),
                     Feedback()),
                 LocalizationHelper.GetString("NodesPage_Rename_Primary")) with

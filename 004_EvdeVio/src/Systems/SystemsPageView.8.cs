@@ -3,7 +3,6 @@ using SelvaVia.Connection;
 using SelvaVia.Shared.Systems;
 using EvdeVio.Helpers;
 using EvdeVio.Presentation;
-using EvdeVio.Reusable;
 using EvdeVio.Services;
 using Windows.UI.ViewManagement;
 using Microsoft.UI.Reactor;

@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation.Peers;
 using SelvaVia.Connection;
 using SelvaVia.Shared.Systems;
-using EvdeVio.Adapters;
 using EvdeVio.Chat;
 using EvdeVio.FunctionalUI;
 using EvdeVio.Presentation;
@@ -39,8 +38,9 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
         var (state, setState) = UseState(controller.State);
         UseEffect(() =>
         {
-            controller.Changed += setState;
-            return () => controller.Changed -= setState;
+            EventHandler changed = (_, _) => setState(controller.State);
+            controller.Changed += changed;
+            return () => controller.Changed -= changed;
         }, controller);
 
         var (dialogState, setDialogState) = UseState<SystemsDialog?>(null);
@@ -224,7 +224,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
             feedback is null ? Empty() : ResultToast(feedback).WithKey("result"),
             announce.Region.LiveRegion(AutomationLiveSetting.Polite).AutomationId("SystemsResultAnnouncements").WithKey("announcements"),
             Dialog(dialogState, setDialog, actions, () => controller.State.ConnectionEpoch, () => currentDialog.Current, setFeedback)
-        ).OnSizeChanged((_, args) => setLayout(SystemsLayout.FromWidth(args.NewSize.Width)))
+        ).OnSizeChanged((_, args) => setLayout(SystemsLayout.For(args.NewSize.Width, args.NewSize.Height)))
          .AutomationId("SystemsPageRoot");
     }
 
