@@ -20,6 +20,10 @@ internal sealed class GatewayState
     private readonly List<JsonObject> _nodes = [];
     private readonly List<JsonObject> _questions = [];
     private readonly List<JsonObject> _taskSuggestions = [];
+    private readonly List<JsonObject> _nodePairRequests = [];
+    private readonly List<JsonObject> _devicePairRequests = [];
+    private readonly List<JsonObject> _pairedDevices = [];
+    private readonly List<JsonObject> _approvals = [];
     private readonly JsonObject _boards;
     private readonly List<JsonObject> _systemChat = [];
     private JsonObject _config;
@@ -35,6 +39,14 @@ internal sealed class GatewayState
         _nodes.AddRange(Objects(seed["nodes"]));
         _questions.AddRange(Objects(seed["questions"]));
         _taskSuggestions.AddRange(Objects(seed["taskSuggestions"]));
+        _nodePairRequests.AddRange(Objects(seed["nodePairRequests"]));
+        _devicePairRequests.AddRange(Objects(seed["devicePairRequests"]));
+        foreach (var approval in Objects(seed["approvals"]))
+        {
+            approval["createdAtMs"] ??= Now();
+            approval["expiresAtMs"] ??= Now() + 600_000;
+            _approvals.Add(approval);
+        }
         _boards = seed["boards"]?.DeepClone() as JsonObject ?? new JsonObject();
         _config = seed["config"]?.DeepClone() as JsonObject ?? new JsonObject();
         _methods = new(StringComparer.Ordinal)
@@ -62,6 +74,21 @@ internal sealed class GatewayState
             ["node.list"] = (_, _) => new JsonObject { ["nodes"] = new JsonArray([.. _nodes.Select(n => n.DeepClone())]) },
             ["node.rename"] = NodeRename,
             ["node.pair.remove"] = NodePairRemove,
+            ["node.pair.request"] = (p, e) => PairRequest("node", _nodePairRequests, p, e),
+            ["node.pair.list"] = (_, _) => PairList(_nodePairRequests, _nodes),
+            ["node.pair.approve"] = (p, e) => PairResolve("node", _nodePairRequests, _nodes, p, e, "approved"),
+            ["node.pair.reject"] = (p, e) => PairResolve("node", _nodePairRequests, _nodes, p, e, "rejected"),
+            ["device.pair.request"] = (p, e) => PairRequest("device", _devicePairRequests, p, e),
+            ["device.pair.list"] = (_, _) => PairList(_devicePairRequests, _pairedDevices),
+            ["device.pair.approve"] = (p, e) => PairResolve("device", _devicePairRequests, _pairedDevices, p, e, "approved"),
+            ["device.pair.reject"] = (p, e) => PairResolve("device", _devicePairRequests, _pairedDevices, p, e, "rejected"),
+            ["presence.list"] = (_, _) => new JsonObject { ["presence"] = Seeded("presence") },
+            ["exec.approval.list"] = (_, _) => ApprovalList("exec"),
+            ["plugin.approval.list"] = (_, _) => ApprovalList("plugin"),
+            ["selvavia.approval.list"] = (_, _) => ApprovalList("selvavia"),
+            ["exec.approval.resolve"] = (p, e) => ApprovalResolve("exec", p, e),
+            ["plugin.approval.resolve"] = (p, e) => ApprovalResolve("plugin", p, e),
+            ["selvavia.approval.resolve"] = (p, e) => ApprovalResolve("selvavia", p, e),
             ["board.get"] = (p, _) => BoardGet(p),
             ["config.get"] = (_, _) => new JsonObject { ["config"] = _config.DeepClone(), ["hash"] = ConfigHash() },
             ["config.patch"] = ConfigPatch,
@@ -398,6 +425,68 @@ internal sealed class GatewayState
         _nodes.Remove(node);
         events.Add(("node.pair.resolved", new JsonObject { ["nodeId"] = Str(node, "nodeId"), ["decision"] = "removed" }));
         return new JsonObject { ["ok"] = true };
+    }
+
+    /// <summary>Plays the part of a node or app asking to pair: the request waits until approved or rejected.</summary>
+    private JsonNode PairRequest(string kind, List<JsonObject> pending, JsonObject p, List<(string, JsonNode)> events)
+    {
+        var request = p.DeepClone().AsObject();
+        request["requestId"] = $"pair-{++_sequence}";
+        request["ts"] = Now();
+        pending.Add(request);
+        events.Add(($"{kind}.pair.requested", request.DeepClone()));
+        return new JsonObject { ["requestId"] = Str(request, "requestId") };
+    }
+
+    private static JsonObject PairList(List<JsonObject> pending, List<JsonObject> paired) => new()
+    {
+        ["pending"] = new JsonArray([.. pending.Select(r => r.DeepClone())]),
+        ["paired"] = new JsonArray([.. paired.Select(r => r.DeepClone())]),
+    };
+
+    /// <summary>An approved node joins the node list (connected); an approved app joins the paired devices.</summary>
+    private JsonNode PairResolve(string kind, List<JsonObject> pending, List<JsonObject> paired, JsonObject p, List<(string, JsonNode)> events, string decision)
+    {
+        var request = pending.FirstOrDefault(r => Str(r, "requestId") == Str(p, "requestId"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"pairing request {Str(p, "requestId")} not found");
+        pending.Remove(request);
+        if (decision == "approved")
+        {
+            var entry = request.DeepClone().AsObject();
+            entry.Remove("requestId");
+            entry["approval"] = "approved";
+            entry["approvedAtMs"] = Now();
+            if (kind == "node") entry["connected"] = true;
+            paired.Add(entry);
+        }
+        events.Add(($"{kind}.pair.resolved", new JsonObject { ["requestId"] = Str(request, "requestId"), ["decision"] = decision }));
+        return new JsonObject { ["ok"] = true, ["decision"] = decision };
+    }
+
+    private JsonObject ApprovalList(string kind) => new()
+    {
+        ["approvals"] = new JsonArray([.. _approvals.Where(a => (Str(a, "kind") ?? "exec") == kind && Long(a, "expiresAtMs") > Now()).Select(a => a.DeepClone())]),
+    };
+
+    private JsonNode ApprovalResolve(string kind, JsonObject p, List<(string, JsonNode)> events)
+    {
+        var approval = _approvals.FirstOrDefault(a => (Str(a, "kind") ?? "exec") == kind && Str(a, "id") == Str(p, "id"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"approval {Str(p, "id")} not found");
+        _approvals.Remove(approval);
+        events.Add(($"{kind}.approval.resolved", new JsonObject { ["id"] = Str(approval, "id"), ["decision"] = Str(p, "decision") }));
+        return new JsonObject { ["ok"] = true };
+    }
+
+    /// <summary>The host stats every connected node with seeded stats reports, stamped now.</summary>
+    public List<(string, JsonNode)> HostStats()
+    {
+        lock (_gate)
+            return [.. _nodes.Where(n => Flag(n, "connected") && n["hostStats"] is JsonObject).Select(n =>
+            {
+                var stats = n["hostStats"]!.DeepClone().AsObject();
+                stats["updatedAtMs"] = Now();
+                return ("node.hostStats", (JsonNode)new JsonObject { ["nodeId"] = Str(n, "nodeId"), ["stats"] = stats });
+            })];
     }
 
     /// <summary>Plays the agent's part: raises a question for the operator, pending until resolved or past its expiry.</summary>

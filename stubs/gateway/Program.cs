@@ -57,5 +57,14 @@ app.Run(async context =>
 });
 await app.StartAsync();
 Console.WriteLine($"listening on ws://127.0.0.1:{port}");
+// Connected nodes report their host stats every second, as node hosts do.
+_ = Task.Run(async () =>
+{
+    while (true)
+    {
+        await Task.Delay(1000);
+        await hub.BroadcastAsync(state.HostStats());
+    }
+});
 await app.WaitForShutdownAsync();
 return 0;
