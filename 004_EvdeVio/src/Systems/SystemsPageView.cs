@@ -49,6 +49,8 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
         var currentDialog = UseRef<SystemsDialog?>(null);
         Action<SystemsDialog?> setDialog = dialog =>
         {
+            // A newly opened dialog takes its show number and the connection epoch it opens under.
+            if (dialog is { Show: 0 }) dialog = dialog with { Show = SystemsDialog.NextShow(), Epoch = controller.State.ConnectionEpoch };
             currentDialog.Current = dialog;
             setDialogState(dialog);
         };
