@@ -57,6 +57,14 @@ public partial class App : Application
     /// <summary>The provider quota reads the usage page shows; they follow the operator client's status.</summary>
     internal UsageProviderReadSource? UsageProviderReads { get; private set; }
 
+    internal PairingApprovalCoordinator? PairingApprovals { get; private set; }
+    internal InboxFeed? InboxFeed { get; private set; }
+    private InboxGatewaySource? _inboxGateway;
+
+    /// <summary>The chat surface's provider, when one is open; "Ask SelvaVia" sends through it.</summary>
+    internal SelvaVia.Chat.IChatDataProvider? ChatProvider { get; set; }
+
+
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
         Environment.GetEnvironmentVariable("SELVAVIA_TRAY_DATA_DIR") is { Length: > 0 } dir
@@ -114,6 +122,9 @@ public partial class App : Application
         {
             if (e.PropertyName == nameof(AppState.Status)) Dispatcher.TryEnqueue(() => UsageProviderReads.SetConnection(GatewayClient, 0));
         };
+        PairingApprovals = new PairingApprovalCoordinator(AppState, () => GatewayClient);
+        _inboxGateway = new InboxGatewaySource(Dispatcher);
+        InboxFeed = new InboxFeed(Notifications, _inboxGateway);
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -142,6 +153,7 @@ public partial class App : Application
             BuiltinThemes?.SetConnection(e.NewClient, gatewayId);
             SearchController?.Refresh();
         });
+        _inboxGateway?.AttachClient(e.NewClient);
     }
 
     /// <summary>What the hub's search runs against now.</summary>
