@@ -151,7 +151,7 @@ public sealed partial class SelvaViaGatewayClient
             ThinkingLevel = Text(item, "thinkingLevel"),
             ReasoningLevel = Text(item, "reasoningLevel"),
             VerboseLevel = Text(item, "verboseLevel"),
-            FastMode = Flag(item, "fastMode"),
+            FastMode = Text(item, "fastMode"),
             InputTokens = Number(item, "inputTokens") ?? 0,
             OutputTokens = Number(item, "outputTokens") ?? 0,
             TotalTokens = Number(item, "totalTokens") ?? 0,

@@ -39,7 +39,7 @@ public sealed class SessionInfo
     public string? ThinkingLevel { get; set; }
     public string? ReasoningLevel { get; set; }
     public string? VerboseLevel { get; set; }
-    public bool? FastMode { get; set; }
+    public string? FastMode { get; set; }
     public ThinkingContext? ThinkingContext { get; set; }
     public ThinkingContext? ThinkingDefaults { get; set; }
     public SessionWorktreeInfo? Worktree { get; set; }

@@ -15,6 +15,11 @@ public sealed class SessionPatch
     public PatchField<SessionFastMode> FastMode { get; set; }
     public PatchField<string> Category { get; set; }
     public PatchField<bool> Pinned { get; set; }
+    public PatchField<string> Label { get; set; }
+    public PatchField<bool> Unread { get; set; }
+    public PatchField<bool> Archived { get; set; }
+    /// <summary>When set, the gateway applies the patch only while the key still names this session.</summary>
+    public string? ExpectedSessionId { get; set; }
 }
 
 public enum SessionFastMode

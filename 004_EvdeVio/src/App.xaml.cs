@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
+using SelvaVia.Shared.Cron;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
 
@@ -34,6 +35,14 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    internal AutomationsOverviewSource? AutomationsOverview { get; private set; }
+
+    /// <summary>A deleted session is no longer one the chat or its dashboard should open.</summary>
+    internal void NotifySessionDeleted(string sessionKey)
+    {
+        if (PendingChatSessionKey == sessionKey) PendingChatSessionKey = null;
+        if (PendingChatDashboardSessionKey == sessionKey) PendingChatDashboardSessionKey = null;
+    }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -68,6 +77,7 @@ public partial class App : Application
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
+        AutomationsOverview = new AutomationsOverviewSource(() => GatewayClient, action => Dispatcher.TryEnqueue(action));
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -78,6 +88,7 @@ public partial class App : Application
     {
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
+        AutomationsOverview?.SetConnection(e.NewClient);
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

@@ -450,7 +450,7 @@ internal sealed class AutomationEditor : Component<AutomationEditorProps>
     private static Element Field(Element control, string? error, string? help = null) =>
         VStack(4, control.HelpText(error ?? help ?? "").ItemStatus(error ?? ""),
             help is null ? Empty() : AutomationsVisuals.Secondary(help),
-            AutomationsVisuals.ErrorText(error));
+            AutomationsVisuals.ErrorText(error, "AutomationEditorFieldError"));
 
     private static Element Text(string header, string value, Action<string> changed,
         string automationId, string? placeholder = null, bool multiline = false, bool showHeader = true)

@@ -97,11 +97,11 @@ public sealed partial class CronPage : Page, ISettingsPageContentInset
             _store,
             new AutomationsText(LocalizationHelper.GetString),
             () => CurrentApp.GatewayClient,
-            navigateToConnection: () => ((IAppCommands)CurrentApp).Navigate("connection"),
-            openChatSession: OpenChat,
-            openWebDashboard: jobId => ((IAppCommands)CurrentApp).OpenDashboard(CronProtocol.WebPath(jobId)),
-            copyToClipboard: text => ClipboardHelper.TryCopyText(text, log: false),
-            localAgentLabelFor: () => CurrentApp.AppState?.GetAgentIds() ?? [])
+            OpenConnection: () => ((IAppCommands)CurrentApp).Navigate("connection"),
+            OpenChat: OpenChat,
+            OpenWeb: jobId => ((IAppCommands)CurrentApp).OpenDashboard(CronProtocol.WebPath(jobId)),
+            CopyText: text => ClipboardHelper.TryCopyText(text, log: false),
+            KnownAgents: () => CurrentApp.AppState?.GetAgentIds() ?? [])
         {
             GatewayDisplayName = ConnectedGatewayDisplayName,
             ActualTheme = () => ActualTheme,

@@ -223,7 +223,7 @@ internal sealed class SessionsHubController
             NextOffset = null,
             TotalCount = null,
             DetailsKey = null,
-            ExpandedKeys = new(StringComparer.Ordinal),
+            ExpandedKeys = new HashSet<string>(StringComparer.Ordinal),
             RowReveal = null,
             LabelDraft = (null, string.Empty, null),
             IsBusy = false,
@@ -334,8 +334,8 @@ internal sealed class SessionsHubController
             // mutation keeps the loaded pages. For example, three pages of 50 give limit 150 at
             // offset 0.
             var page = await client.ListSessionsPageAsync(_state.Filters.ToQuery(
-                limit: preserveCount ? _state.Rows.Count : _state.PageSize,
-                offset: preserveCount ? 0 : null));
+                limitOverride: preserveCount ? _state.Rows.Count : _state.PageSize,
+                offset: 0));
             // A newer reload, query change, epoch start or Deactivate has bumped the generation;
             // its state wins and this response is discarded.
             if (generation != _loadGeneration) return;
@@ -440,7 +440,7 @@ internal sealed class SessionsHubController
     public void SetWorktreeDetails(string id)
         => Update(s => s with { Worktrees = s.Worktrees with { DetailsId = id } });
 
-    public void SetFilters(SessionsHubFilters filters, bool reload = true, bool persist = true)
+    public void SetFilters(SessionsHubFilters filters, bool reload = true, bool persist = true, bool resetTranscript = true)
     {
         var previous = _state.Filters;
         Update(s => s with { Filters = filters, PageIndex = 0, RowReveal = null });
@@ -448,7 +448,7 @@ internal sealed class SessionsHubController
             _host.ShowCompletedSessions = filters.ShowCompleted;
         // Transcript results are discarded only when the search scope derived from the filters
         // changes. Display-only filter changes keep them.
-        if (!previous.ToQuery(0).ToSearchScope().SequenceEqual(filters.ToQuery(0).ToSearchScope()))
+        if (resetTranscript && !previous.ToQuery(0).ToSearchScope().SequenceEqual(filters.ToQuery(0).ToSearchScope()))
             InvalidateTranscriptSearch();
         // The roster is cleared and refetched only when the server query differs. Both sides are
         // built with offset 0 so that paging position does not count as a difference.
@@ -513,7 +513,7 @@ internal sealed class SessionsHubController
     public void SetPage(int index) => Update(s => s with { PageIndex = Math.Max(0, index), RowReveal = null });
 
     public void OpenDetails(string key)
-        => Update(s => s with { DetailsKey = key, ExpandedKeys = new(s.ExpandedKeys, StringComparer.Ordinal) { key } });
+        => Update(s => s with { DetailsKey = key, ExpandedKeys = new HashSet<string>(s.ExpandedKeys, StringComparer.Ordinal) { key } });
 
     /// <summary>Ask the next Reactor idle turn either to reveal an already
     /// rendered row (scroll + host-owned logical focus) or realize the exact
@@ -1164,8 +1164,7 @@ internal sealed class SessionsHubController
     public async Task RunTranscriptSearchAsync()
     {
         var client = _host.Client;
-        // Passes true only when no agent filter is set and more than one agent is known.
-        var scope = _state.Filters.ToSearchScope(_state.Filters.AgentId is null && _state.Agents.Count > 1);
+        var scope = _state.Filters.ToQuery();
         // The query comes from the roster search box, not from Transcript.Query.
         var query = _state.Filters.Search.Trim();
         if (client is null || !client.IsConnectedToGateway)

@@ -246,7 +246,7 @@ internal static class SessionsHubPresentation
         if (state.Load == SessionsHubLoad.Unsupported) return (T("UnsupportedTitle"), T("Unsupported"));
         // Active filters mean "no matches" rather than "empty".
         if (state.Rows.Count == 0)
-            return state.Filters.IsNarrowed || state.Filters.AgentId is not null || state.Filters.Status != SessionsStatusFilter.All
+            return state.Filters.IsNarrowed || state.Filters.AgentId is not null || state.Filters.Status != SessionArchiveFilter.Active
                 ? (T("HeroSessionsNoMatches"), T("HeroSessionsNoMatchesDetail"))
                 : (T("HeroSessionsEmpty"), T("HeroSessionsEmptyDetail"));
         // Only non-archived Working rows count as running.

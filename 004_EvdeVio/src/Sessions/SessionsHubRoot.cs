@@ -185,7 +185,7 @@ internal sealed class SessionsHubRoot : Component<SessionsHubRootProps>
                 // Refresh reloads whichever tab is showing. The task is not awaited, and progress
                 // shows through the state flags behind the loading ring.
                 if (state.Tab == SessionsHubTab.Worktrees) _ = controller.LoadWorktreesAsync();
-                else _ = controller.ReloadAsync(force: true);
+                else _ = controller.ReloadAsync();
             },
             state.IsConnected, "SessionsPageRefresh");
         var web = SessionsHubView.CommandButton("\uE8A7", T("OpenGatewayWeb"),
@@ -303,7 +303,7 @@ internal sealed class SessionsHubRoot : Component<SessionsHubRootProps>
                 {
                     IsOpen = true,
                     ActionButtonContent = T("Retry"),
-                    OnActionButtonClick = () => _ = controller.ReloadAsync(force: true)
+                    OnActionButtonClick = () => _ = controller.ReloadAsync()
                 })
                 .Severity(InfoBarSeverity.Error)
                 .IsClosable(false)

@@ -45,7 +45,6 @@ internal static class SessionsHubSearchView
                         "\uE711",
                         T("CloseSearch"),
                         () => controller.SetTranscriptOpen(false),
-                        primary: true,
                         automationId: "SessionsHubTranscriptClose")
                     .Grid(row: 0, column: 1))
         };
@@ -300,8 +299,7 @@ internal static class SessionsHubSearchView
                                             T("ShowDetails"),
                                             () => SessionsHubSessionsView.RevealDetails(
                                                 context,
-                                                hit.SessionKey,
-                                                restoreArchived: false))
+                                                hit.SessionKey))
                                         .AutomationName(
                                             F(
                                                 "ShowDetailsNamed",

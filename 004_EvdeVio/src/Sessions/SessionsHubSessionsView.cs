@@ -67,7 +67,7 @@ internal static class SessionsHubSessionsView
         var shown = SessionsHubProjection.Page(Ordered(context), state.PageIndex, state.PageSize).Rows.Count;
         return Factories.HStack(
                 8,
-                SessionsHubView.SectionTitle(header, tone: "blue"),
+                SessionsHubView.SectionTitle(header, countColor: "blue"),
                 Factories.TextBlock(F("ShownOfLoaded", shown, state.Rows.Count))
                     .FontSize(12)
                     .Foreground(Theme.SecondaryText)
@@ -360,9 +360,9 @@ internal static class SessionsHubSessionsView
                 Factories.Button(T("Retry"), () => controller.ReloadAsync()).AutomationName(T("Retry")).AutomationId("SessionsHubRetry"),
                 "SessionsHubLoadFailed");
         }
-        // The pattern binds before &&, so this reads as (Initial or Revalidating) and no rows.
+        // The pattern binds before &&, so this reads as (Idle or Loading) and no rows.
         // Once rows exist they stay visible while a reload or retry is running.
-        if (state.Load is SessionsHubLoad.Initial or SessionsHubLoad.Revalidating && state.Rows.Count == 0)
+        if (state.Load is SessionsHubLoad.Idle or SessionsHubLoad.Loading && state.Rows.Count == 0)
         {
             return LoadingRows();
         }

@@ -18,8 +18,8 @@ internal sealed record SessionsHubState
     public SessionsHubFilters Filters { get; init; } = new(
         AgentId: null,
         Search: string.Empty,
-        ArchiveFilter: SessionArchiveFilter.Active,
-        Owner: string.Empty,
+        Status: SessionArchiveFilter.Active,
+        ActiveMinutes: string.Empty,
         Limit: "50",
         true,
         false,
@@ -43,11 +43,11 @@ internal sealed record SessionsHubState
     /// Ordinal comparison, matching the exact key match used by DetailsRow.
     /// </summary>
     public IReadOnlySet<string> ExpandedKeys { get; init; } = new HashSet<string>(StringComparer.Ordinal);
-    public SessionsHubRowReveal RowReveal { get; init; } = SessionsHubRowReveal.Empty();
+    public SessionsHubRowReveal? RowReveal { get; init; }
     /// <summary>
-    /// Key is null when no label edit is open; Original holds the label the edit started from.
+    /// Key is null when no label edit is open; SessionId is the session the draft was typed for.
     /// </summary>
-    public (string? Key, string Label, string? Original) LabelDraft { get; init; } = (null, string.Empty, null);
+    public (string? Key, string Text, string? SessionId) LabelDraft { get; init; } = (null, string.Empty, null);
     public bool IsBusy { get; init; }
     public bool IsReloading { get; init; }
     /// <summary>
@@ -59,8 +59,8 @@ internal sealed record SessionsHubState
     public SessionsHubNotice? Notice { get; init; }
     public TranscriptSearchState Transcript { get; init; } = new(
         Query: "",
-        Searching: false,
-        Crashed: false,
+        IsSearching: false,
+        IsOpen: false,
         Error: null,
         Result: null);
 

@@ -204,7 +204,7 @@ internal static class SessionsHubView
             .VAlign(VerticalAlignment.Center)
             .AutomationId(automationId ?? "");
 
-    public static void TagItems(SelectorBar bar, string prefix, IReadOnlyList<string> ids)
+    public static void TagItems(SelectorBar bar, string prefix, params IReadOnlyList<string> ids)
     {
         // Items and ids are paired by index and the loop stops at the shorter list. Extra items
         // get no id, and extra ids are ignored.
