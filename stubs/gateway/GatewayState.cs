@@ -20,6 +20,8 @@ internal sealed class GatewayState
     private readonly List<JsonObject> _nodes = [];
     private readonly List<JsonObject> _questions = [];
     private readonly List<JsonObject> _taskSuggestions = [];
+    private readonly List<JsonObject> _worktrees = [];
+    private readonly Dictionary<string, List<JsonObject>> _checkpoints = [];
     private readonly JsonObject _boards;
     private readonly List<JsonObject> _systemChat = [];
     private JsonObject _config;
@@ -53,6 +55,18 @@ internal sealed class GatewayState
             ["sessions.create"] = SessionsCreate,
             ["sessions.reset"] = SessionsReset,
             ["sessions.delete"] = SessionsDelete,
+            ["sessions.compact"] = SessionsCompact,
+            ["sessions.checkpoints.list"] = (p, _) => new JsonObject
+            {
+                ["checkpoints"] = new JsonArray([.. Checkpoints(FindSession(Str(p, "key"))).Select(c => (JsonNode)new JsonObject { ["id"] = Str(c, "id"), ["createdAt"] = Long(c, "createdAt") })]),
+            },
+            ["sessions.checkpoints.restore"] = CheckpointRestore,
+            ["worktrees.list"] = (_, _) => new JsonObject { ["worktrees"] = new JsonArray([.. _worktrees.Select(w => w.DeepClone())]) },
+            ["worktrees.create"] = (p, _) => WorktreeCreate(p),
+            ["worktrees.remove"] = (p, _) => WorktreeRemove(p),
+            ["worktrees.restore"] = (p, _) => WorktreeRestore(p),
+            ["worktrees.gc"] = (p, _) => WorktreeGc(p),
+            ["worktrees.branches"] = (p, _) => WorktreeBranches(p),
             ["sessions.usage"] = (p, _) => SessionsUsage(p),
             ["chat.history"] = (p, _) => ChatHistory(p),
             ["chat.send"] = ChatSend,
@@ -253,9 +267,11 @@ internal sealed class GatewayState
     private JsonNode SessionsPatch(JsonObject p, List<(string, JsonNode)> events)
     {
         var session = FindSession(Str(p, "key"));
+        if (Str(p, "expectedSessionId") is { } expected && expected != Str(session, "sessionId"))
+            throw new GatewayError("INVALID_REQUEST", $"session {Str(session, "key")} is no longer {expected}");
         foreach (var (key, value) in p)
         {
-            if (key is "key" or "messages" or "usage") continue;
+            if (key is "key" or "messages" or "usage" or "expectedSessionId") continue;
             if (value is null) session.Remove(key);
             else session[key] = value.DeepClone();
         }
@@ -299,6 +315,105 @@ internal sealed class GatewayState
         SessionsChanged(events, Str(session, "key")!, "delete");
         return new JsonObject { ["key"] = Str(session, "key"), ["deleted"] = true };
     }
+
+    /// <summary>Compaction keeps the last message and saves the whole transcript as a checkpoint.</summary>
+    private JsonNode SessionsCompact(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "key"));
+        var key = Str(session, "key")!;
+        if (session["messages"] is not JsonArray { Count: > 1 } messages)
+            return new JsonObject { ["ok"] = true, ["key"] = key, ["compacted"] = false, ["reason"] = "nothing to compact" };
+        Checkpoints(session).Add(new JsonObject { ["id"] = $"ckpt-{++_sequence}", ["createdAt"] = Now(), ["messages"] = messages.DeepClone() });
+        session["messages"] = new JsonArray(messages[^1]!.DeepClone());
+        SessionsChanged(events, key, "compact");
+        return new JsonObject { ["ok"] = true, ["key"] = key, ["compacted"] = true };
+    }
+
+    private JsonNode CheckpointRestore(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "key"));
+        var checkpoint = Checkpoints(session).FirstOrDefault(c => Str(c, "id") == Str(p, "checkpointId"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"checkpoint {Str(p, "checkpointId")} not found");
+        session["messages"] = checkpoint["messages"]!.DeepClone();
+        SessionsChanged(events, Str(session, "key")!, "restore");
+        return new JsonObject { ["ok"] = true };
+    }
+
+    private List<JsonObject> Checkpoints(JsonObject session)
+        => _checkpoints.TryGetValue(Str(session, "key")!, out var list) ? list : _checkpoints[Str(session, "key")!] = [];
+
+    /// <summary>Worktrees live in memory: a create names a branch in the requested repo; remove leaves a tombstone that restore undoes and gc drops.</summary>
+    private JsonObject WorktreeCreate(JsonObject p)
+    {
+        var repo = Str(p, "repo") ?? throw new GatewayError("INVALID_REQUEST", "repo is required");
+        var name = Str(p, "name") ?? $"wt-{++_sequence}";
+        if (_worktrees.Any(w => Str(w, "repoRoot") == repo && Str(w, "name") == name && w["removedAt"] is null))
+            throw new GatewayError("INVALID_REQUEST", $"worktree {name} exists in {repo}");
+        var now = Now();
+        var worktree = new JsonObject
+        {
+            ["id"] = $"wt-id-{++_sequence}",
+            ["name"] = name,
+            ["repoRoot"] = repo,
+            ["path"] = $"{repo.TrimEnd('/', '\\')}/.worktrees/{name}",
+            ["branch"] = name,
+            ["baseRef"] = Str(p, "baseRef") ?? "main",
+            ["ownerKind"] = "manual",
+            ["createdAt"] = now,
+            ["lastActiveAt"] = now,
+        };
+        _worktrees.Add(worktree);
+        return new JsonObject { ["worktree"] = worktree.DeepClone() };
+    }
+
+    private JsonObject WorktreeRemove(JsonObject p)
+    {
+        FindWorktree(p)["removedAt"] = Now();
+        return new JsonObject { ["removed"] = true };
+    }
+
+    private JsonObject WorktreeRestore(JsonObject p)
+    {
+        var worktree = FindWorktree(p);
+        worktree.Remove("removedAt");
+        worktree["lastActiveAt"] = Now();
+        return new JsonObject { ["worktree"] = worktree.DeepClone() };
+    }
+
+    private JsonObject WorktreeGc(JsonObject p)
+    {
+        var removed = _worktrees.Where(w => w["removedAt"] is not null).ToList();
+        _worktrees.RemoveAll(removed.Contains);
+        return new JsonObject
+        {
+            ["jobId"] = Str(p, "jobId") ?? $"gc-{++_sequence}",
+            ["state"] = "done",
+            ["outcome"] = "ok",
+            ["removed"] = new JsonArray([.. removed.Select(w => (JsonNode?)Str(w, "id"))]),
+            ["orphansDeleted"] = 0,
+            ["snapshotsPruned"] = 0,
+            ["issues"] = new JsonArray(),
+        };
+    }
+
+    /// <summary>A repo's branches are its default branch and those of its live worktrees.</summary>
+    private JsonObject WorktreeBranches(JsonObject p)
+    {
+        var repo = Str(p, "repo");
+        var branches = new[] { "main" }.Concat(_worktrees
+            .Where(w => Str(w, "repoRoot") == repo && w["removedAt"] is null).Select(w => Str(w, "branch")!)).Distinct();
+        return new JsonObject
+        {
+            ["branches"] = new JsonArray([.. branches.Select(b => (JsonNode)new JsonObject { ["name"] = b })]),
+            ["defaultBranch"] = "main",
+            ["headBranch"] = "main",
+            ["repositoryStatus"] = "ok",
+        };
+    }
+
+    private JsonObject FindWorktree(JsonObject p)
+        => _worktrees.FirstOrDefault(w => Str(w, "id") == Str(p, "id"))
+           ?? throw new GatewayError("INVALID_REQUEST", $"worktree {Str(p, "id")} not found");
 
     /// <summary>Usage is summed from the sessions held, so a patched or added session shows at once.</summary>
     private JsonObject SessionsUsage(JsonObject p)

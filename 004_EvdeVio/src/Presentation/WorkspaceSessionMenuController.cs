@@ -83,7 +83,7 @@ internal sealed class WorkspaceSessionMenuController(
         }
         catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or NotSupportedException)
         {
-            fail(Text("SessionMenu_ActionFailed"), ex);
+            fail(Text("SessionsHub_ActionFailed"), ex);
         }
     }
 
@@ -95,7 +95,7 @@ internal sealed class WorkspaceSessionMenuController(
     private async Task<string?> PromptNameAsync(string current)
     {
         if (xamlRoot() is not { } root) return null;
-        var box = new TextBox { Text = current, Header = Text("SessionMenu_RenameLabel") };
+        var box = new TextBox { Text = current, Header = Text("SessionsHub_Label") };
         var dialog = new ContentDialog
         {
             XamlRoot = root,
