@@ -2,6 +2,7 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
+using SelvaVia.Connection.LocalAi;
 using SelvaVia.Shared;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
@@ -34,6 +35,10 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    internal ILocalAiRuntime? LocalAiRuntime { get; private set; }
+    internal ILocalAiModelSwitcher? LocalAiModelSwitcher { get; private set; }
+    internal IDefaultModelGatewayService? DefaultModelGateway { get; private set; }
+    internal IModelProviderGatewayService? ModelProviderGateway { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -68,6 +73,13 @@ public partial class App : Application
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
+        var connections = ConnectionManager;
+        var localAi = new LocalAiRuntime(() => Settings.LocalAi, localAiSettings => { Settings.LocalAi = localAiSettings; Settings.Save(); }, () => connections.OperatorClient);
+        (LocalAiRuntime, LocalAiModelSwitcher) = (localAi, localAi);
+        AsyncEventHandlerGuard.Run(() => localAi.RefreshAsync(), new AppLogger(), nameof(OnLaunched));
+        DefaultModelGateway = new DefaultModelGatewayService(() => connections.OperatorClient, () => connections.CurrentSnapshot);
+        ModelProviderGateway = new ModelProviderGatewayService(() => connections.OperatorClient, () => Registry.GetActive()?.Id, () => connections.CurrentSnapshot.GatewayId);
+
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -78,6 +90,7 @@ public partial class App : Application
     {
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
+        AsyncEventHandlerGuard.Run(() => DefaultModelGateway?.RefreshAsync() ?? Task.CompletedTask, new AppLogger(), nameof(OnOperatorClientChanged));
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

@@ -6,6 +6,6 @@ namespace EvdeVio.Presentation;
 internal sealed record DefaultModelOption(
     string Id,
     string DisplayName,
-    string Provider,
+    string? Provider,
     bool IsLocalAi,
     bool RequiresAuth = false);

@@ -299,7 +299,7 @@ internal sealed class DefaultModelPageViewModel : INavigationAware, IDisposable,
             choice.SelectionId,
             choice.DisplayName,
             string.IsNullOrWhiteSpace(choice.Provider) ? null : ChatModelLabels.FormatProviderName(choice.Provider),
-            IsLocal: false,
+            IsLocalAi: false,
             choice.RequiresAuth)));
         // The local option needs both a managed install and an available route. Its label is empty
         // when no model id is known.
@@ -311,7 +311,7 @@ internal sealed class DefaultModelPageViewModel : INavigationAware, IDisposable,
                 LocalAiOptionId,
                 _localAi.Snapshot.ModelId ?? string.Empty,
                 null,
-                IsLocal: true,
+                IsLocalAi: true,
                 RequiresAuth: false));
         }
 
@@ -331,7 +331,7 @@ internal sealed class DefaultModelPageViewModel : INavigationAware, IDisposable,
             var resolved = ChatModelChoice.ResolveSelectionId(effective, null, select) ?? effective;
             if (!options.Any(option => option.Id == resolved))
             {
-                options.Insert(0, new DefaultModelOption(effective, effective, null, IsLocal: false, RequiresAuth: false));
+                options.Insert(0, new DefaultModelOption(effective, effective, null, IsLocalAi: false, RequiresAuth: false));
             }
             _currentOptionId = options.Any(option => option.Id == resolved) ? resolved : effective;
         }

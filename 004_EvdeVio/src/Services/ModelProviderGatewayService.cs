@@ -55,10 +55,10 @@ internal sealed class ModelProviderGatewayService : IModelProviderGatewayService
             // absent.
             bool Has(string method) => methods.Contains(method, StringComparer.Ordinal);
             return new ModelProviderCapabilities(
-                SetApiKey: Has("models.authStatus") && Has("models.authSetApiKey"),
-                WizardLogin: Has("models.authStatus") && Has("models.authLogin")
+                CanSetApiKey: Has("models.authStatus") && Has("models.authSetApiKey"),
+                CanSignIn: Has("models.authStatus") && Has("models.authLogin")
                     && Has("wizard.next") && Has("wizard.cancel"),
-                ConfigMutation: Has("config.get") && Has("config.patch"));
+                CanAddCustom: Has("config.get") && Has("config.patch"));
         }
     }
 
@@ -110,7 +110,7 @@ internal sealed class ModelProviderGatewayService : IModelProviderGatewayService
             // since the last read.
             if (ModelProviderWire.ProviderExists(config, draft.ProviderId))
             {
-                throw new ModelProviderValidationException(CustomProviderValidationError.ProviderIdInUse);
+                throw new ModelProviderValidationException(CustomProviderValidationError.ProviderIdInUse, $"The provider ID {draft.ProviderId} is already in use.");
             }
             var patch = ModelProviderWire.BuildCustomProviderPatch(draft);
             var patchElement = JsonSerializer.SerializeToElement(patch);

@@ -140,7 +140,7 @@ internal enum LaunchActivationKind
 internal enum LocalAiSetupRoute
 {
     Recovery = 0,
-    Provision = 1,
+    NewInstall = 1,
     Blocked = 2,
 }
 

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using SelvaVia.Connection.LocalAi;
 using SelvaVia.Shared;
 
 namespace EvdeVio.Services;
@@ -15,6 +16,7 @@ internal sealed class SettingsManager
     public bool HubNavPaneOpen { get; set; } = true;
     public bool ShowCompletedSessions { get; set; }
     public SettingsData Sandbox { get; set; } = new();
+    public LocalAiRuntimeSettings LocalAi { get; set; } = new();
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;
