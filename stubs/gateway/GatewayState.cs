@@ -22,6 +22,8 @@ internal sealed class GatewayState
     private readonly List<JsonObject> _taskSuggestions = [];
     private readonly JsonObject _boards;
     private readonly List<JsonObject> _systemChat = [];
+    private readonly Dictionary<string, JsonObject> _providerAuth = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Provider, string Option, JsonArray Steps, int Index)> _wizards = new(StringComparer.Ordinal);
     private JsonObject _config;
     private long _sequence;
 
@@ -65,7 +67,12 @@ internal sealed class GatewayState
             ["board.get"] = (p, _) => BoardGet(p),
             ["config.get"] = (_, _) => new JsonObject { ["config"] = _config.DeepClone(), ["hash"] = ConfigHash() },
             ["config.patch"] = ConfigPatch,
-            ["models.list"] = (_, _) => new JsonObject { ["models"] = Seeded("models") },
+            ["models.list"] = (_, _) => ModelsList(),
+            ["models.authStatus"] = (_, _) => AuthStatus(),
+            ["models.authSetApiKey"] = (p, _) => AuthSetApiKey(p),
+            ["models.authLogin"] = (p, _) => AuthLogin(p),
+            ["wizard.next"] = (p, _) => WizardNext(p),
+            ["wizard.cancel"] = (p, _) => new JsonObject { ["status"] = _wizards.Remove(Str(p, "sessionId") ?? "") ? "cancelled" : "not-found" },
             ["agents.list"] = (_, _) => new JsonObject { ["defaultId"] = "main", ["agents"] = Seeded("agents") },
             ["question.ask"] = QuestionAsk,
             ["question.list"] = (_, _) => new JsonObject
@@ -467,6 +474,83 @@ internal sealed class GatewayState
         var dismissed = _taskSuggestions.RemoveAll(t => Str(t, "id") == Str(p, "taskId")) > 0;
         if (dismissed) events.Add(("taskSuggestions.changed", new JsonObject { ["taskId"] = Str(p, "taskId") }));
         return new JsonObject { ["dismissed"] = dismissed };
+    }
+
+    /// <summary>The seeded models and the models of every provider the config holds.</summary>
+    private JsonObject ModelsList()
+    {
+        var models = (JsonArray)Seeded("models");
+        if (_config["models"]?["providers"] is JsonObject providers)
+            foreach (var (provider, entry) in providers)
+                foreach (var model in Objects(entry?["models"]))
+                    models.Add(new JsonObject { ["id"] = Str(model, "id"), ["name"] = Str(model, "name"), ["provider"] = provider });
+        return new JsonObject { ["models"] = models };
+    }
+
+    /// <summary>Seeded modelProviders are the capabilities; a provider with a saved key or a finished sign-in is configured.</summary>
+    private JsonObject AuthStatus() => new()
+    {
+        ["providerCapabilities"] = new JsonArray([.. Objects(_seed["modelProviders"]).Select(provider =>
+        {
+            provider["loginOptions"] = new JsonArray([.. Objects(provider["loginOptions"]).Select(option => { option.Remove("steps"); return (JsonNode)option; })]);
+            return (JsonNode)provider;
+        })]),
+        ["providers"] = new JsonArray([.. _providerAuth.Values.Select(status => status.DeepClone())]),
+    };
+
+    private JsonObject AuthSetApiKey(JsonObject p)
+    {
+        var provider = Objects(_seed["modelProviders"]).FirstOrDefault(entry => Str(entry, "provider") == Str(p, "provider") && Flag(entry, "apiKeySupported"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"provider {Str(p, "provider")} does not take an API key");
+        if (string.IsNullOrWhiteSpace(Str(p, "apiKey")))
+            throw new GatewayError("INVALID_REQUEST", "apiKey must not be empty");
+        _providerAuth[Str(provider, "provider")!] = new JsonObject { ["provider"] = Str(provider, "provider"), ["apiKey"] = new JsonObject { ["source"] = "config" } };
+        return new JsonObject { ["ok"] = true };
+    }
+
+    /// <summary>Starts the seeded steps of the chosen login option as a wizard session.</summary>
+    private JsonObject AuthLogin(JsonObject p)
+    {
+        var (provider, option) = Objects(_seed["modelProviders"])
+            .SelectMany(entry => Objects(entry["loginOptions"]).Select(o => (Provider: entry, Option: o)))
+            .FirstOrDefault(pair => Str(pair.Option, "id") == Str(p, "authChoice"));
+        if (provider is null || option is null || Str(p, "sessionId") is not { } sessionId)
+            throw new GatewayError("INVALID_REQUEST", $"unknown auth choice {Str(p, "authChoice")}");
+        _wizards[sessionId] = (Str(provider, "provider")!, Str(option, "id")!, option["steps"] as JsonArray ?? [], 0);
+        return WizardStep(sessionId);
+    }
+
+    /// <summary>An answer must name the shown step and moves on; a poll moves on only from a step the gateway runs.</summary>
+    private JsonObject WizardNext(JsonObject p)
+    {
+        var sessionId = Str(p, "sessionId") ?? "";
+        if (!_wizards.TryGetValue(sessionId, out var wizard))
+            throw new GatewayError("INVALID_REQUEST", "no such wizard session");
+        var step = wizard.Steps[wizard.Index] as JsonObject;
+        if (p["answer"] is JsonObject answer)
+        {
+            if (Str(answer, "stepId") != Str(step, "id"))
+                throw new GatewayError("INVALID_REQUEST", $"step {Str(answer, "stepId")} is not the current step");
+            wizard.Index++;
+        }
+        else if (Str(step, "type") == "progress" || Str(step, "executor") == "gateway")
+            wizard.Index++;
+        _wizards[sessionId] = wizard;
+        return WizardStep(sessionId);
+    }
+
+    private JsonObject WizardStep(string sessionId)
+    {
+        var wizard = _wizards[sessionId];
+        if (wizard.Index < wizard.Steps.Count)
+            return new JsonObject { ["done"] = false, ["status"] = "running", ["step"] = wizard.Steps[wizard.Index]!.DeepClone() };
+        _wizards.Remove(sessionId);
+        _providerAuth[wizard.Provider] = new JsonObject
+        {
+            ["provider"] = wizard.Provider,
+            ["profiles"] = new JsonArray(new JsonObject { ["id"] = $"{wizard.Provider}:{wizard.Option}" }),
+        };
+        return new JsonObject { ["done"] = true, ["status"] = "done" };
     }
 
     private JsonNode BoardGet(JsonObject p)
