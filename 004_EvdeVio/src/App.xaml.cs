@@ -2,12 +2,15 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
+using SelvaVia.Connection.LocalAi;
 using SelvaVia.Shared;
 using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
 using SelvaVia.Shared.Themes;
+using SelvaVia.Shared.Cron;
 using EvdeVio.Presentation;
+using EvdeVio.Presentation.Usage;
 using EvdeVio.Services;
 using EvdeVio.Theming;
 
@@ -52,6 +55,29 @@ public partial class App : Application
     internal GatewayBuiltinThemeResolver? BuiltinThemes { get; private set; }
     private GatewayThemeFollower? _themeFollower;
     private readonly AppThemeApplicator _themeApplicator = new();
+
+    /// <summary>The provider quota reads the usage page shows; they follow the operator client's status.</summary>
+    internal UsageProviderReadSource? UsageProviderReads { get; private set; }
+
+    internal PairingApprovalCoordinator? PairingApprovals { get; private set; }
+    internal InboxFeed? InboxFeed { get; private set; }
+    private InboxGatewaySource? _inboxGateway;
+
+    /// <summary>The chat surface's provider, when one is open; "Ask SelvaVia" sends through it.</summary>
+    internal SelvaVia.Chat.IChatDataProvider? ChatProvider { get; set; }
+
+    internal AutomationsOverviewSource? AutomationsOverview { get; private set; }
+
+    /// <summary>A deleted session is no longer one the chat or its dashboard should open.</summary>
+    internal void NotifySessionDeleted(string sessionKey)
+    {
+        if (PendingChatSessionKey == sessionKey) PendingChatSessionKey = null;
+        if (PendingChatDashboardSessionKey == sessionKey) PendingChatDashboardSessionKey = null;
+    }
+    internal ILocalAiRuntime? LocalAiRuntime { get; private set; }
+    internal ILocalAiModelSwitcher? LocalAiModelSwitcher { get; private set; }
+    internal IDefaultModelGatewayService? DefaultModelGateway { get; private set; }
+    internal IModelProviderGatewayService? ModelProviderGateway { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -105,6 +131,22 @@ public partial class App : Application
         BuiltinThemes.Changed += (_, _) => ApplyAppTheme();
         ApplyAppTheme();
 
+        UsageProviderReads = new UsageProviderReadSource(action => Dispatcher.TryEnqueue(action));
+        AppState.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AppState.Status)) Dispatcher.TryEnqueue(() => UsageProviderReads.SetConnection(GatewayClient, 0));
+        };
+        PairingApprovals = new PairingApprovalCoordinator(AppState, () => GatewayClient);
+        _inboxGateway = new InboxGatewaySource(Dispatcher);
+        InboxFeed = new InboxFeed(Notifications, _inboxGateway);
+        AutomationsOverview = new AutomationsOverviewSource(() => GatewayClient, action => Dispatcher.TryEnqueue(action));
+        var connections = ConnectionManager;
+        var localAi = new LocalAiRuntime(() => Settings.LocalAi, localAiSettings => { Settings.LocalAi = localAiSettings; Settings.Save(); }, () => connections.OperatorClient);
+        (LocalAiRuntime, LocalAiModelSwitcher) = (localAi, localAi);
+        AsyncEventHandlerGuard.Run(() => localAi.RefreshAsync(), new AppLogger(), nameof(OnLaunched));
+        DefaultModelGateway = new DefaultModelGatewayService(() => connections.OperatorClient, () => connections.CurrentSnapshot);
+        ModelProviderGateway = new ModelProviderGatewayService(() => connections.OperatorClient, () => Registry.GetActive()?.Id, () => connections.CurrentSnapshot.GatewayId);
+
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -133,6 +175,9 @@ public partial class App : Application
             BuiltinThemes?.SetConnection(e.NewClient, gatewayId);
             SearchController?.Refresh();
         });
+        _inboxGateway?.AttachClient(e.NewClient);
+        AutomationsOverview?.SetConnection(e.NewClient);
+        AsyncEventHandlerGuard.Run(() => DefaultModelGateway?.RefreshAsync() ?? Task.CompletedTask, new AppLogger(), nameof(OnOperatorClientChanged));
     }
 
     /// <summary>What the hub's search runs against now.</summary>

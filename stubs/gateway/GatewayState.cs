@@ -20,8 +20,18 @@ internal sealed partial class GatewayState
     private readonly List<JsonObject> _nodes = [];
     private readonly List<JsonObject> _questions = [];
     private readonly List<JsonObject> _taskSuggestions = [];
+    private readonly List<JsonObject> _nodePairRequests = [];
+    private readonly List<JsonObject> _devicePairRequests = [];
+    private readonly List<JsonObject> _pairedDevices = [];
+    private readonly List<JsonObject> _approvals = [];
+    private readonly List<JsonObject> _worktrees = [];
+    private readonly Dictionary<string, List<JsonObject>> _checkpoints = [];
     private readonly JsonObject _boards;
+    private readonly JsonObject _progressCards;
+    private readonly Dictionary<string, (string SessionKey, string Widget, int Revision)> _viewTickets = [];
     private readonly List<JsonObject> _systemChat = [];
+    private readonly Dictionary<string, JsonObject> _providerAuth = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Provider, string Option, JsonArray Steps, int Index)> _wizards = new(StringComparer.Ordinal);
     private JsonObject _config;
     private long _sequence;
 
@@ -35,7 +45,16 @@ internal sealed partial class GatewayState
         _nodes.AddRange(Objects(seed["nodes"]));
         _questions.AddRange(Objects(seed["questions"]));
         _taskSuggestions.AddRange(Objects(seed["taskSuggestions"]));
+        _nodePairRequests.AddRange(Objects(seed["nodePairRequests"]));
+        _devicePairRequests.AddRange(Objects(seed["devicePairRequests"]));
+        foreach (var approval in Objects(seed["approvals"]))
+        {
+            approval["createdAtMs"] ??= Now();
+            approval["expiresAtMs"] ??= Now() + 600_000;
+            _approvals.Add(approval);
+        }
         _boards = seed["boards"]?.DeepClone() as JsonObject ?? new JsonObject();
+        _progressCards = seed["progressCards"]?.DeepClone() as JsonObject ?? new JsonObject();
         _config = seed["config"]?.DeepClone() as JsonObject ?? new JsonObject();
         _themes.AddRange(Objects(seed["themes"]));
         _currentTheme = (string?)seed["currentTheme"];
@@ -56,6 +75,18 @@ internal sealed partial class GatewayState
             ["sessions.create"] = SessionsCreate,
             ["sessions.reset"] = SessionsReset,
             ["sessions.delete"] = SessionsDelete,
+            ["sessions.compact"] = SessionsCompact,
+            ["sessions.checkpoints.list"] = (p, _) => new JsonObject
+            {
+                ["checkpoints"] = new JsonArray([.. Checkpoints(FindSession(Str(p, "key"))).Select(c => (JsonNode)new JsonObject { ["id"] = Str(c, "id"), ["createdAt"] = Long(c, "createdAt") })]),
+            },
+            ["sessions.checkpoints.restore"] = CheckpointRestore,
+            ["worktrees.list"] = (_, _) => new JsonObject { ["worktrees"] = new JsonArray([.. _worktrees.Select(w => w.DeepClone())]) },
+            ["worktrees.create"] = (p, _) => WorktreeCreate(p),
+            ["worktrees.remove"] = (p, _) => WorktreeRemove(p),
+            ["worktrees.restore"] = (p, _) => WorktreeRestore(p),
+            ["worktrees.gc"] = (p, _) => WorktreeGc(p),
+            ["worktrees.branches"] = (p, _) => WorktreeBranches(p),
             ["sessions.usage"] = (p, _) => SessionsUsage(p),
             ["chat.history"] = (p, _) => ChatHistory(p),
             ["chat.send"] = ChatSend,
@@ -65,12 +96,32 @@ internal sealed partial class GatewayState
             ["node.list"] = (_, _) => new JsonObject { ["nodes"] = new JsonArray([.. _nodes.Select(n => n.DeepClone())]) },
             ["node.rename"] = NodeRename,
             ["node.pair.remove"] = NodePairRemove,
-            ["node.pair.list"] = (_, _) => NodePairList(),
-            ["node.pair.approve"] = NodePairApprove,
+            ["node.pair.request"] = (p, e) => PairRequest("node", _nodePairRequests, p, e),
+            ["node.pair.list"] = (_, _) => PairList(_nodePairRequests, _nodes),
+            ["node.pair.approve"] = (p, e) => PairResolve("node", _nodePairRequests, _nodes, p, e, "approved"),
+            ["node.pair.reject"] = (p, e) => PairResolve("node", _nodePairRequests, _nodes, p, e, "rejected"),
+            ["device.pair.request"] = (p, e) => PairRequest("device", _devicePairRequests, p, e),
+            ["device.pair.list"] = (_, _) => PairList(_devicePairRequests, _pairedDevices),
+            ["device.pair.approve"] = (p, e) => PairResolve("device", _devicePairRequests, _pairedDevices, p, e, "approved"),
+            ["device.pair.reject"] = (p, e) => PairResolve("device", _devicePairRequests, _pairedDevices, p, e, "rejected"),
+            ["presence.list"] = (_, _) => new JsonObject { ["presence"] = Seeded("presence") },
+            ["exec.approval.list"] = (_, _) => ApprovalList("exec"),
+            ["plugin.approval.list"] = (_, _) => ApprovalList("plugin"),
+            ["selvavia.approval.list"] = (_, _) => ApprovalList("selvavia"),
+            ["exec.approval.resolve"] = (p, e) => ApprovalResolve("exec", p, e),
+            ["plugin.approval.resolve"] = (p, e) => ApprovalResolve("plugin", p, e),
+            ["selvavia.approval.resolve"] = (p, e) => ApprovalResolve("selvavia", p, e),
             ["board.get"] = (p, _) => BoardGet(p),
+            ["board.update"] = BoardUpdate,
+            ["progressCard.get"] = (p, _) => new JsonObject { ["card"] = ProgressCard(p) },
             ["config.get"] = (_, _) => new JsonObject { ["config"] = _config.DeepClone(), ["hash"] = ConfigHash() },
             ["config.patch"] = ConfigPatch,
-            ["models.list"] = (_, _) => new JsonObject { ["models"] = Seeded("models") },
+            ["models.list"] = (_, _) => ModelsList(),
+            ["models.authStatus"] = (_, _) => AuthStatus(),
+            ["models.authSetApiKey"] = (p, _) => AuthSetApiKey(p),
+            ["models.authLogin"] = (p, _) => AuthLogin(p),
+            ["wizard.next"] = (p, _) => WizardNext(p),
+            ["wizard.cancel"] = (p, _) => new JsonObject { ["status"] = _wizards.Remove(Str(p, "sessionId") ?? "") ? "cancelled" : "not-found" },
             ["agents.list"] = (_, _) => new JsonObject { ["defaultId"] = "main", ["agents"] = Seeded("agents") },
             ["question.ask"] = QuestionAsk,
             ["question.list"] = (_, _) => new JsonObject
@@ -262,9 +313,11 @@ internal sealed partial class GatewayState
     private JsonNode SessionsPatch(JsonObject p, List<(string, JsonNode)> events)
     {
         var session = FindSession(Str(p, "key"));
+        if (Str(p, "expectedSessionId") is { } expected && expected != Str(session, "sessionId"))
+            throw new GatewayError("INVALID_REQUEST", $"session {Str(session, "key")} is no longer {expected}");
         foreach (var (key, value) in p)
         {
-            if (key is "key" or "messages" or "usage") continue;
+            if (key is "key" or "messages" or "usage" or "expectedSessionId") continue;
             if (value is null) session.Remove(key);
             else session[key] = value.DeepClone();
         }
@@ -309,12 +362,123 @@ internal sealed partial class GatewayState
         return new JsonObject { ["key"] = Str(session, "key"), ["deleted"] = true };
     }
 
+    /// <summary>Compaction keeps the last message and saves the whole transcript as a checkpoint.</summary>
+    private JsonNode SessionsCompact(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "key"));
+        var key = Str(session, "key")!;
+        if (session["messages"] is not JsonArray { Count: > 1 } messages)
+            return new JsonObject { ["ok"] = true, ["key"] = key, ["compacted"] = false, ["reason"] = "nothing to compact" };
+        Checkpoints(session).Add(new JsonObject { ["id"] = $"ckpt-{++_sequence}", ["createdAt"] = Now(), ["messages"] = messages.DeepClone() });
+        session["messages"] = new JsonArray(messages[^1]!.DeepClone());
+        SessionsChanged(events, key, "compact");
+        return new JsonObject { ["ok"] = true, ["key"] = key, ["compacted"] = true };
+    }
+
+    private JsonNode CheckpointRestore(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var session = FindSession(Str(p, "key"));
+        var checkpoint = Checkpoints(session).FirstOrDefault(c => Str(c, "id") == Str(p, "checkpointId"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"checkpoint {Str(p, "checkpointId")} not found");
+        session["messages"] = checkpoint["messages"]!.DeepClone();
+        SessionsChanged(events, Str(session, "key")!, "restore");
+        return new JsonObject { ["ok"] = true };
+    }
+
+    private List<JsonObject> Checkpoints(JsonObject session)
+        => _checkpoints.TryGetValue(Str(session, "key")!, out var list) ? list : _checkpoints[Str(session, "key")!] = [];
+
+    /// <summary>Worktrees live in memory: a create names a branch in the requested repo; remove leaves a tombstone that restore undoes and gc drops.</summary>
+    private JsonObject WorktreeCreate(JsonObject p)
+    {
+        var repo = Str(p, "repo") ?? throw new GatewayError("INVALID_REQUEST", "repo is required");
+        var name = Str(p, "name") ?? $"wt-{++_sequence}";
+        if (_worktrees.Any(w => Str(w, "repoRoot") == repo && Str(w, "name") == name && w["removedAt"] is null))
+            throw new GatewayError("INVALID_REQUEST", $"worktree {name} exists in {repo}");
+        var now = Now();
+        var worktree = new JsonObject
+        {
+            ["id"] = $"wt-id-{++_sequence}",
+            ["name"] = name,
+            ["repoRoot"] = repo,
+            ["path"] = $"{repo.TrimEnd('/', '\\')}/.worktrees/{name}",
+            ["branch"] = name,
+            ["baseRef"] = Str(p, "baseRef") ?? "main",
+            ["ownerKind"] = "manual",
+            ["createdAt"] = now,
+            ["lastActiveAt"] = now,
+        };
+        _worktrees.Add(worktree);
+        return new JsonObject { ["worktree"] = worktree.DeepClone() };
+    }
+
+    private JsonObject WorktreeRemove(JsonObject p)
+    {
+        FindWorktree(p)["removedAt"] = Now();
+        return new JsonObject { ["removed"] = true };
+    }
+
+    private JsonObject WorktreeRestore(JsonObject p)
+    {
+        var worktree = FindWorktree(p);
+        worktree.Remove("removedAt");
+        worktree["lastActiveAt"] = Now();
+        return new JsonObject { ["worktree"] = worktree.DeepClone() };
+    }
+
+    private JsonObject WorktreeGc(JsonObject p)
+    {
+        var removed = _worktrees.Where(w => w["removedAt"] is not null).ToList();
+        _worktrees.RemoveAll(removed.Contains);
+        return new JsonObject
+        {
+            ["jobId"] = Str(p, "jobId") ?? $"gc-{++_sequence}",
+            ["state"] = "done",
+            ["outcome"] = "ok",
+            ["removed"] = new JsonArray([.. removed.Select(w => (JsonNode?)Str(w, "id"))]),
+            ["orphansDeleted"] = 0,
+            ["snapshotsPruned"] = 0,
+            ["issues"] = new JsonArray(),
+        };
+    }
+
+    /// <summary>A repo's branches are its default branch and those of its live worktrees.</summary>
+    private JsonObject WorktreeBranches(JsonObject p)
+    {
+        var repo = Str(p, "repo");
+        var branches = new[] { "main" }.Concat(_worktrees
+            .Where(w => Str(w, "repoRoot") == repo && w["removedAt"] is null).Select(w => Str(w, "branch")!)).Distinct();
+        return new JsonObject
+        {
+            ["branches"] = new JsonArray([.. branches.Select(b => (JsonNode)new JsonObject { ["name"] = b })]),
+            ["defaultBranch"] = "main",
+            ["headBranch"] = "main",
+            ["repositoryStatus"] = "ok",
+        };
+    }
+
+    private JsonObject FindWorktree(JsonObject p)
+        => _worktrees.FirstOrDefault(w => Str(w, "id") == Str(p, "id"))
+           ?? throw new GatewayError("INVALID_REQUEST", $"worktree {Str(p, "id")} not found");
+
     /// <summary>Usage is summed from the sessions held, so a patched or added session shows at once.</summary>
     private JsonObject SessionsUsage(JsonObject p)
     {
         IEnumerable<JsonObject> rows = _sessions;
         if (Str(p, "agentId") is { } agent) rows = rows.Where(s => Str(s, "agentId") == agent);
         if (Str(p, "key") is { } key) rows = rows.Where(s => Str(s, "key") == key);
+        var start = DateOnly.TryParse(Str(p, "startDate"), CultureInfo.InvariantCulture, out var from) ? from : DateOnly.MinValue;
+        var end = DateOnly.TryParse(Str(p, "endDate"), CultureInfo.InvariantCulture, out var to) ? to : DateOnly.MaxValue;
+        rows = rows.Where(s => DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeMilliseconds(Long(s, "updatedAt") ?? 0).UtcDateTime) is var day && day >= start && day <= end);
+        var unfiltered = rows.Count();
+        if (Str(p, "query") is { } text) rows = rows.Where(s => Matches(s, text));
+        Func<JsonObject, double> sortKey = Str(p, "sort") switch
+        {
+            "cost" => s => Number(s["usage"] as JsonObject, "totalCost") ?? 0,
+            "recentlyactive" => s => Long(s, "updatedAt") ?? 0,
+            _ => s => new[] { "input", "output", "cacheRead", "cacheWrite" }.Sum(f => Long(s["usage"] as JsonObject, f) ?? 0),
+        };
+        rows = Str(p, "sortDirection") == "asc" ? rows.OrderBy(sortKey) : rows.OrderByDescending(sortKey);
         var selected = rows.ToList();
         var totals = new UsageSum();
         var sessions = new JsonArray();
@@ -334,12 +498,19 @@ internal sealed partial class GatewayState
             });
         }
         var limit = (int?)Long(p, "limit") ?? 1000;
+        var offset = (int?)Long(p, "offset") ?? 0;
+        var overview = Str(p, "projection") != "overview" ? null : new JsonObject
+        {
+            ["total"] = selected.Count, ["unfilteredSessionCount"] = unfiltered, ["offset"] = offset, ["limit"] = limit,
+            ["usageReport"] = new JsonObject { ["state"] = "available" },
+        };
         return new JsonObject
         {
+            ["overview"] = overview,
             ["updatedAt"] = Now(),
             ["startDate"] = Str(p, "startDate"),
             ["endDate"] = Str(p, "endDate"),
-            ["sessions"] = new JsonArray([.. sessions.Take(limit).Select(s => s!.DeepClone())]),
+            ["sessions"] = new JsonArray([.. sessions.Skip(offset).Take(limit).Select(s => s!.DeepClone())]),
             ["totals"] = totals.ToJson(),
             ["aggregates"] = new JsonObject { ["sessionCount"] = selected.Count },
         };
@@ -412,9 +583,9 @@ internal sealed partial class GatewayState
             var node = _nodes.FirstOrDefault(n => Str(n, "nodeId") == nodeId);
             if (node is null)
             {
-                node = new JsonObject { ["nodeId"] = nodeId, ["approval"] = "pending", ["requestId"] = $"pair-{++_sequence}" };
+                node = new JsonObject { ["nodeId"] = nodeId, ["approval"] = "pending" };
                 _nodes.Add(node);
-                events.Add(("node.pair.requested", new JsonObject { ["requestId"] = Str(node, "requestId"), ["nodeId"] = nodeId }));
+                PairRequest("node", _nodePairRequests, new JsonObject { ["nodeId"] = nodeId, ["displayName"] = Str(p, "displayName"), ["platform"] = Str(p, "platform") }, events);
             }
             node["displayName"] = Str(p, "displayName") ?? Str(node, "displayName");
             node["platform"] = Str(p, "platform");
@@ -440,25 +611,7 @@ internal sealed partial class GatewayState
 
     public bool NodePaired(string nodeId)
     {
-        lock (_gate) return _nodes.Any(n => Str(n, "nodeId") == nodeId && Str(n, "approval") == "paired");
-    }
-
-    private JsonObject NodePairList() => new()
-    {
-        ["pending"] = new JsonArray([.. _nodes.Where(n => Str(n, "approval") == "pending").Select(n => (JsonNode?)new JsonObject
-        {
-            ["requestId"] = Str(n, "requestId"), ["nodeId"] = Str(n, "nodeId"), ["displayName"] = Str(n, "displayName"),
-        })]),
-        ["paired"] = new JsonArray([.. _nodes.Where(n => Str(n, "approval") == "paired").Select(n => n.DeepClone())]),
-    };
-
-    private JsonNode NodePairApprove(JsonObject p, List<(string, JsonNode)> events)
-    {
-        var node = _nodes.FirstOrDefault(n => Str(n, "approval") == "pending" && Str(n, "requestId") == Str(p, "requestId"))
-            ?? throw new GatewayError("INVALID_REQUEST", "unknown pairing request");
-        node["approval"] = "paired";
-        events.Add(("node.pair.resolved", new JsonObject { ["requestId"] = Str(p, "requestId"), ["nodeId"] = Str(node, "nodeId"), ["decision"] = "approved" }));
-        return new JsonObject { ["ok"] = true, ["nodeId"] = Str(node, "nodeId") };
+        lock (_gate) return _nodes.Any(n => Str(n, "nodeId") == nodeId && Str(n, "approval") == "approved");
     }
 
     private JsonNode NodePairRemove(JsonObject p, List<(string, JsonNode)> events)
@@ -467,6 +620,72 @@ internal sealed partial class GatewayState
         _nodes.Remove(node);
         events.Add(("node.pair.resolved", new JsonObject { ["nodeId"] = Str(node, "nodeId"), ["decision"] = "removed" }));
         return new JsonObject { ["ok"] = true };
+    }
+
+    /// <summary>Plays the part of a node or app asking to pair: the request waits until approved or rejected.</summary>
+    private JsonNode PairRequest(string kind, List<JsonObject> pending, JsonObject p, List<(string, JsonNode)> events)
+    {
+        var request = p.DeepClone().AsObject();
+        request["requestId"] = $"pair-{++_sequence}";
+        request["ts"] = Now();
+        pending.Add(request);
+        events.Add(($"{kind}.pair.requested", request.DeepClone()));
+        return new JsonObject { ["requestId"] = Str(request, "requestId") };
+    }
+
+    private static JsonObject PairList(List<JsonObject> pending, List<JsonObject> paired) => new()
+    {
+        ["pending"] = new JsonArray([.. pending.Select(r => r.DeepClone())]),
+        ["paired"] = new JsonArray([.. paired.Select(r => r.DeepClone())]),
+    };
+
+    /// <summary>An approved node joins the node list (connected); an approved app joins the paired devices.</summary>
+    private JsonNode PairResolve(string kind, List<JsonObject> pending, List<JsonObject> paired, JsonObject p, List<(string, JsonNode)> events, string decision)
+    {
+        var request = pending.FirstOrDefault(r => Str(r, "requestId") == Str(p, "requestId"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"pairing request {Str(p, "requestId")} not found");
+        pending.Remove(request);
+        if (paired.FirstOrDefault(n => kind == "node" && Str(n, "nodeId") == Str(request, "nodeId")) is { } known)
+        {
+            known["approval"] = decision;
+        }
+        else if (decision == "approved")
+        {
+            var entry = request.DeepClone().AsObject();
+            entry.Remove("requestId");
+            entry["approval"] = "approved";
+            entry["approvedAtMs"] = Now();
+            if (kind == "node") entry["connected"] = true;
+            paired.Add(entry);
+        }
+        events.Add(($"{kind}.pair.resolved", new JsonObject { ["requestId"] = Str(request, "requestId"), ["nodeId"] = Str(request, "nodeId"), ["decision"] = decision }));
+        return new JsonObject { ["ok"] = true, ["decision"] = decision };
+    }
+
+    private JsonObject ApprovalList(string kind) => new()
+    {
+        ["approvals"] = new JsonArray([.. _approvals.Where(a => (Str(a, "kind") ?? "exec") == kind && Long(a, "expiresAtMs") > Now()).Select(a => a.DeepClone())]),
+    };
+
+    private JsonNode ApprovalResolve(string kind, JsonObject p, List<(string, JsonNode)> events)
+    {
+        var approval = _approvals.FirstOrDefault(a => (Str(a, "kind") ?? "exec") == kind && Str(a, "id") == Str(p, "id"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"approval {Str(p, "id")} not found");
+        _approvals.Remove(approval);
+        events.Add(($"{kind}.approval.resolved", new JsonObject { ["id"] = Str(approval, "id"), ["decision"] = Str(p, "decision") }));
+        return new JsonObject { ["ok"] = true };
+    }
+
+    /// <summary>The host stats every connected node with seeded stats reports, stamped now.</summary>
+    public List<(string, JsonNode)> HostStats()
+    {
+        lock (_gate)
+            return [.. _nodes.Where(n => Flag(n, "connected") && n["hostStats"] is JsonObject).Select(n =>
+            {
+                var stats = n["hostStats"]!.DeepClone().AsObject();
+                stats["updatedAtMs"] = Now();
+                return ("node.hostStats", (JsonNode)new JsonObject { ["nodeId"] = Str(n, "nodeId"), ["stats"] = stats });
+            })];
     }
 
     /// <summary>Plays the agent's part: raises a question for the operator, pending until resolved or past its expiry.</summary>
@@ -538,6 +757,83 @@ internal sealed partial class GatewayState
         return new JsonObject { ["dismissed"] = dismissed };
     }
 
+    /// <summary>The seeded models and the models of every provider the config holds.</summary>
+    private JsonObject ModelsList()
+    {
+        var models = (JsonArray)Seeded("models");
+        if (_config["models"]?["providers"] is JsonObject providers)
+            foreach (var (provider, entry) in providers)
+                foreach (var model in Objects(entry?["models"]))
+                    models.Add(new JsonObject { ["id"] = Str(model, "id"), ["name"] = Str(model, "name"), ["provider"] = provider });
+        return new JsonObject { ["models"] = models };
+    }
+
+    /// <summary>Seeded modelProviders are the capabilities; a provider with a saved key or a finished sign-in is configured.</summary>
+    private JsonObject AuthStatus() => new()
+    {
+        ["providerCapabilities"] = new JsonArray([.. Objects(_seed["modelProviders"]).Select(provider =>
+        {
+            provider["loginOptions"] = new JsonArray([.. Objects(provider["loginOptions"]).Select(option => { option.Remove("steps"); return (JsonNode)option; })]);
+            return (JsonNode)provider;
+        })]),
+        ["providers"] = new JsonArray([.. _providerAuth.Values.Select(status => status.DeepClone())]),
+    };
+
+    private JsonObject AuthSetApiKey(JsonObject p)
+    {
+        var provider = Objects(_seed["modelProviders"]).FirstOrDefault(entry => Str(entry, "provider") == Str(p, "provider") && Flag(entry, "apiKeySupported"))
+            ?? throw new GatewayError("INVALID_REQUEST", $"provider {Str(p, "provider")} does not take an API key");
+        if (string.IsNullOrWhiteSpace(Str(p, "apiKey")))
+            throw new GatewayError("INVALID_REQUEST", "apiKey must not be empty");
+        _providerAuth[Str(provider, "provider")!] = new JsonObject { ["provider"] = Str(provider, "provider"), ["apiKey"] = new JsonObject { ["source"] = "config" } };
+        return new JsonObject { ["ok"] = true };
+    }
+
+    /// <summary>Starts the seeded steps of the chosen login option as a wizard session.</summary>
+    private JsonObject AuthLogin(JsonObject p)
+    {
+        var (provider, option) = Objects(_seed["modelProviders"])
+            .SelectMany(entry => Objects(entry["loginOptions"]).Select(o => (Provider: entry, Option: o)))
+            .FirstOrDefault(pair => Str(pair.Option, "id") == Str(p, "authChoice"));
+        if (provider is null || option is null || Str(p, "sessionId") is not { } sessionId)
+            throw new GatewayError("INVALID_REQUEST", $"unknown auth choice {Str(p, "authChoice")}");
+        _wizards[sessionId] = (Str(provider, "provider")!, Str(option, "id")!, option["steps"] as JsonArray ?? [], 0);
+        return WizardStep(sessionId);
+    }
+
+    /// <summary>An answer must name the shown step and moves on; a poll moves on only from a step the gateway runs.</summary>
+    private JsonObject WizardNext(JsonObject p)
+    {
+        var sessionId = Str(p, "sessionId") ?? "";
+        if (!_wizards.TryGetValue(sessionId, out var wizard))
+            throw new GatewayError("INVALID_REQUEST", "no such wizard session");
+        var step = wizard.Steps[wizard.Index] as JsonObject;
+        if (p["answer"] is JsonObject answer)
+        {
+            if (Str(answer, "stepId") != Str(step, "id"))
+                throw new GatewayError("INVALID_REQUEST", $"step {Str(answer, "stepId")} is not the current step");
+            wizard.Index++;
+        }
+        else if (Str(step, "type") == "progress" || Str(step, "executor") == "gateway")
+            wizard.Index++;
+        _wizards[sessionId] = wizard;
+        return WizardStep(sessionId);
+    }
+
+    private JsonObject WizardStep(string sessionId)
+    {
+        var wizard = _wizards[sessionId];
+        if (wizard.Index < wizard.Steps.Count)
+            return new JsonObject { ["done"] = false, ["status"] = "running", ["step"] = wizard.Steps[wizard.Index]!.DeepClone() };
+        _wizards.Remove(sessionId);
+        _providerAuth[wizard.Provider] = new JsonObject
+        {
+            ["provider"] = wizard.Provider,
+            ["profiles"] = new JsonArray(new JsonObject { ["id"] = $"{wizard.Provider}:{wizard.Option}" }),
+        };
+        return new JsonObject { ["done"] = true, ["status"] = "done" };
+    }
+
     private JsonNode BoardGet(JsonObject p)
     {
         var key = Str(p, "sessionKey") ?? "";
@@ -546,6 +842,60 @@ internal sealed partial class GatewayState
         reply["sessionKey"] = key;
         reply["tabs"] ??= new JsonArray();
         reply["widgets"] ??= new JsonArray();
+        // A widget with a document gets a fresh view ticket on each read, valid while the widget keeps its revision.
+        foreach (var widget in (reply["widgets"] as JsonArray ?? []).OfType<JsonObject>())
+        {
+            if (widget["html"] is null) continue;
+            widget.Remove("html");
+            var ticket = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(12));
+            _viewTickets[ticket] = (key, Str(widget, "name")!, (int)(Long(widget, "revision") ?? 0));
+            widget["frameUrl"] = $"/__selvavia__/board/{Uri.EscapeDataString(key)}/{Str(widget, "name")}/index.html?bt={ticket}";
+            widget["viewTicket"] = ticket;
+        }
+        return reply;
+    }
+
+    /// <summary>Plays the agent's part: puts widgets on a board (a new revision each) and emits board.changed.</summary>
+    private JsonNode BoardUpdate(JsonObject p, List<(string, JsonNode)> events)
+    {
+        var key = Str(p, "sessionKey") ?? "";
+        if (_boards[key] is not JsonObject board) _boards[key] = board = new JsonObject { ["tabs"] = new JsonArray(), ["widgets"] = new JsonArray() };
+        var widgets = board["widgets"] as JsonArray ?? [];
+        board["widgets"] = widgets;
+        foreach (var change in Objects(p["widgets"]))
+        {
+            var existing = widgets.OfType<JsonObject>().FirstOrDefault(w => Str(w, "name") == Str(change, "name"));
+            var revision = (Long(existing, "revision") ?? 0) + 1;
+            if (existing is not null) widgets.Remove(existing);
+            change["revision"] = revision;
+            widgets.Add(change);
+        }
+        if (p["tabs"] is JsonArray tabs) board["tabs"] = tabs.DeepClone();
+        board["revision"] = (Long(board, "revision") ?? 0) + 1;
+        events.Add(("board.changed", new JsonObject { ["sessionKey"] = key, ["revision"] = board["revision"]!.DeepClone() }));
+        return new JsonObject { ["revision"] = board["revision"]!.DeepClone() };
+    }
+
+    /// <summary>The HTML document of a widget, for a ticket minted for its current revision (else 401).</summary>
+    public (int Status, string? Html) WidgetDocument(string? ticket)
+    {
+        lock (_gate)
+        {
+            if (ticket is null || !_viewTickets.TryGetValue(ticket, out var issued)
+                || _boards[issued.SessionKey]?["widgets"] is not JsonArray widgets
+                || widgets.OfType<JsonObject>().FirstOrDefault(w => Str(w, "name") == issued.Widget) is not { } widget
+                || Long(widget, "revision") != issued.Revision)
+                return (401, null);
+            return (200, Str(widget, "html"));
+        }
+    }
+
+    private JsonNode? ProgressCard(JsonObject p)
+    {
+        var key = Str(p, "sessionKey") ?? "";
+        if (_progressCards[key] is not JsonObject card) return null;
+        var reply = card.DeepClone().AsObject();
+        reply["sessionKey"] = key;
         return reply;
     }
 
