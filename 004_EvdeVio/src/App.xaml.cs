@@ -1,3 +1,4 @@
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
@@ -13,6 +14,7 @@ using EvdeVio.Presentation;
 using EvdeVio.Presentation.Usage;
 using EvdeVio.Services;
 using EvdeVio.Theming;
+using EvdeVio.Windows;
 
 namespace EvdeVio;
 
@@ -20,10 +22,12 @@ namespace EvdeVio;
 /// The tray app: one instance per user; it reads the settings and saved gateways from the app's
 /// data folder, connects to the active gateway and hands each new operator client to its parts.
 /// </summary>
-public partial class App : Application
+public partial class App : Application, IAppCommands
 {
     private const string InstanceKey = "SelvaVia.Tray";
     private string[] _startupArgs = [];
+    private WindowManager? _windows;
+    private ITrayController? _tray;
 
     public App()
     {
@@ -74,6 +78,8 @@ public partial class App : Application
         if (PendingChatSessionKey == sessionKey) PendingChatSessionKey = null;
         if (PendingChatDashboardSessionKey == sessionKey) PendingChatDashboardSessionKey = null;
     }
+    internal IServiceProvider? Services { get; private set; }
+    internal IPageActivator? PageActivator { get; private set; }
     internal ILocalAiRuntime? LocalAiRuntime { get; private set; }
     internal ILocalAiModelSwitcher? LocalAiModelSwitcher { get; private set; }
     internal IDefaultModelGatewayService? DefaultModelGateway { get; private set; }
@@ -121,7 +127,7 @@ public partial class App : Application
         AppState = new AppState();
         Notifications = new AppNotificationService();
 
-        DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json"))));
+        DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(identity));
         SearchController = new HubSearchController(CaptureSearchContext, Dispatcher, reason => Logger.Warn($"[Search] {reason}"));
         ThemeCatalog = new GatewayThemeCatalog(Dispatcher);
         BuiltinThemes = new GatewayBuiltinThemeResolver(Dispatcher, ThemeCatalog, new WebViewBuiltinThemeProbe(),
@@ -147,10 +153,71 @@ public partial class App : Application
         DefaultModelGateway = new DefaultModelGatewayService(() => connections.OperatorClient, () => connections.CurrentSnapshot);
         ModelProviderGateway = new ModelProviderGatewayService(() => connections.OperatorClient, () => Registry.GetActive()?.Id, () => connections.CurrentSnapshot.GatewayId);
 
+        Services = new ServiceCollection().AddEvdeVioCore(new AppServiceContext(Dispatcher, this, Settings, ExecApprovals,
+            PermissionsRuntimeHost, LocalAiRuntime, LocalAiModelSwitcher, DefaultModelGateway, ModelProviderGateway)).BuildServiceProvider();
+        PageActivator = new PageActivator(Services.GetRequiredService<NavigationScopeManager>());
+        _windows = new WindowManager(new WindowManagerCallbacks(
+            () => AppState, () => Notifications, () => ConnectionManager, () => Registry, () => Settings, () => DirectConnect,
+            () => localAi, () => NodeService, () => PageActivator, () => PendingChatSessionKey!, GetStartupArgs, IsDeepLinkArg,
+            RequiresSetup: () => Registry.GetActive() is null,
+            Connect: () => AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(WindowManagerCallbacks.Connect)),
+            Disconnect: () => AsyncEventHandlerGuard.Run(ConnectionManager.DisconnectAsync, new AppLogger(), nameof(WindowManagerCallbacks.Disconnect)),
+            SettingsSaved: (_, _) => ApplyAppTheme(),
+            AdvancedSetupRequested: (_, _) => Navigate("connection"),
+            SetupCompleted: (_, _) => Navigate("chat"),
+            ApplyTheme: ApplyTheme,
+            GetSettingsStore: Services.GetRequiredService<ISettingsStore>));
+        _tray = new TrayController(this, Shutdown, () => Registry.GetActive() is { } gateway ? WorkspaceAccountMenu.GatewayName(gateway) : null);
+        _tray.Initialize();
+        AppState.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AppState.Status))
+                Dispatcher.TryEnqueue(() => _tray?.ApplyConnectionState(AppState.Status, ConnectionStatusPresenter.Overall(ConnectionManager)));
+        };
+
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
         ApplyNodeMode();
+        _windows.Start();
+    }
+
+    /// <summary>Shows a navigation tag's page or surface in the workspace window.</summary>
+    public void Navigate(string tag) => _windows?.Navigate(tag);
+
+    /// <summary>Opens the active gateway's web dashboard in the browser.</summary>
+    public void OpenDashboard(string? path = null)
+    {
+        if (DashboardUrl(Registry?.GetActive()?.Url, path) is { } url)
+            _ = global::Windows.System.Launcher.LaunchUriAsync(url);
+    }
+
+    /// <summary>Opens a route the app knows ("chat" on the given session, a hub tag); false for any other.</summary>
+    public Task<bool> TryNavigateAsync(string route, string? sessionKey)
+    {
+        var known = route is "chat" or "home" or "ask-selvavia" or "notifications" or "settings"
+            || HubPageRegistry.ResolvePageType(route) is not null;
+        if (!known) return Task.FromResult(false);
+        if (route == "chat" && sessionKey is not null) PendingChatSessionKey = sessionKey;
+        Navigate(route);
+        return Task.FromResult(true);
+    }
+
+    /// <summary>The web dashboard of a gateway: its address over http(s), at the path.</summary>
+    internal static Uri? DashboardUrl(string? gatewayUrl, string? path)
+    {
+        if (gatewayUrl is null || !Uri.TryCreate(gatewayUrl, UriKind.Absolute, out var gateway)) return null;
+        var web = new UriBuilder(gateway) { Scheme = gateway.Scheme == "wss" ? "https" : "http", Port = gateway.Port };
+        return new Uri(web.Uri, path?.TrimStart('/') ?? string.Empty);
+    }
+
+    private void Shutdown()
+    {
+        _tray?.BeginShutdown();
+        _tray?.CloseMenuForShutdown();
+        _windows?.CloseForShutdown();
+        _tray?.Dispose();
+        Exit();
     }
 
     /// <summary>Starts or stops the node to follow the node-mode setting.</summary>
@@ -168,6 +235,7 @@ public partial class App : Application
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
         ExecApprovals.Attach(e.NewClient);
+        if (PermissionsRuntimeHost is not null) PermissionsRuntimeHost.Source = e.NewClient is null ? null : DefaultModelGateway;
         var gatewayId = Registry?.GetActive()?.Id;
         Dispatcher?.TryEnqueue(() =>
         {
@@ -201,9 +269,11 @@ public partial class App : Application
         BackdropPolicy.Configure(Settings.Appearance.UseMica, theme);
     }
 
+    /// <summary>A second start brings the workspace forward.</summary>
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)
     {
         if (e.Data is global::Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs launch)
             _startupArgs = launch.Arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        Dispatcher?.TryEnqueue(() => Navigate("chat"));
     }
 }

@@ -460,11 +460,11 @@ internal sealed partial class SettingsShellView : UserControl
         UpdatePageAllocation();
 
         // Footer flyouts are closed only when the layout actually switches, and before the switch.
-        if (PaneFooterControl.Layout != (NavView.IsPaneOpen ? WorkspacePaneFooterLayout.Expanded : WorkspacePaneFooterLayout.Compact))
+        if (PaneFooterControl.Layout != (NavView.IsPaneOpen ? WorkspacePaneFooterLayout.Wide : WorkspacePaneFooterLayout.Rail))
             PaneFooterControl.HideFlyouts();
         PaneFooterControl.Layout = NavView.IsPaneOpen
-            ? WorkspacePaneFooterLayout.Expanded
-            : WorkspacePaneFooterLayout.Compact;
+            ? WorkspacePaneFooterLayout.Wide
+            : WorkspacePaneFooterLayout.Rail;
     }
 
     internal bool HasOpenDashboard => ContentFrame.Content is DashboardsPage page && page.HasOpenBoard;

@@ -10,13 +10,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.AppLifecycle;
 using EvdeVio.Helpers;
 using EvdeVio.Services;
-using EvdeVio.Settings;
-using EvdeVio.Startup;
-using EvdeVio.Onboarding.Services;
-using EvdeVio.Onboarding.Models;
-using EvdeVio.Onboarding.Pages;
-using EvdeVio.Onboarding.Pages.Resources;
-using EvdeVio.Onboarding.ViewModels;
 
 namespace EvdeVio.Controls;
 

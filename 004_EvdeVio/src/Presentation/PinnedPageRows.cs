@@ -10,7 +10,7 @@ namespace EvdeVio.Presentation;
 /// </summary>
 internal sealed class PinnedPageRows
 {
-    private readonly KeyedMenuRows _cache = new(suppressUnchangedEmission: false);
+    private readonly KeyedMenuRows _cache = new(poolRetiredRows: false);
     private readonly Dictionary<string, object> _rows = new(System.StringComparer.Ordinal);
 
     /// <summary>The live rows, one per distinct desired tag.</summary>

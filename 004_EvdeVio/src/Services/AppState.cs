@@ -17,6 +17,7 @@ internal sealed class AppState : INotifyPropertyChanged
     private SessionInfo[] _sessions = [];
     private JsonElement? _agentsList;
     private IReadOnlyList<GatewayNodeInfo>? _nodes;
+    private GatewaySelfInfo? _gatewaySelf;
     private IReadOnlyList<PresenceEntry> _presence = [];
     private NodePairList? _nodePairList;
     private DevicePairList? _devicePairList;
@@ -27,6 +28,7 @@ internal sealed class AppState : INotifyPropertyChanged
     public SessionInfo[] Sessions { get => _sessions; set => Set(ref _sessions, value); }
     public JsonElement? AgentsList { get => _agentsList; set => Set(ref _agentsList, value); }
     public IReadOnlyList<GatewayNodeInfo>? Nodes { get => _nodes; private set => Set(ref _nodes, value); }
+    public GatewaySelfInfo? GatewaySelf { get => _gatewaySelf; private set => Set(ref _gatewaySelf, value); }
     public IReadOnlyList<PresenceEntry> Presence { get => _presence; private set => Set(ref _presence, value); }
     public NodePairList? NodePairList { get => _nodePairList; private set => Set(ref _nodePairList, value); }
     public DevicePairList? DevicePairList { get => _devicePairList; private set => Set(ref _devicePairList, value); }
@@ -104,6 +106,11 @@ internal sealed class AppState : INotifyPropertyChanged
             if (ReferenceEquals(client, _client)) AgentsList = agents.Clone();
         }),
         Guarded(() => RefreshNodesAsync(client)),
+        Guarded(async () =>
+        {
+            var self = await client.SendWizardRequestAsync("users.self", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
+            if (ReferenceEquals(client, _client)) GatewaySelf = GatewaySelfInfo.FromUsersSelf(self);
+        }),
         Guarded(() => RefreshPresenceAsync(client)),
         Guarded(() => RefreshPairingAsync(client)));
 

@@ -1,5 +1,6 @@
 using SelvaVia.Shared;
 using EvdeVio.Helpers;
+using EvdeVio.Presentation;
 using EvdeVio.Services;
 
 namespace EvdeVio.Windows;
