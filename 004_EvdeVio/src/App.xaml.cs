@@ -43,6 +43,9 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    internal VoiceService? VoiceService { get; private set; }
+    internal ProfileAutoFillCoordinator? ProfileAutoFill { get; private set; }
+    internal UpdateChecker? Updates { get; private set; }
     internal GatewayDirectConnectService? DirectConnect { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
@@ -88,6 +91,11 @@ public partial class App : Application
         Notifications = new AppNotificationService();
 
         DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json"))));
+        VoiceService = new VoiceService(Settings);
+        ProfileAutoFill = new ProfileAutoFillCoordinator(() => ProfileCompletionContext.Capture(ConnectionManager, Registry),
+            new WindowsAccountIdentityProvider(), result => Logger.Info($"[Profile] auto-fill: {result}"), new AppLogger());
+        Updates = new UpdateChecker(new UpdateBackendLoader(ReleaseUpdateBackendFactory.Create));
+        AsyncEventHandlerGuard.Run(Updates.CheckAsync, new AppLogger(), nameof(UpdateChecker));
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -109,6 +117,8 @@ public partial class App : Application
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
         ExecApprovals.Attach(e.NewClient);
+        VoiceService?.SetClient(e.NewClient);
+        if (ProfileAutoFill is { } profile) AsyncEventHandlerGuard.Run(profile.ObserveAsync, new AppLogger(), nameof(ProfileAutoFillCoordinator));
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

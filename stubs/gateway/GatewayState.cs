@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 namespace SelvaVia.GatewayStub;
 
 /// <summary>The stand-in's in-memory state and the methods that read and change it.</summary>
-internal sealed class GatewayState
+internal sealed partial class GatewayState
 {
     private static readonly string[] DefaultScopes =
         ["operator.read", "operator.write", "operator.admin", "operator.approvals", "operator.pairing", "operator.sessions.write"];
@@ -82,6 +82,7 @@ internal sealed class GatewayState
         };
         if (seed["systemInfo"] is JsonObject systemInfo)
             _methods["system.info"] = (_, _) => systemInfo.DeepClone();
+        AddProfileAndSpeech();
     }
 
     public JsonObject Hello() => new()

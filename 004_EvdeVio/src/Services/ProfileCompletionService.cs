@@ -96,12 +96,12 @@ internal sealed partial class ProfileCompletionService
             return new ProfileAutoFillResult(preparation.Offer, null);
         }
 
-        var name = preparation.OfferName && account.NameStatus == AccountIdentityValueStatus.Available &&
+        var name = preparation.OfferName && account.NameStatus == AccountFieldStatus.Available &&
             ProfileNamePolicy.TryNormalize(account.DisplayName, out var normalized)
             ? normalized
             : null;
         var photo = preparation.OfferPhoto &&
-            account.PhotoStatus == AccountIdentityValueStatus.Available
+            account.PhotoStatus == AccountFieldStatus.Available
             ? account.Photo
             : null;
         // Nothing usable to write: the result has no save, so neither RetryLater nor

@@ -200,12 +200,14 @@ internal enum ProfileStep
 {
     NotAttempted = 0,
     Saved = 1,
-    ExistingValue = 2,
+    AlreadySet = 2,
     Denied = 3,
     Failed = 4,
     ContextChanged = 5,
-    ConnectionLost = 6,
+    ReconnectRequired = 6,
     Uncertain = 7,
+    NotYouIdentity = 8,
+    Unavailable = 9,
 }
 
 public enum RecordingType

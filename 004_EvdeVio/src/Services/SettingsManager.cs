@@ -17,6 +17,10 @@ internal sealed class SettingsManager
     public SettingsData Sandbox { get; set; } = new();
     /// <summary>Node mode: this PC also joins the gateway as a node and serves its file commands.</summary>
     public bool NodeMode { get; set; }
+    /// <summary>How the voice is used: off, push-to-talk or voice chat.</summary>
+    public VoiceMode VoiceMode { get; set; }
+    /// <summary>A Kokoro or ElevenLabs voice id for reading aloud; speech through the gateway keeps the gateway's voice.</summary>
+    public string? ReadAloudVoice { get; set; }
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;

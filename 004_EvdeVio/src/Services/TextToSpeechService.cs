@@ -2,7 +2,6 @@ using System;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.Win32;
-using CompanionLogger = EvdeVio.Services.Diagnostics.CompanionLogger;
 using SelvaVia.Shared.Capabilities;
 
 namespace EvdeVio.Services;

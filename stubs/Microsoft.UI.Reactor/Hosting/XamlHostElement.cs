@@ -4,5 +4,5 @@ using Microsoft.UI.Xaml;
 
 namespace Microsoft.UI.Reactor.Hosting;
 
-/// <summary>Places an existing XAML element inside a Reactor tree.</summary>
-public sealed record XamlHostElement(Func<UIElement?> Content, object? State) : Element;
+/// <summary>Places an existing XAML element inside a Reactor tree; Update runs on it at every render.</summary>
+public sealed record XamlHostElement(Func<UIElement?> Content, Action<UIElement>? Update) : Element;

@@ -33,7 +33,9 @@ internal static class XamlMapper
 
         if (element is XamlHostElement host)
         {
-            return host.Content();
+            var content = host.Content();
+            if (content is not null) host.Update?.Invoke(content);
+            return content;
         }
 
         var reuse = current is not null && Shown.TryGetValue(current, out var previous) && previous.GetType() == element.GetType();

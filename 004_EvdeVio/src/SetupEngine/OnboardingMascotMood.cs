@@ -1,0 +1,9 @@
+namespace SelvaVia.SetupEngine;
+
+public enum OnboardingMascotMood
+{
+    Idle,
+    Welcoming,
+    Curious,
+    Warning,
+}
