@@ -6,8 +6,11 @@ using SelvaVia.Shared;
 using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
+using SelvaVia.Shared.Themes;
 using EvdeVio.Presentation;
+using EvdeVio.Presentation.Usage;
 using EvdeVio.Services;
+using EvdeVio.Theming;
 
 namespace EvdeVio;
 
@@ -47,6 +50,15 @@ public partial class App : Application
     internal ProfileAutoFillCoordinator? ProfileAutoFill { get; private set; }
     internal UpdateChecker? Updates { get; private set; }
     internal GatewayDirectConnectService? DirectConnect { get; private set; }
+    /// <summary>The hub's search, run by the shell's search flyout.</summary>
+    internal HubSearchController? SearchController { get; private set; }
+    internal GatewayThemeCatalog? ThemeCatalog { get; private set; }
+    internal GatewayBuiltinThemeResolver? BuiltinThemes { get; private set; }
+    private GatewayThemeFollower? _themeFollower;
+    private readonly AppThemeApplicator _themeApplicator = new();
+
+    /// <summary>The provider quota reads the usage page shows; they follow the operator client's status.</summary>
+    internal UsageProviderReadSource? UsageProviderReads { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -96,6 +108,20 @@ public partial class App : Application
             new WindowsAccountIdentityProvider(), result => Logger.Info($"[Profile] auto-fill: {result}"), new AppLogger());
         Updates = new UpdateChecker(new UpdateBackendLoader(ReleaseUpdateBackendFactory.Create));
         AsyncEventHandlerGuard.Run(Updates.CheckAsync, new AppLogger(), nameof(UpdateChecker));
+        SearchController = new HubSearchController(CaptureSearchContext, Dispatcher, reason => Logger.Warn($"[Search] {reason}"));
+        ThemeCatalog = new GatewayThemeCatalog(Dispatcher);
+        BuiltinThemes = new GatewayBuiltinThemeResolver(Dispatcher, ThemeCatalog, new WebViewBuiltinThemeProbe(),
+            new ServedBuiltinThemeCache(Path.Combine(dataDirectory, "themes-cache.json")));
+        _themeFollower = new GatewayThemeFollower(ThemeCatalog, () => Settings.Appearance,
+            appearance => { Settings.Appearance = appearance; Settings.Save(); }, ApplyAppTheme, BuiltinThemes);
+        BuiltinThemes.Changed += (_, _) => ApplyAppTheme();
+        ApplyAppTheme();
+
+        UsageProviderReads = new UsageProviderReadSource(action => Dispatcher.TryEnqueue(action));
+        AppState.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AppState.Status)) Dispatcher.TryEnqueue(() => UsageProviderReads.SetConnection(GatewayClient, 0));
+        };
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -119,6 +145,34 @@ public partial class App : Application
         ExecApprovals.Attach(e.NewClient);
         VoiceService?.SetClient(e.NewClient);
         if (ProfileAutoFill is { } profile) AsyncEventHandlerGuard.Run(profile.ObserveAsync, new AppLogger(), nameof(ProfileAutoFillCoordinator));
+        var gatewayId = Registry?.GetActive()?.Id;
+        Dispatcher?.TryEnqueue(() =>
+        {
+            ThemeCatalog?.SetConnection(e.NewClient, gatewayId);
+            BuiltinThemes?.SetConnection(e.NewClient, gatewayId);
+            SearchController?.Refresh();
+        });
+    }
+
+    /// <summary>What the hub's search runs against now.</summary>
+    private HubSearchContext CaptureSearchContext() => new(
+        GatewayClient,
+        AppState?.GetAgentIds()[0] ?? "",
+        string.Join(" ", GatewayClient?.GrantedOperatorScopes ?? []),
+        GatewayClient?.IsConnectedToGateway == true,
+        0,
+        AppState?.Sessions ?? [],
+        []);
+
+    /// <summary>The ApplyTheme callback: a window takes the backdrop the applied theme calls for.</summary>
+    internal void ApplyTheme(Window window) => BackdropPolicy.Apply(window);
+
+    /// <summary>Applies the theme the appearance settings resolve to; the windows already open take its backdrop.</summary>
+    private void ApplyAppTheme()
+    {
+        var theme = AppearanceResolver.ResolveTheme(Settings.Appearance, BuiltinThemes);
+        _themeApplicator.Apply(theme, RequestedTheme == ApplicationTheme.Dark ? ThemeColorMode.Dark : ThemeColorMode.Light);
+        BackdropPolicy.Configure(Settings.Appearance.UseMica, theme);
     }
 
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SelvaVia.Shared;
+using SelvaVia.Shared.Themes;
 
 namespace EvdeVio.Services;
 
@@ -21,6 +22,8 @@ internal sealed class SettingsManager
     public VoiceMode VoiceMode { get; set; }
     /// <summary>A Kokoro or ElevenLabs voice id for reading aloud; speech through the gateway keeps the gateway's voice.</summary>
     public string? ReadAloudVoice { get; set; }
+    /// <summary>The app's theme, backdrop and whether it follows the connected gateway's theme.</summary>
+    public AppearanceSettings Appearance { get; set; } = AppearanceSettings.Default;
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;
