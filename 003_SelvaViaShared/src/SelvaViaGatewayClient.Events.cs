@@ -69,7 +69,7 @@ public sealed partial class SelvaViaGatewayClient
                 PendingApprovalResolved?.Invoke(this, id);
             return;
         }
-        if (name.StartsWith("node.", StringComparison.Ordinal) || name is "presence" || name.StartsWith("environments.", StringComparison.Ordinal))
+        if (name.StartsWith("node.", StringComparison.Ordinal) || name.StartsWith("device.pair.", StringComparison.Ordinal) || name is "presence" || name.StartsWith("environments.", StringComparison.Ordinal))
             SystemsInventoryChanged?.Invoke(this, name);
     }
 
@@ -157,13 +157,15 @@ public sealed partial class SelvaViaGatewayClient
             ThinkingLevel = Text(item, "thinkingLevel"),
             ReasoningLevel = Text(item, "reasoningLevel"),
             VerboseLevel = Text(item, "verboseLevel"),
-            FastMode = Flag(item, "fastMode"),
+            FastMode = Text(item, "fastMode"),
             InputTokens = Number(item, "inputTokens") ?? 0,
             OutputTokens = Number(item, "outputTokens") ?? 0,
             TotalTokens = Number(item, "totalTokens") ?? 0,
             ContextTokens = Number(item, "contextTokens") ?? 0,
             PlacementState = Text(item, "placementState"),
             PlacementRecoveryAction = Text(item, "placementRecoveryAction"),
+            Placement = SystemsParser.ParseSessionPlacement(item),
+            ExecNode = Text(item, "execNode"),
         };
         if (item.TryGetProperty("owner", out var owner) && owner.ValueKind == JsonValueKind.Object)
             session.Owner = new SessionOwnerInfo { Type = Text(owner, "type"), Id = Text(owner, "id"), Label = Text(owner, "label") };

@@ -7,6 +7,7 @@ using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
 using SelvaVia.Shared.Themes;
+using SelvaVia.Shared.Cron;
 using EvdeVio.Presentation;
 using EvdeVio.Presentation.Usage;
 using EvdeVio.Services;
@@ -59,6 +60,22 @@ public partial class App : Application
 
     /// <summary>The provider quota reads the usage page shows; they follow the operator client's status.</summary>
     internal UsageProviderReadSource? UsageProviderReads { get; private set; }
+
+    internal PairingApprovalCoordinator? PairingApprovals { get; private set; }
+    internal InboxFeed? InboxFeed { get; private set; }
+    private InboxGatewaySource? _inboxGateway;
+
+    /// <summary>The chat surface's provider, when one is open; "Ask SelvaVia" sends through it.</summary>
+    internal SelvaVia.Chat.IChatDataProvider? ChatProvider { get; set; }
+
+    internal AutomationsOverviewSource? AutomationsOverview { get; private set; }
+
+    /// <summary>A deleted session is no longer one the chat or its dashboard should open.</summary>
+    internal void NotifySessionDeleted(string sessionKey)
+    {
+        if (PendingChatSessionKey == sessionKey) PendingChatSessionKey = null;
+        if (PendingChatDashboardSessionKey == sessionKey) PendingChatDashboardSessionKey = null;
+    }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -122,6 +139,10 @@ public partial class App : Application
         {
             if (e.PropertyName == nameof(AppState.Status)) Dispatcher.TryEnqueue(() => UsageProviderReads.SetConnection(GatewayClient, 0));
         };
+        PairingApprovals = new PairingApprovalCoordinator(AppState, () => GatewayClient);
+        _inboxGateway = new InboxGatewaySource(Dispatcher);
+        InboxFeed = new InboxFeed(Notifications, _inboxGateway);
+        AutomationsOverview = new AutomationsOverviewSource(() => GatewayClient, action => Dispatcher.TryEnqueue(action));
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -152,6 +173,8 @@ public partial class App : Application
             BuiltinThemes?.SetConnection(e.NewClient, gatewayId);
             SearchController?.Refresh();
         });
+        _inboxGateway?.AttachClient(e.NewClient);
+        AutomationsOverview?.SetConnection(e.NewClient);
     }
 
     /// <summary>What the hub's search runs against now.</summary>

@@ -2,21 +2,26 @@ using SelvaVia.Shared;
 
 namespace EvdeVio.Services;
 
-/// <summary>The title a session row shows: its label, else its display name, else its derived title, else its key.</summary>
+/// <summary>The title a session shows wherever it is listed.</summary>
 internal static class SessionTitleFormatter
 {
-    public static string Format(SessionInfo session) =>
-        NonBlank(session.Label) ?? NonBlank(session.DisplayName) ?? NonBlank(session.DerivedTitle) ?? session.Key;
+    /// <summary>The first non-blank of label, display name, derived title and subject, else the key.</summary>
+    public static string Format(SessionInfo session)
+        => new[] { session.Label, session.DisplayName, session.DerivedTitle, session.Subject }
+            .FirstOrDefault(text => !string.IsNullOrWhiteSpace(text))?.Trim() ?? session.Key;
 
-    /// <summary>Titles in the order of the sessions; a title several sessions share gets each one's key appended.</summary>
+    /// <summary>
+    /// Titles in the order of <paramref name="sessions"/>; a title several sessions share gets the
+    /// last part of each key appended, so the rows can be told apart.
+    /// </summary>
     public static IReadOnlyList<string> FormatUnique(IReadOnlyList<SessionInfo> sessions)
     {
         var titles = sessions.Select(Format).ToArray();
-        var shared = titles.GroupBy(title => title, StringComparer.CurrentCultureIgnoreCase)
-            .Where(group => group.Count() > 1).Select(group => group.Key).ToHashSet(StringComparer.CurrentCultureIgnoreCase);
-        return [.. titles.Select((title, index) => shared.Contains(title) && title != sessions[index].Key
-            ? $"{title} ({sessions[index].Key})" : title)];
+        var counts = titles.CountBy(title => title, StringComparer.CurrentCultureIgnoreCase)
+            .ToDictionary(pair => pair.Key, pair => pair.Value, StringComparer.CurrentCultureIgnoreCase);
+        for (var index = 0; index < titles.Length; index++)
+            if (counts[titles[index]] > 1 && titles[index] != sessions[index].Key)
+                titles[index] = $"{titles[index]} · {sessions[index].Key.Split(':')[^1]}";
+        return titles;
     }
-
-    private static string? NonBlank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }
