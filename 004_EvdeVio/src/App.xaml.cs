@@ -2,6 +2,7 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using SelvaVia.Connection;
+using SelvaVia.Connection.LocalAi;
 using SelvaVia.Shared;
 using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.FileTransfer;
@@ -76,6 +77,10 @@ public partial class App : Application
         if (PendingChatSessionKey == sessionKey) PendingChatSessionKey = null;
         if (PendingChatDashboardSessionKey == sessionKey) PendingChatDashboardSessionKey = null;
     }
+    internal ILocalAiRuntime? LocalAiRuntime { get; private set; }
+    internal ILocalAiModelSwitcher? LocalAiModelSwitcher { get; private set; }
+    internal IDefaultModelGatewayService? DefaultModelGateway { get; private set; }
+    internal IModelProviderGatewayService? ModelProviderGateway { get; private set; }
 
     /// <summary>The app's data folder: SELVAVIA_TRAY_DATA_DIR, else SelvaVia under the local application data.</summary>
     internal static string DataDirectory =>
@@ -143,6 +148,13 @@ public partial class App : Application
         _inboxGateway = new InboxGatewaySource(Dispatcher);
         InboxFeed = new InboxFeed(Notifications, _inboxGateway);
         AutomationsOverview = new AutomationsOverviewSource(() => GatewayClient, action => Dispatcher.TryEnqueue(action));
+        var connections = ConnectionManager;
+        var localAi = new LocalAiRuntime(() => Settings.LocalAi, localAiSettings => { Settings.LocalAi = localAiSettings; Settings.Save(); }, () => connections.OperatorClient);
+        (LocalAiRuntime, LocalAiModelSwitcher) = (localAi, localAi);
+        AsyncEventHandlerGuard.Run(() => localAi.RefreshAsync(), new AppLogger(), nameof(OnLaunched));
+        DefaultModelGateway = new DefaultModelGatewayService(() => connections.OperatorClient, () => connections.CurrentSnapshot);
+        ModelProviderGateway = new ModelProviderGatewayService(() => connections.OperatorClient, () => Registry.GetActive()?.Id, () => connections.CurrentSnapshot.GatewayId);
+
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -175,6 +187,7 @@ public partial class App : Application
         });
         _inboxGateway?.AttachClient(e.NewClient);
         AutomationsOverview?.SetConnection(e.NewClient);
+        AsyncEventHandlerGuard.Run(() => DefaultModelGateway?.RefreshAsync() ?? Task.CompletedTask, new AppLogger(), nameof(OnOperatorClientChanged));
     }
 
     /// <summary>What the hub's search runs against now.</summary>
