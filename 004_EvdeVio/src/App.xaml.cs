@@ -52,6 +52,9 @@ public partial class App : Application, IAppCommands
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    internal VoiceService? VoiceService { get; private set; }
+    internal ProfileAutoFillCoordinator? ProfileAutoFill { get; private set; }
+    internal UpdateChecker? Updates { get; private set; }
     internal GatewayDirectConnectService? DirectConnect { get; private set; }
     /// <summary>The hub's search, run by the shell's search flyout.</summary>
     internal HubSearchController? SearchController { get; private set; }
@@ -128,6 +131,11 @@ public partial class App : Application, IAppCommands
         Notifications = new AppNotificationService();
 
         DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(identity));
+        VoiceService = new VoiceService(Settings);
+        ProfileAutoFill = new ProfileAutoFillCoordinator(() => ProfileCompletionContext.Capture(ConnectionManager, Registry),
+            new WindowsAccountIdentityProvider(), result => Logger.Info($"[Profile] auto-fill: {result}"), new AppLogger());
+        Updates = new UpdateChecker(new UpdateBackendLoader(ReleaseUpdateBackendFactory.Create));
+        AsyncEventHandlerGuard.Run(Updates.CheckAsync, new AppLogger(), nameof(UpdateChecker));
         SearchController = new HubSearchController(CaptureSearchContext, Dispatcher, reason => Logger.Warn($"[Search] {reason}"));
         ThemeCatalog = new GatewayThemeCatalog(Dispatcher);
         BuiltinThemes = new GatewayBuiltinThemeResolver(Dispatcher, ThemeCatalog, new WebViewBuiltinThemeProbe(),
@@ -236,6 +244,8 @@ public partial class App : Application, IAppCommands
         AppState?.Attach(e.NewClient);
         ExecApprovals.Attach(e.NewClient);
         if (PermissionsRuntimeHost is not null) PermissionsRuntimeHost.Source = e.NewClient is null ? null : DefaultModelGateway;
+        VoiceService?.SetClient(e.NewClient);
+        if (ProfileAutoFill is { } profile) AsyncEventHandlerGuard.Run(profile.ObserveAsync, new AppLogger(), nameof(ProfileAutoFillCoordinator));
         var gatewayId = Registry?.GetActive()?.Id;
         Dispatcher?.TryEnqueue(() =>
         {

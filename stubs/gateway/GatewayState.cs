@@ -142,6 +142,7 @@ internal sealed partial class GatewayState
         };
         if (seed["systemInfo"] is JsonObject systemInfo)
             _methods["system.info"] = (_, _) => systemInfo.DeepClone();
+        AddProfileAndSpeech();
     }
 
     public JsonObject Hello() => new()
