@@ -30,6 +30,7 @@ public sealed record ChatThread
     public int? BackgroundProcessCount { get; init; }
     public bool WaitingForSubagents { get; init; }
     public bool LastRunStopped { get; init; }
+    public string? LastRunId { get; init; }
     public long InputTokens { get; init; }
     public long OutputTokens { get; init; }
     public long TotalTokens { get; init; }

@@ -75,4 +75,4 @@ public sealed class ChatSkillUndoTracker
     private sealed record Entry(ChatSkillUndoStatus Status, Task<ChatSkillUndoStatus> Task);
 }
 
-public enum ChatSkillUndoStatus { Offered, Pending, Updated, Conflict, Failed }
+public enum ChatSkillUndoStatus { Offered, Pending, Updated, Conflict, Failed, Idle = Offered, Undone = Updated }

@@ -20,7 +20,7 @@ internal sealed class ChatToolActivityHeadlineState
     private ChatToolActivityHeadline _shown;
     private long _changedAt;
 
-    internal (ChatToolActivityHeadline Headline, int RefreshMs) Update(
+    internal (ChatToolActivityHeadline Value, int DelayMilliseconds) Update(
         string scope,
         IReadOnlyList<ChatTimelineItem> tools,
         string runId,
