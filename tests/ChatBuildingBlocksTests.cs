@@ -1,5 +1,7 @@
+using System.Collections.Immutable;
 using System.Text.Json.Nodes;
 using SelvaVia.Chat;
+using SelvaVia.Shared;
 using EvdeVio.Chat;
 using Xunit;
 
@@ -74,5 +76,68 @@ public sealed class ChatBuildingBlocksTests
         };
 
         Assert.Equal("2.0K/10.0K (20%)", ChatUsageFormatter.Format(entries, metadata));
+    }
+
+    [Fact]
+    public void RunProgressNamesTheRunningToolAndWaitsOnQuestionsAndSubagents()
+    {
+        var running = new ChatTimelineItem("t1", ChatTimelineItemKind.Tool, "", ToolName: "bash", ToolResult: ChatToolCallStatus.Running);
+        var turn = new ChatTimelineState(ImmutableList.Create(running), TurnActive: true, RunUsage: new ChatRunUsage("run-1"));
+
+        Assert.Null(ChatRunProgressProjection.Project(turn with { TurnActive = false }));
+        Assert.Equal(("Running bash", true, "run-1"), ChatRunProgressProjection.Project(turn) is { } progress ? (progress.Label, progress.Active, progress.RunId) : default);
+        Assert.Equal("Waiting for your answer", ChatRunProgressProjection.Project(turn, awaitingQuestion: true)!.Label);
+        var waiting = ChatRunProgressProjection.Project(turn with { TurnActive = false }, awaitingSubagents: true)!;
+        Assert.Equal(("Waiting for subagents", false, true), (waiting.Label, waiting.Active, waiting.Waiting));
+    }
+
+    [Fact]
+    public void TailNavigationLandsOnlyOnTheNewestCurrentTail()
+    {
+        var queue = new TailNavigationQueue();
+        Assert.True(TailNavigationPolicy.TryCapture(4, "m5", 5, out var first));
+        Assert.True(queue.Enqueue(1, first));
+        Assert.True(TailNavigationPolicy.TryCapture(5, "m6", 6, out var newest));
+        Assert.False(queue.Enqueue(1, newest));
+        Assert.True(queue.TryDequeue(1, out var landed));
+        Assert.Equal(newest, landed);
+        // A request from an older version is dropped, and another message at the same index is not the tail asked for.
+        queue.Enqueue(1, newest);
+        Assert.False(queue.TryDequeue(2, out _));
+        Assert.False(TailNavigationPolicy.CanExecute(newest, 5, "m6-edited", 6));
+        Assert.False(TailNavigationPolicy.TryCapture(6, "m7", 6, out _));
+
+        // Reflow correction snaps once after a resize, only for a reader following the tail who is off the bottom.
+        var reflow = new TailReflowCorrection();
+        reflow.ViewportResized();
+        Assert.False(reflow.TryConsume(following: false, nearBottom: false, initialPending: false));
+        Assert.True(reflow.TryConsume(following: true, nearBottom: false, initialPending: false));
+        Assert.False(reflow.TryConsume(following: true, nearBottom: false, initialPending: false));
+    }
+
+    [Fact]
+    public void ToolHeadlineDwellsOnTheShownToolUntilAFailureTakesOver()
+    {
+        var state = new ChatToolActivityHeadlineState();
+        var read = new ChatTimelineItem("t1", ChatTimelineItemKind.Tool, "", ToolName: "read", ToolResult: ChatToolCallStatus.Running, ToolRunId: "run-1");
+        var grep = read with { Id = "t2", ToolName = "grep" };
+
+        Assert.Equal(("t1", 0), state.Update("row|run:run-1", [read], "run-1", 1000, _ => "Reading") is var first ? (first.Value.Tool.Id, first.DelayMilliseconds) : default);
+        Assert.Equal(("t1", 1800), state.Update("row|run:run-1", [read, grep], "run-1", 2200, tool => tool.ToolName) is var dwell ? (dwell.Value.Tool.Id, dwell.DelayMilliseconds) : default);
+        var failed = grep with { ToolResult = ChatToolCallStatus.Failed };
+        Assert.Equal(("t2", 0), state.Update("row|run:run-1", [read, failed], "run-1", 2300, tool => tool.ToolName) is var takeover ? (takeover.Value.Tool.Id, takeover.DelayMilliseconds) : default);
+    }
+
+    [Fact]
+    public async Task SkillUndoIsOfferedThenUndoneOrFailed()
+    {
+        var notice = new ChatSkillChangeNotice("main", "run-1", [new ChatSkillChange("deploy", ChatSkillChangeAction.Create)]);
+        var tracker = new ChatSkillUndoTracker(() => true, (_, _) => Task.FromResult(ChatSkillUndoOutcome.Updated));
+        Assert.Equal(ChatSkillUndoStatus.Idle, tracker.StatusOf(notice));
+        Assert.Equal(ChatSkillUndoStatus.Undone, await tracker.UndoAsync(notice));
+        Assert.Equal(ChatSkillUndoStatus.Undone, tracker.StatusOf(notice));
+
+        var failing = new ChatSkillUndoTracker(() => true, (_, _) => throw new InvalidOperationException("offline"));
+        Assert.Equal(ChatSkillUndoStatus.Failed, await failing.UndoAsync(notice));
     }
 }
