@@ -51,12 +51,13 @@ public sealed class UsagePageTests
         Assert.Equal(["agent:main:beta", "agent:main:alpha", "agent:ops:gamma"], Shown(controller));
 
         ui.Post(() => controller.SetSort(UsageSort.Cost));
-        await Wait.Eventually(() => controller.State.Phase == UsageLoadPhase.Loaded && controller.State.Filters.Sort == UsageSort.Cost);
-        Assert.Equal(["agent:ops:gamma", "agent:main:alpha", "agent:main:beta"], Shown(controller));
+        // The sort is set at once and the reload follows, so the rows are awaited rather than the phase.
+        await Wait.Eventually(() => controller.State.Phase == UsageLoadPhase.Loaded
+            && Shown(controller).SequenceEqual(["agent:ops:gamma", "agent:main:alpha", "agent:main:beta"]));
 
         ui.Post(() => controller.SetQuery("main"));
-        await Wait.Eventually(() => controller.State.Phase == UsageLoadPhase.Loaded && controller.State.Filters.HasQuery);
-        Assert.Equal(["agent:main:alpha", "agent:main:beta"], Shown(controller));
+        await Wait.Eventually(() => controller.State.Phase == UsageLoadPhase.Loaded
+            && Shown(controller).SequenceEqual(["agent:main:alpha", "agent:main:beta"]));
 
         try
         {
