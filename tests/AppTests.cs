@@ -82,7 +82,8 @@ public sealed class AppTests
         await using var gateway = await StubGateway.StartAsync("""
             { "sessions": [ { "key": "agent:main:main", "agentId": "main", "label": "Main", "updatedAt": 1700000003000 } ],
               "agents": [ { "id": "main" }, { "id": "ops" } ],
-              "nodes": [ { "nodeId": "node-1", "displayName": "Desk PC", "connected": true } ] }
+              "nodes": [ { "nodeId": "node-1", "displayName": "Desk PC", "connected": true } ],
+              "profile": { "id": "owner-1", "displayName": "Ada" } }
             """);
         var directory = Directory.CreateTempSubdirectory();
         var registry = new GatewayRegistry(Path.Combine(directory.FullName, "gateways.json"));
@@ -93,7 +94,8 @@ public sealed class AppTests
         manager.OperatorClientChanged += (_, e) => state.Attach(e.NewClient);
 
         await manager.ConnectActiveAsync();
-        await Wait.Eventually(() => state.Sessions.Length == 1 && state.Nodes?.Count == 1 && state.AgentsList is not null);
+        await Wait.Eventually(() => state.Sessions.Length == 1 && state.Nodes?.Count == 1 && state.AgentsList is not null && state.GatewaySelf is not null);
+        Assert.Equal("Ada", state.GatewaySelf!.DisplayName);
         Assert.Equal(ConnectionStatus.Connected, state.Status);
         Assert.Equal("agent:main:main", state.Sessions[0].Key);
         Assert.Equal(["main", "ops"], state.GetAgentIds());
@@ -122,6 +124,21 @@ public sealed class AppTests
         Assert.Equal(5_000, reloaded.Sandbox.SandboxTimeoutMs);
         Assert.Equal(1, changed?.Version);
         Assert.Equal(5_000, store.Current.Sandbox.SandboxTimeoutMs);
+    }
+
+    [Fact]
+    public void TheSettingsPageSavesEachChangeAndShowsWhyASaveFailed()
+    {
+        var directory = Directory.CreateTempSubdirectory().FullName;
+        var page = new SettingsPageViewModel(SettingsManager.Load(Path.Combine(directory, "settings.json")));
+        page.ShowCompletedSessions = true;
+        Assert.True(SettingsManager.Load(Path.Combine(directory, "settings.json")).ShowCompletedSessions);
+        Assert.Null(page.Error);
+
+        var unwritable = new SettingsPageViewModel(SettingsManager.Load(directory));
+        unwritable.HubNavPaneOpen = false;
+        Assert.False(unwritable.HubNavPaneOpen);
+        Assert.NotNull(unwritable.Error);
     }
 
     [Fact]
