@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
@@ -10,6 +11,7 @@ using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
 using SelvaVia.Shared.Themes;
 using SelvaVia.Shared.Cron;
+using EvdeVio.Helpers;
 using EvdeVio.Presentation;
 using EvdeVio.Presentation.Usage;
 using EvdeVio.Services;
@@ -46,6 +48,7 @@ public partial class App : Application, IAppCommands
     internal ExecApprovalsPresentationStore ExecApprovals { get; } = new();
     internal GatewayFileAccessPolicySync? FileAccessPolicySync { get; private set; }
     internal AppNotificationService? Notifications { get; private set; }
+    internal IToastNotificationPublisher? Toasts { get; private set; }
     internal IUiDispatcher? Dispatcher { get; private set; }
     internal string? PendingChatSessionKey { get; set; }
     internal string? PendingChatDashboardSessionKey { get; set; }
@@ -129,12 +132,18 @@ public partial class App : Application, IAppCommands
         Dispatcher = new DispatcherQueueUiDispatcher(DispatcherQueue.GetForCurrentThread());
         AppState = new AppState();
         Notifications = new AppNotificationService();
+        Toasts = new ToastNotificationPublisher();
+        NodeService.StateChanged += (_, _) => OnNodeStateChanged();
 
         DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(identity));
         VoiceService = new VoiceService(Settings);
         ProfileAutoFill = new ProfileAutoFillCoordinator(() => ProfileCompletionContext.Capture(ConnectionManager, Registry),
             new WindowsAccountIdentityProvider(), result => Logger.Info($"[Profile] auto-fill: {result}"), new AppLogger());
         Updates = new UpdateChecker(new UpdateBackendLoader(ReleaseUpdateBackendFactory.Create));
+        Updates.Changed += (_, _) =>
+        {
+            if (Updates.Info.IsUpdateAvailable) Publish("update", "update", AppNotificationSeverity.Warning, "AppNotification_UpdateAvailable", null);
+        };
         AsyncEventHandlerGuard.Run(Updates.CheckAsync, new AppLogger(), nameof(UpdateChecker));
         SearchController = new HubSearchController(CaptureSearchContext, Dispatcher, reason => Logger.Warn($"[Search] {reason}"));
         ThemeCatalog = new GatewayThemeCatalog(Dispatcher);
@@ -226,6 +235,29 @@ public partial class App : Application, IAppCommands
         _windows?.CloseForShutdown();
         _tray?.Dispose();
         Exit();
+    }
+
+    /// <summary>While the gateway has not yet approved this PC as a node, a notification asks for it.</summary>
+    private void OnNodeStateChanged()
+    {
+        if (NodeService?.Pairing == PairingStatus.Pending)
+            Publish("node", "pairing", AppNotificationSeverity.Warning, "AppNotification_NodePairing", "connection");
+        else
+            Notifications?.Dismiss("AppNotification_NodePairing");
+    }
+
+    /// <summary>An app notification (its id and dedupe key are the resource key of its texts) with its desktop toast.</summary>
+    private void Publish(string source, string category, AppNotificationSeverity severity, string key, string? actionRoute)
+    {
+        var title = LocalizationHelper.GetString(key + "_Title");
+        var message = LocalizationHelper.GetString(key + "_Message");
+        AppNotificationPublisher.Publish(Notifications, Toasts, new AppNotificationPublishRequest(
+            new AppNotification
+            {
+                Id = key, Title = title, Message = message, Source = source, Category = category, Severity = severity,
+                DedupeKey = key, ActionRoute = actionRoute, ActionLabel = actionRoute is null ? null : LocalizationHelper.GetString(key + "_Action"),
+            },
+            new ToastContentBuilder().AddText(title).AddText(message), key));
     }
 
     /// <summary>Starts or stops the node to follow the node-mode setting.</summary>

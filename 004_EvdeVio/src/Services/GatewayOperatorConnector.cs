@@ -7,7 +7,7 @@ namespace EvdeVio.Services;
 /// Tries an operator handshake with a gateway and closes it again, reporting whether the token is
 /// accepted; nothing is saved except a bootstrap token, which becomes this device's token for the gateway.
 /// </summary>
-internal sealed class GatewayOperatorConnector(DeviceIdentityStore identity)
+internal sealed class GatewayOperatorConnector(DeviceIdentityStore identity) : IGatewayOperatorConnector
 {
     public Task<GatewayOperatorConnectionResult> ConnectAsync(string gatewayUrl, string token, bool tokenIsBootstrapToken = false, CancellationToken cancellationToken = default)
         => TryAsync(gatewayUrl, token, tokenIsBootstrapToken, cancellationToken);

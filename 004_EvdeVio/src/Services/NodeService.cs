@@ -12,7 +12,7 @@ namespace EvdeVio.Services;
 /// the capability (and so through the FileWorker) and is answered with node.invoke.result. The
 /// node's connection and pairing are published into the connection snapshot.
 /// </summary>
-internal sealed class NodeService : IAsyncDisposable
+internal sealed class NodeService : IWindowsNodeConnector, IAsyncDisposable
 {
     private readonly GatewayRegistry _registry;
     private readonly DeviceIdentityStore _identity;
