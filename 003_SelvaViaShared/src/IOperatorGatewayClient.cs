@@ -53,6 +53,7 @@ public interface IOperatorGatewayClient
     event EventHandler<string>? SystemsInventoryChanged;
     event EventHandler<NodeHostStatsEvent>? NodeHostStatsReceived;
     event EventHandler<string>? ThemeCatalogInvalidated;
+    event EventHandler<JsonElement>? ChatEventReceived;
 
     Task<JsonElement> SendWizardRequestAsync(string method, object? parameters, int timeoutMs);
     Task<JsonElement> SendWizardRequestOnConnectionAsync(string method, object? parameters, long connectionEpoch, int timeoutMs);

@@ -6,10 +6,18 @@ namespace SelvaVia.Shared;
 
 public sealed partial class SelvaViaGatewayClient
 {
+    private readonly GatewayChatStreamProjection _chatStream = new();
+
     private void RaiseEvent(string name, JsonElement payload)
     {
         switch (name)
         {
+            case "chat":
+                // A delta whose start was missed is dropped; the final frame carries the whole reply.
+                JsonElement? projected;
+                lock (_chatStream) projected = _chatStream.Project(JsonSerializer.SerializeToElement(new { payload }), ServerHandshakeGeneration, out _);
+                if (projected is { } frame) ChatEventReceived?.Invoke(this, frame.GetProperty("payload"));
+                return;
             case "cron":
                 CronEventReceived?.Invoke(this, payload);
                 return;

@@ -72,6 +72,8 @@ public sealed partial class SelvaViaGatewayClient : IOperatorGatewayClient, IBoa
     public event EventHandler<BoardChangedEvent>? BoardChanged;
     public event EventHandler<BoardCommandEvent>? BoardCommandReceived;
     public event EventHandler<BoardProgressChangedEvent>? ProgressCardChanged;
+    /// <summary>A chat event's payload; a delta carries the reply so far (see GatewayChatStreamProjection).</summary>
+    public event EventHandler<JsonElement>? ChatEventReceived;
 
     /// <summary>
     /// Opens the socket and runs the handshake. A gateway still starting its sidecars is retried

@@ -7,6 +7,7 @@ using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
 using SelvaVia.Shared.Themes;
+using EvdeVio.Chat;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
 using EvdeVio.Theming;
@@ -45,6 +46,8 @@ public partial class App : Application
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    /// <summary>The chat with the active gateway's agents, over the operator client.</summary>
+    internal GatewayChatDataProvider ChatProvider { get; } = new();
     internal GatewayDirectConnectService? DirectConnect { get; private set; }
     /// <summary>The hub's search, run by the shell's search flyout.</summary>
     internal HubSearchController? SearchController { get; private set; }
@@ -126,6 +129,7 @@ public partial class App : Application
         GatewayClient = e.NewClient;
         AppState?.Attach(e.NewClient);
         ExecApprovals.Attach(e.NewClient);
+        ChatProvider.Attach(e.NewClient);
         var gatewayId = Registry?.GetActive()?.Id;
         Dispatcher?.TryEnqueue(() =>
         {

@@ -1,12 +1,17 @@
 using System.Collections.Immutable;
 using SelvaVia.Chat;
 using SelvaVia.Shared;
+using EvdeVio.Presentation;
 
 namespace EvdeVio.Chat;
 
 /// <summary>Projects tray conversation state and intents into the messenger shell's chat contracts.</summary>
 internal sealed partial class AskSelvaViaChatDataProvider : IChatDataProvider, IAsyncDisposable
 {
+    internal const string ThreadId = WorkspaceHomeTabs.AskSelvaViaTag;
+    internal const string Title = "Ask SelvaVia";
+    internal const string AgentId = "selvavia";
+
     /// <summary>
     /// The shell is told the one thread's history is already loaded, so it never asks to page in
     /// more.

@@ -5,5 +5,5 @@ namespace EvdeVio.Chat;
 /// </summary>
 public sealed record AskSelvaViaPendingAction(
     AskSelvaViaActionKind Kind,
-    string AgentId,
-    bool HatchDraft);
+    string? AgentId = null,
+    bool HatchDraft = false);
