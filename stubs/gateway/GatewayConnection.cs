@@ -168,6 +168,12 @@ internal sealed class GatewayConnection(WebSocket socket, GatewayState state, Ev
         }
         await SendAsync(reply);
         if (events.Count > 0) await hub.BroadcastAsync(events);
+        foreach (var later in state.TakeDeferred())
+            _ = Task.Run(async () =>
+            {
+                await Task.Delay(later.DelayMs);
+                await hub.BroadcastAsync(state.Produce(later));
+            });
     }
 
     /// <summary>

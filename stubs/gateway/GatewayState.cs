@@ -91,6 +91,7 @@ internal sealed partial class GatewayState
         };
         if (seed["systemInfo"] is JsonObject systemInfo)
             _methods["system.info"] = (_, _) => systemInfo.DeepClone();
+        AddChatMethods();
     }
 
     public JsonObject Hello() => new()
@@ -286,6 +287,8 @@ internal sealed partial class GatewayState
             ["createdAt"] = Now(),
         };
         if (Str(p, "parentSessionKey") is { } parent) session["parentSessionKey"] = parent;
+        if (Str(p, "cwd") is { } cwd) session["cwd"] = cwd;
+        if (Str(p, "projectId") is { } projectId) session["projectId"] = projectId;
         _sessions.Add(session);
         SessionsChanged(events, key, "create");
         return new JsonObject { ["ok"] = true, ["key"] = key, ["sessionId"] = Str(session, "sessionId") };
@@ -354,23 +357,6 @@ internal sealed partial class GatewayState
             ["sessionId"] = Str(session, "sessionId"),
             ["messages"] = new JsonArray([.. Objects(session["messages"])]),
         };
-    }
-
-    /// <summary>The stand-in has no agent: a chat message is answered by echoing its text.</summary>
-    private JsonNode ChatSend(JsonObject p, List<(string, JsonNode)> events)
-    {
-        var session = FindSession(Str(p, "sessionKey"));
-        var text = Str(p, "message") ?? "";
-        var messages = session["messages"] as JsonArray ?? [];
-        session["messages"] = messages;
-        var now = Now();
-        messages.Add(new JsonObject { ["id"] = $"msg-{++_sequence}", ["role"] = "user", ["text"] = text, ["timestamp"] = now });
-        messages.Add(new JsonObject { ["id"] = $"msg-{++_sequence}", ["role"] = "assistant", ["text"] = text, ["timestamp"] = now });
-        session["updatedAt"] = now;
-        var runId = $"run-{++_sequence}";
-        events.Add(("chat", new JsonObject { ["sessionKey"] = Str(session, "key"), ["runId"] = runId, ["state"] = "final", ["message"] = new JsonObject { ["role"] = "assistant", ["text"] = text } }));
-        SessionsChanged(events, Str(session, "key")!, "agent.input.settled");
-        return new JsonObject { ["ok"] = true, ["runId"] = runId };
     }
 
     private JsonObject SystemChat(JsonObject p)
