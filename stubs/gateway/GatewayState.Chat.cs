@@ -15,7 +15,6 @@ internal sealed partial class GatewayState
     private void AddChatMethods()
     {
         _projects = [.. Objects(_seed["projects"])];
-        _methods["chat.send"] = ChatSend;
         _methods["chat.abort"] = ChatAbort;
         _methods["projects.list"] = (_, _) => new JsonObject { ["projects"] = new JsonArray([.. _projects.Select(p => p.DeepClone())]), ["recents"] = new JsonArray() };
         _methods["projects.add"] = ProjectsAdd;

@@ -49,6 +49,14 @@ app.Run(async context =>
 {
     if (!context.WebSockets.IsWebSocketRequest)
     {
+        if (context.Request.Path.StartsWithSegments("/__selvavia__/board"))
+        {
+            var (status, html) = state.WidgetDocument(context.Request.Query["bt"]);
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "text/html";
+            if (html is not null) await context.Response.WriteAsync(html);
+            return;
+        }
         context.Response.StatusCode = context.Request.Path == "/health" ? 200 : 400;
         return;
     }
@@ -57,5 +65,14 @@ app.Run(async context =>
 });
 await app.StartAsync();
 Console.WriteLine($"listening on ws://127.0.0.1:{port}");
+// Connected nodes report their host stats every second, as node hosts do.
+_ = Task.Run(async () =>
+{
+    while (true)
+    {
+        await Task.Delay(1000);
+        await hub.BroadcastAsync(state.HostStats());
+    }
+});
 await app.WaitForShutdownAsync();
 return 0;

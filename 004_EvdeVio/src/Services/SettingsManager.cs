@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using SelvaVia.Connection.LocalAi;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Themes;
 
@@ -20,6 +21,7 @@ internal sealed class SettingsManager
     public bool NodeMode { get; set; }
     /// <summary>The app's theme, backdrop and whether it follows the connected gateway's theme.</summary>
     public AppearanceSettings Appearance { get; set; } = AppearanceSettings.Default;
+    public LocalAiRuntimeSettings LocalAi { get; set; } = new();
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;
