@@ -18,7 +18,9 @@ internal sealed partial class GatewayState
         _methods["chat.abort"] = ChatAbort;
         _methods["projects.list"] = (_, _) => new JsonObject { ["projects"] = new JsonArray([.. _projects.Select(p => p.DeepClone())]), ["recents"] = new JsonArray() };
         _methods["projects.add"] = ProjectsAdd;
-        _methods["environments.list"] = (_, _) => Environments();
+        // Served only when seeded, as gateways without it are served.
+        if (_seed["environments"] is JsonArray environments)
+            _methods["environments.list"] = (_, _) => new JsonObject { ["environments"] = environments.DeepClone() };
         _methods["fs.listDir"] = (p, _) => ListDir(p);
         _methods["sessions.describe"] = (p, _) => new JsonObject { ["session"] = _sessions.FirstOrDefault(s => Str(s, "key") == Str(p, "key"))?.DeepClone() };
         _methods["sessions.dispatch"] = SessionsDispatch;
@@ -101,19 +103,6 @@ internal sealed partial class GatewayState
         _projects!.Add(project);
         return project.DeepClone();
     }
-
-    /// <summary>This computer, and each node as a place sessions can run on while it is connected.</summary>
-    private JsonObject Environments() => new()
-    {
-        ["environments"] = new JsonArray([
-            new JsonObject { ["id"] = "local", ["type"] = "local", ["label"] = "This computer", ["status"] = "available" },
-            .. _nodes.Select(node => (JsonNode)new JsonObject
-            {
-                ["id"] = "node:" + Str(node, "nodeId"), ["type"] = "node", ["label"] = Str(node, "displayName") ?? Str(node, "nodeId"),
-                ["status"] = Flag(node, "connected") ? "available" : "offline",
-                ["sessionHost"] = true, ["workerSlots"] = new JsonObject { ["available"] = 1 },
-            })]),
-    };
 
     /// <summary>The seed's folders: an object of folder paths, each listing its child folder names.</summary>
     private JsonObject ListDir(JsonObject p)

@@ -541,7 +541,8 @@ internal sealed partial class GatewayState
             _systemChat.Add(new JsonObject { ["role"] = "user", ["text"] = text, ["at"] = now });
             _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = text, ["at"] = now });
         }
-        return new JsonObject { ["sessionId"] = sessionId, ["reply"] = text };
+        // A turn without a message opens the conversation, which the gateway answers with a welcome.
+        return new JsonObject { ["sessionId"] = sessionId, ["reply"] = text.Length > 0 ? text : "How can I help?" };
     }
 
     private JsonObject SystemChatHistory(JsonObject p)
