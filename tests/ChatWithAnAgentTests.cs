@@ -1,4 +1,6 @@
 using EvdeVio.Chat;
+using Microsoft.UI.Reactor;
+using Microsoft.UI.Reactor.Core;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
 using SelvaVia.Chat;
@@ -16,6 +18,7 @@ public sealed class ChatWithAnAgentTests
           "mainSessionKey": "agent:main:main",
           "agents": [{ "id": "main", "name": "Main", "workspace": "/home/me/work" }],
           "environments": [{ "id": "local", "type": "local", "label": "This computer", "status": "available" }],
+          "models": [{ "id": "gpt-5", "name": "GPT-5", "provider": "openai" }, { "id": "sonnet", "name": "Sonnet", "provider": "anthropic" }],
           "sessions": [
             { "key": "agent:main:main", "agentId": "main", "label": "Main chat", "updatedAt": 1700000000000,
               "messages": [{ "id": "m1", "role": "user", "text": "hi", "timestamp": 1 }, { "id": "m2", "role": "assistant", "text": "hello", "timestamp": 2 }] },
@@ -230,5 +233,51 @@ public sealed class ChatWithAnAgentTests
         await Wait.Eventually(() => latest?.Timelines[AskSelvaViaChatDataProvider.ThreadId].Entries
             .Any(item => item is { Kind: ChatTimelineItemKind.AssistantMessage, Text: "how do I add a model?" }) == true);
         Assert.Equal("Ask SelvaVia", (await provider.LoadAsync()).Threads.Single().Title);
+    }
+
+    private static ReactorRoot MountRoot(Chat chat, ChatComposerSession composer, string? threadId = null) =>
+        new(() => Factories.Component<SelvaViaReactorChatRoot, SelvaViaReactorChatRootProps>(new SelvaViaReactorChatRootProps(chat.Provider, composer, threadId)));
+
+    private static string? TextOf(ReactorRoot root, string id) => (root.Tree.FindById(id) as TextBlockElement)?.Text;
+
+    [Fact]
+    public async Task TheRootShowsTheThreadSendsAndStreamsTheReplyAndSwitchesTheModel()
+    {
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"mainSessionKey\"", "\"chatReplyMs\": 300, \"mainSessionKey\""));
+        using var composer = chat.Composer();
+        using var root = MountRoot(chat, composer, "agent:main:other");
+        await Wait.Eventually(() => root.Tree.FindById("ChatTitle") is TextBlockElement { Text: "Other" } && root.Tree.FindById("ChatSend") is not null);
+
+        ((TextBoxElement)root.Tree.FindById("ChatComposerInput")!).OnChanged!("ship it");
+        await root.Tree.FindById("ChatSend")!.Click();
+
+        await Wait.Eventually(() => root.Tree.FindById("ChatStop") is not null && TextOf(root, "ChatEntry_local-1") == "ship it");
+        await Wait.Eventually(() => root.Tree.FindById("ChatSend") is not null
+            && root.Tree.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "ship it" && text.AutomationId!.StartsWith("ChatEntry_run-")));
+        ((ComboBoxElement)root.Tree.FindById("ChatModelPicker")!).OnSelectionChanged!(1);
+        await Wait.Eventually(() => ((ComboBoxElement)root.Tree.FindById("ChatModelPicker")!).SelectedIndex == 1);
+        Assert.Equal("anthropic/sonnet", (await chat.Client.ListSessionsPageAsync(new SessionListQuery())).Sessions.Single(row => row.Key == "agent:main:other").Model);
+
+        await root.Tree.FindById("ChatThread_agent:main:main")!.Click();
+        await Wait.Eventually(() => TextOf(root, "ChatEntry_m2") == "hello");
+    }
+
+    [Fact]
+    public async Task TheRootStartsANewChatAtTheChosenPlacement()
+    {
+        await using var chat = await Chat.StartAsync();
+        using var composer = chat.Composer();
+        using var root = MountRoot(chat, composer);
+        await Wait.Eventually(() => TextOf(root, "ChatTitle") == "Main chat");
+
+        await root.Tree.FindById("ChatNewThread")!.Click();
+        await Wait.Eventually(() => root.Tree.FindById("ChatPlacementButton")?.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "This computer · work") == true);
+        ((TextBoxElement)root.Tree.FindById("ChatComposerInput")!).OnChanged!("new work");
+        await root.Tree.FindById("ChatSend")!.Click();
+
+        await Wait.Eventually(() => root.Tree.FindById("ChatPlacementButton") is null
+            && root.Tree.Descendants().OfType<TextBlockElement>().Count(text => text.Text == "new work") == 2);
+        var created = (await chat.Client.ListSessionsPageAsync(new SessionListQuery())).Sessions.Select(row => row.Key).Single(key => key.StartsWith("agent:main:", StringComparison.Ordinal) && key.Length > 20);
+        Assert.Equal("user:new work", (await chat.HistoryAsync(created))[0]);
     }
 }
