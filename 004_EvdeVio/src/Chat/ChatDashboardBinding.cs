@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Dashboards;
 using EvdeVio.Dashboards;
+using EvdeVio.Helpers;
 using EvdeVio.Services;
 using Reactor = Microsoft.UI.Reactor;
 
@@ -17,7 +18,12 @@ internal sealed class ChatDashboardBinding
     private App? _app;
     private AppState? _appState;
 
-    internal DashboardsPageState View { get; }
+    /// <summary>Created on the UI thread, whose queue runs its posts and timers.</summary>
+    internal DashboardsPageState View { get; } = new()
+    {
+        Post = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().AsPost(),
+        Schedule = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().Schedule,
+    };
 
     internal string? PendingOpen { get; private set; }
 

@@ -1,0 +1,74 @@
+using Microsoft.UI.Reactor.Hosting;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using SelvaVia.Chat;
+using EvdeVio.Presentation;
+using static Microsoft.UI.Reactor.Factories;
+
+namespace EvdeVio.Chat;
+
+/// <summary>
+/// Hosts the chat root for the workspace window's home (the gateway provider) and Ask SelvaVia
+/// (its provider) destinations: a composer for the provider, replies read aloud through the
+/// gateway's speech, and the dashboard binding of the App.
+/// </summary>
+internal sealed class WorkspaceChatView : UserControl, IDisposable
+{
+    private readonly ReactorHostControl _host = new();
+    private readonly GatewaySpeechPlayback _speech = new();
+    private readonly ChatDashboardBinding _dashboards = new();
+    private ChatComposerSession? _composer;
+
+    public WorkspaceChatView()
+    {
+        Content = _host;
+    }
+
+    /// <summary>Shows the provider's chat, opened on the session when one is given.</summary>
+    internal void Show(IChatDataProvider provider, string? sessionKey)
+    {
+        var app = (App)Application.Current;
+        _composer?.Dispose();
+        _composer = new ChatComposerFactory(app.Dispatcher!, new SettingsStore(app.Settings), new SandboxStatusStore())
+            .Create(provider, new ChatComposerHostActions { SpeechTargetChanged = _speech.SetTarget }, initialSpeakerMuted: false);
+        _speech.SetClient(app.GatewayClient);
+        _dashboards.Attach(app);
+        if (app.PendingChatDashboardSessionKey is { } dashboard && dashboard == sessionKey)
+        {
+            app.PendingChatDashboardSessionKey = null;
+            _dashboards.RequestOpen(dashboard);
+        }
+        var props = new SelvaViaReactorChatRootProps(provider, _composer, sessionKey,
+            OnReadAloud: text => _speech.SpeakAsync(text, manual: true, PlayAsync),
+            OnStopSpeaking: _speech.Stop)
+        {
+            Dashboards = _dashboards,
+            AskSelvaViaAvailable = provider is AskSelvaViaChatDataProvider,
+        };
+        _host.Mount(_ => Component<SelvaViaReactorChatRoot, SelvaViaReactorChatRootProps>(props));
+    }
+
+    /// <summary>Plays synthesized speech through the system media player until it ends or is cancelled.</summary>
+    private static async Task PlayAsync(SelvaVia.Shared.GatewaySpeechAudio audio, CancellationToken cancellationToken)
+    {
+        using var stream = new global::Windows.Storage.Streams.InMemoryRandomAccessStream();
+        await stream.WriteAsync(global::System.Runtime.InteropServices.WindowsRuntime.WindowsRuntimeBufferExtensions.AsBuffer(audio.Bytes));
+        stream.Seek(0);
+        using var player = new global::Windows.Media.Playback.MediaPlayer();
+        var ended = new TaskCompletionSource();
+        player.MediaEnded += (_, _) => ended.TrySetResult();
+        player.MediaFailed += (_, args) => ended.TrySetException(new InvalidOperationException(args.ErrorMessage));
+        player.Source = global::Windows.Media.Core.MediaSource.CreateFromStream(stream, audio.MimeType);
+        player.Play();
+        await using (cancellationToken.Register(() => { player.Pause(); ended.TrySetCanceled(cancellationToken); }))
+            await ended.Task;
+    }
+
+    public void Dispose()
+    {
+        _host.Dispose();
+        _composer?.Dispose();
+        _dashboards.Detach();
+        _speech.Dispose();
+    }
+}
