@@ -51,6 +51,12 @@ public partial class App : Application
     internal Window? ActiveHubWindow { get; set; }
     /// <summary>The chat with the active gateway's agents, over the operator client.</summary>
     internal GatewayChatDataProvider ChatProvider { get; } = new();
+    /// <summary>The Ask SelvaVia helper chat (the gateway's system agent), shown on the ask-selvavia destination.</summary>
+    internal AskSelvaViaChatDataProvider? AskSelvaViaProvider { get; private set; }
+    private AskSelvaViaConversation? _askSelvaVia;
+    internal VoiceService? VoiceService { get; private set; }
+    internal ProfileAutoFillCoordinator? ProfileAutoFill { get; private set; }
+    internal UpdateChecker? Updates { get; private set; }
     internal GatewayDirectConnectService? DirectConnect { get; private set; }
     /// <summary>The hub's search, run by the shell's search flyout.</summary>
     internal HubSearchController? SearchController { get; private set; }
@@ -122,6 +128,11 @@ public partial class App : Application
         Notifications = new AppNotificationService();
 
         DirectConnect = new GatewayDirectConnectService(Registry, ConnectionManager, new GatewayOperatorConnector(new DeviceIdentityStore(Path.Combine(dataDirectory, "device.json"))));
+        VoiceService = new VoiceService(Settings);
+        ProfileAutoFill = new ProfileAutoFillCoordinator(() => ProfileCompletionContext.Capture(ConnectionManager, Registry),
+            new WindowsAccountIdentityProvider(), result => Logger.Info($"[Profile] auto-fill: {result}"), new AppLogger());
+        Updates = new UpdateChecker(new UpdateBackendLoader(ReleaseUpdateBackendFactory.Create));
+        AsyncEventHandlerGuard.Run(Updates.CheckAsync, new AppLogger(), nameof(UpdateChecker));
         SearchController = new HubSearchController(CaptureSearchContext, Dispatcher, reason => Logger.Warn($"[Search] {reason}"));
         ThemeCatalog = new GatewayThemeCatalog(Dispatcher);
         BuiltinThemes = new GatewayBuiltinThemeResolver(Dispatcher, ThemeCatalog, new WebViewBuiltinThemeProbe(),
@@ -147,6 +158,8 @@ public partial class App : Application
         DefaultModelGateway = new DefaultModelGatewayService(() => connections.OperatorClient, () => connections.CurrentSnapshot);
         ModelProviderGateway = new ModelProviderGatewayService(() => connections.OperatorClient, () => Registry.GetActive()?.Id, () => connections.CurrentSnapshot.GatewayId);
 
+        _askSelvaVia = new AskSelvaViaConversation(() => GatewayClient, () => Registry?.GetActive()?.Id ?? "");
+        AskSelvaViaProvider = new AskSelvaViaChatDataProvider(_askSelvaVia, ReactorAskSelvaViaCards.EchoText, entry => ReactorAskSelvaViaCards.StatusText(entry)!);
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -169,6 +182,10 @@ public partial class App : Application
         AppState?.Attach(e.NewClient);
         ExecApprovals.Attach(e.NewClient);
         ChatProvider.Attach(e.NewClient);
+        if (e.NewClient is { } chatClient)
+            chatClient.StatusChanged += (_, _) => AsyncEventHandlerGuard.Run(() => _askSelvaVia!.OnConnectionChangedAsync(), new AppLogger(), nameof(AskSelvaViaConversation));
+        VoiceService?.SetClient(e.NewClient);
+        if (ProfileAutoFill is { } profile) AsyncEventHandlerGuard.Run(profile.ObserveAsync, new AppLogger(), nameof(ProfileAutoFillCoordinator));
         var gatewayId = Registry?.GetActive()?.Id;
         Dispatcher?.TryEnqueue(() =>
         {

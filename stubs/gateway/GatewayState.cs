@@ -143,6 +143,7 @@ internal sealed partial class GatewayState
         if (seed["systemInfo"] is JsonObject systemInfo)
             _methods["system.info"] = (_, _) => systemInfo.DeepClone();
         AddChatMethods();
+        AddProfileAndSpeech();
     }
 
     public JsonObject Hello() => new()
