@@ -10,6 +10,7 @@ using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.FileTransfer;
 using SelvaVia.Shared.Mxc;
 using SelvaVia.Shared.Themes;
+using EvdeVio.Chat;
 using SelvaVia.Shared.Cron;
 using EvdeVio.Helpers;
 using EvdeVio.Presentation;
@@ -55,6 +56,11 @@ public partial class App : Application, IAppCommands
 
     /// <summary>The window that hosts the hub pages while it is open.</summary>
     internal Window? ActiveHubWindow { get; set; }
+    /// <summary>The chat with the active gateway's agents, over the operator client.</summary>
+    internal GatewayChatDataProvider ChatProvider { get; } = new();
+    /// <summary>The Ask SelvaVia helper chat (the gateway's system agent), shown on the ask-selvavia destination.</summary>
+    internal AskSelvaViaChatDataProvider? AskSelvaViaProvider { get; private set; }
+    private AskSelvaViaConversation? _askSelvaVia;
     internal VoiceService? VoiceService { get; private set; }
     internal ProfileAutoFillCoordinator? ProfileAutoFill { get; private set; }
     internal UpdateChecker? Updates { get; private set; }
@@ -72,9 +78,6 @@ public partial class App : Application, IAppCommands
     internal PairingApprovalCoordinator? PairingApprovals { get; private set; }
     internal InboxFeed? InboxFeed { get; private set; }
     private InboxGatewaySource? _inboxGateway;
-
-    /// <summary>The chat surface's provider, when one is open; "Ask SelvaVia" sends through it.</summary>
-    internal SelvaVia.Chat.IChatDataProvider? ChatProvider { get; set; }
 
     internal AutomationsOverviewSource? AutomationsOverview { get; private set; }
 
@@ -192,6 +195,8 @@ public partial class App : Application, IAppCommands
                 Dispatcher.TryEnqueue(() => _tray?.ApplyConnectionState(AppState.Status, ConnectionStatusPresenter.Overall(ConnectionManager)));
         };
 
+        _askSelvaVia = new AskSelvaViaConversation(() => GatewayClient, () => Registry?.GetActive()?.Id ?? "");
+        AskSelvaViaProvider = new AskSelvaViaChatDataProvider(_askSelvaVia, ReactorAskSelvaViaCards.EchoText, entry => ReactorAskSelvaViaCards.StatusText(entry)!);
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
@@ -276,6 +281,9 @@ public partial class App : Application, IAppCommands
         AppState?.Attach(e.NewClient);
         ExecApprovals.Attach(e.NewClient);
         if (PermissionsRuntimeHost is not null) PermissionsRuntimeHost.Source = e.NewClient is null ? null : DefaultModelGateway;
+        ChatProvider.Attach(e.NewClient);
+        if (e.NewClient is { } chatClient)
+            chatClient.StatusChanged += (_, _) => AsyncEventHandlerGuard.Run(() => _askSelvaVia!.OnConnectionChangedAsync(), new AppLogger(), nameof(AskSelvaViaConversation));
         VoiceService?.SetClient(e.NewClient);
         if (ProfileAutoFill is { } profile) AsyncEventHandlerGuard.Run(profile.ObserveAsync, new AppLogger(), nameof(ProfileAutoFillCoordinator));
         var gatewayId = Registry?.GetActive()?.Id;
