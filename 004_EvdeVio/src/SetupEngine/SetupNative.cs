@@ -1,9 +1,7 @@
+// Stand-in for the records the setup engine (a separate program, not part of this code) reports when it prepares or
+// finishes a native setup: the app reads only which agent it verified.
 namespace SelvaVia.SetupEngine;
 
-/// <summary>
-/// What the setup engine (a separate program, not part of this app) reports when it finishes or
-/// prepares a native setup; the app only reads which agent it verified.
-/// </summary>
 internal sealed record SetupNativeCompletion(SetupNativeVerification Verification);
 
 internal sealed record SetupNativeVerification(string AgentId);
