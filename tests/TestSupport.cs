@@ -58,7 +58,22 @@ internal sealed class StubGateway : IAsyncDisposable
     public int Port { get; }
     public string Url => $"ws://127.0.0.1:{Port}/";
 
+    /// <summary>A free port picked here may be taken by a parallel test before the gateway binds it; then another is tried.</summary>
     public static async Task<StubGateway> StartAsync(string? seed = null, string? token = null, int? port = null, int warmupMs = 0)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                return await StartOnceAsync(seed, token, port, warmupMs);
+            }
+            catch (InvalidOperationException ex) when (port is null && attempt < 5 && ex.Message.Contains("address already in use", StringComparison.OrdinalIgnoreCase))
+            {
+            }
+        }
+    }
+
+    private static async Task<StubGateway> StartOnceAsync(string? seed, string? token, int? port, int warmupMs)
     {
         var dll = typeof(StubGateway).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "GatewayStubPath").Value!;
