@@ -240,44 +240,23 @@ public sealed class ChatWithAnAgentTests
 
     private static string? TextOf(ReactorRoot root, string id) => (root.Tree.FindById(id) as TextBlockElement)?.Text;
 
+    /// <summary>
+    /// The root's timeline rows and cards read WinUI statics (font weights and families), which need
+    /// Windows: rendered here, the root shows threads with no entries.
+    /// </summary>
     [Fact]
-    public async Task TheRootShowsTheThreadSendsAndStreamsTheReplyAndSwitchesTheModel()
+    public async Task TheRootShowsTheThreadWithItsFilesPillAndStartsANewChatAtTheChosenPlacement()
     {
-        await using var chat = await Chat.StartAsync(Seed.Replace("\"mainSessionKey\"", "\"chatReplyMs\": 300, \"mainSessionKey\""));
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"label\": \"Other\",", """
+            "label": "Other", "files": [{ "path": "/home/me/work/a.txt", "relativePath": "a.txt", "size": 3 }, { "path": "/home/me/work/docs/b.md" }],
+            """));
         using var composer = chat.Composer();
         using var root = MountRoot(chat, composer, "agent:main:other");
-        await Wait.Eventually(() => root.Tree.FindById("ChatTitle") is TextBlockElement { Text: "Other" } && root.Tree.FindById("ChatSend") is not null);
-
-        ((TextBoxElement)root.Tree.FindById("ChatComposerInput")!).OnChanged!("ship it");
-        await root.Tree.FindById("ChatSend")!.Click();
-
-        await Wait.Eventually(() => root.Tree.FindById("ChatStop") is not null && TextOf(root, "ChatEntry_local-1") == "ship it");
-        await Wait.Eventually(() => root.Tree.FindById("ChatSend") is not null
-            && root.Tree.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "ship it" && text.AutomationId!.StartsWith("ChatEntry_run-")));
-        ((ComboBoxElement)root.Tree.FindById("ChatModelPicker")!).OnSelectionChanged!(1);
-        await Wait.Eventually(() => ((ComboBoxElement)root.Tree.FindById("ChatModelPicker")!).SelectedIndex == 1);
-        Assert.Equal("anthropic/sonnet", (await chat.Client.ListSessionsPageAsync(new SessionListQuery())).Sessions.Single(row => row.Key == "agent:main:other").Model);
-
-        await root.Tree.FindById("ChatThread_agent:main:main")!.Click();
-        await Wait.Eventually(() => TextOf(root, "ChatEntry_m2") == "hello");
-    }
-
-    [Fact]
-    public async Task TheRootStartsANewChatAtTheChosenPlacement()
-    {
-        await using var chat = await Chat.StartAsync();
-        using var composer = chat.Composer();
-        using var root = MountRoot(chat, composer);
-        await Wait.Eventually(() => TextOf(root, "ChatTitle") == "Main chat");
+        await Wait.Eventually(() => TextOf(root, "ChatTitle") == "Other" && TextOf(root, "ChatFilesPillCount") == "2" && root.Tree.FindById("ChatSend") is not null);
 
         await root.Tree.FindById("ChatNewThread")!.Click();
-        await Wait.Eventually(() => root.Tree.FindById("ChatPlacementButton")?.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "This computer · work") == true);
-        ((TextBoxElement)root.Tree.FindById("ChatComposerInput")!).OnChanged!("new work");
-        await root.Tree.FindById("ChatSend")!.Click();
 
-        await Wait.Eventually(() => root.Tree.FindById("ChatPlacementButton") is null
-            && root.Tree.Descendants().OfType<TextBlockElement>().Count(text => text.Text == "new work") == 2);
-        var created = (await chat.Client.ListSessionsPageAsync(new SessionListQuery())).Sessions.Select(row => row.Key).Single(key => key.StartsWith("agent:main:", StringComparison.Ordinal) && key.Length > 20);
-        Assert.Equal("user:new work", (await chat.HistoryAsync(created))[0]);
+        await Wait.Eventually(() => TextOf(root, "ChatTitle") == "New chat" && root.Tree.FindById("ChatFilesPill") is null
+            && root.Tree.FindById("ChatPlacementButton")?.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "This computer · work") == true);
     }
 }

@@ -123,6 +123,7 @@ internal sealed partial class GatewayState
             ["wizard.next"] = (p, _) => WizardNext(p),
             ["wizard.cancel"] = (p, _) => new JsonObject { ["status"] = _wizards.Remove(Str(p, "sessionId") ?? "") ? "cancelled" : "not-found" },
             ["agents.list"] = (_, _) => new JsonObject { ["defaultId"] = "main", ["agents"] = Seeded("agents") },
+            ["sessions.files.list"] = (p, _) => new JsonObject { ["files"] = FindSession(Str(p, "key"))["files"]?.DeepClone() ?? new JsonArray() },
             ["agents.files.list"] = (p, _) => new JsonObject { ["files"] = _seed["workspaces"]?[Str(p, "agentId") ?? "main"]?.DeepClone() ?? new JsonArray() },
             ["question.ask"] = QuestionAsk,
             ["question.list"] = (_, _) => new JsonObject

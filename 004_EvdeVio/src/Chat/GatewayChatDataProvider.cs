@@ -116,6 +116,11 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
         Publish();
     }
 
+    /// <summary>The files the session read or edited, from sessions.files.list.</summary>
+    internal async Task<SessionFileList> LoadSessionFilesAsync(string threadId)
+        => SessionFileList.Parse(await ConnectedClient().SendWizardRequestAsync("sessions.files.list",
+            new Dictionary<string, object?> { ["key"] = threadId }, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false));
+
     public async Task SendMessageAsync(string? threadId, string message, CancellationToken cancellationToken = default)
     {
         var client = ConnectedClient();

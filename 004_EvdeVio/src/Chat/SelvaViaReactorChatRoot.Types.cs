@@ -75,4 +75,8 @@ public sealed record SelvaViaReactorChatRootProps(
     internal ChatAgentIdentity AssistantIdentityOverride { get; init; }
 
     internal bool MinimalComposer { get; init; }
+
+    internal ChatQuestionCoordinator? Questions { get; init; }
+
+    internal ChatTaskSuggestionCoordinator? TaskSuggestions { get; init; }
 }

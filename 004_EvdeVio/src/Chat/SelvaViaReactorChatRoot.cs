@@ -2,14 +2,16 @@ using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
 using SelvaVia.Chat;
 using SelvaVia.Shared;
+using SelvaVia.Shared.Dashboards;
 using static Microsoft.UI.Reactor.Factories;
 
 namespace EvdeVio.Chat;
 
 /// <summary>
-/// The chat: the provider's threads, the selected thread's timeline and its permission prompt, and
-/// the composer with the model and thinking-level pickers. A new chat starts as a draft whose
-/// placement is chosen in the placement picker; its session is created on the first send.
+/// The chat: the provider's threads, the selected thread's timeline and its permission prompt, the
+/// agent's questions and task suggestions, and the composer with the model and thinking-level
+/// pickers, beside the conversation's panels (files, subagents, dashboard). A new chat starts as a
+/// draft whose placement is chosen in the placement picker; its session is created on the first send.
 /// </summary>
 public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootProps>
 {
@@ -19,9 +21,13 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
     {
         var provider = Props.Provider;
         var session = Props.ComposerSession;
+        var panels = Props.Panels;
+        var files = UseRef(new ChatSessionFilesState()).Current;
         var (snapshot, setSnapshot) = UseState<ChatDataSnapshot?>(null, compare: false);
         var (selected, setSelected) = UseState<string?>(Props.InitialThreadId);
         var (draft, setDraft) = UseState<ChatDraft?>(null);
+        var (questionIndex, setQuestionIndex) = UseState(0);
+        var (questionsCollapsed, setQuestionsCollapsed) = UseState(false);
         var (_, setRevision) = UseState(0L);
         var revision = UseRef(0L);
         void Refresh() => setRevision(++revision.Current);
@@ -29,8 +35,13 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         UseEffect(() =>
         {
             void OnChanged(object? sender, ChatDataChangedEventArgs args) => setSnapshot(args.Snapshot);
+            void OnQuestions(object? sender, EventArgs args) => Refresh();
+            var questions = Props.Questions;
             provider.Changed += OnChanged;
             session.ViewModel.Changed += Refresh;
+            panels.Changed += Refresh;
+            files.Changed += Refresh;
+            if (questions is not null) questions.Changed += OnQuestions;
             if (session.Placement is { } placement) placement.Changed += Refresh;
             _ = LoadAsync();
             async Task LoadAsync()
@@ -42,6 +53,9 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             {
                 provider.Changed -= OnChanged;
                 session.ViewModel.Changed -= Refresh;
+                panels.Changed -= Refresh;
+                files.Changed -= Refresh;
+                if (questions is not null) questions.Changed -= OnQuestions;
                 if (session.Placement is { } placement) placement.Changed -= Refresh;
             };
         });
@@ -58,6 +72,15 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             : snapshot?.Threads.FirstOrDefault(item => item.Id == threadId);
         var timeline = threadId is not null && snapshot?.Timelines.TryGetValue(threadId, out var state) == true ? state : null;
         var connected = snapshot?.ConnectionStatus == "Connected";
+        var generation = threadId is not null && snapshot?.TimelineGenerations?.TryGetValue(threadId, out var value) == true ? value : 0;
+        var historyRevision = threadId is not null && snapshot?.HistoryRevisions?.TryGetValue(threadId, out var loaded) == true ? loaded : 0;
+        var entries = timeline?.Entries ?? [];
+        var children = snapshot?.Threads.Where(child => child.ParentSessionKey == threadId).ToArray() ?? [];
+        var context = new ChatTimelinePresentationContext(threadId, entries, timeline?.TurnActive == true, generation, historyRevision,
+            Session: thread, ChildThreads: children,
+            QueuedMessages: threadId is not null ? snapshot?.QueuedMessagesByThread?.GetValueOrDefault(threadId) : null,
+            UserDisplayName: Props.UserDisplayName, UserProfilePicture: Props.UserProfilePicture);
+        var dashboard = draft is null && thread is not null ? new BoardSessionTarget(thread.Id, thread.AgentId ?? "main") : null;
 
         UseEffect(() =>
         {
@@ -75,16 +98,64 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                 _ = gateway.LoadHistoryAsync(threadId);
         }, threadId);
 
+        UseEffect(() =>
+        {
+            if (draft is not null || threadId is null) return;
+            panels.Bind(provider, threadId, 0, generation, historyRevision, entries, () => true, subagentsCurrent: () => true);
+            files.Bind(threadId, 0, generation, historyRevision, timeline?.TurnActive == true,
+                provider is GatewayChatDataProvider gateway ? gateway.LoadSessionFilesAsync : null);
+        }, threadId, draft, generation, historyRevision, timeline);
+
+        UseEffect(() =>
+        {
+            if (Props.Dashboards is not { } dashboards || dashboard is null) return () => { };
+            if (dashboards.TryTakePendingOpen(dashboard.SessionKey)) panels.OpenDashboard(dashboard);
+            return dashboards.Watch(panels, dashboard);
+        }, dashboard);
+
+        if (thread is null || snapshot is null)
+            return HStack(12,
+                ThreadList(snapshot, threadId, draft, setSelected, setDraft),
+                TextBlock(connected ? T("Chat_NoThreads", "No chats yet.") : T("Chat_Disconnected", "Not connected to a gateway."))
+                    .AutomationId("ChatEmpty"));
+
+        var prompts = draft is null && Props.Questions is { } coordinator
+            ? coordinator.Snapshot().Prompts.Where(prompt => ChatQuestionCoordinator.Matches(prompt.Request, thread.Id, thread.AgentId)).ToArray()
+            : [];
+        var questionAt = Math.Clamp(questionIndex, 0, Math.Max(0, prompts.Length - 1));
+        Element? question = prompts.Length == 0 ? null
+            : Component<ReactorQuestionCard, ReactorQuestionCardProps>(new ReactorQuestionCardProps(Props.Questions!, prompts[questionAt],
+                thread.Id, thread.AgentId ?? "", connected, questionsCollapsed, setQuestionsCollapsed, questionAt, prompts.Length,
+                () => setQuestionIndex(questionAt - 1), () => setQuestionIndex(questionAt + 1)));
+        Element? tasks = draft is not null || Props.TaskSuggestions is not { } suggestions ? null
+            : Component<ReactorTaskSuggestionPanel, ReactorTaskSuggestionPanelProps>(new ReactorTaskSuggestionPanelProps(
+                suggestions, thread.Id, thread.AgentId ?? "main", 800, 600));
+        var conversation = VStack(8,
+            Header(thread, snapshot, draft),
+            Transcript(context),
+            Pills(children, files, draft),
+            question,
+            tasks,
+            ReactorChatPendingMessages.Render(context, 800, 600),
+            Composer(timeline));
         return HStack(12,
             ThreadList(snapshot, threadId, draft, setSelected, setDraft),
-            thread is null || snapshot is null
-                ? TextBlock(connected ? T("Chat_NoThreads", "No chats yet.") : T("Chat_Disconnected", "Not connected to a gateway."))
-                    .AutomationId("ChatEmpty")
-                : VStack(8,
-                    Header(thread, snapshot, draft),
-                    Transcript(timeline),
-                    Composer(timeline)));
+            Component<ReactorConversationPanelHost, ReactorConversationPanelHostProps>(new ReactorConversationPanelHostProps(
+                conversation, panels, Timeline: context,
+                Subagents: Component<ReactorChatSubagents, ReactorChatSubagentsProps>(new ReactorChatSubagentsProps(children, panels)),
+                Dashboards: Props.Dashboards?.View,
+                Files: Component<ReactorChatFiles, ReactorChatFilesProps>(new ReactorChatFilesProps(files, files.Version)),
+                Launcher: panels.IsOpen ? ReactorChatPanelLauncher.Render(panels, panels.Revision, dashboard) : null)));
     }
+
+    /// <summary>The session's subagents and files as pills that open their panels, and the toggle of the panels.</summary>
+    private Element Pills(ChatThread[] children, ChatSessionFilesState files, ChatDraft? draft) => draft is not null ? Empty() : HStack(6,
+        children.Length == 0 ? null
+            : Component<ReactorChatSubagentsPill, ReactorChatSubagentsPillProps>(new ReactorChatSubagentsPillProps(Props.Panels, children)),
+        files.FileCount == 0 ? null
+            : ChatPanelPill.Render(TextBlock("\uE8DA"), T("Chat_Files_Title", "Files"), files.FileCount.ToString(), "ChatFilesPillCount",
+                T("Chat_Files_Title", "Files"), "ChatFilesPill", false, () => Props.Panels.OpenFiles(Props.Panels.Revision)),
+        Button(T("Chat_Panel_Launcher", "Explore panels"), Props.Panels.ToggleOpen).AutomationId("ChatPanelsToggle"));
 
     private Element ThreadList(ChatDataSnapshot? snapshot, string? current, ChatDraft? draft, Action<string?> select, Action<ChatDraft?> setDraft)
     {
@@ -110,14 +181,18 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         var controller = Props.ComposerSession.Controller;
         var models = snapshot.ModelChoices ?? [];
         var model = draft is not null ? draft.Model : thread.Model;
-        Element? modelPicker = models.Count == 0 ? null
-            : ComboBox([.. models.Select(ChatModelLabels.BuildMenuLabel)], models.ToList().FindIndex(choice => choice.SelectionId == model || choice.Id == model),
-                index => _ = controller.SetModelAsync(models[index].SelectionId)).AutomationId("ChatModelPicker");
         var levels = ChatThinkingProfile.Resolve(thread, models)?.Levels ?? (snapshot.ThinkingLevels is { } listed ? [.. listed] : null);
         var level = draft is not null ? draft.ThinkingLevel : thread.ThinkingLevel;
         Element? thinkingPicker = levels is not { Length: > 0 } options ? null
-            : ComboBox([.. options.Select(option => option.Label)], options.ToList().FindIndex(option => option.Id == level),
-                index => _ = controller.SetThinkingLevelAsync(options[index].Id)).AutomationId("ChatThinkingPicker");
+            : Component<ChatReasoningPicker, ChatReasoningPickerProps>(new ChatReasoningPickerProps(options, level,
+                options.FirstOrDefault(option => option.Id == level)?.Label ?? level ?? "", snapshot.ConnectionStatus == "Connected",
+                id => _ = controller.SetThinkingLevelAsync(id)));
+        var current = models.FirstOrDefault(choice => choice.SelectionId == model || choice.Id == model);
+        Element? modelPicker = models.Count == 0 ? null
+            : Component<ChatModelPicker, ChatModelPickerProps>(new ChatModelPickerProps(
+                Button(TextBlock(current is null ? model ?? T("Chat_Model_Default", "Default model") : ChatModelLabels.BuildMenuLabel(current))).AutomationId("ChatModelPicker"),
+                models, model ?? "", current?.Provider ?? thread.ModelProvider ?? "", snapshot.ConnectionStatus == "Connected",
+                choice => _ = controller.SetModelAsync(choice.SelectionId), 360, thinkingPicker));
         Element? placement = draft is null || Props.ComposerSession.Placement is not { } placementController ? null
             : Component<ChatPlacementPicker, ChatPlacementPickerProps>(new ChatPlacementPickerProps(
                 Button(TextBlock(placementController.State.Selection is { } selection
@@ -126,20 +201,27 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                 placementController, EnvironmentPicker: false, AvailableWidth: 360));
         return HStack(8,
             TextBlock(draft is not null ? T("Chat_NewChat", "New chat") : thread.DisplayTitle).AutomationId("ChatTitle"),
-            placement, modelPicker, thinkingPicker);
+            placement, modelPicker ?? thinkingPicker);
     }
 
-    private Element Transcript(ChatTimelineState? timeline)
+    /// <summary>The timeline's rows: messages as safe markdown, reasoning, tool results, notices and permission prompts.</summary>
+    private Element Transcript(ChatTimelinePresentationContext context)
     {
-        var entries = timeline?.Entries ?? [];
-        var rows = entries.Select(entry => (Element?)(entry.Kind switch
+        var props = new ReactorChatTimelineProps(Props.Compact ? ReactorChatTimelineMode.Compact : ReactorChatTimelineMode.Full, context,
+            Props.AssistantIdentityOverride, context.HistoryRevision, TryCopyText: Props.TryCopyText);
+        var rows = context.Entries.Select(entry => (Element?)(entry.Kind switch
         {
             ChatTimelineItemKind.PermissionRequest => Permission(entry),
-            ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is { } readAloud => HStack(6,
-                TextBlock(entry.Text).AutomationId("ChatEntry_" + entry.Id),
+            ChatTimelineItemKind.Reasoning => Component<ReactorReasoningDisclosure, ReactorReasoningDisclosureProps>(
+                new ReactorReasoningDisclosureProps(context, entry, entry.IsStreaming)),
+            ChatTimelineItemKind.ToolCall => Component<ToolResultCard, ToolResultCardProps>(new ToolResultCardProps(context, entry, false)),
+            ChatTimelineItemKind.Status => ReactorChatNotices.Build(ReactorTimelineRow.FromEntry(props, entry, false, default), entry,
+                ChatNoticePresentation.KindOf(entry, context.EntryMetadata)),
+            ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is { } readAloud => VStack(4,
+                ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
                 Button(T("Chat_ReadAloud", "Read aloud"), () => readAloud(entry.Text)).AutomationId("ChatReadAloud_" + entry.Id)),
-            _ => TextBlock(entry.Text).AutomationId("ChatEntry_" + entry.Id),
-        }).WithKey(entry.Id));
+            _ => ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
+        }).WithKey(ReactorChatTimeline.RowKey(context, entry)));
         return ScrollViewer(VStack(6, [.. rows])).AutomationId("ChatTranscript");
     }
 

@@ -11,7 +11,8 @@ namespace EvdeVio.Chat;
 /// <summary>
 /// Hosts the chat root for the workspace window's home (the gateway provider) and Ask SelvaVia
 /// (its provider) destinations: a composer for the provider, replies read aloud through the
-/// gateway's speech, and the dashboard binding of the App.
+/// gateway's speech, the agent's questions and task suggestions over the App's client, and the
+/// dashboard binding of the App.
 /// </summary>
 internal sealed class WorkspaceChatView : UserControl, IDisposable
 {
@@ -19,6 +20,8 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
     private readonly GatewaySpeechPlayback _speech = new();
     private readonly ChatDashboardBinding _dashboards = new();
     private ChatComposerSession? _composer;
+    private ChatQuestionCoordinator? _questions;
+    private ChatTaskSuggestionCoordinator? _taskSuggestions;
 
     public WorkspaceChatView()
     {
@@ -33,6 +36,13 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
         _composer = app.Services!.GetRequiredService<IChatComposerFactory>()
             .Create(provider, new ChatComposerHostActions { SpeechTargetChanged = _speech.SetTarget }, initialSpeakerMuted: false);
         _speech.SetClient(app.GatewayClient);
+        _questions?.Dispose();
+        _taskSuggestions?.Dispose();
+        var client = app.GatewayClient as SelvaVia.Shared.SelvaViaGatewayClient;
+        _questions = client is null ? null : new ChatQuestionCoordinator(client);
+        _taskSuggestions = client is null ? null : new ChatTaskSuggestionCoordinator(new ChatTaskSuggestionGateway(client));
+        _questions?.Start();
+        _taskSuggestions?.Start();
         _dashboards.Attach(app);
         if (app.PendingChatDashboardSessionKey is { } dashboard && dashboard == sessionKey)
         {
@@ -45,6 +55,8 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
         {
             Dashboards = _dashboards,
             AskSelvaViaAvailable = provider is AskSelvaViaChatDataProvider,
+            Questions = _questions,
+            TaskSuggestions = _taskSuggestions,
         };
         _host.Mount(_ => Component<SelvaViaReactorChatRoot, SelvaViaReactorChatRootProps>(props));
     }
@@ -69,6 +81,8 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
     {
         _host.Dispose();
         _composer?.Dispose();
+        _questions?.Dispose();
+        _taskSuggestions?.Dispose();
         _dashboards.Detach();
         _speech.Dispose();
     }
