@@ -33,6 +33,33 @@ internal sealed partial class SystemsPageView
         RC.Element Feedback() => dialog.Error is { Length: > 0 } error
             ? R.ElementExtensions.AutomationId(R.Factories.TextBlock(error), "SystemsDialogError")
             : R.Factories.Empty();
+        // The primary button submits: Rename and Forget leave the tree while busy and come back with
+        // the gateway's error, or close with the result announced; an answer for a dialog no longer
+        // current, or from an earlier connection, is dropped. Add System's primary opens the
+        // connection page.
+        void Closed(ContentDialogResult result)
+        {
+            var primary = result == ContentDialogResult.Primary;
+            if (primary && dialog is AddSystemDialog) actions.Navigate("connection");
+            Task<string>? work = !primary ? null : dialog switch
+            {
+                RenameNodeDialog rename => actions.RenameNode(rename.Node, rename.Text.Value?.Trim() ?? ""),
+                ForgetNodeDialog forget => actions.ForgetNode(forget.Node),
+                _ => null,
+            };
+            if (work is null) { setDialog(null); return; }
+            var busy = dialog with { Busy = true, Error = null };
+            var epoch = currentEpoch();
+            setDialog(busy);
+            work.ContinueWith(done => actions.PostUi(() =>
+            {
+                if (!ReferenceEquals(currentDialog(), busy) || currentEpoch() != epoch) return;
+                var error = done.IsCompletedSuccessfully ? done.Result : done.Exception?.GetBaseException().Message;
+                setDialog(error is null ? null : busy with { Busy = false, Error = error });
+                if (error is null)
+                    feedback(dialog is RenameNodeDialog renamed ? SystemsText.F("Renamed", renamed.Text.Value?.Trim() ?? "") : SystemsText.F("Forgotten", NodeName(((ForgetNodeDialog)dialog).Node)));
+            }), TaskScheduler.Default);
+        }
         RC.ContentDialogElement? rendered = dialog switch
         {
             AddSystemDialog => (R.Factories.ContentDialog(SystemsText.S("AddSystem"),
@@ -42,7 +69,7 @@ internal sealed partial class SystemsPageView
                 SystemsText.S("OpenConnection")) with
             {
                 DefaultButton = ContentDialogButton.Primary,
-                OnClosed = _ => setDialog(null)
+                OnClosed = Closed
             }).Set(native => ConfigureDialog(native, "SystemsAddDialogTitleTemplate", primaryFocus: true)),
             RenameNodeDialog value => (R.Factories.ContentDialog(
                 LocalizationHelper.GetString("NodesPage_Rename_Title"),
@@ -56,7 +83,7 @@ internal sealed partial class SystemsPageView
                 LocalizationHelper.GetString("NodesPage_Rename_Primary")) with
             {
                 DefaultButton = ContentDialogButton.Primary,
-                OnClosed = _ => setDialog(null)
+                OnClosed = Closed
             }).Set(ConfigureDialogSizing),
             ForgetNodeDialog value => (R.Factories.ContentDialog(
                 SystemsText.F("ForgetTitle", NodeName(value.Node)),
@@ -81,7 +108,7 @@ internal sealed partial class SystemsPageView
                 SystemsText.S("ForgetAction")) with
             {
                 DefaultButton = ContentDialogButton.None,
-                OnClosed = _ => setDialog(null)
+                OnClosed = Closed
             }).Set(native => ConfigureDialog(native, "SystemsForgetDialogTitleTemplate", primaryFocus: false)),
             _ => null,
         };
