@@ -1,4 +1,8 @@
 using EvdeVio.Automations;
+using EvdeVio.Chat;
+using Microsoft.Extensions.DependencyInjection;
+using SelvaVia.Connection.LocalAi;
+using SelvaVia.Shared.ExecApprovals;
 using EvdeVio.Helpers;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
@@ -181,5 +185,43 @@ public sealed class AppTests
         Assert.False(presenter.Present(service.Snapshot, null, false, "sessions", "More").IsVisible);
         service.Dismiss(shown.Id);
         Assert.Equal("Update ready", Assert.Single(service.Snapshot.ActiveNotifications).Title);
+    }
+
+    [Fact]
+    public void TheServiceContainerResolvesEveryPageViewModelFromTheAppsParts()
+    {
+        var settings = SettingsManager.Load(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json"));
+        var localAi = new LocalAiRuntime(() => settings.LocalAi, saved => settings.LocalAi = saved, () => null);
+        using var services = new ServiceCollection().AddEvdeVioCore(new AppServiceContext(new InlineDispatcher(), new NoCommands(), settings,
+            new ExecApprovalsPresentationStore(), new OfflineHost(), localAi, localAi,
+            new DefaultModelGatewayService(() => null, () => GatewayConnectionSnapshot.Disconnected),
+            new ModelProviderGatewayService(() => null, () => null, () => null))).BuildServiceProvider(validateScopes: true);
+        var scopes = services.GetRequiredService<NavigationScopeManager>();
+
+        var provider = scopes.Begin();
+        foreach (var viewModel in new[] { typeof(SettingsPageViewModel), typeof(PermissionsPageViewModel), typeof(LocalAiPageViewModel), typeof(DefaultModelPageViewModel) })
+            Assert.NotNull(provider.GetRequiredService(viewModel));
+        Assert.NotNull(provider.GetRequiredService<IChatComposerFactory>());
+        Assert.Same(settings, provider.GetRequiredService<SettingsManager>());
+        scopes.End();
+    }
+
+    private sealed class InlineDispatcher : IUiDispatcher
+    {
+        public bool HasThreadAccess => true;
+        public bool TryEnqueue(Action callback) { callback(); return true; }
+    }
+
+    private sealed class NoCommands : IAppCommands
+    {
+        public void Navigate(string tag) { }
+        public void OpenDashboard(string? path = null) { }
+        public Task<bool> TryNavigateAsync(string route, string? sessionKey) => Task.FromResult(false);
+    }
+
+    private sealed class OfflineHost : IPermissionsPageRuntimeHost
+    {
+        public PermissionsRuntimeSnapshot Current => new(null, RoleConnectionState.Disconnected, PairingStatus.Unknown, []);
+        public event EventHandler? Changed { add { } remove { } }
     }
 }
