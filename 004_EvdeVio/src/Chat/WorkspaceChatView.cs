@@ -23,6 +23,9 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
     private ChatQuestionCoordinator? _questions;
     private ChatTaskSuggestionCoordinator? _taskSuggestions;
 
+    /// <summary>The chat's conversation panels, whose tabs may join the window's title row.</summary>
+    internal ChatConversationPanelState Panels { get; } = new();
+
     public WorkspaceChatView()
     {
         Content = _host;
@@ -54,6 +57,7 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
             OnStopSpeaking: _speech.Stop)
         {
             Dashboards = _dashboards,
+            Panels = Panels,
             AskSelvaViaAvailable = provider is AskSelvaViaChatDataProvider,
             Questions = _questions,
             TaskSuggestions = _taskSuggestions,

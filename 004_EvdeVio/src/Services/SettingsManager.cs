@@ -1,8 +1,10 @@
+using System.Collections.Immutable;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using SelvaVia.Connection.LocalAi;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Themes;
+using EvdeVio.Presentation;
 
 namespace EvdeVio.Services;
 
@@ -26,6 +28,19 @@ internal sealed class SettingsManager
     /// <summary>The app's theme, backdrop and whether it follows the connected gateway's theme.</summary>
     public AppearanceSettings Appearance { get; set; } = AppearanceSettings.Default;
     public LocalAiRuntimeSettings LocalAi { get; set; } = new();
+    /// <summary>The pinned sidebar pages, per gateway scope (<see cref="PinnedPages.ScopeKey"/>).</summary>
+    public Dictionary<string, string[]> Pins { get; set; } = [];
+
+    /// <summary>The gateway's pins; the shipped defaults until some are stored for it.</summary>
+    public ImmutableArray<string> GetPins(string? gatewayId) =>
+        Pins.TryGetValue(PinnedPages.ScopeKey(gatewayId), out var pins) ? PinnedPages.Normalize(pins) : PinnedPages.DefaultPins;
+
+    /// <summary>Stores the gateway's pins and saves.</summary>
+    public void SetPins(string? gatewayId, IEnumerable<string> pins)
+    {
+        Pins[PinnedPages.ScopeKey(gatewayId)] = [.. pins];
+        Save();
+    }
 
     /// <summary>Raised after each successful Save.</summary>
     public event EventHandler? Saved;
