@@ -78,7 +78,8 @@ public sealed class SystemsPageTests
             await node.ConnectAsync();
             await node.SendWizardRequestAsync("node.pair.request", new { nodeId = "n9", displayName = "Laptop", platform = "windows" }, 5000);
         }
-        await Wait.Eventually(() => approvals.Current.Count == 1);
+        // The coordinator and the app state read the pairing lists each on their own.
+        await Wait.Eventually(() => approvals.Current.Count == 1 && state.NodePairList?.Pending.Count == 1);
         Push();
         var request = Assert.Single(controller.State.PendingApprovals);
         Assert.Equal(("Laptop", PairingApprovalKind.Node, true), (request.DisplayName, request.Kind, request.IsActionable));
@@ -87,6 +88,7 @@ public sealed class SystemsPageTests
 
         await approvals.ApproveAsync(request);
         Assert.Empty(approvals.Current);
+        await Wait.Eventually(() => state.NodePairList?.Pending.Count == 0);
         Push();
         Assert.False(controller.State.OwnNodePending);
         Assert.Equal(0, controller.State.PendingPairingCount);
