@@ -1,4 +1,3 @@
-using EvdeVio;
 using EvdeVio.Pages;
 using EvdeVio.Presentation;
 using EvdeVio.Services;
@@ -8,7 +7,7 @@ using Xunit;
 
 namespace SelvaVia.Tests;
 
-/// <summary>The workspace window's navigation: tags to pages, workspace routes, the tray menu and the web dashboard address.</summary>
+/// <summary>The workspace window's navigation: tags to pages, workspace routes and the tray menu.</summary>
 public sealed class ShellTests
 {
     [Theory]
@@ -80,14 +79,6 @@ public sealed class ShellTests
         foreach (var row in rows) TrayMenu.Invoke(row.Action, commands, () => exited++);
         Assert.Equal(["navigate chat", "navigate sessions", "navigate dashboards", "dashboard ", "navigate connection", "navigate settings"], commands.Log);
         Assert.Equal(1, exited);
-    }
-
-    [Fact]
-    public void TheWebDashboardIsTheGatewaysAddressOverHttp()
-    {
-        Assert.Equal("http://127.0.0.1:18789/usage", App.DashboardUrl("ws://127.0.0.1:18789/", "usage")?.ToString());
-        Assert.Equal("https://gw.example:8443/cron?job=a", App.DashboardUrl("wss://gw.example:8443", "cron?job=a")?.ToString());
-        Assert.Null(App.DashboardUrl(null, "usage"));
     }
 
     private sealed class RecordingCommands : IAppCommands
