@@ -10,30 +10,36 @@ namespace SelvaVia.Tests;
 /// <summary>The workspace window's navigation: tags to pages, workspace routes and the tray menu.</summary>
 public sealed class ShellTests
 {
-    [Theory]
-    [InlineData("connection", typeof(ConnectionPage))]
-    [InlineData("sessions", typeof(SessionsPage))]
-    [InlineData("agent:ops", typeof(SessionsPage))]
-    [InlineData("systems", typeof(SystemsPage))]
-    [InlineData("instances", typeof(SystemsPage))]
-    [InlineData("config", typeof(ConfigPage))]
-    [InlineData("usage", typeof(UsagePage))]
-    [InlineData("cron", typeof(CronPage))]
-    [InlineData("model", typeof(DefaultModelPage))]
-    [InlineData("local-ai", typeof(LocalAiPage))]
-    [InlineData("voice", typeof(VoiceSettingsPage))]
-    [InlineData("settings", typeof(SettingsPage))]
-    [InlineData("notification-preferences", typeof(SettingsPage))]
-    [InlineData("permissions", typeof(PermissionsPage))]
-    [InlineData("sandbox", typeof(SandboxPage))]
-    [InlineData("notifications", typeof(NotificationsPage))]
-    [InlineData("debug", typeof(DebugPage))]
-    [InlineData("about", typeof(AboutPage))]
-    [InlineData("workspace", typeof(WorkspacePage))]
-    [InlineData("dashboards", typeof(DashboardsPage))]
-    [InlineData("dashboards?session=agent%3Amain%3Ax&agent=main", typeof(DashboardsPage))]
-    public void EveryTagTheCodeNavigatesToResolvesToItsPage(string tag, Type page) =>
-        Assert.Equal(page, HubPageRegistry.ResolvePageType(tag));
+    [Fact]
+    public void EveryTagTheCodeNavigatesToResolvesToItsPage()
+    {
+        var pages = new Dictionary<string, Type>
+        {
+            ["connection"] = typeof(ConnectionPage),
+            ["sessions"] = typeof(SessionsPage),
+            ["agent:ops"] = typeof(SessionsPage),
+            ["systems"] = typeof(SystemsPage),
+            ["instances"] = typeof(SystemsPage),
+            ["config"] = typeof(ConfigPage),
+            ["usage"] = typeof(UsagePage),
+            ["cron"] = typeof(CronPage),
+            ["model"] = typeof(DefaultModelPage),
+            ["local-ai"] = typeof(LocalAiPage),
+            ["voice"] = typeof(VoiceSettingsPage),
+            ["settings"] = typeof(SettingsPage),
+            ["notification-preferences"] = typeof(SettingsPage),
+            ["permissions"] = typeof(PermissionsPage),
+            ["sandbox"] = typeof(SandboxPage),
+            ["notifications"] = typeof(NotificationsPage),
+            ["debug"] = typeof(DebugPage),
+            ["about"] = typeof(AboutPage),
+            ["workspace"] = typeof(WorkspacePage),
+            ["dashboards"] = typeof(DashboardsPage),
+            ["dashboards?session=agent%3Amain%3Ax&agent=main"] = typeof(DashboardsPage),
+        };
+        foreach (var (tag, page) in pages)
+            Assert.True(page == HubPageRegistry.ResolvePageType(tag), $"{tag} shows {HubPageRegistry.ResolvePageType(tag)?.Name ?? "nothing"}, not {page.Name}");
+    }
 
     [Fact]
     public void TagsKeepTheirParametersAndUnknownTagsShowNothing()
