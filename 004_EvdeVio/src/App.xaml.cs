@@ -158,10 +158,6 @@ public partial class App : Application, IAppCommands
         ApplyAppTheme();
 
         UsageProviderReads = new UsageProviderReadSource(action => Dispatcher.TryEnqueue(action));
-        AppState.PropertyChanged += (_, e) =>
-        {
-            if (e.PropertyName == nameof(AppState.Status)) Dispatcher.TryEnqueue(() => UsageProviderReads.SetConnection(GatewayClient, 0));
-        };
         PairingApprovals = new PairingApprovalCoordinator(AppState, () => GatewayClient);
         _inboxGateway = new InboxGatewaySource(Dispatcher);
         InboxFeed = new InboxFeed(Notifications, _inboxGateway);
@@ -192,7 +188,11 @@ public partial class App : Application, IAppCommands
         AppState.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(AppState.Status))
-                Dispatcher.TryEnqueue(() => _tray?.ApplyConnectionState(AppState.Status, ConnectionStatusPresenter.Overall(ConnectionManager)));
+                Dispatcher.TryEnqueue(() =>
+                {
+                    UsageProviderReads.SetConnection(GatewayClient, 0);
+                    _tray?.ApplyConnectionState(AppState.Status, ConnectionStatusPresenter.Overall(ConnectionManager));
+                });
         };
 
         _askSelvaVia = new AskSelvaViaConversation(() => GatewayClient, () => Registry?.GetActive()?.Id ?? "");

@@ -12,7 +12,7 @@ internal static class WorkspaceProjection
     /// <summary>The current agent while the roster lists it, else the roster's default, else its first agent.</summary>
     public static string? SelectedAgentId(JsonElement? data, IReadOnlyList<WorkspaceAgent> agents, string? current)
     {
-        var ids = RosterIds(data);
+        var ids = AgentIds(data);
         if (current is not null && ids.Contains(current)) return current;
         var defaultId = data is { ValueKind: JsonValueKind.Object } value && value.TryGetProperty("defaultId", out var id)
             && id.ValueKind == JsonValueKind.String ? id.GetString() : null;
@@ -20,9 +20,10 @@ internal static class WorkspaceProjection
     }
 
     public static bool IsAgentSelectionReady(JsonElement? data, IReadOnlyList<WorkspaceAgent> agents, string? agentId) =>
-        agentId is not null && RosterIds(data).Contains(agentId);
+        agentId is not null && AgentIds(data).Contains(agentId);
 
-    private static List<string> RosterIds(JsonElement? data)
+    /// <summary>The roster's agent ids in order: string, non-empty and each once.</summary>
+    public static List<string> AgentIds(JsonElement? data)
     {
         if (!HasAgentRoster(data)) return [];
         return [.. data!.Value.GetProperty("agents").EnumerateArray()

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using SelvaVia.Shared;
+using EvdeVio.Presentation;
 
 namespace EvdeVio.Services;
 
@@ -36,17 +37,7 @@ internal sealed class AppState : INotifyPropertyChanged
     /// <summary>The configured agents' ids, "main" when the gateway listed none.</summary>
     public List<string> GetAgentIds()
     {
-        var ids = new List<string>();
-        if (AgentsList is { ValueKind: JsonValueKind.Object } list
-            && list.TryGetProperty("agents", out var agents) && agents.ValueKind == JsonValueKind.Array)
-        {
-            foreach (var agent in agents.EnumerateArray())
-            {
-                if (agent.ValueKind == JsonValueKind.Object && agent.TryGetProperty("id", out var id)
-                    && id.GetString() is { Length: > 0 } value && !ids.Contains(value))
-                    ids.Add(value);
-            }
-        }
+        var ids = WorkspaceProjection.AgentIds(AgentsList);
         return ids.Count > 0 ? ids : ["main"];
     }
 
