@@ -81,7 +81,7 @@ public sealed class AppTests
     }
 
     [Fact]
-    public async Task AppStateFollowsTheOperatorClientOfTheConnectionManager()
+    public async Task AppStateFollowsTheOperatorClientOfTheConnectionManagerAndRaisesItsChangesOnTheUiDispatcher()
     {
         await using var gateway = await StubGateway.StartAsync("""
             { "sessions": [ { "key": "agent:main:main", "agentId": "main", "label": "Main", "updatedAt": 1700000003000 } ],
@@ -94,7 +94,11 @@ public sealed class AppTests
         registry.Save(new GatewayRecord { Id = "stub", Url = gateway.Url });
         registry.SetActive("stub");
         await using var manager = new GatewayConnectionManager(registry, new DeviceIdentityStore(Path.Combine(directory.FullName, "device.json")));
-        var state = new AppState();
+        using var ui = new UiThread();
+        var uiThreadId = await ui.Run(() => Task.FromResult(Environment.CurrentManagedThreadId));
+        var state = new AppState(new UiThreadDispatcher(ui));
+        var raisedOn = new System.Collections.Concurrent.ConcurrentBag<int>();
+        state.PropertyChanged += (_, _) => raisedOn.Add(Environment.CurrentManagedThreadId);
         manager.OperatorClientChanged += (_, e) => state.Attach(e.NewClient);
 
         await manager.ConnectActiveAsync();
@@ -103,6 +107,8 @@ public sealed class AppTests
         Assert.Equal(ConnectionStatus.Connected, state.Status);
         Assert.Equal("agent:main:main", state.Sessions[0].Key);
         Assert.Equal(["main", "ops"], state.GetAgentIds());
+        Assert.NotEmpty(raisedOn);
+        Assert.All(raisedOn, id => Assert.Equal(uiThreadId, id));
 
         await gateway.DisposeAsync();
         await Wait.Eventually(() => state.Status != ConnectionStatus.Connected);

@@ -56,7 +56,7 @@ public sealed class SystemsPageTests
         await using var gateway = await StubGateway.StartAsync(Seed);
         await using var client = new SelvaViaGatewayClient(gateway.Url);
         await client.ConnectAsync();
-        var state = new AppState();
+        var state = new AppState(new InlineDispatcher());
         state.Attach(client);
         var approvals = new PairingApprovalCoordinator(state, () => client);
         var changes = 0;

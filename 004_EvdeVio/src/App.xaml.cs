@@ -133,7 +133,7 @@ public partial class App : Application, IAppCommands
         ConnectionManager.SnapshotChanged += (_, _) => FileAccessPolicySync.RequestSync();
         Settings.Saved += (_, _) => ApplyNodeMode();
         Dispatcher = new DispatcherQueueUiDispatcher(DispatcherQueue.GetForCurrentThread());
-        AppState = new AppState();
+        AppState = new AppState(Dispatcher);
         Notifications = new AppNotificationService();
         Toasts = new ToastNotificationPublisher();
         NodeService.StateChanged += (_, _) => OnNodeStateChanged();

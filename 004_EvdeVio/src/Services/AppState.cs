@@ -8,9 +8,9 @@ namespace EvdeVio.Services;
 
 /// <summary>
 /// What the app knows of the connected gateway, kept current from the operator client's events and
-/// requests. PropertyChanged is raised on the thread the client reports on.
+/// requests. PropertyChanged is raised on the App's UI dispatcher.
 /// </summary>
-internal sealed class AppState : INotifyPropertyChanged
+internal sealed class AppState(IUiDispatcher dispatcher) : INotifyPropertyChanged
 {
     private const int RequestTimeoutMs = 15_000;
     private IOperatorGatewayClient? _client;
@@ -161,6 +161,6 @@ internal sealed class AppState : INotifyPropertyChanged
     {
         if (EqualityComparer<T>.Default.Equals(field, value)) return;
         field = value;
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+        dispatcher.TryEnqueue(() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name)));
     }
 }
