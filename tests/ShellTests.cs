@@ -72,6 +72,18 @@ public sealed class ShellTests
     }
 
     [Fact]
+    public void ADeepLinkArgumentOpensTheWindowAtItsTagElseAtTheFallback()
+    {
+        string[] args = ["--minimized", "selvavia://dashboards?session=agent%3Amain%3Ax"];
+        var windows = new WindowManager(new WindowManagerCallbacks(null!, null!, null!, null!, null!, null!, null!, null!, null!, null!,
+            () => args, EvdeVio.App.IsDeepLinkArg, null!, null!, null!, null!, null!, null!, null!));
+
+        Assert.Equal("dashboards?session=agent%3Amain%3Ax", windows.StartTag("chat"));
+        args = ["--minimized"];
+        Assert.Equal("chat", windows.StartTag("chat"));
+    }
+
+    [Fact]
     public void TrayMenuOffersTheGatewayPagesOnlyWhileConnectedAndEachRowReachesItsCommand()
     {
         var disconnected = TrayMenu.Rows(ConnectionStatus.Disconnected, null).Select(row => row.Action).ToArray();

@@ -319,11 +319,11 @@ public partial class App : Application, IAppCommands
         BackdropPolicy.Configure(Settings.Appearance.UseMica, theme);
     }
 
-    /// <summary>A second start brings the workspace forward.</summary>
+    /// <summary>A second start brings the workspace forward, at the tag its deep link names.</summary>
     private void OnRedirectedActivation(object? sender, AppActivationArguments e)
     {
         if (e.Data is global::Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs launch)
             _startupArgs = launch.Arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        Dispatcher?.TryEnqueue(() => Navigate("chat"));
+        Dispatcher?.TryEnqueue(() => _windows?.Activate());
     }
 }
