@@ -1,4 +1,6 @@
 using System.Text.Json;
+using EvdeVio.Presentation;
+using EvdeVio.Services;
 using EvdeVio.Theming;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Themes;
@@ -31,27 +33,31 @@ public sealed class ThemeFollowingTests
     });
 
     [Fact]
-    public async Task FollowerResolvesTheGatewayThemeIntoTheProjectedPaletteAndReResolvesOnInvalidation()
+    public async Task TheFollowToggleIsSavedAndTheFollowerResolvesTheGatewayThemeIntoTheProjectedPaletteAndReResolvesOnInvalidation()
     {
         await using var gateway = await StubGateway.StartAsync(Seed());
         await using var client = new SelvaViaGatewayClient(gateway.Url);
         await client.ConnectAsync();
         using var ui = new UiThread();
         var catalog = new GatewayThemeCatalog(new UiThreadDispatcher(ui));
-        var appearance = AppearanceSettings.Default with { FollowGatewayTheme = true };
+        var settings = SettingsManager.Load(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json"));
+        new SettingsPageViewModel(settings).FollowGatewayTheme = true;
+        Assert.True(SettingsManager.Load(settings.FilePath).Appearance.FollowGatewayTheme);
         var followedChanges = 0;
-        using var follower = new GatewayThemeFollower(catalog, () => appearance, value => appearance = value, () => followedChanges++);
+        using var follower = new GatewayThemeFollower(catalog, () => settings.Appearance,
+            value => { settings.Appearance = value; settings.Save(); }, () => followedChanges++);
         catalog.SetConnection(client, "gateway-1");
 
-        await Wait.Eventually(() => appearance.FollowedTheme?.Id == "paper");
+        await Wait.Eventually(() => SettingsManager.Load(settings.FilePath).Appearance.FollowedTheme?.Id == "paper");
+        var appearance = settings.Appearance;
         var palette = ThemeResourceProjection.Project(AppearanceResolver.ResolveTheme(appearance)!.PaletteFor(ThemeColorMode.Light));
         Assert.Equal(("#ffffff", "#111111", "#3366ff"), (palette.Brushes["SolidBackgroundFillColorBaseBrush"].ToHex(),
             palette.Brushes["TextFillColorPrimaryBrush"].ToHex(), palette.Brushes["AccentFillColorDefaultBrush"].ToHex()));
         Assert.True(followedChanges > 0);
 
         await client.SendWizardRequestAsync("users.prefs.set", new { entries = new Dictionary<string, string> { ["ui.accent"] = "#aa3300" } }, 5000);
-        await Wait.Eventually(() => appearance.FollowedAccent == "#aa3300");
-        var accented = ThemeResourceProjection.Project(AppearanceResolver.ResolveTheme(appearance)!.PaletteFor(ThemeColorMode.Light));
+        await Wait.Eventually(() => settings.Appearance.FollowedAccent == "#aa3300");
+        var accented = ThemeResourceProjection.Project(AppearanceResolver.ResolveTheme(settings.Appearance)!.PaletteFor(ThemeColorMode.Light));
         Assert.Equal(("#aa3300", "#111111"), (accented.Brushes["AccentFillColorDefaultBrush"].ToHex(),
             accented.Brushes["TextFillColorPrimaryBrush"].ToHex()));
     }

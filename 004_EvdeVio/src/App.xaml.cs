@@ -155,6 +155,8 @@ public partial class App : Application, IAppCommands
         _themeFollower = new GatewayThemeFollower(ThemeCatalog, () => Settings.Appearance,
             appearance => { Settings.Appearance = appearance; Settings.Save(); }, ApplyAppTheme, BuiltinThemes);
         BuiltinThemes.Changed += (_, _) => ApplyAppTheme();
+        // A saved change, such as the settings page's follow toggle, is followed and applied.
+        Settings.Saved += (_, _) => Dispatcher.TryEnqueue(() => { _themeFollower.Sync(); ApplyAppTheme(); });
         ApplyAppTheme();
 
         UsageProviderReads = new UsageProviderReadSource(action => Dispatcher.TryEnqueue(action));

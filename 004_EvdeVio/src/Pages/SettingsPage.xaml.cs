@@ -16,5 +16,6 @@ public sealed partial class SettingsPage : Page
         TitleText.Text = LocalizationHelper.GetString("SettingsPage_Title");
         ShowCompletedSessionsToggle.Header = LocalizationHelper.GetString("SettingsPage_ShowCompletedSessions");
         NavPaneOpenToggle.Header = LocalizationHelper.GetString("SettingsPage_NavPaneOpen");
+        FollowGatewayThemeToggle.Header = LocalizationHelper.GetString("SettingsPage_FollowGatewayTheme");
     }
 }
