@@ -228,7 +228,7 @@ public sealed class LocalAiTests
     }
 
     [Fact]
-    public void SwitchProgressDeliversEveryPhaseChangeAndFoldsSamePhaseReportsWithinTheInterval()
+    public async Task SwitchProgressDeliversEveryPhaseChangeAndTheLastOfTheSamePhaseReportsWithinTheInterval()
     {
         var dispatcher = new QueuedDispatcher();
         var delivered = new List<LocalAiModelSwitchProgress>();
@@ -243,14 +243,14 @@ public sealed class LocalAiTests
 
         now = 1050;
         progress.Report(new(LocalAiModelSwitchPhase.Starting, "a", "folded"));
-        Assert.Equal(0, dispatcher.Run());
+        progress.Report(new(LocalAiModelSwitchPhase.Starting, "a", "last"));
+        await Wait.Eventually(() => dispatcher.Run() > 0);
         progress.Report(new(LocalAiModelSwitchPhase.Completed, "a"));
-        now = 1100;
         Assert.Equal(1, dispatcher.Run());
         now = 1200;
         progress.Report(new(LocalAiModelSwitchPhase.Completed, "a", "after interval"));
         Assert.Equal(1, dispatcher.Run());
-        Assert.Equal(["latest", null, "after interval"], delivered.Select(p => p.Detail));
+        Assert.Equal(["latest", "last", null, "after interval"], delivered.Select(p => p.Detail));
 
         dispatcher.Open = false;
         progress.Report(new(LocalAiModelSwitchPhase.Failed, "a"));
@@ -262,7 +262,7 @@ public sealed class LocalAiTests
 
     private sealed class QueuedDispatcher : IUiDispatcher
     {
-        private readonly Queue<Action> _queue = new();
+        private readonly System.Collections.Concurrent.ConcurrentQueue<Action> _queue = new();
         public bool Open { get; set; } = true;
         public bool HasThreadAccess => false;
 
@@ -274,8 +274,8 @@ public sealed class LocalAiTests
 
         public int Run()
         {
-            var count = _queue.Count;
-            while (_queue.TryDequeue(out var action)) action();
+            var count = 0;
+            for (; _queue.TryDequeue(out var action); count++) action();
             return count;
         }
     }

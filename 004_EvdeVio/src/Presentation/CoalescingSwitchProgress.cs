@@ -40,22 +40,28 @@ internal sealed class CoalescingSwitchProgress : IProgress<LocalAiModelSwitchPro
     public void Report(LocalAiModelSwitchProgress value)
     {
         ArgumentNullException.ThrowIfNull(value);
-        bool schedule;
+        long wait;
         lock (_gate)
         {
             _latest = value;
             if (_queued)
                 // A delivery is already pending and will carry this snapshot.
                 return;
-            schedule = value.Phase != _deliveredPhase
-                || unchecked(_now() - _lastDeliveredAt) >= MinimumInterval;
-            if (!schedule)
-                // Inside the interval with an unchanged phase.
-                return;
+            wait = value.Phase != _deliveredPhase ? 0
+                : MinimumInterval - unchecked(_now() - _lastDeliveredAt);
             // Set under the lock before enqueueing, so concurrent reports only replace _latest
             // instead of scheduling again.
             _queued = true;
         }
+        if (wait > 0)
+            // Inside the interval with an unchanged phase: delivered when the interval ends.
+            _ = Task.Delay(TimeSpan.FromMilliseconds(wait)).ContinueWith(_ => Enqueue(), TaskScheduler.Default);
+        else
+            Enqueue();
+    }
+
+    private void Enqueue()
+    {
         // Called outside the lock so the gate is not held across the dispatcher call.
         if (!_dispatcher.TryEnqueue(Flush))
         {
@@ -75,7 +81,7 @@ internal sealed class CoalescingSwitchProgress : IProgress<LocalAiModelSwitchPro
             value = _latest!;
             _deliveredPhase = value.Phase;
             // The interval counts from delivery: delivered at 1000, a same-phase report at 1050 is
-            // dropped, one at 1100 is scheduled.
+            // delivered at 1100, one at 1100 is scheduled at once.
             _lastDeliveredAt = _now();
         }
         _deliver(value);
