@@ -49,6 +49,25 @@ public sealed class VoiceTests
     }
 
     [Fact]
+    public async Task TheSavedReadAloudVoiceGoesWithTheSpeechRequest()
+    {
+        await using var gateway = await StubGateway.StartAsync();
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        using var voice = new VoiceService(SettingsManager.Load(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json")));
+        voice.SetClient(client);
+        var played = new List<byte[]>();
+        Task SpeakAsync() => voice.Playback.SpeakAsync("Hi", manual: true, (audio, _) => { played.Add(audio.Bytes); return Task.CompletedTask; });
+
+        await SpeakAsync();
+        voice.Apply(VoiceMode.Inactive, "af_heart");
+        await SpeakAsync();
+
+        Assert.Equal(2, played.Count);
+        Assert.NotEqual(played[0], played[1]);
+    }
+
+    [Fact]
     public void TheVoiceModeAndReadAloudVoiceAreSaved()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json");

@@ -97,5 +97,5 @@ public interface IOperatorGatewayClient
     Task<NodeOperationResult> NodeRenameAsync(string nodeId, string displayName);
     Task<NodeOperationResult> NodePairRemoveAsync(string nodeId);
 
-    Task<GatewaySpeechAudio> SynthesizeSpeechAsync(string text, long connectionEpoch, CancellationToken cancellationToken);
+    Task<GatewaySpeechAudio> SynthesizeSpeechAsync(string text, string? voice, long connectionEpoch, CancellationToken cancellationToken);
 }

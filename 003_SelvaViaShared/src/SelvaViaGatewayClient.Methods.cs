@@ -341,10 +341,10 @@ public sealed partial class SelvaViaGatewayClient
         }
     }
 
-    public async Task<GatewaySpeechAudio> SynthesizeSpeechAsync(string text, long connectionEpoch, CancellationToken cancellationToken)
+    public async Task<GatewaySpeechAudio> SynthesizeSpeechAsync(string text, string? voice, long connectionEpoch, CancellationToken cancellationToken)
     {
         GatewaySpeech.RequireAccess(this, connectionEpoch);
-        var payload = await SendBoundedRequestOnConnectionAsync("tts.speak", new Dictionary<string, object?> { ["text"] = text },
+        var payload = await SendBoundedRequestOnConnectionAsync("tts.speak", new Dictionary<string, object?> { ["text"] = text, ["voice"] = voice },
             connectionEpoch, TimeSpan.FromMilliseconds(GatewaySpeech.SynthesisTimeoutMs), cancellationToken).ConfigureAwait(false);
         return GatewaySpeech.ParseAudio(payload);
     }

@@ -19,7 +19,7 @@ internal sealed partial class GatewayState
                 throw new GatewayError("INVALID_REQUEST", "avatar must be a PNG or JPEG image");
             return SetProfileField(p, "hasAvatar", true);
         };
-        _methods["tts.speak"] = (p, _) => Speak(Str(p, "text"));
+        _methods["tts.speak"] = (p, _) => Speak(Str(p, "text"), Str(p, "voice"));
     }
 
     private JsonObject SetProfileField(JsonObject p, string field, JsonNode? value)
@@ -32,12 +32,13 @@ internal sealed partial class GatewayState
         return new JsonObject { ["profile"] = _profile.DeepClone() };
     }
 
-    /// <summary>Stands in for a speech service: a 440 Hz tone, 60 ms for each character of the text, as 8 kHz 8-bit mono WAV.</summary>
-    private static JsonObject Speak(string? text)
+    /// <summary>Stands in for a speech service: a tone (440 Hz, another pitch for a named voice), 60 ms for each character of the text, as 8 kHz 8-bit mono WAV.</summary>
+    private static JsonObject Speak(string? text, string? voice)
     {
         if (string.IsNullOrWhiteSpace(text))
             throw new GatewayError("INVALID_REQUEST", "text is required");
         const int rate = 8000;
+        var pitch = voice is null ? 440 : 220 + voice.Sum(c => c) % 440;
         var samples = text.Length * rate * 60 / 1000;
         using var wav = new MemoryStream();
         using (var writer = new BinaryWriter(wav, System.Text.Encoding.ASCII, leaveOpen: true))
@@ -47,7 +48,7 @@ internal sealed partial class GatewayState
             writer.Write(rate); writer.Write(rate); writer.Write((short)1); writer.Write((short)8);
             writer.Write("data"u8); writer.Write(samples);
             for (var i = 0; i < samples; i++)
-                writer.Write((byte)(128 + 60 * Math.Sin(2 * Math.PI * 440 * i / rate)));
+                writer.Write((byte)(128 + 60 * Math.Sin(2 * Math.PI * pitch * i / rate)));
         }
         return new JsonObject
         {

@@ -16,6 +16,7 @@ namespace EvdeVio.Chat
     public sealed class GatewaySpeechPlayback : IDisposable
     {
         private readonly Func<bool> _playbackAllowed;
+        private readonly Func<string?> _voice;
         private readonly object _gate = new();
         private IOperatorGatewayClient? _client;
         private string? _target;
@@ -28,9 +29,10 @@ namespace EvdeVio.Chat
         private bool _disposed;
         public event Action<GatewaySpeechPlaybackState>? Changed;
 
-        public GatewaySpeechPlayback(Func<bool>? playbackAllowed = null)
+        public GatewaySpeechPlayback(Func<bool>? playbackAllowed = null, Func<string?>? voice = null)
         {
             _playbackAllowed = playbackAllowed ?? (() => true);
+            _voice = voice ?? (() => null);
         }
 
         public void SetClient(IOperatorGatewayClient? client)
@@ -147,7 +149,7 @@ namespace EvdeVio.Chat
                     GatewaySpeechPhase.Synthesizing));
                 // WaitAsync throws TimeoutException after 60 s, which is reported as TimedOut.
                 GatewaySpeechAudio audio = await client!.SynthesizeSpeechAsync(
-                    text!, epoch!.Value, token)
+                    text!, _voice(), epoch!.Value, token)
                     .WaitAsync(TimeSpan.FromMilliseconds(60000), token)
                     .ConfigureAwait(false);
                 // Client, target or epoch may have changed while synthesis was awaited.

@@ -17,7 +17,7 @@ namespace EvdeVio.Chat;
 internal sealed class WorkspaceChatView : UserControl, IDisposable
 {
     private readonly ReactorHostControl _host = new();
-    private readonly GatewaySpeechPlayback _speech = new();
+    private readonly GatewaySpeechPlayback _speech = new(voice: () => ((App)Application.Current).VoiceService?.ReadAloudVoice);
     private readonly ChatDashboardBinding _dashboards = new();
     private ChatComposerSession? _composer;
     private ChatQuestionCoordinator? _questions;

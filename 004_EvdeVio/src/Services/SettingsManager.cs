@@ -23,7 +23,7 @@ internal sealed class SettingsManager
     public bool NodeMode { get; set; }
     /// <summary>How the voice is used: off, push-to-talk or voice chat.</summary>
     public VoiceMode VoiceMode { get; set; }
-    /// <summary>A Kokoro or ElevenLabs voice id for reading aloud; speech through the gateway keeps the gateway's voice.</summary>
+    /// <summary>A Kokoro or ElevenLabs voice id for reading aloud, sent with the gateway's tts.speak.</summary>
     public string? ReadAloudVoice { get; set; }
     /// <summary>The app's theme, backdrop and whether it follows the connected gateway's theme.</summary>
     public AppearanceSettings Appearance { get; set; } = AppearanceSettings.Default;

@@ -10,7 +10,7 @@ namespace EvdeVio.Services;
 /// </summary>
 internal sealed class VoiceService(SettingsManager settings) : IDisposable
 {
-    public GatewaySpeechPlayback Playback { get; } = new();
+    public GatewaySpeechPlayback Playback { get; } = new(voice: () => settings.ReadAloudVoice);
 
     public VoiceMode Mode => settings.VoiceMode;
 
