@@ -74,7 +74,7 @@ public sealed partial class NotificationsPage : Page
     /// <summary>
     /// Send the operator's row question to SelvaVia and deep-link into that conversation.
     /// </summary>
-    private static void AskSelvaVia(string question)
+    internal static void AskSelvaVia(string question)
     {
         // sessionKey is only read on success, hence the null-forgiving operator.
         if (InboxChatPrompt.TrySend(CurrentApp.ChatProvider, CurrentApp.GatewayClient, question, out var sessionKey))
@@ -83,7 +83,7 @@ public sealed partial class NotificationsPage : Page
             ((IAppCommands)CurrentApp).Navigate("connection"); // gateway unavailable: go set it up rather than fail silently
     }
 
-    private static void OpenGatewayRoute(string route)
+    internal static void OpenGatewayRoute(string route)
     {
         // Chat routes collapse to the "chat" page plus the session key taken from the route; any
         // other route is passed through unchanged.
