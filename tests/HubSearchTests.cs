@@ -87,4 +87,19 @@ public sealed class HubSearchTests
         var statuses = await On(ui, () => { search.Open(); search.SetQuery("nova"); return search.Statuses; });
         Assert.Equal(new HubSearchStatus(HubSearchGroup.Messages, "Offline"), Assert.Single(statuses));
     }
+
+    [Fact]
+    public async Task APageFoundBySearchOpensItsTag()
+    {
+        using var ui = new UiThread();
+        using var search = new HubSearchController(() => new HubSearchContext(null, "", "", false, 0, [], HubPageRegistry.SearchItems()),
+            new UiThreadDispatcher(ui), _ => { }, TimeSpan.Zero);
+        var results = await On(ui, () => { search.Open(); search.SetQuery("voice"); return search.Results; });
+
+        var page = Assert.Single(results).Item;
+        Assert.Equal(("Voice", HubSearchGroup.Settings, HubSearchTargetKind.Page), (page.Title, page.Group, page.Target.Kind));
+        string? shown = null;
+        WorkspaceNavigation.Dispatch(page.Target.Value!, _ => { }, tag => shown = tag, tag => shown = tag);
+        Assert.Equal(typeof(EvdeVio.Pages.VoiceSettingsPage), HubPageRegistry.ResolvePageType(shown));
+    }
 }

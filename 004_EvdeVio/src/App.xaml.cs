@@ -306,7 +306,7 @@ public partial class App : Application, IAppCommands
         GatewayClient?.IsConnectedToGateway == true,
         0,
         AppState?.Sessions ?? [],
-        []);
+        HubPageRegistry.SearchItems());
 
     /// <summary>The ApplyTheme callback: a window takes the backdrop the applied theme calls for.</summary>
     internal void ApplyTheme(Window window) => BackdropPolicy.Apply(window);

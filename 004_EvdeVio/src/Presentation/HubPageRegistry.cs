@@ -1,4 +1,6 @@
+using EvdeVio.Helpers;
 using EvdeVio.Pages;
+using EvdeVio.Services;
 
 namespace EvdeVio.Presentation;
 
@@ -41,6 +43,14 @@ internal static class HubPageRegistry
 
     /// <summary>Pages that stay usable while the gateway is away.</summary>
     private static readonly HashSet<string> s_usableWhileDisconnected = new(StringComparer.Ordinal) { "systems", "usage" };
+
+    /// <summary>The hub's pages as search items, titled from the resources ("Search_Page_" + tag); diagnostics only while it shows.</summary>
+    public static IReadOnlyList<HubSearchItem> SearchItems() =>
+    [
+        .. s_pages.Keys.Where(tag => tag != "debug" || DiagnosticsGate.IsVisible).Select(tag => new HubSearchItem($"page:{tag}",
+            HubSearchGroup.Settings, LocalizationHelper.GetString("Search_Page_" + tag), "", "\uE7C3",
+            new HubSearchTarget(HubSearchTargetKind.Page, tag, null), tag)),
+    ];
 
     /// <summary>The page type of a tag, or null for a tag the hub does not show.</summary>
     public static Type? ResolvePageType(string? tag)
