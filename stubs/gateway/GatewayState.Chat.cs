@@ -20,7 +20,7 @@ internal sealed partial class GatewayState
         _methods["projects.add"] = ProjectsAdd;
         // Served only when seeded, as gateways without it are served.
         if (_seed["environments"] is JsonArray environments)
-            _methods["environments.list"] = (_, _) => new JsonObject { ["environments"] = environments.DeepClone() };
+            _methods["environments.list"] = (_, _) => EnvironmentsList(environments);
         _methods["fs.listDir"] = (p, _) => ListDir(p);
         _methods["sessions.describe"] = (p, _) => new JsonObject { ["session"] = _sessions.FirstOrDefault(s => Str(s, "key") == Str(p, "key"))?.DeepClone() };
         _methods["sessions.dispatch"] = SessionsDispatch;

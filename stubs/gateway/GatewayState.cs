@@ -59,6 +59,8 @@ internal sealed partial class GatewayState
         _themes.AddRange(Objects(seed["themes"]));
         _currentTheme = (string?)seed["currentTheme"];
         _prefs = seed["prefs"]?.DeepClone() as JsonObject ?? new JsonObject();
+        foreach (var provider in Objects(seed["modelProviders"]))
+            if (Str(provider, "authStatus") is { } authStatus) _providerAuth[Str(provider, "provider")!] = LapsedAuth(Str(provider, "provider")!, authStatus);
         _methods = new(StringComparer.Ordinal)
         {
             ["cron.list"] = (p, _) => CronList(p),
@@ -294,8 +296,9 @@ internal sealed partial class GatewayState
     private JsonObject SessionsSearch(JsonObject p)
     {
         var query = Str(p, "query") ?? "";
+        var sessions = _sessions.Where(s => Str(p, "agentId") is not { } agent || Str(s, "agentId") == agent).ToList();
         var hits = new JsonArray();
-        foreach (var session in _sessions)
+        foreach (var session in sessions)
             foreach (var message in Objects(session["messages"]))
                 if ((Str(message, "text") ?? "").Contains(query, StringComparison.OrdinalIgnoreCase))
                     hits.Add(new JsonObject
@@ -307,10 +310,12 @@ internal sealed partial class GatewayState
                         ["snippet"] = Str(message, "text"),
                         ["score"] = 1.0,
                     });
+        var limit = (int?)Long(p, "limit") ?? hits.Count;
         return new JsonObject
         {
-            ["sessions"] = new JsonArray([.. _sessions.Where(s => Matches(s, query)).Select(SessionRow)]),
-            ["results"] = hits,
+            ["sessions"] = new JsonArray([.. sessions.Where(s => Matches(s, query)).Select(SessionRow)]),
+            ["results"] = new JsonArray([.. hits.Take(limit).Select(hit => hit!.DeepClone())]),
+            ["truncated"] = hits.Count > limit,
         };
     }
 
@@ -343,6 +348,8 @@ internal sealed partial class GatewayState
             ["createdAt"] = Now(),
         };
         if (Str(p, "parentSessionKey") is { } parent) session["parentSessionKey"] = parent;
+        // A fork starts with its parent's transcript.
+        if (Flag(p, "fork")) session["messages"] = FindSession(Str(p, "parentSessionKey"))["messages"]?.DeepClone();
         if (Str(p, "cwd") is { } cwd) session["cwd"] = cwd;
         if (Str(p, "projectId") is { } projectId) session["projectId"] = projectId;
         _sessions.Add(session);
@@ -467,16 +474,26 @@ internal sealed partial class GatewayState
         => _worktrees.FirstOrDefault(w => Str(w, "id") == Str(p, "id"))
            ?? throw new GatewayError("INVALID_REQUEST", $"worktree {Str(p, "id")} not found");
 
-    /// <summary>Usage is summed from the sessions held, so a patched or added session shows at once.</summary>
+    /// <summary>
+    /// Usage is summed from the sessions held, so a patched or added session shows at once. A session counts on the day
+    /// of its last activity on the requested clock (UTC, or the sent zone, else the sent offset); grouped by family, a
+    /// session and the sessions created from it make one row under the first parent.
+    /// </summary>
     private JsonObject SessionsUsage(JsonObject p)
     {
+        var family = Str(p, "groupBy") == "family";
+        Func<JsonObject, DateOnly> day = Str(p, "mode") != "specific" ? s => Day(s, TimeZoneInfo.Utc)
+            : Str(p, "timeZone") is { } id && TimeZoneInfo.TryFindSystemTimeZoneById(id, out var zone) ? s => Day(s, zone)
+            : s => DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeMilliseconds(Long(s, "updatedAt") ?? 0).ToOffset(UtcOffset(Str(p, "utcOffset"))).DateTime);
+        Func<JsonObject, string?> rowKey = s => Str(family ? FamilyRoot(s) : s, "key");
         IEnumerable<JsonObject> rows = _sessions;
         if (Str(p, "agentId") is { } agent) rows = rows.Where(s => Str(s, "agentId") == agent);
-        if (Str(p, "key") is { } key) rows = rows.Where(s => Str(s, "key") == key);
-        var start = DateOnly.TryParse(Str(p, "startDate"), CultureInfo.InvariantCulture, out var from) ? from : DateOnly.MinValue;
-        var end = DateOnly.TryParse(Str(p, "endDate"), CultureInfo.InvariantCulture, out var to) ? to : DateOnly.MaxValue;
-        rows = rows.Where(s => DateOnly.FromDateTime(DateTimeOffset.FromUnixTimeMilliseconds(Long(s, "updatedAt") ?? 0).UtcDateTime) is var day && day >= start && day <= end);
-        var unfiltered = rows.Count();
+        if (Str(p, "key") is { } key) rows = rows.Where(s => rowKey(s) == key);
+        var hasStart = DateOnly.TryParse(Str(p, "startDate"), CultureInfo.InvariantCulture, out var start);
+        var hasEnd = DateOnly.TryParse(Str(p, "endDate"), CultureInfo.InvariantCulture, out var end);
+        if (!hasEnd) end = DateOnly.MaxValue;
+        rows = rows.Where(s => day(s) is var active && active >= start && active <= end);
+        var unfiltered = rows.Select(rowKey).Distinct().Count();
         if (Str(p, "query") is { } text) rows = rows.Where(s => Matches(s, text));
         Func<JsonObject, double> sortKey = Str(p, "sort") switch
         {
@@ -487,27 +504,46 @@ internal sealed partial class GatewayState
         rows = Str(p, "sortDirection") == "asc" ? rows.OrderBy(sortKey) : rows.OrderByDescending(sortKey);
         var selected = rows.ToList();
         var totals = new UsageSum();
-        var sessions = new JsonArray();
+        var daily = new SortedDictionary<DateOnly, UsageSum>();
+        for (var date = start; hasStart && hasEnd && date <= end; date = date.AddDays(1)) daily[date] = new UsageSum();
+        var byAgent = new Dictionary<string, UsageSum>(StringComparer.Ordinal);
+        var byModel = new Dictionary<(string Provider, string Model), UsageSum>();
+        var byProvider = new Dictionary<string, UsageSum>(StringComparer.Ordinal);
         foreach (var session in selected)
         {
+            var usage = session["usage"] as JsonObject;
+            totals.Add(usage);
+            Sum(daily, day(session)).Add(usage);
+            Sum(byAgent, Str(session, "agentId") ?? "main").Add(usage);
+            if (Str(session, "model") is not { } model) continue;
+            var provider = Str(session, "modelProvider") ?? (model.Contains('/') ? model[..model.IndexOf('/')] : "unknown");
+            Sum(byModel, (provider, model)).Add(usage);
+            Sum(byProvider, provider).Add(usage);
+        }
+        var sessions = new JsonArray();
+        foreach (var group in selected.GroupBy(rowKey))
+        {
+            var first = family ? FamilyRoot(group.First()) : group.First();
             var sum = new UsageSum();
-            sum.Add(session["usage"] as JsonObject);
-            totals.Add(session["usage"] as JsonObject);
-            sessions.Add(new JsonObject
+            foreach (var session in group) sum.Add(session["usage"] as JsonObject);
+            var row = new JsonObject
             {
-                ["key"] = Str(session, "key"),
-                ["label"] = Str(session, "label"),
-                ["agentId"] = Str(session, "agentId"),
-                ["model"] = Str(session, "model"),
-                ["updatedAt"] = Long(session, "updatedAt"),
+                ["key"] = group.Key,
+                ["label"] = Str(first, "label"),
+                ["agentId"] = Str(first, "agentId"),
+                ["model"] = Str(first, "model"),
+                ["updatedAt"] = group.Max(s => Long(s, "updatedAt")),
+                ["scope"] = family ? "family" : "instance",
                 ["usage"] = sum.ToJson(),
-            });
+            };
+            if (family) row["historicalInstanceCount"] = group.Count();
+            sessions.Add(row);
         }
         var limit = (int?)Long(p, "limit") ?? 1000;
         var offset = (int?)Long(p, "offset") ?? 0;
         var overview = Str(p, "projection") != "overview" ? null : new JsonObject
         {
-            ["total"] = selected.Count, ["unfilteredSessionCount"] = unfiltered, ["offset"] = offset, ["limit"] = limit,
+            ["total"] = sessions.Count, ["unfilteredSessionCount"] = unfiltered, ["offset"] = offset, ["limit"] = limit,
             ["usageReport"] = new JsonObject { ["state"] = "available" },
         };
         return new JsonObject
@@ -518,9 +554,45 @@ internal sealed partial class GatewayState
             ["endDate"] = Str(p, "endDate"),
             ["sessions"] = new JsonArray([.. sessions.Skip(offset).Take(limit).Select(s => s!.DeepClone())]),
             ["totals"] = totals.ToJson(),
-            ["aggregates"] = new JsonObject { ["sessionCount"] = selected.Count },
+            ["aggregates"] = new JsonObject
+            {
+                ["sessionCount"] = sessions.Count,
+                ["byAgent"] = new JsonArray([.. byAgent.Select(a => (JsonNode)new JsonObject { ["agentId"] = a.Key, ["totals"] = a.Value.ToJson() })]),
+                ["byModel"] = new JsonArray([.. byModel.Select(m => (JsonNode)new JsonObject
+                {
+                    ["provider"] = m.Key.Provider, ["model"] = m.Key.Model, ["count"] = m.Value.Count, ["totals"] = m.Value.ToJson(),
+                })]),
+                ["byProvider"] = new JsonArray([.. byProvider.Select(m => (JsonNode)new JsonObject
+                {
+                    ["provider"] = m.Key, ["count"] = m.Value.Count, ["totals"] = m.Value.ToJson(),
+                })]),
+                ["costDaily"] = new JsonArray([.. daily.Select(d =>
+                {
+                    var entry = d.Value.ToJson();
+                    entry["date"] = d.Key.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    return (JsonNode)entry;
+                })]),
+            },
         };
     }
+
+    private static DateOnly Day(JsonObject session, TimeZoneInfo zone)
+        => DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(Long(session, "updatedAt") ?? 0), zone).DateTime);
+
+    /// <summary>The client's offset form: "UTC+2", "UTC-3:30".</summary>
+    private static TimeSpan UtcOffset(string? text)
+    {
+        if (text is null || !text.StartsWith("UTC", StringComparison.Ordinal) || text.Length < 5) return TimeSpan.Zero;
+        var parts = text[4..].Split(':');
+        var offset = new TimeSpan(int.Parse(parts[0], CultureInfo.InvariantCulture), parts.Length > 1 ? int.Parse(parts[1], CultureInfo.InvariantCulture) : 0, 0);
+        return text[3] == '-' ? -offset : offset;
+    }
+
+    private JsonObject FamilyRoot(JsonObject session)
+        => _sessions.FirstOrDefault(s => Str(s, "key") == Str(session, "parentSessionKey")) is { } parent ? FamilyRoot(parent) : session;
+
+    private static UsageSum Sum<TKey>(IDictionary<TKey, UsageSum> sums, TKey key)
+        => sums.TryGetValue(key, out var sum) ? sum : sums[key] = new UsageSum();
 
     private JsonObject ChatHistory(JsonObject p)
     {
@@ -552,6 +624,23 @@ internal sealed partial class GatewayState
     {
         var limit = (int?)Long(p, "limit") ?? 50;
         return new JsonObject { ["turns"] = new JsonArray([.. _systemChat.TakeLast(limit).Select(t => t.DeepClone())]) };
+    }
+
+    /// <summary>The seeded environments; a node's follows its node: the node's name and connection, gone once the node is forgotten.</summary>
+    private JsonObject EnvironmentsList(JsonArray seeded)
+    {
+        var environments = new JsonArray();
+        foreach (var environment in Objects(seeded))
+        {
+            if (Str(environment, "type") == "node")
+            {
+                if (_nodes.FirstOrDefault(n => $"node:{Str(n, "nodeId")}" == Str(environment, "id")) is not { } node) continue;
+                environment["label"] = Str(node, "displayName") ?? Str(environment, "label");
+                environment["status"] = Flag(node, "connected") ? "available" : "unavailable";
+            }
+            environments.Add(environment);
+        }
+        return new JsonObject { ["environments"] = environments };
     }
 
     private JsonNode NodeRename(JsonObject p, List<(string, JsonNode)> events)
@@ -758,16 +847,30 @@ internal sealed partial class GatewayState
         return new JsonObject { ["models"] = models };
     }
 
-    /// <summary>Seeded modelProviders are the capabilities; a provider with a saved key or a finished sign-in is configured.</summary>
+    /// <summary>
+    /// Seeded modelProviders are the capabilities; a provider with a saved key or a finished sign-in is configured, and
+    /// one seeded with an authStatus (expired, missing) reports it until then.
+    /// </summary>
     private JsonObject AuthStatus() => new()
     {
         ["providerCapabilities"] = new JsonArray([.. Objects(_seed["modelProviders"]).Select(provider =>
         {
             provider["loginOptions"] = new JsonArray([.. Objects(provider["loginOptions"]).Select(option => { option.Remove("steps"); return (JsonNode)option; })]);
+            provider.Remove("authStatus");
             return (JsonNode)provider;
         })]),
         ["providers"] = new JsonArray([.. _providerAuth.Values.Select(status => status.DeepClone())]),
     };
+
+    /// <summary>A seeded provider whose sign-in has expired (an OAuth profile past its expiry) or is missing (signed out, no profile).</summary>
+    private static JsonObject LapsedAuth(string provider, string status)
+    {
+        var auth = new JsonObject { ["provider"] = provider, ["status"] = status, ["profiles"] = new JsonArray() };
+        if (status != "expired") return auth;
+        auth["expiry"] = new JsonObject { ["at"] = Now() };
+        auth["profiles"]!.AsArray().Add(new JsonObject { ["profileId"] = $"{provider}:default", ["type"] = "oauth", ["status"] = "expired" });
+        return auth;
+    }
 
     private JsonObject AuthSetApiKey(JsonObject p)
     {
@@ -1006,9 +1109,11 @@ internal sealed partial class GatewayState
     {
         public long Input, Output, CacheRead, CacheWrite;
         public double Cost;
+        public int Count;
 
         public void Add(JsonObject? usage)
         {
+            Count++;
             Input += Long(usage, "input") ?? 0;
             Output += Long(usage, "output") ?? 0;
             CacheRead += Long(usage, "cacheRead") ?? 0;
