@@ -80,6 +80,28 @@ public sealed class InboxTests
     }
 
     [Fact]
+    public async Task ASignedOutModelProviderRaisesTheModelSignInItemThatOpensTheModelPage()
+    {
+        await using var gateway = await StubGateway.StartAsync("""
+            { "modelProviders": [ { "provider": "openai", "displayName": "OpenAI", "apiKeySupported": true, "authStatus": "missing" },
+                                  { "provider": "anthropic", "apiKeySupported": true } ] }
+            """);
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        using var ui = new UiThread();
+        using var source = new InboxGatewaySource(new Dispatcher(ui), useTimer: false);
+        var feed = new InboxFeed(new AppNotificationService(), source);
+        ui.Post(() => source.AttachClient(client));
+
+        await Wait.Eventually(() => feed.Snapshot.Entries.Any(entry => entry.GatewayItem?.Kind == InboxGatewayItemKind.ModelAuth));
+        var entry = Assert.Single(feed.Snapshot.Entries);
+        Assert.Equal(("OpenAI", "openai", "missing"), (entry.GatewayItem!.Label, entry.GatewayItem.ModelAuth!.Provider, entry.GatewayItem.ModelAuth.Status));
+        var routes = new List<string>();
+        InboxItemViewModel.From(entry, DateTimeOffset.UtcNow).OpenAction(routes.Add, () => routes.Add("dashboard"));
+        Assert.Equal(["model"], routes);
+    }
+
+    [Fact]
     public async Task AskingAboutAnItemPutsTheQuestionIntoTheGatewaysMainSession()
     {
         await using var gateway = await StubGateway.StartAsync(Seed);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using EvdeVio.Helpers;
+using EvdeVio.Presentation;
 using EvdeVio.Sessions;
 using Microsoft.UI.Xaml;
 using SelvaVia.Shared;
@@ -135,6 +136,20 @@ public sealed class SessionsHubTests
         Assert.Null(await ServerRow(client, "agent:main:notes"));
         Assert.Equal(["agent:main:notes"], host.Deleted);
         Assert.DoesNotContain("agent:main:notes", Keys(hub));
+    }
+
+    [Fact]
+    public async Task AForkKeepsItsParentsMessages()
+    {
+        var (gateway, client, _, hub) = await OpenAsync();
+        await using var _g = gateway;
+        await using var _c = client;
+
+        await Confirm(hub, hub.RunSharedActionAsync(WorkspaceSessionMenuAction.Fork, Row(hub, "agent:main:main"), "Main"));
+
+        var fork = (await client.ListSessionsPageAsync(new SessionListQuery { Limit = 100 })).Sessions.Single(row => row.Key.StartsWith("agent:main:fork-"));
+        var history = await client.RequestChatHistoryAsync(fork.Key);
+        Assert.Equal([("m1", "deploy the site tonight")], history.Messages.Select(message => (message.Id, message.Text)));
     }
 
     [Fact]

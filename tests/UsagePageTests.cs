@@ -11,11 +11,11 @@ public sealed class UsagePageTests
 {
     private const string Seed = """
         {"sessions":[
-          {"key":"agent:main:alpha","agentId":"main","label":"Alpha","updatedAt":1700000003000,
+          {"key":"agent:main:alpha","agentId":"main","label":"Alpha","updatedAt":1700000003000,"model":"openai/gpt-4o",
            "usage":{"input":60,"output":40,"totalCost":0.1}},
-          {"key":"agent:main:beta","agentId":"main","label":"Beta","updatedAt":1700000002000,
+          {"key":"agent:main:beta","agentId":"main","label":"Beta","updatedAt":1700000002000,"model":"anthropic/sonnet",
            "usage":{"input":200,"output":100,"totalCost":0.05}},
-          {"key":"agent:ops:gamma","agentId":"ops","label":"Ops review","updatedAt":1700000001000,
+          {"key":"agent:ops:gamma","agentId":"ops","label":"Ops review","updatedAt":1699900000000,"model":"openai/gpt-4o",
            "usage":{"input":30,"output":20,"totalCost":0.5}},
           {"key":"agent:main:old","agentId":"main","label":"Old","updatedAt":1690000000000,
            "usage":{"input":999,"output":1,"totalCost":9}}]}
@@ -78,6 +78,36 @@ public sealed class UsagePageTests
         {
             if (Directory.Exists(file)) Directory.Delete(file, true);
         }
+    }
+
+    [Fact]
+    public async Task DailyChartContributorsAndDailyCsvAreSummedFromTheSessionsOnTheChosenClock()
+    {
+        await using var gateway = await StubGateway.StartAsync(Seed);
+        await using var client = new SelvaViaGatewayClient(gateway.Url);
+        await client.ConnectAsync();
+        using var ui = new UiThread();
+        using var controller = new UsagePageController(() => client, () => Today, ui.Post, utcToday: () => Today);
+
+        ui.Post(controller.Activate);
+        ui.Post(() => controller.SetTimeZone(UsageTimeZoneMode.Utc));
+        await Wait.Eventually(() => controller.State is { Phase: UsageLoadPhase.Loaded, Filters.TimeZone: UsageTimeZoneMode.Utc });
+
+        var dashboard = controller.State.Dashboard!;
+        // Every day of the week has an entry; gamma was last active on the 13th, alpha and beta on the 14th (UTC).
+        Assert.True(dashboard.Chart!.CoversRange);
+        Assert.Equal([(new DateOnly(2023, 11, 13), 50L), (new DateOnly(2023, 11, 14), 400L)],
+            dashboard.Chart.Days.Where(day => day.Tokens > 0).Select(day => (day.Date, day.Tokens)));
+        (string, long)[] Ranked(UsageContributorKind kind) => [.. dashboard.Contributors[kind].Select(c => (c.Label, c.Tokens))];
+        Assert.Equal([("ops", 50L), ("main", 400L)], Ranked(UsageContributorKind.Agent));
+        Assert.Equal([("openai/gpt-4o", 150L), ("anthropic/sonnet", 300L)], Ranked(UsageContributorKind.Model));
+        Assert.Equal([("openai", 150L), ("anthropic", 300L)], Ranked(UsageContributorKind.Provider));
+
+        var (csv, error) = await ui.Run(() => controller.ExportAsync(UsageExportFormat.DailyCsv));
+        Assert.Null(error);
+        var lines = csv!.Split('\n');
+        Assert.Equal(8, lines.Length);
+        Assert.StartsWith("2023-11-14,260,140,0,0,400,", lines[6]);
     }
 
     [Fact]

@@ -60,7 +60,7 @@ internal sealed partial class GatewayState
         _currentTheme = (string?)seed["currentTheme"];
         _prefs = seed["prefs"]?.DeepClone() as JsonObject ?? new JsonObject();
         foreach (var provider in Objects(seed["modelProviders"]))
-            if (Str(provider, "authStatus") is { } authStatus) _providerAuth[Str(provider, "provider")!] = LapsedAuth(Str(provider, "provider")!, authStatus);
+            if (Str(provider, "authStatus") is { } authStatus) _providerAuth[Str(provider, "provider")!] = LapsedAuth(provider, authStatus);
         _methods = new(StringComparer.Ordinal)
         {
             ["cron.list"] = (p, _) => CronList(p),
@@ -863,12 +863,13 @@ internal sealed partial class GatewayState
     };
 
     /// <summary>A seeded provider whose sign-in has expired (an OAuth profile past its expiry) or is missing (signed out, no profile).</summary>
-    private static JsonObject LapsedAuth(string provider, string status)
+    private static JsonObject LapsedAuth(JsonObject provider, string status)
     {
-        var auth = new JsonObject { ["provider"] = provider, ["status"] = status, ["profiles"] = new JsonArray() };
+        var id = Str(provider, "provider");
+        var auth = new JsonObject { ["provider"] = id, ["displayName"] = Str(provider, "displayName"), ["status"] = status, ["profiles"] = new JsonArray() };
         if (status != "expired") return auth;
         auth["expiry"] = new JsonObject { ["at"] = Now() };
-        auth["profiles"]!.AsArray().Add(new JsonObject { ["profileId"] = $"{provider}:default", ["type"] = "oauth", ["status"] = "expired" });
+        auth["profiles"]!.AsArray().Add(new JsonObject { ["profileId"] = $"{id}:default", ["type"] = "oauth", ["status"] = "expired" });
         return auth;
     }
 
