@@ -507,7 +507,7 @@ internal sealed partial class GatewayState
         var daily = new SortedDictionary<DateOnly, UsageSum>();
         for (var date = start; hasStart && hasEnd && date <= end; date = date.AddDays(1)) daily[date] = new UsageSum();
         var byAgent = new Dictionary<string, UsageSum>(StringComparer.Ordinal);
-        var byModel = new Dictionary<(string Provider, string Model), UsageSum>();
+        var byModel = new Dictionary<(string? Provider, string Model), UsageSum>();
         var byProvider = new Dictionary<string, UsageSum>(StringComparer.Ordinal);
         foreach (var session in selected)
         {
@@ -516,9 +516,9 @@ internal sealed partial class GatewayState
             Sum(daily, day(session)).Add(usage);
             Sum(byAgent, Str(session, "agentId") ?? "main").Add(usage);
             if (Str(session, "model") is not { } model) continue;
-            var provider = Str(session, "modelProvider") ?? (model.Contains('/') ? model[..model.IndexOf('/')] : "unknown");
+            var provider = Str(session, "modelProvider") ?? (model.Contains('/') ? model[..model.IndexOf('/')] : null);
             Sum(byModel, (provider, model)).Add(usage);
-            Sum(byProvider, provider).Add(usage);
+            if (provider is not null) Sum(byProvider, provider).Add(usage);
         }
         var sessions = new JsonArray();
         foreach (var group in selected.GroupBy(rowKey))
