@@ -107,6 +107,7 @@ public sealed class AppTests
         Assert.Equal(ConnectionStatus.Connected, state.Status);
         Assert.Equal("agent:main:main", state.Sessions[0].Key);
         Assert.Equal(["main", "ops"], state.GetAgentIds());
+        await ui.Run(() => Task.FromResult(0));
         Assert.NotEmpty(raisedOn);
         Assert.All(raisedOn, id => Assert.Equal(uiThreadId, id));
 
