@@ -174,6 +174,7 @@ public sealed partial class SelvaViaGatewayClient
             PlacementRecoveryAction = Text(item, "placementRecoveryAction"),
             Placement = SystemsParser.ParseSessionPlacement(item),
             ExecNode = Text(item, "execNode"),
+            ParentSessionKey = Text(item, "parentSessionKey"),
         };
         if (item.TryGetProperty("owner", out var owner) && owner.ValueKind == JsonValueKind.Object)
             session.Owner = new SessionOwnerInfo { Type = Text(owner, "type"), Id = Text(owner, "id"), Label = Text(owner, "label") };

@@ -51,6 +51,7 @@ public sealed class SessionInfo
     public string? PlacementRecoveryAction { get; set; }
     public Systems.SessionPlacementInfo? Placement { get; set; }
     public string? ExecNode { get; set; }
+    public string? ParentSessionKey { get; set; }
 
     public SessionInfo Clone() => (SessionInfo)MemberwiseClone();
 }
