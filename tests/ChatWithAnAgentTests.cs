@@ -259,4 +259,17 @@ public sealed class ChatWithAnAgentTests
         await Wait.Eventually(() => TextOf(root, "ChatTitle") == "New chat" && root.Tree.FindById("ChatFilesPill") is null
             && root.Tree.FindById("ChatPlacementButton")?.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "This computer · work") == true);
     }
+
+    [Fact]
+    public async Task ASessionCreatedUnderAnotherIsItsChild()
+    {
+        await using var chat = await Chat.StartAsync();
+        await chat.Provider.LoadAsync();
+
+        await chat.Client.SendWizardRequestAsync("sessions.create",
+            new Dictionary<string, object?> { ["key"] = "agent:main:helper", ["parentSessionKey"] = "agent:main:main" }, 5000);
+
+        await Wait.Eventually(() => chat.Latest!.Threads.Any(thread => thread.Id == "agent:main:helper"));
+        Assert.Equal(["agent:main:helper"], chat.Latest!.Threads.Where(thread => thread.ParentSessionKey == "agent:main:main").Select(thread => thread.Id));
+    }
 }

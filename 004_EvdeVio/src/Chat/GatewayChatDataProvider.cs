@@ -370,6 +370,7 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
         ModelProvider = session.Provider,
         Model = session.Model,
         ThinkingLevel = session.ThinkingLevel,
+        ParentSessionKey = session.ParentSessionKey,
         UpdatedAt = session.UpdatedAt,
         InputTokens = session.InputTokens,
         OutputTokens = session.OutputTokens,
