@@ -272,4 +272,21 @@ public sealed class ChatWithAnAgentTests
         await Wait.Eventually(() => chat.Latest!.Threads.Any(thread => thread.Id == "agent:main:helper"));
         Assert.Equal(["agent:main:helper"], chat.Latest!.Threads.Where(thread => thread.ParentSessionKey == "agent:main:main").Select(thread => thread.Id));
     }
+
+    /// <summary>The root shows the reasoning picker with the levels Resolve finds; the picker itself reads WinUI statics.</summary>
+    [Fact]
+    public async Task AModelsThinkingProfileGivesItsSessionsTheReasoningLevels()
+    {
+        await using var chat = await Chat.StartAsync(Seed
+            .Replace("\"provider\": \"openai\" }", """
+                "provider": "openai", "thinkingProfile": { "levels": [{ "id": "low", "label": "Low" }, { "id": "high", "label": "High" }], "default": "low" } }
+                """)
+            .Replace("\"label\": \"Other\",", "\"label\": \"Other\", \"model\": \"gpt-5\", \"modelProvider\": \"openai\","));
+
+        var snapshot = await chat.Provider.LoadAsync();
+
+        var profile = ChatThinkingProfile.Resolve(snapshot.Threads.Single(thread => thread.Id == "agent:main:other"), snapshot.ModelChoices);
+        Assert.Equal(["low:Low", "high:High"], profile!.Levels!.Value.Select(level => $"{level.Id}:{level.Label}"));
+        Assert.Equal("low", profile.Default);
+    }
 }

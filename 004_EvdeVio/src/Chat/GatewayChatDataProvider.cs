@@ -72,7 +72,10 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
             var listed = await client.SendWizardRequestAsync("models.list", new Dictionary<string, object?>(), SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false);
             models = listed.TryGetProperty("models", out var items) && items.ValueKind == JsonValueKind.Array
                 ? items.EnumerateArray().Where(item => Text(item, "id") is not null)
-                    .Select(item => new ChatModelChoice(Text(item, "id")!, Text(item, "name") ?? Text(item, "id")!, Text(item, "provider"))).ToArray()
+                    .Select(item => new ChatModelChoice(Text(item, "id")!, Text(item, "name") ?? Text(item, "id")!, Text(item, "provider"),
+                        ThinkingContext: item.TryGetProperty("thinkingProfile", out var profile) && profile.ValueKind == JsonValueKind.Object
+                            ? new ThinkingContext(new ThinkingIdentity(Text(item, "provider"), Text(item, "id")), profile.Deserialize<ThinkingProfile>(JsonSerializerOptions.Web))
+                            : null)).ToArray()
                 : [];
         }
         catch (InvalidOperationException)
