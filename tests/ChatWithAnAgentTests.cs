@@ -273,6 +273,20 @@ public sealed class ChatWithAnAgentTests
         Assert.Equal(["agent:main:helper"], chat.Latest!.Threads.Where(thread => thread.ParentSessionKey == "agent:main:main").Select(thread => thread.Id));
     }
 
+    [Fact]
+    public async Task ASessionFileLoadsItsContentAndAFileNoLongerThereIsMissing()
+    {
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"label\": \"Other\",", """
+            "label": "Other", "files": [{ "path": "/home/me/work/a.txt", "content": "alpha" }, { "path": "/home/me/work/gone.txt", "exists": false }],
+            """));
+        await chat.Provider.LoadAsync();
+        Task<ChatWorkspaceFileResult> Load(string path) =>
+            chat.Provider.LoadWorkspaceFileAsync(new ChatWorkspaceFileRequest("agent:main:other", path, Path.GetFileName(path)), default);
+
+        Assert.Equal(new ChatWorkspaceFileResult(ChatWorkspaceFileStatus.Loaded, "alpha"), await Load("/home/me/work/a.txt"));
+        Assert.Equal(ChatWorkspaceFileStatus.Missing, (await Load("/home/me/work/gone.txt")).Status);
+    }
+
     /// <summary>The root shows the reasoning picker with the levels Resolve finds; the picker itself reads WinUI statics.</summary>
     [Fact]
     public async Task AModelsThinkingProfileGivesItsSessionsTheReasoningLevels()

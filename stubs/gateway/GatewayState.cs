@@ -124,6 +124,10 @@ internal sealed partial class GatewayState
             ["wizard.cancel"] = (p, _) => new JsonObject { ["status"] = _wizards.Remove(Str(p, "sessionId") ?? "") ? "cancelled" : "not-found" },
             ["agents.list"] = (_, _) => new JsonObject { ["defaultId"] = "main", ["agents"] = Seeded("agents") },
             ["sessions.files.list"] = (p, _) => new JsonObject { ["files"] = FindSession(Str(p, "key"))["files"]?.DeepClone() ?? new JsonArray() },
+            ["sessions.files.get"] = (p, _) => Objects(FindSession(Str(p, "key"))["files"])
+                .FirstOrDefault(f => Str(f, "path") == Str(p, "path") && f["exists"]?.GetValueKind() != System.Text.Json.JsonValueKind.False) is { } file
+                ? new JsonObject { ["path"] = Str(file, "path"), ["content"] = Str(file, "content") ?? "" }
+                : throw new GatewayError("NOT_FOUND", $"file {Str(p, "path")} not found", "session_file_not_found"),
             ["agents.files.list"] = (p, _) => new JsonObject { ["files"] = _seed["workspaces"]?[Str(p, "agentId") ?? "main"]?.DeepClone() ?? new JsonArray() },
             ["question.ask"] = QuestionAsk,
             ["question.list"] = (_, _) => new JsonObject

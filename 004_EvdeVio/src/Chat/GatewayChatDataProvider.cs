@@ -124,6 +124,24 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
         => SessionFileList.Parse(await ConnectedClient().SendWizardRequestAsync("sessions.files.list",
             new Dictionary<string, object?> { ["key"] = threadId }, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false));
 
+    /// <summary>A session file's content, from sessions.files.get; a file the gateway no longer has is Missing.</summary>
+    internal async Task<ChatWorkspaceFileResult> LoadWorkspaceFileAsync(ChatWorkspaceFileRequest request, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var file = await ConnectedClient().SendWizardRequestAsync("sessions.files.get", new Dictionary<string, object?>
+            {
+                ["key"] = request.SessionKey,
+                ["path"] = request.Path,
+            }, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false);
+            return new ChatWorkspaceFileResult(ChatWorkspaceFileStatus.Loaded, Text(file, "content"));
+        }
+        catch (InvalidOperationException error) when (GatewayRequestErrors.DetailCode(error) == GatewayRequestErrors.SessionFileNotFound)
+        {
+            return new ChatWorkspaceFileResult(ChatWorkspaceFileStatus.Missing, null);
+        }
+    }
+
     public async Task SendMessageAsync(string? threadId, string message, CancellationToken cancellationToken = default)
     {
         var client = ConnectedClient();

@@ -144,7 +144,9 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                 conversation, panels, Timeline: context,
                 Subagents: Component<ReactorChatSubagents, ReactorChatSubagentsProps>(new ReactorChatSubagentsProps(children, panels)),
                 Dashboards: Props.Dashboards?.View,
-                Files: Component<ReactorChatFiles, ReactorChatFilesProps>(new ReactorChatFilesProps(files, files.Version)),
+                Files: Component<ReactorChatFiles, ReactorChatFilesProps>(new ReactorChatFilesProps(files, files.Version,
+                    path => panels.OpenFile(new ChatWorkspaceFileRequest(thread.Id, path, Path.GetFileName(path)), panels.Revision))),
+                LoadWorkspaceFile: provider is GatewayChatDataProvider gateway ? gateway.LoadWorkspaceFileAsync : null,
                 Launcher: panels.IsOpen ? ReactorChatPanelLauncher.Render(panels, panels.Revision, dashboard) : null)));
     }
 
