@@ -259,4 +259,48 @@ public sealed class ChatWithAnAgentTests
         await Wait.Eventually(() => TextOf(root, "ChatTitle") == "New chat" && root.Tree.FindById("ChatFilesPill") is null
             && root.Tree.FindById("ChatPlacementButton")?.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "This computer · work") == true);
     }
+
+    [Fact]
+    public async Task ASessionCreatedUnderAnotherIsItsChild()
+    {
+        await using var chat = await Chat.StartAsync();
+        await chat.Provider.LoadAsync();
+
+        await chat.Client.SendWizardRequestAsync("sessions.create",
+            new Dictionary<string, object?> { ["key"] = "agent:main:helper", ["parentSessionKey"] = "agent:main:main" }, 5000);
+
+        await Wait.Eventually(() => chat.Latest!.Threads.Any(thread => thread.Id == "agent:main:helper"));
+        Assert.Equal(["agent:main:helper"], chat.Latest!.Threads.Where(thread => thread.ParentSessionKey == "agent:main:main").Select(thread => thread.Id));
+    }
+
+    [Fact]
+    public async Task ASessionFileLoadsItsContentAndAFileNoLongerThereIsMissing()
+    {
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"label\": \"Other\",", """
+            "label": "Other", "files": [{ "path": "/home/me/work/a.txt", "content": "alpha" }, { "path": "/home/me/work/gone.txt", "exists": false }],
+            """));
+        await chat.Provider.LoadAsync();
+        Task<ChatWorkspaceFileResult> Load(string path) =>
+            chat.Provider.LoadWorkspaceFileAsync(new ChatWorkspaceFileRequest("agent:main:other", path, Path.GetFileName(path)), default);
+
+        Assert.Equal(new ChatWorkspaceFileResult(ChatWorkspaceFileStatus.Loaded, "alpha"), await Load("/home/me/work/a.txt"));
+        Assert.Equal(ChatWorkspaceFileStatus.Missing, (await Load("/home/me/work/gone.txt")).Status);
+    }
+
+    /// <summary>The root shows the reasoning picker with the levels Resolve finds; the picker itself reads WinUI statics.</summary>
+    [Fact]
+    public async Task AModelsThinkingProfileGivesItsSessionsTheReasoningLevels()
+    {
+        await using var chat = await Chat.StartAsync(Seed
+            .Replace("\"provider\": \"openai\" }", """
+                "provider": "openai", "thinkingProfile": { "levels": [{ "id": "low", "label": "Low" }, { "id": "high", "label": "High" }], "default": "low" } }
+                """)
+            .Replace("\"label\": \"Other\",", "\"label\": \"Other\", \"model\": \"gpt-5\", \"modelProvider\": \"openai\","));
+
+        var snapshot = await chat.Provider.LoadAsync();
+
+        var profile = ChatThinkingProfile.Resolve(snapshot.Threads.Single(thread => thread.Id == "agent:main:other"), snapshot.ModelChoices);
+        Assert.Equal(["low:Low", "high:High"], profile!.Levels!.Value.Select(level => $"{level.Id}:{level.Label}"));
+        Assert.Equal("low", profile.Default);
+    }
 }

@@ -72,7 +72,10 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
             var listed = await client.SendWizardRequestAsync("models.list", new Dictionary<string, object?>(), SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false);
             models = listed.TryGetProperty("models", out var items) && items.ValueKind == JsonValueKind.Array
                 ? items.EnumerateArray().Where(item => Text(item, "id") is not null)
-                    .Select(item => new ChatModelChoice(Text(item, "id")!, Text(item, "name") ?? Text(item, "id")!, Text(item, "provider"))).ToArray()
+                    .Select(item => new ChatModelChoice(Text(item, "id")!, Text(item, "name") ?? Text(item, "id")!, Text(item, "provider"),
+                        ThinkingContext: item.TryGetProperty("thinkingProfile", out var profile) && profile.ValueKind == JsonValueKind.Object
+                            ? new ThinkingContext(new ThinkingIdentity(Text(item, "provider"), Text(item, "id")), profile.Deserialize<ThinkingProfile>(JsonSerializerOptions.Web))
+                            : null)).ToArray()
                 : [];
         }
         catch (InvalidOperationException)
@@ -120,6 +123,24 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
     internal async Task<SessionFileList> LoadSessionFilesAsync(string threadId)
         => SessionFileList.Parse(await ConnectedClient().SendWizardRequestAsync("sessions.files.list",
             new Dictionary<string, object?> { ["key"] = threadId }, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false));
+
+    /// <summary>A session file's content, from sessions.files.get; a file the gateway no longer has is Missing.</summary>
+    internal async Task<ChatWorkspaceFileResult> LoadWorkspaceFileAsync(ChatWorkspaceFileRequest request, CancellationToken cancellationToken)
+    {
+        try
+        {
+            var file = await ConnectedClient().SendWizardRequestAsync("sessions.files.get", new Dictionary<string, object?>
+            {
+                ["key"] = request.SessionKey,
+                ["path"] = request.Path,
+            }, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false);
+            return new ChatWorkspaceFileResult(ChatWorkspaceFileStatus.Loaded, Text(file, "content"));
+        }
+        catch (InvalidOperationException error) when (GatewayRequestErrors.DetailCode(error) == GatewayRequestErrors.SessionFileNotFound)
+        {
+            return new ChatWorkspaceFileResult(ChatWorkspaceFileStatus.Missing, null);
+        }
+    }
 
     public async Task SendMessageAsync(string? threadId, string message, CancellationToken cancellationToken = default)
     {
@@ -370,6 +391,7 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
         ModelProvider = session.Provider,
         Model = session.Model,
         ThinkingLevel = session.ThinkingLevel,
+        ParentSessionKey = session.ParentSessionKey,
         UpdatedAt = session.UpdatedAt,
         InputTokens = session.InputTokens,
         OutputTokens = session.OutputTokens,
