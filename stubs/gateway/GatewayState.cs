@@ -108,6 +108,9 @@ internal sealed partial class GatewayState
             ["exec.approval.list"] = (_, _) => ApprovalList("exec"),
             ["plugin.approval.list"] = (_, _) => ApprovalList("plugin"),
             ["selvavia.approval.list"] = (_, _) => ApprovalList("selvavia"),
+            ["exec.approval.request"] = (p, e) => ApprovalRequest("exec", p, e),
+            ["plugin.approval.request"] = (p, e) => ApprovalRequest("plugin", p, e),
+            ["selvavia.approval.request"] = (p, e) => ApprovalRequest("selvavia", p, e),
             ["exec.approval.resolve"] = (p, e) => ApprovalResolve("exec", p, e),
             ["plugin.approval.resolve"] = (p, e) => ApprovalResolve("plugin", p, e),
             ["selvavia.approval.resolve"] = (p, e) => ApprovalResolve("selvavia", p, e),
@@ -656,6 +659,23 @@ internal sealed partial class GatewayState
     {
         ["approvals"] = new JsonArray([.. _approvals.Where(a => (Str(a, "kind") ?? "exec") == kind && Long(a, "expiresAtMs") > Now()).Select(a => a.DeepClone())]),
     };
+
+    /// <summary>Plays the agent's part: asks the operator to approve a request, pending until resolved or past its expiry.</summary>
+    private JsonNode ApprovalRequest(string kind, JsonObject p, List<(string, JsonNode)> events)
+    {
+        var now = Now();
+        var approval = new JsonObject
+        {
+            ["id"] = $"approval-{++_sequence}",
+            ["kind"] = kind,
+            ["createdAtMs"] = now,
+            ["expiresAtMs"] = Long(p, "expiresAtMs") ?? now + 600_000,
+            ["request"] = p["request"]?.DeepClone() ?? new JsonObject(),
+        };
+        _approvals.Add(approval);
+        events.Add(($"{kind}.approval.requested", approval.DeepClone()));
+        return new JsonObject { ["id"] = Str(approval, "id") };
+    }
 
     private JsonNode ApprovalResolve(string kind, JsonObject p, List<(string, JsonNode)> events)
     {
