@@ -5,6 +5,7 @@ using EvdeVio.Presentation;
 using EvdeVio.Services;
 using SelvaVia.Chat;
 using SelvaVia.Shared;
+using SelvaVia.Shared.ExecApprovals;
 using SelvaVia.Shared.Sessions;
 using Xunit;
 
@@ -110,6 +111,26 @@ public sealed class ChatWithAnAgentTests
         await Wait.Eventually(() => !chat.Timeline("agent:main:other").TurnActive);
         Assert.False(chat.Timeline("agent:main:other").Entries.Last().IsStreaming);
         Assert.Equal(["user:long task"], await chat.HistoryAsync("agent:main:other"));
+    }
+
+    [Fact]
+    public async Task ApprovalsPendingBeforeConnectAndRaisedLaterReachThePermissionsListAndTheChatsPrompt()
+    {
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"mainSessionKey\"",
+            "\"approvals\": [{ \"id\": \"a1\", \"kind\": \"exec\", \"request\": { \"command\": \"ls\", \"sessionKey\": \"agent:main:main\" } }], \"mainSessionKey\""));
+        var permissions = new ExecApprovalsPresentationStore();
+        permissions.Attach(chat.Client);
+        await chat.Provider.LoadAsync();
+        await Wait.Eventually(() => permissions.Pending.Count == 1 && chat.Timeline("agent:main:main").PendingPermission?.PermissionRequestId == "a1");
+        Assert.Equal(["hi", "hello", "ls"], chat.Timeline("agent:main:main").Entries.Select(item => item.Text));
+
+        var id = (await chat.Client.SendWizardRequestAsync("exec.approval.request",
+            new { request = new { command = "rm -rf build", sessionKey = "agent:main:main" } }, 5000)).GetProperty("id").GetString();
+        await Wait.Eventually(() => permissions.Pending.Count == 2 && chat.Timeline("agent:main:main").PendingPermission?.PermissionRequestId == id);
+        Assert.Equal(["ls", "rm -rf build"], permissions.Pending.Select(approval => approval.Command));
+
+        await chat.Provider.RespondToPermissionAsync("agent:main:main", id, "deny");
+        await Wait.Eventually(() => permissions.Pending.Count == 1 && chat.Timeline("agent:main:main").PendingPermission is null);
     }
 
     [Fact]

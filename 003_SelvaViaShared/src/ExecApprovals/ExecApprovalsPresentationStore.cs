@@ -1,8 +1,8 @@
 namespace SelvaVia.Shared.ExecApprovals;
 
 /// <summary>
-/// Follows one operator client's exec approval events: requested ones are listed until resolved.
-/// Attaching another client starts over.
+/// Follows one operator client's exec approval events: the ones pending when it is attached and those
+/// requested later are listed until resolved. Attaching another client starts over.
 /// </summary>
 public sealed class ExecApprovalsPresentationStore : IExecApprovalsPresentationStore
 {
@@ -32,6 +32,22 @@ public sealed class ExecApprovalsPresentationStore : IExecApprovalsPresentationS
             _pending = [];
         }
         Changed?.Invoke(this, EventArgs.Empty);
+        if (client is not null) _ = ReadPendingAsync(client);
+    }
+
+    private async Task ReadPendingAsync(IOperatorGatewayClient client)
+    {
+        IReadOnlyList<GatewayPendingApproval> listed;
+        try
+        {
+            listed = GatewayPendingApprovalParser.ParseList(GatewayApprovalKind.Exec, await client.SendWizardRequestAsync(
+                GatewayPendingApprovalParser.ListMethod(GatewayApprovalKind.Exec), null, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException)
+        {
+            return;
+        }
+        Update(client, pending => [.. listed.Where(a => pending.All(p => p.Id != a.Id)), .. pending]);
     }
 
     private void OnRequested(object? sender, GatewayPendingApproval approval)

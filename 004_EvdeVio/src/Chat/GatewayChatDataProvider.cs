@@ -114,6 +114,25 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
             };
         }
         Publish();
+        await LoadPendingApprovalsAsync(client, threadId).ConfigureAwait(false);
+    }
+
+    /// <summary>The approvals of the session that were pending before they could be followed as events.</summary>
+    private async Task LoadPendingApprovalsAsync(IOperatorGatewayClient client, string threadId)
+    {
+        foreach (var kind in new[] { GatewayApprovalKind.Exec, GatewayApprovalKind.Plugin, GatewayApprovalKind.SystemAgent })
+        {
+            try
+            {
+                var listed = await client.SendWizardRequestAsync(GatewayPendingApprovalParser.ListMethod(kind), null, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false);
+                foreach (var approval in GatewayPendingApprovalParser.ParseList(kind, listed).Where(approval => approval.SessionKey == threadId))
+                    OnApprovalRequested(client, approval);
+            }
+            catch (InvalidOperationException)
+            {
+                // A gateway that does not list this kind shows its approvals only as they are requested.
+            }
+        }
     }
 
     /// <summary>The files the session read or edited, from sessions.files.list.</summary>
