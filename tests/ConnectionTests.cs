@@ -23,7 +23,10 @@ public sealed class ConnectionTests
             Manager = new GatewayConnectionManager(Registry, new DeviceIdentityStore(Identity.IdentityPath));
             Connector = new GatewayOperatorConnector(Identity);
             Service = new GatewayDirectConnectService(Registry, Manager, Connector);
-            Root = new ReactorRoot(() => Factories.Component<ConnectionPageView, ConnectionPageProps>(new ConnectionPageProps(Registry, Manager, Service)));
+            State = new AppState(new InlineDispatcher());
+            Manager.OperatorClientChanged += (_, e) => State.Attach(e.NewClient);
+            Pairing = new PairingApprovalCoordinator(State, () => Manager.OperatorClient);
+            Root = new ReactorRoot(() => Factories.Component<ConnectionPageView, ConnectionPageProps>(new ConnectionPageProps(Registry, Manager, Service, Pairing)));
         }
 
         public GatewayRegistry Registry { get; }
@@ -31,6 +34,8 @@ public sealed class ConnectionTests
         public GatewayConnectionManager Manager { get; }
         public GatewayOperatorConnector Connector { get; }
         public GatewayDirectConnectService Service { get; }
+        public AppState State { get; }
+        public PairingApprovalCoordinator Pairing { get; }
         public ReactorRoot Root { get; }
 
         public Element? Find(string id) => Root.Tree.FindById(id);
@@ -131,6 +136,28 @@ public sealed class ConnectionTests
         Assert.Equal("Connected", page.Text($"ConnectionBadge:{a}"));
         Assert.NotNull(page.Find($"ConnectionConnect:{b}"));
         Assert.Null(page.Find($"ConnectionBadge:{b}"));
+    }
+
+    [Fact]
+    public async Task PairingRequestsAreApprovedAndRejectedOnTheConnectionPage()
+    {
+        await using var gateway = await StubGateway.StartAsync("""
+            { "nodePairRequests": [ { "requestId": "r-node", "nodeId": "n7", "displayName": "Laptop", "platform": "windows" } ],
+              "devicePairRequests": [ { "requestId": "r-phone", "deviceId": "d1", "displayName": "Phone", "platform": "ios", "role": "operator" } ] }
+            """);
+        await using var page = new ConnectionPageRig();
+        await page.Service.AddAsync(gateway.Url, "");
+        await Wait.Eventually(() => page.Find("ConnectionApprove:Node:r-node") is not null && page.Find("ConnectionReject:Device:r-phone") is not null);
+        Assert.Equal("Pairing requests", page.Text("ConnectionPairingRequests"));
+
+        await page.Find("ConnectionApprove:Node:r-node")!.Click();
+        await page.Find("ConnectionReject:Device:r-phone")!.Click();
+
+        await Wait.Eventually(() => page.Find("ConnectionApprove:Node:r-node") is null && page.Find("ConnectionReject:Device:r-phone") is null);
+        Assert.Null(page.Find("ConnectionPairingRequests"));
+        // The approved node joins the systems list; the rejected phone is not paired.
+        await Wait.Eventually(() => page.State.Nodes?.Any(node => node.NodeId == "n7" && node.IsOnline) == true);
+        Assert.Equal(0, (await page.Manager.OperatorClient!.SendWizardRequestAsync("device.pair.list", new { }, 5000)).GetProperty("paired").GetArrayLength());
     }
 
     [Fact]

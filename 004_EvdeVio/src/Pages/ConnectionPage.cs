@@ -26,7 +26,7 @@ public sealed partial class ConnectionPage : Page
     {
         if (_host is not null) return;
         var app = CurrentApp;
-        var props = new ConnectionPageProps(app.Registry!, app.ConnectionManager!, app.DirectConnect!);
+        var props = new ConnectionPageProps(app.Registry!, app.ConnectionManager!, app.DirectConnect!, app.PairingApprovals!);
         _host = new ReactorHostControl();
         _host.Mount(_ => Reactor.Factories.Component<ConnectionPageView, ConnectionPageProps>(props));
         ReactorTarget.Child = _host;

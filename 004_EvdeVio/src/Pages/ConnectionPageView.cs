@@ -9,18 +9,21 @@ using static Microsoft.UI.Reactor.Factories;
 
 namespace EvdeVio.Pages;
 
-internal sealed record ConnectionPageProps(GatewayRegistry Registry, GatewayConnectionManager Manager, GatewayDirectConnectService Service);
+internal sealed record ConnectionPageProps(GatewayRegistry Registry, GatewayConnectionManager Manager, GatewayDirectConnectService Service,
+    PairingApprovalCoordinator Pairing);
 
 /// <summary>
 /// One row per saved gateway (name, URL, state badge, Connect / Disconnect as ConnectionPageRowState
-/// decides, Remove) and the add form, whose URL is probed as it is typed.
+/// decides, Remove), the pending pairing requests with Approve / Reject, and the add form, whose URL is
+/// probed as it is typed.
 /// </summary>
 internal sealed class ConnectionPageView : Component<ConnectionPageProps>
 {
     public override Element Render()
     {
-        var (registry, manager, service) = Props;
+        var (registry, manager, service, pairing) = Props;
         var (_, setSnapshot) = UseState(manager.CurrentSnapshot);
+        var (requests, setRequests) = UseState(pairing.Current);
         var (url, setUrl) = UseState("");
         var (token, setToken) = UseState("");
         var (probe, setProbe) = UseState("");
@@ -40,6 +43,12 @@ internal sealed class ConnectionPageView : Component<ConnectionPageProps>
                 test.Stop();
             };
         }, manager);
+        UseEffect(() =>
+        {
+            EventHandler changed = (_, _) => setRequests(pairing.Current);
+            pairing.ApprovalsChanged += changed;
+            return () => pairing.ApprovalsChanged -= changed;
+        }, pairing);
 
         Func<Task> Act(Func<Task<GatewayOperatorConnectionResult?>> action) => async () =>
         {
@@ -76,6 +85,13 @@ internal sealed class ConnectionPageView : Component<ConnectionPageProps>
             return (Element?)HStack(12, [.. cells]).WithKey(gateway.Id);
         });
 
+        var pairingRows = requests.Select(request => (Element?)HStack(12,
+            TextBlock(request.DisplayName ?? request.DeviceId),
+            request.Platform is null ? null : TextBlock(request.Platform),
+            Button(S("ConnectionPage_Approve"), Act(async () => { await pairing.ApproveAsync(request); return null; })).AutomationId($"ConnectionApprove:{request.Key}"),
+            Button(S("ConnectionPage_Reject"), Act(async () => { await pairing.RejectAsync(request); return null; })).AutomationId($"ConnectionReject:{request.Key}"))
+            .WithKey(request.Key));
+
         var add = Button(S("ConnectionPage_Add"), string.IsNullOrWhiteSpace(url)
             ? () =>
             {
@@ -98,6 +114,8 @@ internal sealed class ConnectionPageView : Component<ConnectionPageProps>
         return VStack(16,
             TextBlock(S("ConnectionPage_Title")),
             VStack(8, [.. rows]),
+            requests.Count == 0 ? null : TextBlock(S("ConnectionPage_PairingRequests")).AutomationId("ConnectionPairingRequests"),
+            VStack(8, [.. pairingRows]),
             TextBox(url, value =>
             {
                 setUrl(value);
