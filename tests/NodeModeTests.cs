@@ -15,6 +15,8 @@ public sealed class NodeModeTests : IAsyncDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("selvavia-node-").FullName;
     private readonly NodeSandboxExecutor executor;
+    private readonly GatewayRegistry registry;
+    private readonly DeviceIdentityStore identity;
     private readonly GatewayConnectionManager connection;
     private readonly NodeService node;
 
@@ -24,9 +26,10 @@ public sealed class NodeModeTests : IAsyncDisposable
         executor = new NodeSandboxExecutor(new NodeSandboxPolicyStore(() => settings), () => Path.Combine(root, "settings"),
             scratchRoot: Path.Combine(root, "SelvaViaMxc", "Runs"),
             fileWorker: new BuiltFileWorkerResolver(Path.GetDirectoryName(typeof(FileWorkerEngine).Assembly.Location)));
-        var identity = new DeviceIdentityStore(Path.Combine(root, "identity.json"));
-        connection = new GatewayConnectionManager(identity: identity);
-        node = new NodeService(new GatewayRegistry(Path.Combine(root, "gateways.json")), identity, connection,
+        identity = new DeviceIdentityStore(Path.Combine(root, "identity.json"));
+        registry = new GatewayRegistry(Path.Combine(root, "gateways.json"));
+        connection = new GatewayConnectionManager(registry, identity);
+        node = new NodeService(registry, identity, connection,
             new FileCapability(NullLogger.Instance, new FileOperations(executor)), NullLogger.Instance);
         Directory.CreateDirectory(Path.Combine(root, "data", "sub"));
         File.WriteAllText(Path.Combine(root, "data", "a.txt"), "alpha");
@@ -35,6 +38,7 @@ public sealed class NodeModeTests : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         await node.DisposeAsync();
+        await connection.DisposeAsync();
         executor.Dispose();
         Directory.Delete(root, true);
     }
@@ -71,5 +75,26 @@ public sealed class NodeModeTests : IAsyncDisposable
         // A fetch below a root it lies outside of is refused by the worker, not the gateway.
         var refused = (await Invoke("file.fetch", new { path = Path.Combine(root, "data", "a.txt"), rootPath = Path.Combine(root, "data", "sub") })).GetProperty("payload");
         Assert.Equal("PERMISSION_DENIED", refused.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task TheNodeFollowsTheOperatorClientOntoTheGatewaySwitchedTo()
+    {
+        await using var first = await StubGateway.StartAsync();
+        await using var second = await StubGateway.StartAsync();
+        // As App.OnOperatorClientChanged does with node mode on.
+        connection.OperatorClientChanged += (_, e) => { if (e.NewClient is not null) _ = node.StartAsync(); };
+        var service = new GatewayDirectConnectService(registry, connection, new GatewayOperatorConnector(identity));
+        await using var firstOperator = new SelvaViaGatewayClient(first.Url);
+        await using var secondOperator = new SelvaViaGatewayClient(second.Url);
+        await Task.WhenAll(firstOperator.ConnectAsync(), secondOperator.ConnectAsync());
+        bool Online(SelvaViaGatewayClient op) => (SelvaViaGatewayClient.ParseNodeListPayload(
+            op.SendWizardRequestAsync("node.list", new { }, 5000).Result) ?? []).Any(n => n.NodeId == node.FullDeviceId && n.IsOnline);
+
+        await service.AddAsync(first.Url, "first-token");
+        await Wait.Eventually(() => Online(firstOperator));
+        await service.AddAsync(second.Url, "second-token");
+
+        await Wait.Eventually(() => Online(secondOperator) && !Online(firstOperator));
     }
 }

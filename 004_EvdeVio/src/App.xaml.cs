@@ -171,6 +171,7 @@ public partial class App : Application, IAppCommands
 
         Services = new ServiceCollection().AddEvdeVioCore(new AppServiceContext(Dispatcher, this, Settings, ExecApprovals,
             PermissionsRuntimeHost, LocalAiRuntime, LocalAiModelSwitcher, DefaultModelGateway, ModelProviderGateway)).BuildServiceProvider();
+        Services.GetRequiredService<SandboxStatusStore>().Publish(MxcAvailability.Probe(new AppLogger()));
         PageActivator = new PageActivator(Services.GetRequiredService<NavigationScopeManager>());
         _windows = new WindowManager(new WindowManagerCallbacks(
             () => AppState, () => Notifications, () => ConnectionManager, () => Registry, () => Settings, () => DirectConnect,
@@ -200,7 +201,6 @@ public partial class App : Application, IAppCommands
         ConnectionManager.OperatorClientChanged += OnOperatorClientChanged;
         if (Registry.GetActive() is not null)
             AsyncEventHandlerGuard.Run(() => ConnectionManager.ConnectActiveAsync(), new AppLogger(), nameof(OnLaunched));
-        ApplyNodeMode();
         _windows.Start();
     }
 
@@ -282,6 +282,9 @@ public partial class App : Application, IAppCommands
         ExecApprovals.Attach(e.NewClient);
         if (PermissionsRuntimeHost is not null) PermissionsRuntimeHost.Source = e.NewClient is null ? null : DefaultModelGateway;
         ChatProvider.Attach(e.NewClient);
+        // The node follows the operator client onto the active gateway (StartAsync stops its previous connection).
+        if (e.NewClient is not null && Settings.NodeMode && NodeService is { } node)
+            AsyncEventHandlerGuard.Run(() => node.StartAsync(), new AppLogger(), nameof(NodeService));
         if (e.NewClient is { } chatClient)
             chatClient.StatusChanged += (_, _) => AsyncEventHandlerGuard.Run(() => _askSelvaVia!.OnConnectionChangedAsync(), new AppLogger(), nameof(AskSelvaViaConversation));
         VoiceService?.SetClient(e.NewClient);
