@@ -24,7 +24,11 @@ internal sealed class UiThread : IDisposable
 {
     private readonly System.Collections.Concurrent.BlockingCollection<Action> _queue = new();
 
-    public UiThread() => new Thread(() => { foreach (var action in _queue.GetConsumingEnumerable()) action(); }) { IsBackground = true }.Start();
+    public UiThread() => new Thread(() =>
+    {
+        SynchronizationContext.SetSynchronizationContext(new QueueContext(this));
+        foreach (var action in _queue.GetConsumingEnumerable()) action();
+    }) { IsBackground = true }.Start();
 
     public void Post(Action action) => _queue.Add(action);
 
@@ -40,6 +44,16 @@ internal sealed class UiThread : IDisposable
     }
 
     public void Dispose() => _queue.CompleteAdding();
+
+    /// <summary>An await on the thread continues on it, as on the app's UI thread.</summary>
+    private sealed class QueueContext(UiThread thread) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state)
+        {
+            try { thread.Post(() => callback(state)); }
+            catch (InvalidOperationException) { } // the thread has ended
+        }
+    }
 }
 
 internal sealed class StubGateway : IAsyncDisposable
