@@ -235,6 +235,35 @@ public sealed class ChatWithAnAgentTests
         Assert.Equal("Ask SelvaVia", (await provider.LoadAsync()).Threads.Single().Title);
     }
 
+    /// <summary>
+    /// The root shows these steps as ReactorAskSelvaViaCards, which read the UI thread's dispatcher (Windows only), so
+    /// the walk is driven here through the conversation calls the cards make.
+    /// </summary>
+    [Fact]
+    public async Task AnAskSelvaViaStepIsContinuedAnsweredInSecretAndCancelled()
+    {
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"mainSessionKey\"", """
+            "capabilities": ["selvavia-chat-wizard-cancel"],
+            "systemAgentSteps": [{ "id": "open", "type": "action", "message": "Open the provider's page" },
+              { "id": "key", "type": "text", "sensitive": true }, { "id": "test", "type": "action" }],
+            "mainSessionKey"
+            """));
+        var conversation = new AskSelvaViaConversation(() => chat.Client, () => "gateway");
+        await conversation.OnConnectionChangedAsync(helperIsVisible: true);
+
+        await conversation.SendMessageAsync("set up my AI");
+        Assert.Equal(("open", SystemAgentChatStepKind.External), (conversation.Snapshot().Step?.Id, conversation.Snapshot().Step?.Kind));
+        Assert.True(await conversation.ContinueStepAsync("open"));
+        Assert.True(AskSelvaViaChatDataProvider.ShowsSecretInput(conversation.Snapshot()));
+        Assert.True(await conversation.SendMessageAsync("sk-secret"));
+        Assert.True(conversation.Snapshot() is { Step.Id: "test", CanCancelStep: true });
+        Assert.True(await conversation.CancelStepAsync("test"));
+
+        Assert.Null(conversation.Snapshot().Step);
+        Assert.Equal("Cancelled.", conversation.Snapshot().Entries.Last().Text);
+        Assert.DoesNotContain(conversation.Snapshot().Entries, entry => entry.Text.Contains("sk-secret"));
+    }
+
     private static ReactorRoot MountRoot(Chat chat, ChatComposerSession composer, string? threadId = null) =>
         new(() => Factories.Component<SelvaViaReactorChatRoot, SelvaViaReactorChatRootProps>(new SelvaViaReactorChatRootProps(chat.Provider, composer, threadId)));
 

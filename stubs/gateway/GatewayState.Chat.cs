@@ -11,6 +11,7 @@ internal sealed partial class GatewayState
     private readonly Dictionary<string, (string SessionKey, string Text)> _chatRuns = new(StringComparer.Ordinal);
     private readonly List<DeferredEvents> _deferred = [];
     private List<JsonObject>? _projects;
+    private int? _systemStep;
 
     private void AddChatMethods()
     {
@@ -80,6 +81,32 @@ internal sealed partial class GatewayState
         }));
         SessionsChanged(events, run.SessionKey, "agent.input.settled");
         return events;
+    }
+
+    /// <summary>
+    /// The seed's systemAgentSteps, walked as the system agent's setup: a message while no step is shown is answered
+    /// with the first, an answer or continue naming the shown step moves to the next (after the last the walk ends),
+    /// a cancel ends it. Null when the turn is no part of a walk.
+    /// </summary>
+    private JsonObject? SystemChatStep(JsonObject p)
+    {
+        if (_seed["systemAgentSteps"] is not JsonArray { Count: > 0 } steps) return null;
+        var answer = p["wizardAnswer"] as JsonObject ?? p["wizardCancel"] as JsonObject;
+        if (answer is null)
+        {
+            if (_systemStep is not null || Str(p, "message") is not { Length: > 0 }) return null;
+            _systemStep = 0;
+        }
+        else
+        {
+            if (_systemStep is not { } shown || Str(answer, "stepId") != Str(steps[shown] as JsonObject, "id"))
+                throw new GatewayError("INVALID_REQUEST", "that step is not shown");
+            _systemStep = p["wizardCancel"] is null && shown + 1 < steps.Count ? shown + 1 : null;
+        }
+        if (_systemStep is not { } next)
+            return new JsonObject { ["reply"] = p["wizardCancel"] is null ? "All set." : "Cancelled." };
+        var step = (JsonObject)steps[next]!.DeepClone();
+        return new JsonObject { ["reply"] = Str(step, "title") ?? "Next step", ["step"] = step };
     }
 
     /// <summary>Ends the session's running reply (the given run, or any); the reply is not kept.</summary>

@@ -536,14 +536,22 @@ internal sealed partial class GatewayState
     private JsonObject SystemChat(JsonObject p)
     {
         var sessionId = Str(p, "sessionId") ?? $"sys-{++_sequence}";
-        if (Flag(p, "reset")) _systemChat.Clear();
+        if (Flag(p, "reset"))
+        {
+            _systemChat.Clear();
+            _systemStep = null;
+        }
         var text = Str(p, "message") ?? "";
         var now = Now();
-        if (text.Length > 0)
+        var step = SystemChatStep(p);
+        if (text.Length > 0) _systemChat.Add(new JsonObject { ["role"] = "user", ["text"] = text, ["at"] = now });
+        if (step is not null)
         {
-            _systemChat.Add(new JsonObject { ["role"] = "user", ["text"] = text, ["at"] = now });
-            _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = text, ["at"] = now });
+            _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = Str(step, "reply"), ["at"] = now });
+            step["sessionId"] = sessionId;
+            return step;
         }
+        if (text.Length > 0) _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = text, ["at"] = now });
         // A turn without a message opens the conversation, which the gateway answers with a welcome.
         return new JsonObject { ["sessionId"] = sessionId, ["reply"] = text.Length > 0 ? text : "How can I help?" };
     }

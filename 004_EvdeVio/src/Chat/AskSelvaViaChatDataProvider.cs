@@ -34,6 +34,9 @@ internal sealed partial class AskSelvaViaChatDataProvider : IChatDataProvider, I
 
     public string DisplayName => Title;
 
+    /// <summary>The conversation whose steps, questions and secret input the chat root shows as cards.</summary>
+    internal AskSelvaViaConversation Conversation => _conversation;
+
     public event EventHandler<ChatDataChangedEventArgs>? Changed;
     /// <summary>
     /// Handlers are discarded because this provider never raises notifications.

@@ -130,12 +130,16 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         Element? tasks = draft is not null || Props.TaskSuggestions is not { } suggestions ? null
             : Component<ReactorTaskSuggestionPanel, ReactorTaskSuggestionPanelProps>(new ReactorTaskSuggestionPanelProps(
                 suggestions, thread.Id, thread.AgentId ?? "main", 800, 600));
+        Element? askSelvaVia = Props.AskSelvaViaAvailable && provider is AskSelvaViaChatDataProvider ask
+            ? Component<ReactorAskSelvaViaCards, ReactorAskSelvaViaCardsProps>(new ReactorAskSelvaViaCardsProps(ask.Conversation, () => { }, () => { }, 800, 600))
+            : null;
         var conversation = VStack(8,
             Header(thread, snapshot, draft),
             Transcript(context),
             Pills(children, files, draft),
             question,
             tasks,
+            askSelvaVia,
             ReactorChatPendingMessages.Render(context, 800, 600),
             Composer(timeline));
         return HStack(12,
