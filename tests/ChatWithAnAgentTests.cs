@@ -236,6 +236,40 @@ public sealed class ChatWithAnAgentTests
     }
 
     /// <summary>
+    /// The root shows tool entries as ToolResultCard, whose full output loads in the panel through the timeline's
+    /// LoadToolOutputAsync (the provider's loader); the cards read WinUI statics, so the output operation is driven here.
+    /// </summary>
+    [Fact]
+    public async Task ASeededToolCallIsShownWithItsPreviewAndItsFullOutputLoads()
+    {
+        var lines = Enumerable.Range(1, 300).Select(line => $"file-{line}.txt").ToArray();
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"label\": \"Other\",", $$"""
+            "label": "Other", "sessionId": "sess-other", "messages": [
+              { "id": "m1", "role": "user", "text": "list the files" },
+              { "id": "m2", "role": "assistant", "text": "", "content": [{ "type": "toolCall", "id": "call-1", "name": "bash", "arguments": { "command": "ls" } }] },
+              { "id": "m3", "role": "toolResult", "content": [{ "type": "toolResult", "toolCallId": "call-1", "text": "{{string.Join("\\n", lines)}}" }] },
+              { "id": "m4", "role": "assistant", "text": "300 files" }],
+            """));
+        await chat.Provider.LoadAsync();
+
+        await chat.Provider.LoadHistoryAsync("agent:main:other");
+
+        var entries = chat.Timeline("agent:main:other").Entries;
+        Assert.Equal(["list the files", "", "300 files"], entries.Select(entry => entry.Text));
+        var tool = entries[1];
+        Assert.Equal((ChatTimelineItemKind.ToolCall, "bash", "ls", ChatToolCallStatus.Success), (tool.Kind, tool.ToolName, (string?)tool.ToolArgs?["command"], tool.ToolResult));
+        Assert.Equal(new ChatToolResultReference("m3", true, null, "sess-other", "call-1"), tool.ToolResultReference);
+        Assert.Equal(1000, tool.ToolOutput!.Length);
+        var profile = chat.Provider.ToolDetailsProfile;
+        var request = new ChatToolOutputRequest("agent:main:other", 0, 0, chat.Provider.ToolOutputConnectionEpoch!.Value, tool.Id, null,
+            "call-1", "sess-other", "m3", profile);
+        using var operation = new ChatToolOutputOperation();
+        operation.SetTarget(request, chat.Provider.ToolOutputLoader);
+        await operation.LoadAsync(request, chat.Provider.ToolOutputLoader);
+        Assert.Equal(new ChatToolOutputResult(ChatToolOutputStatus.Loaded, string.Join("\n", lines)), operation.Snapshot(request, chat.Provider.ToolOutputLoader, profile).Result);
+    }
+
+    /// <summary>
     /// The root shows these steps as ReactorAskSelvaViaCards, which read the UI thread's dispatcher (Windows only), so
     /// the walk is driven here through the conversation calls the cards make.
     /// </summary>

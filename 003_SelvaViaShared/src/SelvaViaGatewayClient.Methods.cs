@@ -118,13 +118,7 @@ public sealed partial class SelvaViaGatewayClient
             throw new NotSupportedException("The Gateway does not serve chat history.", ex);
         }
         var messages = payload.TryGetProperty("messages", out var list) && list.ValueKind == JsonValueKind.Array
-            ? list.EnumerateArray().Where(static item => item.ValueKind == JsonValueKind.Object).Select(static item => new ChatMessageInfo
-            {
-                Id = Text(item, "id"),
-                Role = Text(item, "role") ?? "",
-                Text = Text(item, "text") ?? "",
-                TimestampMs = Number(item, "timestamp"),
-            }).ToArray()
+            ? list.EnumerateArray().Where(static item => item.ValueKind == JsonValueKind.Object).Select(ParseChatMessage).ToArray()
             : Array.Empty<ChatMessageInfo>();
         return new ChatHistoryInfo
         {
@@ -132,6 +126,42 @@ public sealed partial class SelvaViaGatewayClient
             SessionId = Text(payload, "sessionId"),
             Messages = messages,
             HasMore = Flag(payload, "hasMore") ?? false,
+        };
+    }
+
+    /// <summary>A chat message: its text and the text, toolCall and toolResult blocks of its content, in order.</summary>
+    internal static ChatMessageInfo ParseChatMessage(JsonElement item) => new()
+    {
+        Id = Text(item, "id"),
+        Role = Text(item, "role") ?? "",
+        Text = Text(item, "text") ?? "",
+        TimestampMs = Number(item, "timestamp"),
+        Content = item.TryGetProperty("content", out var content) && content.ValueKind == JsonValueKind.Array
+            ? content.EnumerateArray().Select(block => ParseContentPart(block, Text(item, "id"))).OfType<ChatMessageContentPartInfo>().ToArray()
+            : Array.Empty<ChatMessageContentPartInfo>(),
+    };
+
+    /// <summary>A toolCall block is {id, name, arguments, parentId?}; a toolResult block {toolCallId, name?, text, isError?, truncated?}.</summary>
+    private static ChatMessageContentPartInfo? ParseContentPart(JsonElement block, string? messageId)
+    {
+        var name = Text(block, "name") ?? "tool";
+        JsonElement? args = block.TryGetProperty("arguments", out var arguments) ? arguments.Clone() : null;
+        var isError = Flag(block, "isError") ?? false;
+        return Text(block, "type") switch
+        {
+            "text" => new() { Kind = ChatMessageContentPartKind.Text, Text = Text(block, "text") },
+            "toolCall" => new() { Kind = ChatMessageContentPartKind.Tool, Tool = new ChatToolContentInfo
+            {
+                Kind = ChatToolContentKind.ToolCall, ToolName = name, CallId = Text(block, "id"), ParentCallId = Text(block, "parentId"),
+                Args = args, HandoffInput = ChatToolHandoff.ReadInput(name, args), ActivityFacts = ChatToolActivityFacts.Read(block),
+            } },
+            "toolResult" => new() { Kind = ChatMessageContentPartKind.Tool, Tool = new ChatToolContentInfo
+            {
+                Kind = ChatToolContentKind.ToolResult, ToolName = name, CallId = Text(block, "toolCallId"), ResultMessageId = messageId,
+                Text = Text(block, "text"), IsError = isError, OutputTruncated = Flag(block, "truncated") ?? false,
+                HandoffReceipt = ChatToolHandoff.ReadReceipt(block, isError), ActivityFacts = ChatToolActivityFacts.Read(block),
+            } },
+            _ => null,
         };
     }
 

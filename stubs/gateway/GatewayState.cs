@@ -89,6 +89,11 @@ internal sealed partial class GatewayState
             ["worktrees.branches"] = (p, _) => WorktreeBranches(p),
             ["sessions.usage"] = (p, _) => SessionsUsage(p),
             ["chat.history"] = (p, _) => ChatHistory(p),
+            ["chat.message.get"] = (p, _) => new JsonObject
+            {
+                ["message"] = Objects(FindSession(Str(p, "sessionKey"))["messages"]).FirstOrDefault(m => Str(m, "id") == Str(p, "messageId"))
+                    ?? throw new GatewayError("NOT_FOUND", "no such message"),
+            },
             ["chat.send"] = ChatSend,
             ["selvavia.chat"] = (p, _) => SystemChat(p),
             ["selvavia.chat.history"] = (p, _) => SystemChatHistory(p),
@@ -529,8 +534,19 @@ internal sealed partial class GatewayState
         {
             ["sessionKey"] = Str(session, "key"),
             ["sessionId"] = Str(session, "sessionId"),
-            ["messages"] = new JsonArray([.. Objects(session["messages"])]),
+            ["messages"] = new JsonArray([.. Objects(session["messages"]).Select(ToolResultPreview)]),
         };
+    }
+
+    /// <summary>A tool result's text over 1000 characters is served cut to them and marked truncated; chat.message.get serves it whole.</summary>
+    private static JsonObject ToolResultPreview(JsonObject message)
+    {
+        foreach (var block in (message["content"] as JsonArray ?? []).OfType<JsonObject>().Where(block => Str(block, "type") == "toolResult" && Str(block, "text") is { Length: > 1000 }))
+        {
+            block["text"] = Str(block, "text")![..1000];
+            block["truncated"] = true;
+        }
+        return message;
     }
 
     private JsonObject SystemChat(JsonObject p)

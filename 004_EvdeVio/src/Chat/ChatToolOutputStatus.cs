@@ -5,4 +5,5 @@ public enum ChatToolOutputStatus
     Stale,
     Unavailable,
     Error,
+    Loaded,
 }

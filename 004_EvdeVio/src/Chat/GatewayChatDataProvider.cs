@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using SelvaVia.Chat;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Sessions;
@@ -22,7 +23,17 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
     private ChatModelChoice[] _models = [];
     private long _nextItem;
 
+    public GatewayChatDataProvider() => ToolOutputLoader = LoadToolOutputAsync;
+
     public string DisplayName => "SelvaVia";
+
+    /// <summary>The timeline's loader of a tool result's full output; one delegate, as the output operation compares it by reference.</summary>
+    internal Func<ChatToolOutputRequest, CancellationToken, Task<ChatToolOutputResult>> ToolOutputLoader { get; }
+
+    /// <summary>Full tool output is offered while connected, per connection.</summary>
+    internal ChatToolDetailsProfileState ToolDetailsProfile => new(_client?.SessionMutationConnectionEpoch ?? 0, _client?.IsConnectedToGateway == true);
+
+    internal long? ToolOutputConnectionEpoch => _client?.SessionMutationConnectionEpoch;
 
     public IChatPlacementGateway? PlacementGateway => _placement;
 
@@ -98,13 +109,16 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
         lock (_gate)
         {
             if (!ReferenceEquals(client, _client)) return;
-            var entries = history.Messages
-                .Where(message => message.Role is "user" or "assistant")
-                .Select((message, index) => new ChatTimelineItem(
-                    message.Id ?? $"history-{index}",
-                    message.Role == "user" ? ChatTimelineItemKind.UserMessage : ChatTimelineItemKind.AssistantMessage,
-                    message.Text))
-                .ToImmutableList();
+            var entries = ImmutableList<ChatTimelineItem>.Empty;
+            foreach (var (message, index) in history.Messages.Select((message, index) => (message, index)))
+            {
+                if (message.Role is "user" or "assistant" && (message.Text.Length > 0 || !message.Content.Any(part => part.Tool is not null)))
+                    entries = entries.Add(new ChatTimelineItem(
+                        message.Id ?? $"history-{index}",
+                        message.Role == "user" ? ChatTimelineItemKind.UserMessage : ChatTimelineItemKind.AssistantMessage,
+                        message.Text));
+                entries = WithTools(entries, message.Content, history.SessionId);
+            }
             var running = _runs.ContainsKey(threadId);
             _timelines[threadId] = TimelineLocked(threadId) with
             {
@@ -120,6 +134,24 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
     internal async Task<SessionFileList> LoadSessionFilesAsync(string threadId)
         => SessionFileList.Parse(await ConnectedClient().SendWizardRequestAsync("sessions.files.list",
             new Dictionary<string, object?> { ["key"] = threadId }, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false));
+
+    /// <summary>A tool result's full output, read from its message through chat.message.get.</summary>
+    private async Task<ChatToolOutputResult> LoadToolOutputAsync(ChatToolOutputRequest request, CancellationToken cancellationToken)
+    {
+        var client = ConnectedClient();
+        if (client.SessionMutationConnectionEpoch != request.ConnectionEpoch) return new ChatToolOutputResult(ChatToolOutputStatus.Stale);
+        var payload = await client.SendWizardRequestAsync("chat.message.get", new Dictionary<string, object?>
+        {
+            ["sessionKey"] = request.SessionKey,
+            ["messageId"] = request.ResultMessageId,
+        }, SelvaViaGatewayClient.DefaultTimeoutMs).ConfigureAwait(false);
+        cancellationToken.ThrowIfCancellationRequested();
+        var output = payload.TryGetProperty("message", out var message)
+            ? SelvaViaGatewayClient.ParseChatMessage(message).Content.Select(part => part.Tool)
+                .FirstOrDefault(tool => tool is { Kind: ChatToolContentKind.ToolResult } && tool.CallId == request.ToolCallId)?.Text
+            : null;
+        return output is null ? new ChatToolOutputResult(ChatToolOutputStatus.Unavailable) : new ChatToolOutputResult(ChatToolOutputStatus.Loaded, output);
+    }
 
     public async Task SendMessageAsync(string? threadId, string message, CancellationToken cancellationToken = default)
     {
@@ -235,9 +267,10 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
         var state = Text(payload, "state");
         var runId = Text(payload, "runId") ?? "";
         var text = payload.TryGetProperty("message", out var message) ? MessageText(message) : null;
+        var tools = message.ValueKind == JsonValueKind.Object ? SelvaViaGatewayClient.ParseChatMessage(message).Content : [];
         if (state is "final" or "aborted" or "error")
         {
-            EndTurn(key, text, runId, state == "error" ? Text(payload, "errorMessage") ?? "The reply failed." : null);
+            EndTurn(key, text, runId, state == "error" ? Text(payload, "errorMessage") ?? "The reply failed." : null, tools);
             if (state == "final")
                 NotificationRequested?.Invoke(this, new ChatProviderNotificationEventArgs(
                     new ChatProviderNotification(ChatProviderNotificationKind.TurnComplete, key, DisplayName, text)));
@@ -250,7 +283,8 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
             var timeline = TimelineLocked(key);
             _timelines[key] = timeline with
             {
-                Entries = Upsert(timeline.Entries, new ChatTimelineItem("run-" + runId, ChatTimelineItemKind.AssistantMessage, text, IsStreaming: true)),
+                Entries = WithTools(Upsert(timeline.Entries, new ChatTimelineItem("run-" + runId, ChatTimelineItemKind.AssistantMessage, text, IsStreaming: true)),
+                    tools, timeline.SessionId),
                 TurnActive = true,
                 ActiveAssistantId = "run-" + runId,
             };
@@ -259,7 +293,7 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
     }
 
     /// <summary>Ends the thread's turn; the reply's text, when given, stays as its last answer.</summary>
-    private void EndTurn(string key, string? text, string? runId = null, string? error = null)
+    private void EndTurn(string key, string? text, string? runId = null, string? error = null, IReadOnlyList<ChatMessageContentPartInfo>? tools = null)
     {
         lock (_gate)
         {
@@ -270,6 +304,7 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
             if (runId is not null && (text is not null || entries.Any(item => item.Id == id)))
                 entries = Upsert(entries, new ChatTimelineItem(id, ChatTimelineItemKind.AssistantMessage,
                     text ?? entries.First(item => item.Id == id).Text));
+            entries = WithTools(entries, tools ?? [], timeline.SessionId);
             if (error is not null)
                 entries = entries.Add(new ChatTimelineItem($"error-{++_nextItem}", ChatTimelineItemKind.SystemMessage, error, Tone: ChatTone.Error));
             _timelines[key] = timeline with
@@ -379,6 +414,36 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
 
     private static ImmutableList<ChatTimelineItem> Upsert(ImmutableList<ChatTimelineItem> entries, ChatTimelineItem item)
         => entries.FindIndex(entry => entry.Id == item.Id) is var index and >= 0 ? entries.SetItem(index, item) : entries.Add(item);
+
+    /// <summary>
+    /// A message's tool blocks as the timeline's tool entries: a call adds its entry, its result completes it with
+    /// the output preview and the reference its full output loads by.
+    /// </summary>
+    private static ImmutableList<ChatTimelineItem> WithTools(ImmutableList<ChatTimelineItem> entries, IEnumerable<ChatMessageContentPartInfo> parts, string? sessionId)
+    {
+        foreach (var tool in parts.Select(part => part.Tool).OfType<ChatToolContentInfo>())
+        {
+            var id = "tool-" + (tool.CallId ?? tool.ResultMessageId);
+            var call = entries.FirstOrDefault(entry => entry.Id == id)
+                ?? new ChatTimelineItem(id, ChatTimelineItemKind.ToolCall, "", ToolName: tool.ToolName, ToolCallId: tool.CallId);
+            var facts = ChatToolActivityFacts.Merge(call.ToolActivityFacts, tool.ActivityFacts);
+            entries = Upsert(entries, tool.Kind == ChatToolContentKind.ToolCall
+                ? call with
+                {
+                    ToolName = tool.ToolName, ToolArgs = tool.Args is { } args ? JsonNode.Parse(args.GetRawText()) as JsonObject : null,
+                    ToolParentCallId = tool.ParentCallId, HandoffInput = tool.HandoffInput, ToolActivityFacts = facts,
+                }
+                : call with
+                {
+                    ToolResult = tool.IsError ? ChatToolCallStatus.Error : ChatToolCallStatus.Success, ToolOutput = tool.Text,
+                    HandoffReceipt = tool.HandoffReceipt, ToolActivityFacts = facts,
+                    ToolResultReference = tool.ResultMessageId is { } messageId
+                        ? new ChatToolResultReference(messageId, tool.OutputTruncated, tool.TruncationReason, sessionId, tool.CallId)
+                        : null,
+                });
+        }
+        return entries;
+    }
 
     /// <summary>A chat message's text: its text field, its string content, or the joined text blocks of its content.</summary>
     private static string? MessageText(JsonElement message)

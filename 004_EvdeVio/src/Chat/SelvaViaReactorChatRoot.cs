@@ -76,10 +76,14 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         var historyRevision = threadId is not null && snapshot?.HistoryRevisions?.TryGetValue(threadId, out var loaded) == true ? loaded : 0;
         var entries = timeline?.Entries ?? [];
         var children = snapshot?.Threads.Where(child => child.ParentSessionKey == threadId).ToArray() ?? [];
+        var tools = provider as GatewayChatDataProvider;
         var context = new ChatTimelinePresentationContext(threadId, entries, timeline?.TurnActive == true, generation, historyRevision,
             Session: thread, ChildThreads: children,
             QueuedMessages: threadId is not null ? snapshot?.QueuedMessagesByThread?.GetValueOrDefault(threadId) : null,
-            UserDisplayName: Props.UserDisplayName, UserProfilePicture: Props.UserProfilePicture);
+            UserDisplayName: Props.UserDisplayName, UserProfilePicture: Props.UserProfilePicture,
+            ReadToolDetailsProfileState: tools is null ? null : () => tools.ToolDetailsProfile,
+            ToolDetailsProfileState: tools?.ToolDetailsProfile ?? default, ToolOutputConnectionEpoch: tools?.ToolOutputConnectionEpoch,
+            LoadToolOutputAsync: tools?.ToolOutputLoader);
         var dashboard = draft is null && thread is not null ? new BoardSessionTarget(thread.Id, thread.AgentId ?? "main") : null;
 
         UseEffect(() =>
@@ -218,7 +222,13 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             ChatTimelineItemKind.PermissionRequest => Permission(entry),
             ChatTimelineItemKind.Reasoning => Component<ReactorReasoningDisclosure, ReactorReasoningDisclosureProps>(
                 new ReactorReasoningDisclosureProps(context, entry, entry.IsStreaming)),
-            ChatTimelineItemKind.ToolCall => Component<ToolResultCard, ToolResultCardProps>(new ToolResultCardProps(context, entry, false)),
+            // A truncated result's full output loads in the panel's details of the call.
+            ChatTimelineItemKind.ToolCall => VStack(4,
+                Component<ToolResultCard, ToolResultCardProps>(new ToolResultCardProps(context, entry, false)),
+                entry.ToolResultReference is not { IsTruncated: true } || context.SessionId is not { } sessionKey ? null
+                    : Button(T("Chat_ToolDetails_Open", "Show the full output"), () => Props.Panels.Open(
+                        ChatToolDetailRequest.Capture(sessionKey, context.TimelineGeneration, context.HistoryRevision, entry), Props.Panels.Revision))
+                        .AutomationId("ChatToolDetails_" + entry.Id)),
             ChatTimelineItemKind.Status => ReactorChatNotices.Build(ReactorTimelineRow.FromEntry(props, entry, false, default), entry,
                 ChatNoticePresentation.KindOf(entry, context.EntryMetadata)),
             ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is { } readAloud => VStack(4,
