@@ -91,6 +91,11 @@ internal sealed partial class GatewayState
             ["worktrees.branches"] = (p, _) => WorktreeBranches(p),
             ["sessions.usage"] = (p, _) => SessionsUsage(p),
             ["chat.history"] = (p, _) => ChatHistory(p),
+            ["chat.message.get"] = (p, _) => new JsonObject
+            {
+                ["message"] = Objects(FindSession(Str(p, "sessionKey"))["messages"]).FirstOrDefault(m => Str(m, "id") == Str(p, "messageId"))
+                    ?? throw new GatewayError("NOT_FOUND", "no such message"),
+            },
             ["chat.send"] = ChatSend,
             ["selvavia.chat"] = (p, _) => SystemChat(p),
             ["selvavia.chat.history"] = (p, _) => SystemChatHistory(p),
@@ -608,21 +613,40 @@ internal sealed partial class GatewayState
         {
             ["sessionKey"] = Str(session, "key"),
             ["sessionId"] = Str(session, "sessionId"),
-            ["messages"] = new JsonArray([.. Objects(session["messages"])]),
+            ["messages"] = new JsonArray([.. Objects(session["messages"]).Select(ToolResultPreview)]),
         };
+    }
+
+    /// <summary>A tool result's text over 1000 characters is served cut to them and marked truncated; chat.message.get serves it whole.</summary>
+    private static JsonObject ToolResultPreview(JsonObject message)
+    {
+        foreach (var block in (message["content"] as JsonArray ?? []).OfType<JsonObject>().Where(block => Str(block, "type") == "toolResult" && Str(block, "text") is { Length: > 1000 }))
+        {
+            block["text"] = Str(block, "text")![..1000];
+            block["truncated"] = true;
+        }
+        return message;
     }
 
     private JsonObject SystemChat(JsonObject p)
     {
         var sessionId = Str(p, "sessionId") ?? $"sys-{++_sequence}";
-        if (Flag(p, "reset")) _systemChat.Clear();
+        if (Flag(p, "reset"))
+        {
+            _systemChat.Clear();
+            _systemStep = null;
+        }
         var text = Str(p, "message") ?? "";
         var now = Now();
-        if (text.Length > 0)
+        var step = SystemChatStep(p);
+        if (text.Length > 0) _systemChat.Add(new JsonObject { ["role"] = "user", ["text"] = text, ["at"] = now });
+        if (step is not null)
         {
-            _systemChat.Add(new JsonObject { ["role"] = "user", ["text"] = text, ["at"] = now });
-            _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = text, ["at"] = now });
+            _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = Str(step, "reply"), ["at"] = now });
+            step["sessionId"] = sessionId;
+            return step;
         }
+        if (text.Length > 0) _systemChat.Add(new JsonObject { ["role"] = "assistant", ["text"] = text, ["at"] = now });
         // A turn without a message opens the conversation, which the gateway answers with a welcome.
         return new JsonObject { ["sessionId"] = sessionId, ["reply"] = text.Length > 0 ? text : "How can I help?" };
     }
