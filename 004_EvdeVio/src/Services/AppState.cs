@@ -22,6 +22,7 @@ internal sealed class AppState(IUiDispatcher dispatcher) : INotifyPropertyChange
     private IReadOnlyList<PresenceEntry> _presence = [];
     private NodePairList? _nodePairList;
     private DevicePairList? _devicePairList;
+    private readonly SemaphoreSlim _pairingReads = new(1, 1);
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -136,13 +137,22 @@ internal sealed class AppState(IUiDispatcher dispatcher) : INotifyPropertyChange
             : [];
     }
 
+    /// <summary>Each pairing event starts a read; they run one at a time, so an older read never lands after a newer one.</summary>
     private async Task RefreshPairingAsync(IOperatorGatewayClient client)
     {
-        var nodes = await client.SendWizardRequestAsync("node.pair.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
-        var devices = await client.SendWizardRequestAsync("device.pair.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
-        if (!ReferenceEquals(client, _client)) return;
-        NodePairList = NodePairList.Parse(nodes);
-        DevicePairList = DevicePairList.Parse(devices);
+        await _pairingReads.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            var nodes = await client.SendWizardRequestAsync("node.pair.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
+            var devices = await client.SendWizardRequestAsync("device.pair.list", new Dictionary<string, object?>(), RequestTimeoutMs).ConfigureAwait(false);
+            if (!ReferenceEquals(client, _client)) return;
+            NodePairList = NodePairList.Parse(nodes);
+            DevicePairList = DevicePairList.Parse(devices);
+        }
+        finally
+        {
+            _pairingReads.Release();
+        }
     }
 
     private static async Task Guarded(Func<Task> read)
