@@ -240,6 +240,9 @@ public sealed class ChatWithAnAgentTests
 
     private static string? TextOf(ReactorRoot root, string id) => (root.Tree.FindById(id) as TextBlockElement)?.Text;
 
+    private static bool Shows(ReactorRoot root, string id, string text) =>
+        root.Tree.FindById(id)?.Descendants().OfType<TextBlockElement>().Any(block => block.Text == text) == true;
+
     /// <summary>
     /// The root's timeline rows and cards read WinUI statics (font weights and families), which need
     /// Windows: rendered here, the root shows threads with no entries.
@@ -258,5 +261,35 @@ public sealed class ChatWithAnAgentTests
 
         await Wait.Eventually(() => TextOf(root, "ChatTitle") == "New chat" && root.Tree.FindById("ChatFilesPill") is null
             && root.Tree.FindById("ChatPlacementButton")?.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "This computer · work") == true);
+    }
+
+    /// <summary>
+    /// The environment picker's rows (WinUI) choose through SelectEnvironment. The root is unmounted before the send, as it
+    /// cannot render the timeline's rows here.
+    /// </summary>
+    [Fact]
+    public async Task TheRootSendsANewChatToTheNodeEnvironmentChosen()
+    {
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"environments\": [", """
+            "nodes": [{ "nodeId": "pi", "displayName": "Pi", "platform": "linux", "connected": true }],
+            "environments": [{ "id": "node:pi", "type": "node", "label": "Pi", "status": "available", "sessionHost": true, "workerSlots": { "available": 1 } },
+            """));
+        using var composer = chat.Composer();
+        using (var root = MountRoot(chat, composer))
+        {
+            await Wait.Eventually(() => root.Tree.FindById("ChatNewThread") is not null);
+            await root.Tree.FindById("ChatNewThread")!.Click();
+            await Wait.Eventually(() => Shows(root, "ChatEnvironmentButton", "This computer"));
+
+            composer.Placement!.SelectEnvironment("node:pi");
+            await Wait.Eventually(() => Shows(root, "ChatEnvironmentButton", "Pi"));
+        }
+        composer.ViewModel.SetText("run there");
+        Assert.True(await composer.Controller.SendAsync());
+
+        var key = composer.ViewModel.Inputs!.PlacementDraft!.Key;
+        var described = await chat.Client.SendWizardRequestAsync("sessions.describe", new Dictionary<string, object?> { ["key"] = key }, 5000);
+        Assert.Equal("pi", described.GetProperty("session").GetProperty("placement").GetProperty("deviceId").GetString());
+        Assert.Equal("user:run there", (await chat.HistoryAsync(key))[0]);
     }
 }

@@ -199,9 +199,14 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                     ? $"{selection.Environment.Label} · {selection.Workspace.Label}"
                     : T("Chat_Placement_Choose", "Choose where this chat runs"))).AutomationId("ChatPlacementButton"),
                 placementController, EnvironmentPicker: false, AvailableWidth: 360));
+        Element? environment = draft is null || Props.ComposerSession.Placement is not { } environmentController ? null
+            : Component<ChatPlacementPicker, ChatPlacementPickerProps>(new ChatPlacementPickerProps(
+                Button(TextBlock(environmentController.State.Selection?.Environment.Label ?? T("Chat_Placement_Devices", "Your devices")))
+                    .AutomationId("ChatEnvironmentButton"),
+                environmentController, EnvironmentPicker: true, AvailableWidth: 360));
         return HStack(8,
             TextBlock(draft is not null ? T("Chat_NewChat", "New chat") : thread.DisplayTitle).AutomationId("ChatTitle"),
-            placement, modelPicker ?? thinkingPicker);
+            environment, placement, modelPicker ?? thinkingPicker);
     }
 
     /// <summary>The timeline's rows: messages as safe markdown, reasoning, tool results, notices and permission prompts.</summary>
