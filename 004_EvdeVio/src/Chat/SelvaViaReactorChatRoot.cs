@@ -31,6 +31,16 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         var (_, setRevision) = UseState(0L);
         var revision = UseRef(0L);
         void Refresh() => setRevision(++revision.Current);
+        var speaking = UseRef<string?>(null);
+        async Task ReadAloud(ChatTimelineItem entry)
+        {
+            speaking.Current = entry.Id;
+            Refresh();
+            await Props.OnReadAloud(entry.Text);
+            if (speaking.Current != entry.Id) return;
+            speaking.Current = null;
+            Refresh();
+        }
 
         UseEffect(() =>
         {
@@ -132,7 +142,7 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                 suggestions, thread.Id, thread.AgentId ?? "main", 800, 600));
         var conversation = VStack(8,
             Header(thread, snapshot, draft),
-            Transcript(context),
+            Transcript(context, speaking.Current, ReadAloud),
             Pills(children, files, draft),
             question,
             tasks,
@@ -209,8 +219,9 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             environment, placement, modelPicker ?? thinkingPicker);
     }
 
-    /// <summary>The timeline's rows: messages as safe markdown, reasoning, tool results, notices and permission prompts.</summary>
-    private Element Transcript(ChatTimelinePresentationContext context)
+    /// <summary>The timeline's rows: messages as safe markdown, reasoning, tool results, notices and permission prompts; the
+    /// reply being read aloud offers a stop.</summary>
+    private Element Transcript(ChatTimelinePresentationContext context, string? speaking, Func<ChatTimelineItem, Task> readAloud)
     {
         var props = new ReactorChatTimelineProps(Props.Compact ? ReactorChatTimelineMode.Compact : ReactorChatTimelineMode.Full, context,
             Props.AssistantIdentityOverride, context.HistoryRevision, TryCopyText: Props.TryCopyText);
@@ -222,9 +233,11 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             ChatTimelineItemKind.ToolCall => Component<ToolResultCard, ToolResultCardProps>(new ToolResultCardProps(context, entry, false)),
             ChatTimelineItemKind.Status => ReactorChatNotices.Build(ReactorTimelineRow.FromEntry(props, entry, false, default), entry,
                 ChatNoticePresentation.KindOf(entry, context.EntryMetadata)),
-            ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is { } readAloud => VStack(4,
+            ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is not null => VStack(4,
                 ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
-                Button(T("Chat_ReadAloud", "Read aloud"), () => readAloud(entry.Text)).AutomationId("ChatReadAloud_" + entry.Id)),
+                speaking == entry.Id && Props.OnStopSpeaking is { } stop
+                    ? Button(T("Chat_StopReading", "Stop reading"), stop).AutomationId("ChatStopReading_" + entry.Id)
+                    : Button(T("Chat_ReadAloud", "Read aloud"), () => readAloud(entry)).AutomationId("ChatReadAloud_" + entry.Id)),
             _ => ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
         }).WithKey(ReactorChatTimeline.RowKey(context, entry)));
         return ScrollViewer(VStack(6, [.. rows])).AutomationId("ChatTranscript");
