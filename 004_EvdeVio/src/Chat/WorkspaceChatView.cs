@@ -22,6 +22,9 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
     private ChatComposerSession? _composer;
     private ChatQuestionCoordinator? _questions;
     private ChatTaskSuggestionCoordinator? _taskSuggestions;
+    private IChatDataProvider? _provider;
+    private string? _sessionKey;
+    private EventHandler<SelvaVia.Connection.OperatorClientChangedEventArgs>? _clientChanged;
 
     /// <summary>The chat's conversation panels, whose tabs may join the window's title row.</summary>
     internal ChatConversationPanelState Panels { get; } = new();
@@ -38,6 +41,26 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
         _composer?.Dispose();
         _composer = app.Services!.GetRequiredService<IChatComposerFactory>()
             .Create(provider, new ChatComposerHostActions { SpeechTargetChanged = _speech.SetTarget }, initialSpeakerMuted: false);
+        (_provider, _sessionKey) = (provider, sessionKey);
+        if (_clientChanged is null && app.ConnectionManager is { } connections)
+            connections.OperatorClientChanged += _clientChanged = (_, _) => DispatcherQueue.TryEnqueue(Mount);
+        _dashboards.Attach(app);
+        if (app.PendingChatDashboardSessionKey is { } dashboard && dashboard == sessionKey)
+        {
+            app.PendingChatDashboardSessionKey = null;
+            _dashboards.RequestOpen(dashboard);
+        }
+        Mount();
+    }
+
+    /// <summary>
+    /// Mounts the chat over the App's current client, again on each new one: the speech, the agent's questions and the
+    /// task suggestions follow it, and the chat stays on the thread it shows.
+    /// </summary>
+    private void Mount()
+    {
+        if (_provider is not { } provider || _composer is not { } composer) return;
+        var app = (App)Application.Current;
         _speech.SetClient(app.GatewayClient);
         _questions?.Dispose();
         _taskSuggestions?.Dispose();
@@ -46,13 +69,7 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
         _taskSuggestions = client is null ? null : new ChatTaskSuggestionCoordinator(new ChatTaskSuggestionGateway(client));
         _questions?.Start();
         _taskSuggestions?.Start();
-        _dashboards.Attach(app);
-        if (app.PendingChatDashboardSessionKey is { } dashboard && dashboard == sessionKey)
-        {
-            app.PendingChatDashboardSessionKey = null;
-            _dashboards.RequestOpen(dashboard);
-        }
-        var props = new SelvaViaReactorChatRootProps(provider, _composer, sessionKey,
+        var props = new SelvaViaReactorChatRootProps(provider, composer, composer.ViewModel.Inputs?.CurrentThread.Id ?? _sessionKey,
             OnReadAloud: text => _speech.SpeakAsync(text, manual: true, PlayAsync),
             OnStopSpeaking: _speech.Stop)
         {
@@ -83,6 +100,9 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
 
     public void Dispose()
     {
+        _provider = null;
+        if (_clientChanged is not null && ((App)Application.Current).ConnectionManager is { } connections)
+            connections.OperatorClientChanged -= _clientChanged;
         _host.Dispose();
         _composer?.Dispose();
         _questions?.Dispose();
