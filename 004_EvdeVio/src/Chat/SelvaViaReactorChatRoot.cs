@@ -211,7 +211,7 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                 placementController, EnvironmentPicker: false, AvailableWidth: 360));
         Element? environment = draft is null || Props.ComposerSession.Placement is not { } environmentController ? null
             : Component<ChatPlacementPicker, ChatPlacementPickerProps>(new ChatPlacementPickerProps(
-                Button(TextBlock(environmentController.State.Selection?.Environment.Label ?? T("Chat_Placement_Devices", "Your devices")))
+                Button(TextBlock(environmentController.State.Selection?.Environment.Label ?? T("Chat_Placement_Choose", "Choose where this chat runs")))
                     .AutomationId("ChatEnvironmentButton"),
                 environmentController, EnvironmentPicker: true, AvailableWidth: 360));
         return HStack(8,
