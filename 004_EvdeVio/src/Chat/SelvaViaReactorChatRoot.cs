@@ -31,6 +31,16 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         var (_, setRevision) = UseState(0L);
         var revision = UseRef(0L);
         void Refresh() => setRevision(++revision.Current);
+        var speaking = UseRef<string?>(null);
+        async Task ReadAloud(ChatTimelineItem entry)
+        {
+            speaking.Current = entry.Id;
+            Refresh();
+            await Props.OnReadAloud(entry.Text);
+            if (speaking.Current != entry.Id) return;
+            speaking.Current = null;
+            Refresh();
+        }
 
         UseEffect(() =>
         {
@@ -139,7 +149,7 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             : null;
         var conversation = VStack(8,
             Header(thread, snapshot, draft),
-            Transcript(context),
+            Transcript(context, speaking.Current, ReadAloud),
             Pills(children, files, draft),
             question,
             tasks,
@@ -209,13 +219,19 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                     ? $"{selection.Environment.Label} · {selection.Workspace.Label}"
                     : T("Chat_Placement_Choose", "Choose where this chat runs"))).AutomationId("ChatPlacementButton"),
                 placementController, EnvironmentPicker: false, AvailableWidth: 360));
+        Element? environment = draft is null || Props.ComposerSession.Placement is not { } environmentController ? null
+            : Component<ChatPlacementPicker, ChatPlacementPickerProps>(new ChatPlacementPickerProps(
+                Button(TextBlock(environmentController.State.Selection?.Environment.Label ?? T("Chat_Placement_Choose", "Choose where this chat runs")))
+                    .AutomationId("ChatEnvironmentButton"),
+                environmentController, EnvironmentPicker: true, AvailableWidth: 360));
         return HStack(8,
             TextBlock(draft is not null ? T("Chat_NewChat", "New chat") : thread.DisplayTitle).AutomationId("ChatTitle"),
-            placement, modelPicker ?? thinkingPicker);
+            environment, placement, modelPicker ?? thinkingPicker);
     }
 
-    /// <summary>The timeline's rows: messages as safe markdown, reasoning, tool results, notices and permission prompts.</summary>
-    private Element Transcript(ChatTimelinePresentationContext context)
+    /// <summary>The timeline's rows: messages as safe markdown, reasoning, tool results, notices and permission prompts; the
+    /// reply being read aloud offers a stop.</summary>
+    private Element Transcript(ChatTimelinePresentationContext context, string? speaking, Func<ChatTimelineItem, Task> readAloud)
     {
         var props = new ReactorChatTimelineProps(Props.Compact ? ReactorChatTimelineMode.Compact : ReactorChatTimelineMode.Full, context,
             Props.AssistantIdentityOverride, context.HistoryRevision, TryCopyText: Props.TryCopyText);
@@ -233,9 +249,11 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                         .AutomationId("ChatToolDetails_" + entry.Id)),
             ChatTimelineItemKind.Status => ReactorChatNotices.Build(ReactorTimelineRow.FromEntry(props, entry, false, default), entry,
                 ChatNoticePresentation.KindOf(entry, context.EntryMetadata)),
-            ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is { } readAloud => VStack(4,
+            ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is not null => VStack(4,
                 ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
-                Button(T("Chat_ReadAloud", "Read aloud"), () => readAloud(entry.Text)).AutomationId("ChatReadAloud_" + entry.Id)),
+                speaking == entry.Id && Props.OnStopSpeaking is { } stop
+                    ? Button(T("Chat_StopReading", "Stop reading"), stop).AutomationId("ChatStopReading_" + entry.Id)
+                    : Button(T("Chat_ReadAloud", "Read aloud"), () => readAloud(entry)).AutomationId("ChatReadAloud_" + entry.Id)),
             _ => ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
         }).WithKey(ReactorChatTimeline.RowKey(context, entry)));
         return ScrollViewer(VStack(6, [.. rows])).AutomationId("ChatTranscript");
