@@ -3,6 +3,7 @@ using Microsoft.UI.Reactor.Core;
 using SelvaVia.Chat;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Dashboards;
+using EvdeVio.Services;
 using static Microsoft.UI.Reactor.Factories;
 
 namespace EvdeVio.Chat;
@@ -16,6 +17,9 @@ namespace EvdeVio.Chat;
 public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootProps>
 {
     private static string T(string key, string fallback) => ChatMarkdownPresentation.Localized(key, fallback);
+
+    /// <summary>The App's navigation: Ask SelvaVia's "Set up AI" opens the model page, "Open Control UI" the gateway's web dashboard.</summary>
+    private static IAppCommands Commands => (IAppCommands)Microsoft.UI.Xaml.Application.Current;
 
     public override Element Render()
     {
@@ -145,7 +149,8 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             : Component<ReactorTaskSuggestionPanel, ReactorTaskSuggestionPanelProps>(new ReactorTaskSuggestionPanelProps(
                 suggestions, thread.Id, thread.AgentId ?? "main", 800, 600));
         Element? askSelvaVia = Props.AskSelvaViaAvailable && provider is AskSelvaViaChatDataProvider ask
-            ? Component<ReactorAskSelvaViaCards, ReactorAskSelvaViaCardsProps>(new ReactorAskSelvaViaCardsProps(ask.Conversation, () => { }, () => { }, 800, 600))
+            ? Component<ReactorAskSelvaViaCards, ReactorAskSelvaViaCardsProps>(new ReactorAskSelvaViaCardsProps(ask.Conversation,
+                () => Commands.Navigate("model"), () => Commands.OpenDashboard(), 800, 600))
             : null;
         var conversation = VStack(8,
             Header(thread, snapshot, draft),
