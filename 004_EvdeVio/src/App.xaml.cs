@@ -188,14 +188,12 @@ public partial class App : Application, IAppCommands
             GetSettingsStore: Services.GetRequiredService<ISettingsStore>));
         _tray = new TrayController(this, Shutdown, () => Registry.GetActive() is { } gateway ? WorkspaceAccountMenu.GatewayName(gateway) : null);
         _tray.Initialize();
+        // AppState raises its changes on the UI dispatcher.
         AppState.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(AppState.Status))
-                Dispatcher.TryEnqueue(() =>
-                {
-                    UsageProviderReads.SetConnection(GatewayClient, 0);
-                    _tray?.ApplyConnectionState(AppState.Status, ConnectionStatusPresenter.Overall(ConnectionManager));
-                });
+            if (e.PropertyName != nameof(AppState.Status)) return;
+            UsageProviderReads.SetConnection(GatewayClient, 0);
+            _tray?.ApplyConnectionState(AppState.Status, ConnectionStatusPresenter.Overall(ConnectionManager));
         };
 
         _askSelvaVia = new AskSelvaViaConversation(() => GatewayClient, () => Registry?.GetActive()?.Id ?? "");
