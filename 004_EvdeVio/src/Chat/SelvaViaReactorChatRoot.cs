@@ -90,14 +90,14 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         var historyRevision = threadId is not null && snapshot?.HistoryRevisions?.TryGetValue(threadId, out var loaded) == true ? loaded : 0;
         var entries = timeline?.Entries ?? [];
         var children = snapshot?.Threads.Where(child => child.ParentSessionKey == threadId).ToArray() ?? [];
-        var tools = provider as GatewayChatDataProvider;
+        var gateway = provider as GatewayChatDataProvider;
         var context = new ChatTimelinePresentationContext(threadId, entries, timeline?.TurnActive == true, generation, historyRevision,
             Session: thread, ChildThreads: children,
             QueuedMessages: threadId is not null ? snapshot?.QueuedMessagesByThread?.GetValueOrDefault(threadId) : null,
             UserDisplayName: Props.UserDisplayName, UserProfilePicture: Props.UserProfilePicture,
-            ReadToolDetailsProfileState: tools is null ? null : () => tools.ToolDetailsProfile,
-            ToolDetailsProfileState: tools?.ToolDetailsProfile ?? default, ToolOutputConnectionEpoch: tools?.ToolOutputConnectionEpoch,
-            LoadToolOutputAsync: tools?.ToolOutputLoader);
+            ReadToolDetailsProfileState: gateway is null ? null : () => gateway.ToolDetailsProfile,
+            ToolDetailsProfileState: gateway?.ToolDetailsProfile ?? default, ToolOutputConnectionEpoch: gateway?.ToolOutputConnectionEpoch,
+            LoadToolOutputAsync: gateway?.ToolOutputLoader);
         var dashboard = draft is null && thread is not null ? new BoardSessionTarget(thread.Id, thread.AgentId ?? "main") : null;
 
         UseEffect(() =>
@@ -169,7 +169,7 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                 Dashboards: Props.Dashboards?.View,
                 Files: Component<ReactorChatFiles, ReactorChatFilesProps>(new ReactorChatFilesProps(files, files.Version,
                     path => panels.OpenFile(new ChatWorkspaceFileRequest(thread.Id, path, Path.GetFileName(path)), panels.Revision))),
-                LoadWorkspaceFile: provider is GatewayChatDataProvider gateway ? gateway.LoadWorkspaceFileAsync : null,
+                LoadWorkspaceFile: gateway is null ? null : gateway.LoadWorkspaceFileAsync,
                 Launcher: panels.IsOpen ? ReactorChatPanelLauncher.Render(panels, panels.Revision, dashboard) : null)));
     }
 
@@ -218,17 +218,18 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                 Button(TextBlock(current is null ? model ?? T("Chat_Model_Default", "Default model") : ChatModelLabels.BuildMenuLabel(current))).AutomationId("ChatModelPicker"),
                 models, model ?? "", current?.Provider ?? thread.ModelProvider ?? "", snapshot.ConnectionStatus == "Connected",
                 choice => _ = controller.SetModelAsync(choice.SelectionId), 360, thinkingPicker));
-        Element? placement = draft is null || Props.ComposerSession.Placement is not { } placementController ? null
-            : Component<ChatPlacementPicker, ChatPlacementPickerProps>(new ChatPlacementPickerProps(
-                Button(TextBlock(placementController.State.Selection is { } selection
-                    ? $"{selection.Environment.Label} · {selection.Workspace.Label}"
-                    : T("Chat_Placement_Choose", "Choose where this chat runs"))).AutomationId("ChatPlacementButton"),
-                placementController, EnvironmentPicker: false, AvailableWidth: 360));
-        Element? environment = draft is null || Props.ComposerSession.Placement is not { } environmentController ? null
-            : Component<ChatPlacementPicker, ChatPlacementPickerProps>(new ChatPlacementPickerProps(
-                Button(TextBlock(environmentController.State.Selection?.Environment.Label ?? T("Chat_Placement_Choose", "Choose where this chat runs")))
-                    .AutomationId("ChatEnvironmentButton"),
-                environmentController, EnvironmentPicker: true, AvailableWidth: 360));
+        // A new chat picks where it runs: its environment, and its environment and folder.
+        Element? environment = null, placement = null;
+        if (draft is not null && Props.ComposerSession.Placement is { } placementController)
+        {
+            var selection = placementController.State.Selection;
+            var choose = T("Chat_Placement_Choose", "Choose where this chat runs");
+            Element Picker(string label, string automationId, bool environmentPicker) =>
+                Component<ChatPlacementPicker, ChatPlacementPickerProps>(new ChatPlacementPickerProps(
+                    Button(TextBlock(label)).AutomationId(automationId), placementController, EnvironmentPicker: environmentPicker, AvailableWidth: 360));
+            environment = Picker(selection?.Environment.Label ?? choose, "ChatEnvironmentButton", true);
+            placement = Picker(selection is null ? choose : $"{selection.Environment.Label} · {selection.Workspace.Label}", "ChatPlacementButton", false);
+        }
         return HStack(8,
             TextBlock(draft is not null ? T("Chat_NewChat", "New chat") : thread.DisplayTitle).AutomationId("ChatTitle"),
             environment, placement, modelPicker ?? thinkingPicker);
