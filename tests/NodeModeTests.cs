@@ -78,6 +78,19 @@ public sealed class NodeModeTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task NodeModeStartsOnATokenlessGatewayUnderADeviceIdMadeAndKeptOnFirstNeed()
+    {
+        await using var gateway = await StubGateway.StartAsync();
+        await new GatewayDirectConnectService(registry, connection, new GatewayOperatorConnector(identity)).AddAsync(gateway.Url, "");
+
+        await node.StartAsync();
+
+        Assert.Equal(RoleConnectionState.Connected, connection.CurrentSnapshot.NodeState);
+        var pending = (await connection.OperatorClient!.SendWizardRequestAsync("node.pair.list", new { }, 5000)).GetProperty("pending")[0];
+        Assert.Equal(new DeviceIdentityStore(identity.IdentityPath).DeviceId, pending.GetProperty("nodeId").GetString());
+    }
+
+    [Fact]
     public async Task TheNodeFollowsTheOperatorClientOntoTheGatewaySwitchedTo()
     {
         await using var first = await StubGateway.StartAsync();

@@ -50,12 +50,10 @@ internal sealed class NodeService : IWindowsNodeConnector, IAsyncDisposable
     public async Task ConnectAsync(string gatewayUrl, string token, string bootstrapToken, CancellationToken cancellationToken = default)
     {
         await StopAsync().ConfigureAwait(false);
-        // A token given here becomes this device's token for the gateway, which also creates the
-        // device identity the node connects under.
+        // A token given here becomes this device's token for the gateway.
         if (!string.IsNullOrEmpty(token)) _identity.SetToken(gatewayUrl, token);
-        var deviceId = _identity.DeviceId ?? throw new InvalidOperationException("This PC has no device identity yet.");
         Set(RoleConnectionState.Connecting, PairingStatus.Unknown);
-        var client = new SelvaViaGatewayClient(gatewayUrl, string.IsNullOrEmpty(token) ? bootstrapToken : token, deviceId,
+        var client = new SelvaViaGatewayClient(gatewayUrl, string.IsNullOrEmpty(token) ? bootstrapToken : token, _identity.DeviceId,
             new GatewayNodeHello(Environment.MachineName, Environment.OSVersion.Platform.ToString(), Capabilities, Commands));
         client.NodeInvokeRequested += OnInvokeRequested;
         client.NodePairingResolved += OnPairingResolved;
