@@ -139,7 +139,7 @@ public sealed class ConnectionTests
     }
 
     [Fact]
-    public async Task PairingRequestsAreApprovedAndRejectedOnTheConnectionPage()
+    public async Task PairingRequestsAreApprovedAndRejectedOnTheConnectionPageAndASecondApproveShowsTheGatewaysError()
     {
         await using var gateway = await StubGateway.StartAsync("""
             { "nodePairRequests": [ { "requestId": "r-node", "nodeId": "n7", "displayName": "Laptop", "platform": "windows" } ],
@@ -150,8 +150,11 @@ public sealed class ConnectionTests
         await Wait.Eventually(() => page.Find("ConnectionApprove:Node:r-node") is not null && page.Find("ConnectionReject:Device:r-phone") is not null);
         Assert.Equal("Pairing requests", page.Text("ConnectionPairingRequests"));
 
-        await page.Find("ConnectionApprove:Node:r-node")!.Click();
+        var approve = page.Find("ConnectionApprove:Node:r-node")!;
+        await approve.Click();
         await page.Find("ConnectionReject:Device:r-phone")!.Click();
+        await approve.Click();
+        Assert.Contains("r-node not found", ((InfoBarElement)page.Find("ConnectionError")!).Message);
 
         await Wait.Eventually(() => page.Find("ConnectionApprove:Node:r-node") is null && page.Find("ConnectionReject:Device:r-phone") is null);
         Assert.Null(page.Find("ConnectionPairingRequests"));

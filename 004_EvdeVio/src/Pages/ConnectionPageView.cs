@@ -58,6 +58,10 @@ internal sealed class ConnectionPageView : Component<ConnectionPageProps>
             {
                 if (await action() is { Status: not GatewayOperatorConnectionStatus.Connected } refused) setError(refused.Error);
             }
+            catch (Exception ex)
+            {
+                setError(ex.Message);
+            }
             finally
             {
                 setBusy(false);
