@@ -134,6 +134,21 @@ public sealed class ChatWithAnAgentTests
     }
 
     [Fact]
+    public async Task ApprovalCardsOfferTheDecisionsTheirApprovalAllows()
+    {
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"mainSessionKey\"", """
+            "approvals": [{ "id": "a1", "kind": "exec", "request": { "command": "ls", "sessionKey": "agent:main:main", "allowedDecisions": ["deny"] } }], "mainSessionKey"
+            """));
+        await chat.Provider.LoadAsync();
+        await chat.Client.SendWizardRequestAsync("selvavia.approval.request", new { request = new { command = "restart", title = "Restart", description = "Restart the gateway",
+            proposalHash = "h1", sessionKey = "agent:main:main", allowedDecisions = ChatPermissionActionKeys.ExecApprovalDefaults } }, 5000);
+
+        await Wait.Eventually(() => chat.Timeline("agent:main:main").Entries.Count(item => item.PermissionRequestId is not null) == 2);
+        Assert.Equal(["ls: deny", "Restart: allow-once deny"], chat.Timeline("agent:main:main").Entries
+            .Where(item => item.PermissionRequestId is not null).Select(item => $"{item.Text}: {string.Join(" ", item.PermissionActions!)}"));
+    }
+
+    [Fact]
     public async Task TheComposerPatchesTheSessionsModelAndThinkingLevel()
     {
         await using var chat = await Chat.StartAsync();

@@ -373,7 +373,7 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
             _approvals[approval.Id] = approval;
             var item = new ChatTimelineItem("approval-" + approval.Id, ChatTimelineItemKind.PermissionRequest,
                 approval.Title ?? approval.Command, PermissionRequestId: approval.Id,
-                PermissionActions: ChatPermissionActionKeys.ExecApprovalDefaults);
+                PermissionActions: approval.AllowedDecisions);
             var timeline = TimelineLocked(key);
             _timelines[key] = timeline with { Entries = Upsert(timeline.Entries, item), PendingPermission = item };
         }
