@@ -27,8 +27,8 @@ public sealed partial class VoiceSettingsPage : Page
         IsEnabled = voice is not null;
         if (voice is null) return;
         voice.Playback.Changed += OnPlaybackChanged;
-        ModeBox.SelectedItem = voice.Mode.ToString();
         VoiceBox.Text = voice.ReadAloudVoice ?? "";
+        ModeBox.SelectedItem = voice.Mode.ToString();
     }
 
     private void OnSettingChanged(object sender, RoutedEventArgs e)
