@@ -1,5 +1,12 @@
 using EvdeVio.Automations;
 using EvdeVio.Chat;
+using EvdeVio.Dashboards;
+using EvdeVio.Pages.Usage;
+using EvdeVio.Sessions;
+using EvdeVio.Systems;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using SelvaVia.Connection.LocalAi;
 using SelvaVia.Shared.ExecApprovals;
@@ -12,6 +19,7 @@ using Microsoft.UI.Xaml.Controls;
 using SelvaVia.Connection;
 using SelvaVia.Shared;
 using SelvaVia.Shared.Cron;
+using SelvaVia.Shared.Sessions;
 using Xunit;
 
 namespace SelvaVia.Tests;
@@ -211,6 +219,35 @@ public sealed class AppTests
         Assert.NotNull(provider.GetRequiredService<IChatComposerFactory>());
         Assert.Same(settings, provider.GetRequiredService<SettingsManager>());
         scopes.End();
+    }
+
+    [Fact]
+    public void EveryResourceTheAppReadsWithoutAFallbackIsDefinedInXaml()
+    {
+        static string Meta(string key) => typeof(AppTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value!;
+        static IEnumerable<string> Keys(string file) => XDocument.Load(file).Descendants().Select(e => (string?)e.Attribute(XName.Get("Key", "http://schemas.microsoft.com/winfx/2006/xaml"))).OfType<string>();
+        static IEnumerable<string> Refs(string file) => Regex.Matches(File.ReadAllText(file), @"\{(?:Static|Theme)Resource (\w+)\}|ResourceKey=""(\w+)""").Select(m => m.Groups[1].Value + m.Groups[2].Value);
+        var (app, winui) = (Meta("AppSourcePath"), Meta("WinUIGenericXamlPath"));
+        var xamls = Directory.GetFiles(app, "*.xaml", SearchOption.AllDirectories);
+        // WinUI's own keys: those its generic.xaml defines or reads from the framework (the system colours).
+        var defined = xamls.Append(winui).SelectMany(Keys).Concat(Refs(winui)).ToHashSet();
+        var read = xamls.SelectMany(Refs).ToHashSet();
+        var code = string.Join("\n", Directory.GetFiles(app, "*.cs", SearchOption.AllDirectories).Select(File.ReadAllText));
+        // Theme.Ref and the application's resources: every whole literal key inside the call or indexer.
+        foreach (Match call in Regex.Matches(code, @"Theme\.Ref\(|Application\.Current\.Resources\[|\bresources\["))
+        {
+            int end = call.Index + call.Length;
+            for (var depth = 1; depth > 0; end++) depth += code[end] switch { '(' or '[' => 1, ')' or ']' => -1, _ => 0 };
+            read.UnionWith(Regex.Matches(code[(call.Index + call.Length)..end], @"(?<!\+\s*)""(\w+)""(?!\s*\+)").Select(m => m.Groups[1].Value));
+        }
+        // The keys built from a palette index, a colour id or a system hue.
+        read.UnionWith(Enumerable.Range(0, DashboardHues.Count).SelectMany(i => new[] { DashboardHues.Strong(i), DashboardHues.Subtle(i), DashboardHues.Wash(i) }));
+        read.UnionWith(Enumerable.Range(0, UsageUi.PaletteSize).SelectMany(i => new[] { UsageUi.Palette(i).ResourceKey, UsageUi.PaletteTint(i).ResourceKey }));
+        read.UnionWith(SessionAppearance.ColorIds.SelectMany(c => new[] { SessionsHubView.Strong(c).ResourceKey, SessionsHubView.Tint(c).ResourceKey }));
+        read.UnionWith(new[] { SystemsHue.Accent, SystemsHue.Violet, SystemsHue.Teal, SystemsHue.Neutral, SystemsHue.Success, SystemsHue.Caution, SystemsHue.Critical }.SelectMany(h => new[] { h.Brush, h.Tint }));
+        read.ExceptWith(Regex.Matches(code, @"ContainsKey\(""(\w+)""\)").Select(m => m.Groups[1].Value));
+
+        Assert.Empty(read.Except(defined));
     }
 
     private sealed class InlineDispatcher : IUiDispatcher

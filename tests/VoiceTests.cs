@@ -68,12 +68,14 @@ public sealed class VoiceTests
     }
 
     [Fact]
-    public void TheVoiceModeAndReadAloudVoiceAreSaved()
+    public void TheVoiceModeAndReadAloudVoiceAreSavedAndOpeningTheVoicePageKeepsThem()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json");
         using var voice = new VoiceService(SettingsManager.Load(path));
 
         voice.Apply(VoiceMode.PushToTalk, "  af_heart ");
+        // The voice page fills its voice box, then its mode box, whose selection change saves both boxes.
+        voice.Apply(voice.Mode, voice.ReadAloudVoice ?? "");
 
         var saved = SettingsManager.Load(path);
         Assert.Equal((VoiceMode.PushToTalk, "af_heart"), (saved.VoiceMode, saved.ReadAloudVoice));
