@@ -42,6 +42,7 @@ internal sealed partial class GatewayState
         _seed = seed;
         _cronJobs.AddRange(Objects(seed["cronJobs"]));
         _sessions.AddRange(Objects(seed["sessions"]));
+        foreach (var session in _sessions) session["sessionId"] ??= $"sess-{++_sequence}";
         _nodes.AddRange(Objects(seed["nodes"]));
         _questions.AddRange(Objects(seed["questions"]));
         _taskSuggestions.AddRange(Objects(seed["taskSuggestions"]));
