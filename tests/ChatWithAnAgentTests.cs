@@ -145,7 +145,7 @@ public sealed class ChatWithAnAgentTests
         await composer.Controller.SetThinkingLevelAsync("high");
 
         var session = (await chat.Client.ListSessionsPageAsync(new SessionListQuery())).Sessions.Single(row => row.Key == "agent:main:other");
-        Assert.Equal(("openai/gpt-5", "high"), (session.Model, session.ThinkingLevel));
+        Assert.Equal(("openai", "gpt-5", "high"), (session.Provider, session.Model, session.ThinkingLevel));
         Assert.Equal("high", chat.Latest!.Threads.Single(thread => thread.Id == "agent:main:other").ThinkingLevel);
     }
 
@@ -374,21 +374,26 @@ public sealed class ChatWithAnAgentTests
         Assert.Equal(ChatWorkspaceFileStatus.Missing, (await Load("/home/me/work/gone.txt")).Status);
     }
 
-    /// <summary>The root shows the reasoning picker with the levels Resolve finds; the picker itself reads WinUI statics.</summary>
+    /// <summary>
+    /// The root shows the reasoning picker with the levels Resolve finds and hands on the profile's default as the level
+    /// of a session with none stored; the picker itself reads WinUI statics, which end the test host here.
+    /// </summary>
     [Fact]
-    public async Task AModelsThinkingProfileGivesItsSessionsTheReasoningLevels()
+    public async Task AModelPickedGivesItsSessionTheReasoningLevelsAndDefaultOfItsThinkingProfile()
     {
-        await using var chat = await Chat.StartAsync(Seed
-            .Replace("\"provider\": \"openai\" }", """
-                "provider": "openai", "thinkingProfile": { "levels": [{ "id": "low", "label": "Low" }, { "id": "high", "label": "High" }], "default": "low" } }
-                """)
-            .Replace("\"label\": \"Other\",", "\"label\": \"Other\", \"model\": \"gpt-5\", \"modelProvider\": \"openai\","));
-
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"provider\": \"openai\" }", """
+            "provider": "openai", "thinkingProfile": { "levels": [{ "id": "low", "label": "Low" }, { "id": "high", "label": "High" }], "default": "high" } }
+            """));
         var snapshot = await chat.Provider.LoadAsync();
+        using var composer = chat.Composer();
+        composer.ApplyInputs(Inputs(snapshot.Threads[1]));
 
-        var profile = ChatThinkingProfile.Resolve(snapshot.Threads.Single(thread => thread.Id == "agent:main:other"), snapshot.ModelChoices);
+        await composer.Controller.SetModelAsync(snapshot.ModelChoices![0].SelectionId);
+
+        var thread = chat.Latest!.Threads.Single(thread => thread.Id == "agent:main:other");
+        var profile = ChatThinkingProfile.Resolve(thread, chat.Latest.ModelChoices);
         Assert.Equal(["low:Low", "high:High"], profile!.Levels!.Value.Select(level => $"{level.Id}:{level.Label}"));
-        Assert.Equal("low", profile.Default);
+        Assert.Equal((null, "high"), (thread.ThinkingLevel, profile.Default));
     }
 
     /// <summary>

@@ -343,6 +343,10 @@ internal sealed partial class GatewayState
             if (value is null) session.Remove(key);
             else session[key] = value.DeepClone();
         }
+        // A model is patched by its reference, "provider/id"; the session lists its provider and model apart.
+        if (Str(p, "model") is { } model && model.IndexOf('/') is var slash and > 0)
+            (session["modelProvider"], session["model"]) = (model[..slash], model[(slash + 1)..]);
+        else if (p.ContainsKey("model")) session.Remove("modelProvider");
         session["updatedAt"] = Now();
         SessionsChanged(events, Str(session, "key")!, "patch");
         return new JsonObject { ["ok"] = true, ["key"] = Str(session, "key"), ["entry"] = SessionRow(session) };

@@ -294,7 +294,10 @@ internal sealed class GatewayChatDataProvider : IChatDataProvider
         lock (_gate)
             _threads = _threads.Select(thread => thread.Id != threadId ? thread : field switch
             {
-                "model" => thread with { Model = value },
+                // A model is picked by its reference, "provider/id", which the session lists as its provider and model.
+                "model" => value?.IndexOf('/') is int slash and > 0
+                    ? thread with { ModelProvider = value[..slash], Model = value[(slash + 1)..] }
+                    : thread with { ModelProvider = null, Model = value },
                 "thinkingLevel" => thread with { ThinkingLevel = value },
                 _ => thread,
             }).ToArray();
