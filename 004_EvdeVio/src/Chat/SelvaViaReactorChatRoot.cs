@@ -206,12 +206,14 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         var controller = Props.ComposerSession.Controller;
         var models = snapshot.ModelChoices ?? [];
         var model = draft is not null ? draft.Model : thread.Model;
-        var levels = ChatThinkingProfile.Resolve(thread, models)?.Levels ?? (snapshot.ThinkingLevels is { } listed ? [.. listed] : null);
+        var profile = ChatThinkingProfile.Resolve(thread, models);
+        var levels = profile?.Levels ?? (snapshot.ThinkingLevels is { } listed ? [.. listed] : null);
         var level = draft is not null ? draft.ThinkingLevel : thread.ThinkingLevel;
+        var shown = string.IsNullOrEmpty(level) ? profile?.Default : level;
         Element? thinkingPicker = levels is not { Length: > 0 } options ? null
             : Component<ChatReasoningPicker, ChatReasoningPickerProps>(new ChatReasoningPickerProps(options, level,
-                options.FirstOrDefault(option => option.Id == level)?.Label ?? level ?? "", snapshot.ConnectionStatus == "Connected",
-                id => _ = controller.SetThinkingLevelAsync(id)));
+                options.FirstOrDefault(option => option.Id == shown)?.Label ?? shown ?? "", snapshot.ConnectionStatus == "Connected",
+                id => _ = controller.SetThinkingLevelAsync(id), profile?.Default));
         var current = models.FirstOrDefault(choice => choice.SelectionId == model || choice.Id == model);
         Element? modelPicker = models.Count == 0 ? null
             : Component<ChatModelPicker, ChatModelPickerProps>(new ChatModelPickerProps(
