@@ -397,16 +397,21 @@ public sealed class ChatWithAnAgentTests
     }
 
     /// <summary>
-    /// The environment picker's rows (WinUI) choose through SelectEnvironment. The root is unmounted before the send, as it
-    /// cannot render the timeline's rows here.
+    /// After a reconnect the App attaches the provider to its new client and WorkspaceChatView.Mount builds a new composer,
+    /// as here. The environment picker's rows (WinUI) choose through SelectEnvironment. The root is unmounted before the
+    /// send, as it cannot render the timeline's rows here.
     /// </summary>
     [Fact]
-    public async Task TheRootSendsANewChatToTheNodeEnvironmentChosen()
+    public async Task AfterAReconnectTheRootSendsANewChatToTheNodeEnvironmentChosen()
     {
         await using var chat = await Chat.StartAsync(Seed.Replace("\"environments\": [", """
             "nodes": [{ "nodeId": "pi", "displayName": "Pi", "platform": "linux", "connected": true }],
             "environments": [{ "id": "node:pi", "type": "node", "label": "Pi", "status": "available", "sessionHost": true, "workerSlots": { "available": 1 } },
             """));
+        await chat.Client.DisposeAsync();
+        await using var client = new SelvaViaGatewayClient(chat.Gateway.Url);
+        await client.ConnectAsync();
+        chat.Provider.Attach(client);
         using var composer = chat.Composer();
         using (var root = MountRoot(chat, composer))
         {
@@ -421,8 +426,8 @@ public sealed class ChatWithAnAgentTests
         Assert.True(await composer.Controller.SendAsync());
 
         var key = composer.ViewModel.Inputs!.PlacementDraft!.Key;
-        var described = await chat.Client.SendWizardRequestAsync("sessions.describe", new Dictionary<string, object?> { ["key"] = key }, 5000);
+        var described = await client.SendWizardRequestAsync("sessions.describe", new Dictionary<string, object?> { ["key"] = key }, 5000);
         Assert.Equal("pi", described.GetProperty("session").GetProperty("placement").GetProperty("deviceId").GetString());
-        Assert.Equal("user:run there", (await chat.HistoryAsync(key))[0]);
+        Assert.Equal("run there", (await client.RequestChatHistoryAsync(key)).Messages[0].Text);
     }
 }

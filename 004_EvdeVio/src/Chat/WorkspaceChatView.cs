@@ -39,8 +39,7 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
     {
         var app = (App)Application.Current;
         _composer?.Dispose();
-        _composer = app.Services!.GetRequiredService<IChatComposerFactory>()
-            .Create(provider, new ChatComposerHostActions { SpeechTargetChanged = _speech.SetTarget }, initialSpeakerMuted: false);
+        _composer = null;
         (_provider, _sessionKey) = (provider, sessionKey);
         if (_clientChanged is null && app.ConnectionManager is { } connections)
             connections.OperatorClientChanged += _clientChanged = (_, _) => DispatcherQueue.TryEnqueue(Mount);
@@ -54,13 +53,18 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
     }
 
     /// <summary>
-    /// Mounts the chat over the App's current client, again on each new one: the speech, the agent's questions and the
-    /// task suggestions follow it, and the chat stays on the thread it shows.
+    /// Mounts the chat over the App's current client, again on each new one: the composer (whose placement is the
+    /// provider's current one), the speech, the agent's questions and the task suggestions follow it, and the chat stays
+    /// on the thread it shows.
     /// </summary>
     private void Mount()
     {
-        if (_provider is not { } provider || _composer is not { } composer) return;
+        if (_provider is not { } provider) return;
         var app = (App)Application.Current;
+        var threadId = _composer?.ViewModel.Inputs?.CurrentThread.Id ?? _sessionKey;
+        _composer?.Dispose();
+        var composer = _composer = app.Services!.GetRequiredService<IChatComposerFactory>()
+            .Create(provider, new ChatComposerHostActions { SpeechTargetChanged = _speech.SetTarget }, initialSpeakerMuted: false);
         _speech.SetClient(app.GatewayClient);
         _questions?.Dispose();
         _taskSuggestions?.Dispose();
@@ -69,7 +73,7 @@ internal sealed class WorkspaceChatView : UserControl, IDisposable
         _taskSuggestions = client is null ? null : new ChatTaskSuggestionCoordinator(new ChatTaskSuggestionGateway(client));
         _questions?.Start();
         _taskSuggestions?.Start();
-        var props = new SelvaViaReactorChatRootProps(provider, composer, composer.ViewModel.Inputs?.CurrentThread.Id ?? _sessionKey,
+        var props = new SelvaViaReactorChatRootProps(provider, composer, threadId,
             OnReadAloud: text => _speech.SpeakAsync(text, manual: true, PlayAsync),
             OnStopSpeaking: _speech.Stop)
         {
