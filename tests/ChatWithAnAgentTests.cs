@@ -160,7 +160,7 @@ public sealed class ChatWithAnAgentTests
         await composer.Controller.SetThinkingLevelAsync("high");
 
         var session = (await chat.Client.ListSessionsPageAsync(new SessionListQuery())).Sessions.Single(row => row.Key == "agent:main:other");
-        Assert.Equal(("openai/gpt-5", "high"), (session.Model, session.ThinkingLevel));
+        Assert.Equal(("openai", "gpt-5", "high"), (session.Provider, session.Model, session.ThinkingLevel));
         Assert.Equal("high", chat.Latest!.Threads.Single(thread => thread.Id == "agent:main:other").ThinkingLevel);
     }
 
@@ -389,34 +389,44 @@ public sealed class ChatWithAnAgentTests
         Assert.Equal(ChatWorkspaceFileStatus.Missing, (await Load("/home/me/work/gone.txt")).Status);
     }
 
-    /// <summary>The root shows the reasoning picker with the levels Resolve finds; the picker itself reads WinUI statics.</summary>
+    /// <summary>
+    /// The root shows the reasoning picker with the levels Resolve finds and hands on the profile's default as the level
+    /// of a session with none stored; the picker itself reads WinUI statics, which end the test host here.
+    /// </summary>
     [Fact]
-    public async Task AModelsThinkingProfileGivesItsSessionsTheReasoningLevels()
+    public async Task AModelPickedGivesItsSessionTheReasoningLevelsAndDefaultOfItsThinkingProfile()
     {
-        await using var chat = await Chat.StartAsync(Seed
-            .Replace("\"provider\": \"openai\" }", """
-                "provider": "openai", "thinkingProfile": { "levels": [{ "id": "low", "label": "Low" }, { "id": "high", "label": "High" }], "default": "low" } }
-                """)
-            .Replace("\"label\": \"Other\",", "\"label\": \"Other\", \"model\": \"gpt-5\", \"modelProvider\": \"openai\","));
-
+        await using var chat = await Chat.StartAsync(Seed.Replace("\"provider\": \"openai\" }", """
+            "provider": "openai", "thinkingProfile": { "levels": [{ "id": "low", "label": "Low" }, { "id": "high", "label": "High" }], "default": "high" } }
+            """));
         var snapshot = await chat.Provider.LoadAsync();
+        using var composer = chat.Composer();
+        composer.ApplyInputs(Inputs(snapshot.Threads[1]));
 
-        var profile = ChatThinkingProfile.Resolve(snapshot.Threads.Single(thread => thread.Id == "agent:main:other"), snapshot.ModelChoices);
+        await composer.Controller.SetModelAsync(snapshot.ModelChoices![0].SelectionId);
+
+        var thread = chat.Latest!.Threads.Single(thread => thread.Id == "agent:main:other");
+        var profile = ChatThinkingProfile.Resolve(thread, chat.Latest.ModelChoices);
         Assert.Equal(["low:Low", "high:High"], profile!.Levels!.Value.Select(level => $"{level.Id}:{level.Label}"));
-        Assert.Equal("low", profile.Default);
+        Assert.Equal((null, "high"), (thread.ThinkingLevel, profile.Default));
     }
 
     /// <summary>
-    /// The environment picker's rows (WinUI) choose through SelectEnvironment. The root is unmounted before the send, as it
-    /// cannot render the timeline's rows here.
+    /// After a reconnect the App attaches the provider to its new client and WorkspaceChatView.Mount builds a new composer,
+    /// as here. The environment picker's rows (WinUI) choose through SelectEnvironment. The root is unmounted before the
+    /// send, as it cannot render the timeline's rows here.
     /// </summary>
     [Fact]
-    public async Task TheRootSendsANewChatToTheNodeEnvironmentChosen()
+    public async Task AfterAReconnectTheRootSendsANewChatToTheNodeEnvironmentChosen()
     {
         await using var chat = await Chat.StartAsync(Seed.Replace("\"environments\": [", """
             "nodes": [{ "nodeId": "pi", "displayName": "Pi", "platform": "linux", "connected": true }],
             "environments": [{ "id": "node:pi", "type": "node", "label": "Pi", "status": "available", "sessionHost": true, "workerSlots": { "available": 1 } },
             """));
+        await chat.Client.DisposeAsync();
+        await using var client = new SelvaViaGatewayClient(chat.Gateway.Url);
+        await client.ConnectAsync();
+        chat.Provider.Attach(client);
         using var composer = chat.Composer();
         using (var root = MountRoot(chat, composer))
         {
@@ -431,8 +441,8 @@ public sealed class ChatWithAnAgentTests
         Assert.True(await composer.Controller.SendAsync());
 
         var key = composer.ViewModel.Inputs!.PlacementDraft!.Key;
-        var described = await chat.Client.SendWizardRequestAsync("sessions.describe", new Dictionary<string, object?> { ["key"] = key }, 5000);
+        var described = await client.SendWizardRequestAsync("sessions.describe", new Dictionary<string, object?> { ["key"] = key }, 5000);
         Assert.Equal("pi", described.GetProperty("session").GetProperty("placement").GetProperty("deviceId").GetString());
-        Assert.Equal("user:run there", (await chat.HistoryAsync(key))[0]);
+        Assert.Equal("run there", (await client.RequestChatHistoryAsync(key)).Messages[0].Text);
     }
 }

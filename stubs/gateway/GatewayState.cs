@@ -42,6 +42,7 @@ internal sealed partial class GatewayState
         _seed = seed;
         _cronJobs.AddRange(Objects(seed["cronJobs"]));
         _sessions.AddRange(Objects(seed["sessions"]));
+        foreach (var session in _sessions) session["sessionId"] ??= $"sess-{++_sequence}";
         _nodes.AddRange(Objects(seed["nodes"]));
         _questions.AddRange(Objects(seed["questions"]));
         _taskSuggestions.AddRange(Objects(seed["taskSuggestions"]));
@@ -342,6 +343,10 @@ internal sealed partial class GatewayState
             if (value is null) session.Remove(key);
             else session[key] = value.DeepClone();
         }
+        // A model is patched by its reference, "provider/id"; the session lists its provider and model apart.
+        if (Str(p, "model") is { } model && model.IndexOf('/') is var slash and > 0)
+            (session["modelProvider"], session["model"]) = (model[..slash], model[(slash + 1)..]);
+        else if (p.ContainsKey("model")) session.Remove("modelProvider");
         session["updatedAt"] = Now();
         SessionsChanged(events, Str(session, "key")!, "patch");
         return new JsonObject { ["ok"] = true, ["key"] = Str(session, "key"), ["entry"] = SessionRow(session) };
