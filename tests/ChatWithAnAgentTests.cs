@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using EvdeVio.Chat;
 using Microsoft.UI.Reactor;
 using Microsoft.UI.Reactor.Core;
@@ -345,6 +347,29 @@ public sealed class ChatWithAnAgentTests
 
         await Wait.Eventually(() => TextOf(root, "ChatTitle") == "New chat" && root.Tree.FindById("ChatFilesPill") is null
             && root.Tree.FindById("ChatPlacementButton")?.Descendants().OfType<TextBlockElement>().Any(text => text.Text == "This computer · work") == true);
+    }
+
+    /// <summary>
+    /// The rows' markdown reads the code font, a WinUI FontFamily (Windows only): the test hands ChatVisuals an uninitialised one so the
+    /// root renders its rows here. The handler's WinUI mount (ChatTailPositioner on the ItemsView) is checked by reading.
+    /// </summary>
+    [Fact]
+    public async Task TheTranscriptsScrollControllerAnchorsTheMessagesAndFollowsANewReply()
+    {
+        typeof(ChatVisuals).GetField("s_codeFontFamily", BindingFlags.NonPublic | BindingFlags.Static)!
+            .SetValue(null, RuntimeHelpers.GetUninitializedObject(typeof(Microsoft.UI.Xaml.Media.FontFamily)));
+        await using var chat = await Chat.StartAsync();
+        using var composer = chat.Composer();
+        using var root = MountRoot(chat, composer);
+        ChatScrollControllerElement? Transcript() => root.Tree.Descendants().OfType<ChatScrollControllerElement>().SingleOrDefault();
+        await Wait.Eventually(() => Transcript() is { ItemCount: 2 });
+        Assert.Equal(["0:hi", "1:hello"], Transcript()!.HistoryAnchors.Select(anchor => $"{anchor.RowIndex}:{anchor.Preview}"));
+
+        composer.ViewModel.SetText("good morning");
+        Assert.True(await composer.Controller.SendAsync());
+
+        await Wait.Eventually(() => Transcript() is { ItemCount: 4 } transcript
+            && transcript.HistoryAnchors.Select(anchor => $"{anchor.RowIndex}:{anchor.Preview}").SequenceEqual(["0:hi", "1:hello", "2:good morning", "3:good morning"]));
     }
 
     [Fact]

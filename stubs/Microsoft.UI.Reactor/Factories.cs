@@ -86,6 +86,7 @@ public static class Factories
     public static FontIconElement Icon(FontIconElement icon) => icon;
     public static ImageElement Image(string source) => new(source);
     public static PersonPictureElement PersonPicture() => new();
+    public static AnnotatedScrollBarElement AnnotatedScrollBar() => new();
     public static PathElement Path2D() => new();
 
     internal static Func<Task> Run(Action action) => () =>

@@ -1,4 +1,5 @@
 // Stand-in for the Reactor UI library (Microsoft.UI.Reactor): written from how the app calls it.
+using System.Runtime.CompilerServices;
 using Microsoft.UI.Reactor.Core;
 using Microsoft.UI.Xaml;
 
@@ -36,13 +37,28 @@ namespace Microsoft.UI.Reactor.Core.V1Protocol
         V1UnmountDisposition Unmount(UnmountContext context, TElement element, UIElement control);
     }
 
+    /// <summary>Applies what the element refers to on the target now, and again whenever a later element of the target refers to another.</summary>
     public sealed class ReactorBinding<T>(FrameworkElement target, T element)
     {
+        private static readonly ConditionalWeakTable<UIElement, List<Action<T>>> Bindings = [];
+
         public ReactorBinding<T> Reference<TRef>(Func<T, TRef> select, Action<DependencyObject, TRef> apply)
         {
-            apply(target, select(element));
+            var applied = select(element);
+            apply(target, applied);
+            Bindings.GetOrCreateValue(target).Add(next =>
+            {
+                if (!EqualityComparer<TRef>.Default.Equals(select(next), applied)) apply(target, applied = select(next));
+            });
             return this;
         }
+
+        internal static void Update(UIElement target, T element)
+        {
+            if (Bindings.TryGetValue(target, out var bindings)) foreach (var binding in bindings.ToArray()) binding(element);
+        }
+
+        internal static void Clear(UIElement target) => Bindings.Remove(target);
     }
 
     public sealed class MountContext(Func<Element, UIElement> mountChild)
@@ -58,4 +74,30 @@ namespace Microsoft.UI.Reactor.Core.V1Protocol
     }
 
     public sealed class UnmountContext;
+
+    /// <summary>A registered decorator handler as the mapper drives it: mount, update (then the element's bindings) and unmount.</summary>
+    internal interface IDecoratorHandler
+    {
+        UIElement Mount(MountContext context, Element element);
+        UIElement Update(UpdateContext context, Element oldElement, Element newElement, UIElement control);
+        void Unmount(Element element, UIElement control);
+    }
+
+    internal sealed class DecoratorHandler<TElement>(IDecoratorElementHandler<TElement> handler) : IDecoratorHandler where TElement : Element
+    {
+        public UIElement Mount(MountContext context, Element element) => handler.Mount(context, (TElement)element);
+
+        public UIElement Update(UpdateContext context, Element oldElement, Element newElement, UIElement control)
+        {
+            var shown = handler.Update(context, (TElement)oldElement, (TElement)newElement, control);
+            ReactorBinding<TElement>.Update(shown, (TElement)newElement);
+            return shown;
+        }
+
+        public void Unmount(Element element, UIElement control)
+        {
+            handler.Unmount(new UnmountContext(), (TElement)element, control);
+            ReactorBinding<TElement>.Clear(control);
+        }
+    }
 }

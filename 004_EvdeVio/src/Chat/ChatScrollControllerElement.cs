@@ -21,6 +21,11 @@ internal sealed record ChatScrollControllerElement(
     Action<bool>? TailVisibilityChanged = null,
     AnnotatedScrollBar? ScrollBarRef = null) : Element
 {
+    static ChatScrollControllerElement()
+    {
+        ControlRegistry.Register<ChatScrollControllerElement>(static () => new ChatScrollControllerHandler());
+    }
+
     public override IReadOnlyList<Element?> Children => [Child];
 
     public override Element WithChildren(IReadOnlyList<Element?> children) => this with { Child = children[0]! };

@@ -36,6 +36,7 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
         var revision = UseRef(0L);
         void Refresh() => setRevision(++revision.Current);
         var speaking = UseRef<string?>(null);
+        var historyBar = UseElementRef<Microsoft.UI.Xaml.Controls.AnnotatedScrollBar>();
         async Task ReadAloud(ChatTimelineItem entry)
         {
             speaking.Current = entry.Id;
@@ -154,7 +155,7 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
             : null;
         var conversation = VStack(8,
             Header(thread, snapshot, draft),
-            Transcript(context, speaking.Current, ReadAloud),
+            Transcript(context, speaking.Current, ReadAloud, historyBar),
             Pills(children, files, draft),
             question,
             tasks,
@@ -236,12 +237,15 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
     }
 
     /// <summary>The timeline's rows: messages as safe markdown, reasoning, tool results, notices and permission prompts; the
-    /// reply being read aloud offers a stop.</summary>
-    private Element Transcript(ChatTimelinePresentationContext context, string? speaking, Func<ChatTimelineItem, Task> readAloud)
+    /// reply being read aloud offers a stop. They show in an ItemsView whose scroll controller lands on the tail and follows a
+    /// send and the newest reply, with the history bar beside it that jumps to a message.</summary>
+    private Element Transcript(ChatTimelinePresentationContext context, string? speaking, Func<ChatTimelineItem, Task> readAloud,
+        ElementRef<Microsoft.UI.Xaml.Controls.AnnotatedScrollBar> historyBar)
     {
         var props = new ReactorChatTimelineProps(Props.Compact ? ReactorChatTimelineMode.Compact : ReactorChatTimelineMode.Full, context,
             Props.AssistantIdentityOverride, context.HistoryRevision, TryCopyText: Props.TryCopyText);
-        var rows = context.Entries.Select(entry => (Element?)(entry.Kind switch
+        var rows = context.Entries.Select(entry => ReactorTimelineRow.FromEntry(props, entry, false, default)).ToArray();
+        Element Row(ReactorTimelineRow row, ChatTimelineItem entry) => entry.Kind switch
         {
             ChatTimelineItemKind.PermissionRequest => Permission(entry),
             ChatTimelineItemKind.Reasoning => Component<ReactorReasoningDisclosure, ReactorReasoningDisclosureProps>(
@@ -253,16 +257,21 @@ public sealed class SelvaViaReactorChatRoot : Component<SelvaViaReactorChatRootP
                     : Button(T("Chat_ToolDetails_Open", "Show the full output"), () => Props.Panels.Open(
                         ChatToolDetailRequest.Capture(sessionKey, context.TimelineGeneration, context.HistoryRevision, entry), Props.Panels.Revision))
                         .AutomationId("ChatToolDetails_" + entry.Id)),
-            ChatTimelineItemKind.Status => ReactorChatNotices.Build(ReactorTimelineRow.FromEntry(props, entry, false, default), entry,
-                ChatNoticePresentation.KindOf(entry, context.EntryMetadata)),
+            ChatTimelineItemKind.Status => ReactorChatNotices.Build(row, entry, ChatNoticePresentation.KindOf(entry, context.EntryMetadata)),
             ChatTimelineItemKind.AssistantMessage when !entry.IsStreaming && Props.OnReadAloud is not null => VStack(4,
                 ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
                 speaking == entry.Id && Props.OnStopSpeaking is { } stop
                     ? Button(T("Chat_StopReading", "Stop reading"), stop).AutomationId("ChatStopReading_" + entry.Id)
                     : Button(T("Chat_ReadAloud", "Read aloud"), () => readAloud(entry)).AutomationId("ChatReadAloud_" + entry.Id)),
             _ => ReactorChatTimeline.BuildSafeMarkdown(entry.Text, Props.TryCopyText, false).AutomationId("ChatEntry_" + entry.Id),
-        }).WithKey(ReactorChatTimeline.RowKey(context, entry)));
-        return ScrollViewer(VStack(6, [.. rows])).AutomationId("ChatTranscript");
+        };
+        var items = ItemsView(rows, row => row.Key, (row, _) => ItemContainer(Row(row, row.Entry!).Margin(0, 0, 0, 6))).AutomationId("ChatTranscript");
+        return Grid([GridSize.Star(), GridSize.Auto], [GridSize.Star()],
+            new ChatScrollControllerElement(items, rows.Length, rows.Length - 1,
+                $"{context.SessionId}|{context.TimelineGeneration}|{context.HistoryRevision}", rows.LastOrDefault()?.Key,
+                ChatHistoryNavigation.Project(rows), context.Entries,
+                SendRevision: rows.Count(row => row.Entry!.Kind == ChatTimelineItemKind.User), ScrollBarRef: historyBar.Current),
+            AnnotatedScrollBar().Ref(historyBar).Grid(column: 1));
     }
 
     private Element Permission(ChatTimelineItem entry) => VStack(4,

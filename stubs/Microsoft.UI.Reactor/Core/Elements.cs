@@ -203,6 +203,8 @@ public sealed record PersonPictureElement : Element
     public PersonPictureElement Set(Action<PersonPicture> configure) => (PersonPictureElement)AddSetter(configure);
 }
 
+public sealed record AnnotatedScrollBarElement : Element;
+
 public sealed record PathElement : Element
 {
     public PathElement Set(Action<XamlShapes.Path> configure) => (PathElement)AddSetter(configure);

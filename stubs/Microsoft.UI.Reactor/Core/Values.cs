@@ -1,4 +1,5 @@
 // Stand-in for the Reactor UI library (Microsoft.UI.Reactor): written from how the app calls it.
+using Microsoft.UI.Reactor.Core.V1Protocol;
 using Microsoft.UI.Xaml;
 
 namespace Microsoft.UI.Reactor.Core;
@@ -72,6 +73,15 @@ public static class ControlRegistry
         lock (Handlers)
         {
             Handlers[typeof(TElement)] = factory;
+        }
+    }
+
+    /// <summary>A decorator element: its handler mounts, updates and unmounts it around the control of its child.</summary>
+    public static void Register<TElement>(Func<IDecoratorElementHandler<TElement>> factory) where TElement : Element
+    {
+        lock (Handlers)
+        {
+            Handlers[typeof(TElement)] = () => new DecoratorHandler<TElement>(factory());
         }
     }
 

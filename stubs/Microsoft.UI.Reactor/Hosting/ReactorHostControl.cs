@@ -22,7 +22,7 @@ public sealed class ReactorHostControl : ContentControl, IDisposable
     {
         _root?.Dispose();
         _root = null;
-        Content = null;
+        Content = XamlMapper.Update(Content as Microsoft.UI.Xaml.UIElement, null);
     }
 
     private void Show()

@@ -1,6 +1,8 @@
 // Stand-in for the Reactor UI library (Microsoft.UI.Reactor): written from how the app calls it.
+using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using Microsoft.UI.Reactor.Core;
+using Microsoft.UI.Reactor.Core.V1Protocol;
 using Microsoft.UI.Reactor.Elements;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -22,6 +24,7 @@ namespace Microsoft.UI.Reactor.Hosting;
 internal static class XamlMapper
 {
     private static readonly ConditionalWeakTable<UIElement, Element> Shown = [];
+    private static readonly ConditionalWeakTable<UIElement, Element> Decorated = [];
 
     public static UIElement? Update(UIElement? current, Element? element)
     {
@@ -38,7 +41,13 @@ internal static class XamlMapper
             return content;
         }
 
-        var reuse = current is not null && Shown.TryGetValue(current, out var previous) && previous.GetType() == element.GetType();
+        if (ControlRegistry.Resolve(element.GetType()) is IDecoratorHandler decorator)
+        {
+            return Decorate(current, element, decorator);
+        }
+
+        var reuse = current is not null && !Decorated.TryGetValue(current, out _)
+            && Shown.TryGetValue(current, out var previous) && previous.GetType() == element.GetType();
         if (!reuse)
         {
             Release(current);
@@ -62,11 +71,36 @@ internal static class XamlMapper
         return current;
     }
 
+    /// <summary>A decorator element shows the control of its child; its handler mounts it, updates it in place and unmounts it.</summary>
+    private static UIElement Decorate(UIElement? current, Element element, IDecoratorHandler decorator)
+    {
+        UIElement control;
+        if (current is not null && Decorated.TryGetValue(current, out var previous) && previous.GetType() == element.GetType())
+        {
+            Decorated.Remove(current);
+            control = decorator.Update(new UpdateContext((_, child, shown) => Update(shown, child)!), previous, element, current);
+        }
+        else
+        {
+            Release(current);
+            control = decorator.Mount(new MountContext(child => Update(null, child)!), element);
+        }
+
+        Decorated.AddOrUpdate(control, element);
+        return control;
+    }
+
     private static void Release(UIElement? control)
     {
         if (control is null)
         {
             return;
+        }
+
+        if (Decorated.TryGetValue(control, out var decorated))
+        {
+            Decorated.Remove(control);
+            ((IDecoratorHandler)ControlRegistry.Resolve(decorated.GetType())!).Unmount(decorated, control);
         }
 
         switch (control)
@@ -82,6 +116,12 @@ internal static class XamlMapper
                 break;
             case ContentControl content:
                 Release(content.Content as UIElement);
+                break;
+            case ItemsView items:
+                foreach (var item in (Collection<UIElement>)items.ItemsSource)
+                {
+                    Release(item);
+                }
                 break;
         }
 
@@ -110,7 +150,7 @@ internal static class XamlMapper
             ViewboxElement => new Viewbox(),
             ItemContainerElement => new ItemContainer(),
             ListViewElement => new ListView(),
-            ItemsViewElement => new ScrollViewer { Content = new StackPanel() },
+            ItemsViewElement => new ItemsView { ItemsSource = new ObservableCollection<UIElement>() },
             ButtonElement => new Button(),
             HyperlinkButtonElement => new HyperlinkButton(),
             ToggleButtonElement => new ToggleButton(),
@@ -124,6 +164,7 @@ internal static class XamlMapper
             FontIconElement => new FontIcon(),
             ImageElement => new Image(),
             PersonPictureElement => new PersonPicture(),
+            AnnotatedScrollBarElement => new AnnotatedScrollBar(),
             PathElement => new XamlShapes.Path(),
             ComboBoxElement => new ComboBox(),
             SelectorBarElement => new SelectorBar(),
@@ -284,6 +325,30 @@ internal static class XamlMapper
         }
     }
 
+    /// <summary>An ItemsView's items are the controls of its item elements, reused by position as a panel's children are.</summary>
+    private static void Items(Collection<UIElement> items, IEnumerable<Element?> elements)
+    {
+        var index = 0;
+        foreach (var element in elements)
+        {
+            var current = index < items.Count ? items[index] : null;
+            if (element is null or EmptyElement || Update(current, element) is not { } control)
+            {
+                continue;
+            }
+
+            if (current is null) items.Add(control);
+            else if (control != current) items[index] = control;
+            index++;
+        }
+
+        while (items.Count > index)
+        {
+            Release(items[index]);
+            items.RemoveAt(index);
+        }
+    }
+
     private static void Fill(UIElement control, Element element)
     {
         switch (element, control)
@@ -318,8 +383,10 @@ internal static class XamlMapper
                 c.Items.Clear();
                 foreach (var item in e.Items) if (Update(null, item) is { } shown) c.Items.Add(shown);
                 break;
-            case (ItemsViewElement e, ScrollViewer c):
-                Children((StackPanel)c.Content, e.Items);
+            case (ItemsViewElement e, ItemsView c):
+                c.SelectionMode = e.SelectionMode;
+                c.IsItemInvokedEnabled = e.IsItemInvokedEnabled;
+                Items((Collection<UIElement>)c.ItemsSource, e.Items);
                 break;
             case (BorderElement e, Border c):
                 c.Child = Child(c.Child, e.Content);
