@@ -1171,10 +1171,12 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
         var t = host.Text;
         var rowRunning = job.IsRunning;
         var rowQueued = !rowRunning && state.IsRunning(job.Id);
-        // Jobs that aren't enabled, or have no next run time, show "—".
-        var nextRun = job.Schedule.Kind is CronScheduleKind.At or CronScheduleKind.Every or CronScheduleKind.UnixInterval
-            ? t["Review_OnEvent"]
-            : job.Enabled && job.State.NextRunAtMs is { } nextRunMs ? t.Clock(nextRunMs) : "—";
+        // Time-based jobs that aren't enabled, or have no next run time, show "—".
+        var nextRun = job.Enabled && job.State.NextRunAtMs is { } nextRunMs
+            ? t.Clock(nextRunMs)
+            : job.Schedule.Kind is CronScheduleKind.At or CronScheduleKind.Every or CronScheduleKind.Cron or CronScheduleKind.UnixInterval
+                ? "—"
+                : t["Review_OnEvent"];
         // Precedence is queued, then running, auto-disabled, failing, last run time, and finally
         // never run.
         var lastRun = rowQueued
