@@ -1,7 +1,0 @@
-using Microsoft.UI.Reactor.Core;
-
-namespace EvdeVio.Systems;
-
-internal sealed partial class SystemsPageView : Component<SystemsPageProps>
-{
-}
