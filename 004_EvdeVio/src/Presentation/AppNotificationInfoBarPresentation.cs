@@ -1,25 +1,17 @@
 namespace EvdeVio.Presentation;
 
-/// <summary>Testable inline message contract; renderers own resource lookup.</summary>
-internal enum AppNotificationInfoBarActionKind
+internal sealed record AppNotificationInfoBarPresentation(
+    Services.AppNotification? Notification,
+    AppNotificationInfoBarSeverity Severity,
+    AppNotificationInfoBarAction Action)
 {
-    None,
-    Category,
-    OpenChat,
-    Dismiss,
-    ShowMore,
-    NotificationRoute,
-}
+    public static AppNotificationInfoBarPresentation Hidden { get; } = new(
+        null,
+        AppNotificationInfoBarSeverity.Informational,
+        AppNotificationInfoBarAction.None);
 
-internal sealed record AppNotificationInfoBarAction(
-    AppNotificationInfoBarActionKind Kind,
-    string? Label,
-    string? Route,
-    bool IsEnabled)
-{
     /// <summary>
-    /// Shared value for no action, with no label or route, left enabled.
+    /// Severity and action are not consulted; a null notification alone hides the bar.
     /// </summary>
-    public static AppNotificationInfoBarAction None { get; } =
-        new(AppNotificationInfoBarActionKind.None, null, null, IsEnabled: true);
+    public bool IsVisible => Notification != null;
 }
