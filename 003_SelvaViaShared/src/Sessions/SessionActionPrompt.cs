@@ -1,7 +1,7 @@
 namespace SelvaVia.Shared.Sessions;
 
 /// <summary>
-/// A pending user confirmation for a destructive session action (PRD 16 §6.8) — never a bare yes/no.
+/// A pending user confirmation for a destructive session action — never a bare yes/no.
 /// </summary>
 /// <param name="Kind">The action the user asked for.</param>
 /// <param name="SessionName">The session it applies to, as the user sees it.</param>

@@ -2,13 +2,13 @@ namespace SelvaVia.Shared.Systems;
 
 /// <summary>
 /// Folds the gateway inventory plus presence (and now sessions) into display-ready
-/// <see cref="SystemRow"/>s, and decides the default row for a fresh connection
-/// (PRD 16 §6.4.2–§6.4.4). Pure — the UI layer supplies the <see cref="SystemsInventorySnapshot"/>
+/// <see cref="SystemRow"/>s, and decides the default row for a fresh connection.
+/// Pure — the UI layer supplies the <see cref="SystemsInventorySnapshot"/>
 /// and the active sessions.
 /// </summary>
 public static class SystemsProjection
 {
-    /// <summary>Synthesized node environment id — <c>node:&lt;NodeId&gt;</c> (PRD 16 §6.2.1).</summary>
+    /// <summary>Synthesized node environment id — <c>node:&lt;NodeId&gt;</c>.</summary>
     public const string NodeIdPrefix = "node:";
 
     /// <summary>The gateway host row's environment id, and the routing sentinel for gateway-hosted sessions.</summary>
@@ -18,7 +18,7 @@ public static class SystemsProjection
     public const string ClientIdPrefix = "client:";
 
     /// <summary>
-    /// The full <see cref="SystemRow"/> projection (PRD 16 §6.4.2). The authoritative set
+    /// The full <see cref="SystemRow"/> projection. The authoritative set
     /// is <see cref="SystemEnvironment"/>s: a hosted environment is a row whatever its status,
     /// and is never merged away. Presence corroborates — it fills device details the
     /// environment row lacks and drives that device's <see cref="SystemRow.IsThisDevice"/> —
@@ -58,7 +58,7 @@ public static class SystemsProjection
             NowUtc = () => options.NowUtc - options.GatewayClockOffset,
         });
 
-        // The authoritative environment set (PRD 16 §6.1/§6.7), with a legacy fallback for
+        // The authoritative environment set, with a legacy fallback for
         // gateways that omit `environments`: synthesize one node environment per NodeInfo and
         // let the presence path below supply local clients.
         IReadOnlyList<SystemEnvironment> environments = snapshot.Environments ?? SynthesizeLegacyEnvironments(snapshot, options);
@@ -104,7 +104,7 @@ public static class SystemsProjection
             // Rows with no anchored sessions get an empty list, never null.
             IReadOnlyList<SessionRelation> related_ = relations.GetValueOrDefault(environment.Id) ?? Array.Empty<SessionRelation>();
 
-            // Host measurements (PRD 16 §6.7.2): the gateway from snapshot.systemInfo; a node from
+            // Host measurements: the gateway from snapshot.systemInfo; a node from
             // its pushed stats. The listing's nodes.list already carries the newest pushed sample
             // per node (the gateway overlays it server-side), but a host whose pushes arrive over a
             // channel the listing can't see — notably the operator's own device reporting to itself
@@ -160,13 +160,13 @@ public static class SystemsProjection
         // gateway that is only gateway-is-local residue (an identityless fallback client whose
         // machine owns a node environment — claimed above); environment-less stragglers cover
         // gateways that predate the contract. `nodes.list` instances carry no `instanceId`
-        // (logged record, PRD 16 §6.7.3); a presence-only row keys by its presence instanceId,
+        // (logged record); a presence-only row keys by its presence instanceId,
         // else by device identity.
         foreach (MergedInstance orphan in instances)
         {
             if (claimed.Contains(orphan)
                 // The gateway already occupies its reserved row; a synthetic client row for it is
-                // the duplicate (PRD 16 §6.1.1).
+                // the duplicate.
                 || orphan.IsGateway)
             {
                 continue;
@@ -213,7 +213,7 @@ public static class SystemsProjection
     }
 
     /// <summary>
-    /// A row's presentational status with the cached-snapshot rule applied (PRD 16 §6.4.1):
+    /// A row's presentational status with the cached-snapshot rule applied:
     /// while the gateway WebSocket is down every row renders offline, whatever the cached
     /// snapshot was. The only sanctioned in-row lie.
     /// </summary>
@@ -262,7 +262,7 @@ public static class SystemsProjection
 
     /// <summary>
     /// The richest instance claiming the node — the macOS shell wins a co-located row over the
-    /// Windows tray (PRD 16 §6.2.3).
+    /// Windows tray.
     /// </summary>
     /// <param name="instances">Merged instance candidates.</param>
     /// <param name="nodeId">Target node id.</param>
@@ -282,7 +282,7 @@ public static class SystemsProjection
 
     /// <summary>
     /// Maps each session (by environment id) to the sessions it anchors: a managed session
-    /// keys by its placement's envId (PRD 16 §6.2.2); a session with no placement falls back
+    /// keys by its placement's envId; a session with no placement falls back
     /// to its exec-node binding, else <c>gateway</c>.
     /// </summary>
     /// <param name="sessions">Active sessions.</param>
@@ -310,7 +310,7 @@ public static class SystemsProjection
                 // to exec or gateway, so the session anchors to no row.
                 if (placement.State != SessionPlacementState.Requested)
                 {
-                    // `requested` is not an anchor follow (PRD 17 §7.20): the gateway allocates
+                    // `requested` is not an anchor follow: the gateway allocates
                     // the envId at bind time, so the value present while requested is a
                     // pre-enriched client guess — following it would show the candidate node's
                     // rows before the broker result lands (an env id passes shape validation),
@@ -324,7 +324,7 @@ public static class SystemsProjection
                     }
                     if (placement.State == SessionPlacementState.Active && placement.RunnerDeviceId != null)
                     {
-                        // The host device backs the Runner clause (PRD 16 §6.2.2).
+                        // The host device backs the Runner clause.
                         Add(NodeIdPrefix + placement.RunnerDeviceId, SessionRelationKind.Runner, session);
                     }
                 }
@@ -347,7 +347,7 @@ public static class SystemsProjection
     }
 
     /// <summary>
-    /// Overlay name priority (PRD 16 §6.4.2): machine name → label/alias → a session title
+    /// Overlay name priority: machine name → label/alias → a session title
     /// visibly anchored here → the bare node name → raw env id; the gateway row keeps the
     /// localized resource string (null). A managed worker's own label/alias is first-class
     /// (the mount form's authored name), never demoted to the environment id.
@@ -373,7 +373,7 @@ public static class SystemsProjection
         }
         if (environment.Worker != null)
         {
-            // The "sess:<key>" pairing may outlive the session (PRD 16 §7.6 — present at Destroying); fall back to the provider default.
+            // The "sess:<key>" pairing may outlive the session (present at Destroying); fall back to the provider default.
             if (sessions.FirstOrDefault(r => r.Kind == SessionRelationKind.Placement)?.Session is { } placed)
             {
                 return placed.Title;
@@ -389,8 +389,7 @@ public static class SystemsProjection
     }
 
     /// <summary>
-    /// The tertiary machine-detail line: a truncated identity, never an owner-pair
-    /// (PRD 16 §8.5).
+    /// The tertiary machine-detail line: a truncated identity, never an owner-pair.
     /// </summary>
     /// <param name="id">Environment id.</param>
     /// <returns>Up to six characters following the id's last colon.</returns>
@@ -403,7 +402,7 @@ public static class SystemsProjection
     }
 
     /// <summary>
-    /// Orders rows for the inventory list and the switcher popover (PRD 16 §6.5). Online
+    /// Orders rows for the inventory list and the switcher popover. Online
     /// rows come first, then everything else by display name (culture-aware,
     /// digits-as-numbers: "node2" before "node10"), with the row id as
     /// the total tie-break — a bare case-insensitive sort frees rows to reorder arbitrarily
@@ -428,7 +427,7 @@ public static class SystemsProjection
     }
 
     /// <summary>
-    /// Picks the row to select for a fresh connection (PRD 16 §6.4.3): the gateway row —
+    /// Picks the row to select for a fresh connection: the gateway row —
     /// otherwise the first in display order.
     /// </summary>
     /// <param name="rows">Projected rows.</param>
