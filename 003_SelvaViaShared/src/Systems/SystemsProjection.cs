@@ -102,7 +102,7 @@ public static class SystemsProjection
 
             GatewaySystemInfo? systemInfo = environment.Id == GatewayId ? snapshot.SystemInfo : null;
             // Rows with no anchored sessions get an empty list, never null.
-            IReadOnlyList<SessionRelation> related_ = relations.GetValueOrDefault(environment.Id) ?? Array.Empty<SessionRelation>();
+            IReadOnlyList<SessionRelation> rowRelations = relations.GetValueOrDefault(environment.Id) ?? Array.Empty<SessionRelation>();
 
             // Host measurements: the gateway from snapshot.systemInfo; a node from
             // its pushed stats. The listing's nodes.list already carries the newest pushed sample
@@ -147,8 +147,8 @@ public static class SystemsProjection
                 Node = node,
                 Instance = instance,
                 SystemInfo = systemInfo,
-                Sessions = related_,
-                Name = ResolveName(environment, systemInfo, node, related_),
+                Sessions = rowRelations,
+                Name = ResolveName(environment, systemInfo, node, rowRelations),
                 Platform = PlatformLabels.Pretty(NonEmpty(systemInfo?.OsLabel) ?? environment.Platform ?? node?.Platform ?? instance?.Platform, node?.DeviceFamily ?? instance?.DeviceFamily),
                 IsThisDevice = instance?.IsThisInstance == true || (nodeId != null && string.Equals(nodeId, options.LocalNodeId, StringComparison.OrdinalIgnoreCase)),
                 Measurements = measurements,
