@@ -87,19 +87,19 @@ internal sealed class GatewayChatStreamProjection
                 if (message["content"] is JsonValue { } content && content.TryGetValue<string>(out var text)) {
                     message["content"] = replace ? deltaText : text + deltaText;
                 } else {
-                    var content2 = message["content"] as JsonArray ?? new JsonArray();
+                    var contentBlocks = message["content"] as JsonArray ?? new JsonArray();
                     if (replace) {
                         // Replace puts the new text block first and keeps the non-text blocks
                         // after it.
-                        var preserved = content2.Where(block => !IsText(block)).Select(block => block?.DeepClone()).ToArray();
-                        content2 = [new JsonObject { ["type"] = "text", ["text"] = deltaText }];
-                        foreach (var block in preserved) content2.Add(block);
-                        message["content"] = content2;
+                        var preserved = contentBlocks.Where(block => !IsText(block)).Select(block => block?.DeepClone()).ToArray();
+                        contentBlocks = [new JsonObject { ["type"] = "text", ["text"] = deltaText }];
+                        foreach (var block in preserved) contentBlocks.Add(block);
+                        message["content"] = contentBlocks;
                     } else {
-                        var textBlock = content2.OfType<JsonObject>().LastOrDefault(IsText);
-                        if (textBlock is null) content2.Add(new JsonObject { ["type"] = "text", ["text"] = deltaText });
+                        var textBlock = contentBlocks.OfType<JsonObject>().LastOrDefault(IsText);
+                        if (textBlock is null) contentBlocks.Add(new JsonObject { ["type"] = "text", ["text"] = deltaText });
                         else textBlock["text"] = (((textBlock["text"] as JsonValue)?.TryGetValue<string>(out var existing) == true) ? existing : "") + deltaText;
-                        if (message["content"] is not JsonArray) message["content"] = content2;
+                        if (message["content"] is not JsonArray) message["content"] = contentBlocks;
                     }
                 }
             }
