@@ -75,7 +75,7 @@ internal sealed class FileWorkerEngine
         // any request whose inline base64 content is over it.
         if (request.Operation == FileOperation.Create && request.SizeBytes > budget ||
             request.ContentBase64 is not null &&
-                StrictFileBase64.Inspect(request.ContentBase64, 16777216,
+                StrictFileBase64.Inspect(request.ContentBase64, FileLimits.UnaryBytes,
                     request.Operation == FileOperation.Upload) > budget)
             throw new FileCommandException("FILE_TOO_LARGE", "The transfer exceeds the committed Sandbox byte budget.");
         // Later size checks in Fetch, Archive and ReceiveCreate rely on MaxBytes never exceeding
@@ -135,7 +135,7 @@ internal sealed class FileWorkerEngine
         // At most 100000 entries are read. Ordinal sorting gives a stable order, so the numeric
         // offset in nextPageToken indexes the same sequence on the next call while the directory
         // is unchanged.
-        var entries = VisibleEntries(fs, directory, 100000, stop).OrderBy(e => e.Name, StringComparer.Ordinal).ToArray();
+        var entries = VisibleEntries(fs, directory, FileLimits.DirectoryInventoryEntries, stop).OrderBy(e => e.Name, StringComparer.Ordinal).ToArray();
         var selected = new List<object>();
         // The directory path's UTF-8 bytes are reserved twice before any entry is added. The
         // running total is a pre-check; Metadata checks the final payload against the same 2 MiB
@@ -210,16 +210,16 @@ internal sealed class FileWorkerEngine
         {
             void Walk(NativeEntry parent, string prefix, int depth)
             {
-                if (depth > 128) throw new FileCommandException("TREE_TOO_LARGE", "The archive exceeds its traversal depth bound.");
-                foreach (var name in fs.Names(parent, 5000).Order(StringComparer.Ordinal))
+                if (depth > FileLimits.TreeDepth) throw new FileCommandException("TREE_TOO_LARGE", "The archive exceeds its traversal depth bound.");
+                foreach (var name in fs.Names(parent, FileLimits.TreeEntries).Order(StringComparer.Ordinal))
                 {
                     stop.ThrowIfCancellationRequested();
                     // This is checked before adding, so at most 5000 members are written in total,
                     // counting files and directories across all levels.
-                    if (entries.Count == 5000) throw new FileCommandException("TREE_TOO_LARGE", "The archive exceeds 5000 descendants.");
+                    if (entries.Count == FileLimits.TreeEntries) throw new FileCommandException("TREE_TOO_LARGE", "The archive exceeds 5000 descendants.");
                     using var child = fs.OpenChild(parent, name, true);
                     string member = prefix + name;
-                    if (Encoding.UTF8.GetByteCount(member) > 32000)
+                    if (Encoding.UTF8.GetByteCount(member) > FileLimits.ArchivePathBytes)
                         throw new FileCommandException("TREE_TOO_LARGE", "An archive member exceeds the bounded PAX path representation.");
                     ReserveMetadata(member, ref metadataBytes); entries.Add(member);
                     if (child.IsDirectory)
@@ -236,7 +236,7 @@ internal sealed class FileWorkerEngine
                         // Each file is limited to 16 MiB. The running total is limited to the
                         // smaller of 64 MiB and the transfer budget; with a 10 MiB budget, two 6
                         // MiB files fail on the second.
-                        if (size > 16777216L || expanded + size > Math.Min(67108864L, transferBudget))
+                        if (size > 16777216L || expanded + size > Math.Min(FileLimits.ExpandedArchiveBytes, transferBudget))
                             throw new FileCommandException("TREE_TOO_LARGE", "The archive exceeds its entry/expanded byte bounds.");
                         expanded += size;
                         using var stream = new NativeReadStream(child, size, stop);
@@ -366,7 +366,7 @@ internal sealed class FileWorkerEngine
             if (frame.Length == 0) break;
             // Limits are checked before writing: each frame is at most 1 MiB, and the running
             // total stays within both sizeBytes and maxBytes.
-            if (frame.Length > 1048576 ||
+            if (frame.Length > FileLimits.MessageBytes ||
                 total + frame.Length > request.SizeBytes || total + frame.Length > request.MaxBytes)
                 throw new FileCommandException("FILE_TOO_LARGE", "The incoming stream exceeds its declared size or message bound.", true);
             stage.Write(frame, total); total += frame.Length;
@@ -408,7 +408,7 @@ internal sealed class FileWorkerEngine
     {
         var result = Ok(payload);
         // 2097152 bytes (2 MiB) is the limit on the final encoded JSON.
-        if (Encoding.UTF8.GetByteCount(result.Payload.GetRawText()) > 2097152)
+        if (Encoding.UTF8.GetByteCount(result.Payload.GetRawText()) > FileLimits.MetadataBytes)
             throw new FileCommandException("RESULT_TOO_LARGE", "The directory metadata exceeds the encoded result budget.");
         return result;
     }
@@ -418,7 +418,7 @@ internal sealed class FileWorkerEngine
         // Each entry's serialized size is added before the entry is kept, so the listing fails as
         // soon as the running total passes 2 MiB.
         total += JsonSerializer.SerializeToUtf8Bytes(entry, FileJson.Options).Length;
-        if (total > 2097152L)
+        if (total > FileLimits.MetadataBytes)
             throw new FileCommandException("RESULT_TOO_LARGE", "The directory metadata exceeds the encoded result budget.");
     }
 

@@ -56,8 +56,8 @@ internal sealed class UploadStore(
             return FileWorkerEngine.Ok(new { reaped = true }, State(currentIdentity, entries));
         // Rejects a 65th directory, or a total over 256 MiB; e.g. 255 MiB stored plus a 2 MiB
         // upload fails.
-        if (entries.Count >= 64 ||
-            entries.Sum(x => x.Size) + bytes.Length > 256L * 1024 * 1024)
+        if (entries.Count >= FileLimits.RetainedDirectories ||
+            entries.Sum(x => x.Size) + bytes.Length > FileLimits.RetainedBytes)
             throw new FileCommandException("UPLOAD_QUOTA", "Upload storage is full (64 directories or 256 MiB). Wait for expiry or restore cleanup access.");
         var filename = SanitizeName(request.Name);
         stop.ThrowIfCancellationRequested();
