@@ -121,7 +121,7 @@ public sealed class FileFrameChannel : IFileInvocationChannel, IAsyncDisposable
                 // An assembled message is capped at 1 MiB. Undelivered bytes are capped at 1 MiB
                 // before ListenAsync and 2 MiB after it. A ninth message is refused at its first
                 // fragment, because the pending count includes the message still being assembled.
-                if (_incoming.Length + chunk.Length > 1 << 20 ||
+                if (_incoming.Length + chunk.Length > FileLimits.MessageBytes ||
                     _pendingBytes + chunk.Length > (_listened ? 2 << 20 : 1 << 20) || (index == 0 && _pendingCount == PendingMessages)) throw Invalid();
                 _receivedData = true;
                 if (index == 0) _pendingCount++;
@@ -222,7 +222,7 @@ public sealed class FileFrameChannel : IFileInvocationChannel, IAsyncDisposable
 
     public async ValueTask SendAsync(ReadOnlyMemory<byte> message, CancellationToken cancellationToken)
     {
-        if (message.Length > 1 << 20)
+        if (message.Length > FileLimits.MessageBytes)
         {
             Abort();
             throw Invalid();
@@ -233,7 +233,7 @@ public sealed class FileFrameChannel : IFileInvocationChannel, IAsyncDisposable
         try
         {
             // The outgoing counter must stay within the range the peer's SafeInteger accepts.
-            if ((_announceReady && !_sentReady) || _outgoingMessage > 9_007_199_254_740_991L) throw Invalid();
+            if ((_announceReady && !_sentReady) || _outgoingMessage > FileLimits.SafeInteger) throw Invalid();
             var index = 0;
             var offset = 0;
             List<string>? batch = _sendBatch == null ? null : new List<string>(SendWindowFrames);

@@ -26,7 +26,7 @@ public sealed class FileOperations : IUploadRetentionOperations
         // Example: maximumBytes 50_000_000 is sent as 16_777_216, while 1_000 is sent unchanged.
         var outcome = await ExecuteAsync(new FileCommandRequest(
             FileOperation.Fetch, path, false, false, null, null, null,
-            Math.Min(maximumBytes, 16_777_216L), false, 200),
+            Math.Min(maximumBytes, FileLimits.UnaryBytes), false, FileLimits.DefaultPageEntries),
             cancellationToken: stop).ConfigureAwait(false);
         if (!outcome.Outcome.Ok)
         {
@@ -55,12 +55,12 @@ public sealed class FileOperations : IUploadRetentionOperations
         string? admittedUploadRoot = null;
         var result = await executor.RunFileAsync(new FixedFileWorkload<FileOperationResult>(
             (io, stop) => ExchangeAsync(io, command, channel, null, stop),
-            bidirectional ? 600_000 :
-                command.Operation == FileOperation.Archive ? 60_000 : 0,
+            bidirectional ? FileLimits.TransferTimeoutMs :
+                command.Operation == FileOperation.Archive ? FileLimits.OperationTimeoutMs : 0,
             bidirectional)
         {
             Invocation = new FixedFileInvocation(command.Operation, null, null, command.Operation == FileOperation.Upload ?
-                StrictFileBase64.Inspect(command.ContentBase64, 16_777_216, true) : 0),
+                StrictFileBase64.Inspect(command.ContentBase64, FileLimits.UnaryBytes, true) : 0),
             ReserveUpload = root =>
             {
                 // Uploads fail with UPLOAD_CLEANUP_BLOCKED until UploadAdmission is set. The root
@@ -96,7 +96,7 @@ public sealed class FileOperations : IUploadRetentionOperations
         executor.RunFileAsync(new FixedFileWorkload<FileOperationResult>(
             (io, token) => ExchangeAsync(io,
                 new FileCommandRequest(FileOperation.ReapUploads, "", false, false, null, null, null,
-                    8_388_608L, false, 200), null, identity, token), 0, false)
+                    FileLimits.DefaultUnaryBytes, false, FileLimits.DefaultPageEntries), null, identity, token), 0, false)
         {
             Invocation = new FixedFileInvocation(FileOperation.ReapUploads, rootPath, identity, 0)
         }, stop);
@@ -227,7 +227,7 @@ public sealed class FileOperations : IUploadRetentionOperations
                         {
                             // Matches the 1 MiB Message bound in FileWorkerProtocol.Validate, so
                             // an oversized message fails here rather than in the writer thread.
-                            if (message.Length > 1_048_576)
+                            if (message.Length > FileLimits.MessageBytes)
                             {
                                 throw new InvalidDataException("A file message exceeds 1 MiB.");
                             }

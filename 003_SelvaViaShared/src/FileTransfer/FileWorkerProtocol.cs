@@ -150,9 +150,9 @@ public static class FileWorkerProtocol
     {
         var maximum = kind switch
         {
-            FilePacketKind.Request => 24_466_776,
-            FilePacketKind.Result => 24_466_776,
-            FilePacketKind.Message => 1_048_576,
+            FilePacketKind.Request => FileLimits.RequestBytes,
+            FilePacketKind.Result => FileLimits.ResultBytes,
+            FilePacketKind.Message => FileLimits.MessageBytes,
             FilePacketKind.Listen => 0,
             _ => throw new InvalidDataException("Unknown file packet.")
         };

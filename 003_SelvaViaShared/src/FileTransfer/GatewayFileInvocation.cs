@@ -56,7 +56,7 @@ internal sealed class GatewayFileInvocation : IAsyncDisposable
             // Replays below the expected number are dropped. A gap, or a number past 2^53 − 1 (the
             // largest integer a double holds exactly), aborts.
             if (seq < _inputSequence) return;
-            if (seq != _inputSequence || seq > 9_007_199_254_740_991)
+            if (seq != _inputSequence || seq > FileLimits.SafeInteger)
             {
                 Channel.Abort();
                 return;

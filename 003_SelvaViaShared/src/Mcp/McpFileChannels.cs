@@ -115,7 +115,7 @@ internal sealed class McpFileChannels
         {
             lock (_gate)
             {
-                if (Expired || Completed || seq < 0 || seq > JsonProtocol.MaxSafeInteger || Encoding.UTF8.GetByteCount(payload) > 16384) throw McpFileChannels.Invalid();
+                if (Expired || Completed || seq < 0 || seq > JsonProtocol.MaxSafeInteger || Encoding.UTF8.GetByteCount(payload) > FileFrameChannel.FrameBytes) throw McpFileChannels.Invalid();
                 var hash = SHA256.HashData(Encoding.UTF8.GetBytes(payload));
                 // An exact resend of the last accepted frame (previous seq and identical payload
                 // hash) is ignored, so a retried input call does not feed the channel twice.

@@ -277,13 +277,13 @@ public sealed partial class NodeSandboxExecutor : IDisposable
             if (invocation?.Operation != SelvaVia.Shared.FileTransfer.FileOperation.Upload) return;
             var limit = policy.Settings.SandboxMaxTransferBytes;
             // The saved budget must be between 1 byte and 1 GiB (1,073,741,824).
-            if (limit is < 1 or > 1_073_741_824L)
+            if (limit is < 1 or > SelvaVia.Shared.FileTransfer.FileLimits.MaximumTransferBytes)
                 throw new SelvaVia.Shared.FileTransfer.FileCommandException(
                     "SANDBOX_UNAVAILABLE", "The committed Sandbox transfer budget is invalid.", false);
             // The upload must fit the budget and the fixed 16 MiB ceiling. With a 100 MB budget
             // the most that can be uploaded is still 16,777,216 bytes.
             if (invocation.UploadBytes < 0 || invocation.UploadBytes > limit ||
-                invocation.UploadBytes > 16_777_216L)
+                invocation.UploadBytes > SelvaVia.Shared.FileTransfer.FileLimits.UnaryBytes)
                 throw new SelvaVia.Shared.FileTransfer.FileCommandException(
                     "FILE_TOO_LARGE", "The upload exceeds the committed transfer budget.", false);
         }
