@@ -159,7 +159,7 @@ public sealed class AutomationsOverviewSource : IDisposable
                                 SortBy = CronSortBy.NextRunAtMs,
                                 Limit = 200,
                                 Offset = offset,
-                            }, 15_000).ConfigureAwait(false);
+                            }, CronGatewayRequests.DefaultTimeoutMs).ConfigureAwait(false);
                             lock (gate)
                             {
                                 if (disposed || !IsBindingCurrent(client, epoch)) return;

@@ -133,10 +133,10 @@ public static class CronDurations
         var f = expr.Trim().Split(Array.Empty<char>(), StringSplitOptions.RemoveEmptyEntries);
         switch (f.Length)
         {
-            case 5 when f[0] == "0" && HasRecurringWildcardHour(f[1]): return 300000;
+            case 5 when f[0] == "0" && HasRecurringWildcardHour(f[1]): return CronProtocol.DefaultTopOfHourStaggerMs;
             // A six-field expression leads with seconds, so seconds and minute must both be 0, and
             // the hour is the third field.
-            case 6 when f[0] == "0" && f[1] == "0" && HasRecurringWildcardHour(f[2]): return 300000;
+            case 6 when f[0] == "0" && f[1] == "0" && HasRecurringWildcardHour(f[2]): return CronProtocol.DefaultTopOfHourStaggerMs;
             default: return null;
         }
     }

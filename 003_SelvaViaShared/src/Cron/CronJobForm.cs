@@ -385,7 +385,7 @@ public sealed record CronJobForm
             {
                 errors[CronFormField.EveryAmount] = CronFormError.EveryAmountInvalid;
             }
-            else if (TriggerEnabled && everyMs.Value < 30000)
+            else if (TriggerEnabled && everyMs.Value < CronProtocol.TriggerMinIntervalMs)
             {
                 errors[CronFormField.EveryAmount] = CronFormError.TriggerIntervalTooShort;
             }

@@ -21,7 +21,7 @@ public sealed record CronListQuery
     public string Trigger { get; init; } = "all";
     public CronSortBy SortBy { get; init; }
     public bool Descending { get; init; }
-    public int Limit { get; init; } = 50;
+    public int Limit { get; init; } = CronProtocol.DefaultPageSize;
     public int Offset { get; init; }
 
     public bool HasAdvancedFilters =>

@@ -14,7 +14,7 @@ public sealed record CronRunsQuery
     public IReadOnlyList<string> DeliveryStatuses { get; init; } = Array.Empty<string>();
     public string Query { get; init; } = "";
     public bool OldestFirst { get; init; }
-    public int Limit { get; init; } = 50;
+    public int Limit { get; init; } = CronProtocol.DefaultPageSize;
     public int Offset { get; init; }
 
     /// <summary>
