@@ -387,8 +387,8 @@ public static partial class DashboardProtocol
                 _ => BoardWidgetPresentation.Card,
             },
             HeightMode = ReadString(item, "heightMode") == "fixed" ? BoardWidgetHeightMode.Fixed : BoardWidgetHeightMode.Auto,
-            SizeW = (int)Math.Clamp(ReadLong(item, "sizeW") ?? 1, 1, 12),
-            SizeH = (int)Math.Clamp(ReadLong(item, "sizeH") ?? 1, 1, 20),
+            SizeW = (int)Math.Clamp(ReadLong(item, "sizeW") ?? 1, 1, BoardGridLayout.Columns),
+            SizeH = (int)Math.Clamp(ReadLong(item, "sizeH") ?? 1, 1, BoardGridLayout.MaxItemRows),
             Position = (int)Math.Clamp(ReadLong(item, "position") ?? 0, 0, int.MaxValue),
             GrantState = ReadString(item, "grantState") switch
             {
