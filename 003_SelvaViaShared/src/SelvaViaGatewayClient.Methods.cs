@@ -379,19 +379,19 @@ public sealed partial class SelvaViaGatewayClient
         return GatewaySpeech.ParseAudio(payload);
     }
 
-    public async Task<DashboardSessionPage> ListDashboardSessionsAsync(string? agentId, int offset = 0, int timeoutMs = 15_000)
+    public async Task<DashboardSessionPage> ListDashboardSessionsAsync(string? agentId, int offset = 0, int timeoutMs = DefaultTimeoutMs)
     {
         var payload = await SendWizardRequestAsync("sessions.list", DashboardProtocol.BuildSessionListParams(agentId, offset), timeoutMs).ConfigureAwait(false);
         return DashboardProtocol.ParseSessionPage(payload, ParseSession);
     }
 
-    public async Task<BoardSnapshot> GetBoardAsync(BoardSessionTarget target, int timeoutMs = 15_000)
+    public async Task<BoardSnapshot> GetBoardAsync(BoardSessionTarget target, int timeoutMs = DefaultTimeoutMs)
     {
         var payload = await SendWizardRequestAsync("board.get", DashboardProtocol.BuildBoardParams(target), timeoutMs).ConfigureAwait(false);
         return DashboardProtocol.ParseBoardSnapshot(payload);
     }
 
-    public async Task<BoardProgressCard?> GetProgressCardAsync(ProgressCardTarget target, int timeoutMs = 15_000)
+    public async Task<BoardProgressCard?> GetProgressCardAsync(ProgressCardTarget target, int timeoutMs = DefaultTimeoutMs)
     {
         var payload = await SendWizardRequestAsync("progressCard.get", DashboardProtocol.BuildProgressCardParams(target), timeoutMs).ConfigureAwait(false);
         return DashboardProtocol.ParseProgressCard(payload, target.SessionKey.Trim());
