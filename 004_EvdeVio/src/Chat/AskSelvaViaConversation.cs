@@ -92,7 +92,7 @@ public sealed class AskSelvaViaConversation
                 _syncFailed ? AskSelvaViaPhase.Blocked :
                 _busy || _sync != SyncNeed.None ? AskSelvaViaPhase.Initializing :
                 AskSelvaViaPhase.Ready;
-            bool isName = _step is { Kind: SystemAgentChatStepKind.Text };
+            bool isTextStep = _step is { Kind: SystemAgentChatStepKind.Text };
 
             return new AskSelvaViaSnapshot(
                 _entries.ToArray(),
@@ -102,7 +102,7 @@ public sealed class AskSelvaViaConversation
                 _step is null ? _question : null,
                 phase == AskSelvaViaPhase.Ready && AcceptsTextLocked(),
                 _sensitive,
-                isName,
+                isTextStep,
                 _step is not null && capable && SystemAgentChatClient.CanCancelWizard(client!),
                 capable && _syncFailed && !_busy,
                 _draft,
