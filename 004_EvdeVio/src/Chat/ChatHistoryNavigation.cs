@@ -15,7 +15,7 @@ namespace EvdeVio.Chat;
 internal sealed class ChatHistoryNavigation : IDisposable
 {
     private ItemsView itemsView;
-    private Action<ChatHistoryAnchor> navigateAsync;
+    private Action<ChatHistoryAnchor> _navigate;
     private AnnotatedScrollBar? _bar;
     private Grid? _labelsGrid;
     private IReadOnlyList<ChatHistoryAnchor> _anchors;
@@ -36,7 +36,7 @@ internal sealed class ChatHistoryNavigation : IDisposable
     public ChatHistoryNavigation(ItemsView itemsView, Action<ChatHistoryAnchor> navigate)
     {
         this.itemsView = itemsView;
-        navigateAsync = navigate;
+        _navigate = navigate;
         _anchors = [];
         _ticks = [];
         _visibleRows = [];
@@ -556,7 +556,7 @@ internal sealed class ChatHistoryNavigation : IDisposable
             if (version == _navigationVersion && itemsView.IsLoaded && _bar is not null &&
                 _anchors.FirstOrDefault(candidate => candidate.Key == anchor.Key) is { } current)
             {
-                navigateAsync(current);
+                _navigate(current);
             }
         }))
         {
