@@ -122,12 +122,12 @@ internal static class ChatMarkdownDisclosures
             int next = newline < 0 ? text.Length : newline + 1;
             var line = text.AsSpan(lineStart, next - lineStart).TrimEnd();
             int indent = 0;
-            for ((int i1, int i2) = (0, line.Length);
-                 i1 < i2 && (line[i1] == ' ' || line[i1] == '\t');)
+            for ((int i, int length) = (0, line.Length);
+                 i < length && (line[i] == ' ' || line[i] == '\t');)
             {
                 // A tab advances to the next multiple of 4; e.g. " \t" gives indent 4.
-                indent = line[i1] == '\t' ? indent + (4 - indent % 4) : indent + 1;
-                ++i1;
+                indent = line[i] == '\t' ? indent + (4 - indent % 4) : indent + 1;
+                ++i;
             }
             int containerMarkers = SkipContainerMarkers(line, out bool containedInContainer);
             int tagStart = lineStart + containerMarkers;
