@@ -224,11 +224,11 @@ internal static class ChatMarkdownDisclosures
         int nextTagEnd = Math.Min(
             text.Length,
             boundary + 1 + MaxOpeningTagLength);
-        int projectionStart = text.IndexOf(
+        int lineBreak = text.IndexOf(
             '\n',
             boundary,
             nextTagEnd - boundary);
-        return projectionStart >= 0 ? projectionStart : nextTagEnd;
+        return lineBreak >= 0 ? lineBreak : nextTagEnd;
     }
 
     private static bool HasInlineClosers(
