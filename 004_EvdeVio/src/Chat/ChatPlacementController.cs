@@ -539,10 +539,10 @@ internal sealed class ChatPlacementController : IDisposable
             {
                 workspace = known;
             }
-            else if (workspace.GitUrl is string children && IsGitUrl(children))
+            else if (workspace.GitUrl is string gitUrl && IsGitUrl(gitUrl))
             {
                 workspace = new ChatWorkspace(
-                    "repository:" + children, children, null, null, children);
+                    "repository:" + gitUrl, gitUrl, null, null, gitUrl);
             }
             else
             {
