@@ -166,8 +166,7 @@ internal sealed class ChatTaskSuggestionCoordinator : IDisposable
         lock (_gate)
         {
             // With no connection epoch or no suggestion support, there is nothing to refresh.
-            if (_disposed || _gateway.TaskConnectionEpoch is not { } read || !_gateway.TaskSuggestionsSupported) return Task.CompletedTask;
-            var epoch = read;
+            if (_disposed || _gateway.TaskConnectionEpoch is not { } epoch || !_gateway.TaskSuggestionsSupported) return Task.CompletedTask;
             // Concurrent callers share the one in-flight refresh.
             if (_refresh is not null) return _refresh;
             var completion = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
