@@ -546,7 +546,7 @@ internal static class ChatMotion
         state.Facade = true;
         AfterFirstRender(icon, state, () =>
         {
-            TrySet(() => icon.RotationTransition = new ScalarTransition { Duration = TimeSpan.FromMilliseconds(150) });
+            TrySet(() => icon.RotationTransition = new ScalarTransition { Duration = TimeSpan.FromMilliseconds(DisclosureRotationMilliseconds) });
             icon.Rotation = 0;
         });
     }
