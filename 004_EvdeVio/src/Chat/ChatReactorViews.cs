@@ -149,7 +149,7 @@ internal sealed class ReactorReasoningDisclosure
                 closeTimers.Current.Cancel("reasoning");
                 if (closing.Current)
                 {
-                    closeTimers.Current.Schedule("reasoning", TimeSpan.FromMilliseconds(240), () =>
+                    closeTimers.Current.Schedule("reasoning", TimeSpan.FromMilliseconds(ChatMotion.DisclosureCloseHoldMilliseconds), () =>
                     {
                         // A later toggle or scope change has bumped closeVersion, so this close
                         // animation is stale and must not clear closing.
