@@ -576,7 +576,7 @@ internal sealed class ChatConversationPanelState
     internal double EffectiveWidth(double viewportWidth) =>
         Math.Min(Width, MaximumWidthForViewport(viewportWidth));
 
-    internal void Resize(double width, double maximumWidth = 800)
+    internal void Resize(double width, double maximumWidth = MaximumPanelWidth)
     {
         if (!double.IsFinite(width))
         {
