@@ -447,8 +447,7 @@ internal static class ChatToolDiffStats
             if (!_inHunk && !allowUnnumbered) return;
             // In unnumbered mode an empty line counts as context, so trailing-space trimming
             // cannot end a block. In strict mode it is ignored.
-            var first = raw.Length == 0 ? (allowUnnumbered ? ' ' : '\0') : raw[0];
-            var code = first;
+            var code = raw.Length == 0 ? (allowUnnumbered ? ' ' : '\0') : raw[0];
             if (code is not (' ' or '+' or '-')) return;
             if (code == '+') Added++;
             if (code == '-') Removed++;

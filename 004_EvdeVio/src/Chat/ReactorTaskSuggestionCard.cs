@@ -429,8 +429,7 @@ internal sealed class ReactorTaskSuggestionCard : Microsoft.UI.Reactor.Core.Comp
                 .Set(button => button.Flyout = menu)
                 .Set(button => SetLaunchTooltip(button, props.CanAccept, reason))
                 .OnMountAdd(control => anchor.Current = (Button)control);
-            var launch = Factories.HStack(0, localLaunch, launchOptions);
-            footer = launch;
+            footer = Factories.HStack(0, localLaunch, launchOptions);
         }
 
         var footerHost = footer.HAlign(HorizontalAlignment.Right);
