@@ -78,7 +78,7 @@ internal sealed class ReactorChatFiles : Component<ReactorChatFilesProps>
                 .AutomationId("ChatFilesStatus"));
         }
 
-        elements.Add(VStack(0, rows.Select(entry => (Microsoft.UI.Reactor.Core.Element)Row(entry, Props.OpenFile)).ToArray())
+        elements.Add(VStack(0, rows.Select(entry => Row(entry, Props.OpenFile)).ToArray())
             .AutomationId("ChatFilesRows"));
 
         string title = L("Chat_Files_Title", "Files");
