@@ -173,9 +173,9 @@ internal static class ReactorChatNotices
         var expander = Expander(automationName, body, expanded, onExpanded);
         // Only callers that pass ruledLabelWidth get hairlines around a width-capped header.
         // BuildSystem passes none, so its header spans the full row.
-        var penultimateRow = ruledLabelWidth is { } width ? Ruled(header.MaxWidth(width)) : header;
+        var headerContent = ruledLabelWidth is { } width ? Ruled(header.MaxWidth(width)) : header;
         return expander
-            .HeaderContent(penultimateRow)
+            .HeaderContent(headerContent)
             .OnUnmount(ChatVisuals.StopToolRowShimmers)
             .MinHeight(32)
             .Padding(0)
