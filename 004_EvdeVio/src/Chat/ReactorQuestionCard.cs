@@ -135,10 +135,10 @@ internal sealed class ReactorQuestionCard : Component<ReactorQuestionCardProps>
             setRevision(revision + 1);
         }
         void ToggleCollapsed() => props.OnCollapsed(!props.Collapsed);
-        var progress = question.Text;
+        var questionText = question.Text;
         var heading = Factories.Grid(
                 [GridSize.Star(1), GridSize.Auto, GridSize.Auto, GridSize.Auto], [GridSize.Auto],
-                Factories.TextBlock(props.Collapsed ? progress : L("Chat_Questions_Waiting", "Waiting for your answer"))
+                Factories.TextBlock(props.Collapsed ? questionText : L("Chat_Questions_Waiting", "Waiting for your answer"))
                     .Set(ChatVisuals.StylePrimaryText).FontSize(12).FontWeight(FontWeights.SemiBold)
                     .VAlign(VerticalAlignment.Center).TextTrimming(TextTrimming.CharacterEllipsis)
                     .LiveRegion(AutomationLiveSetting.Polite),
