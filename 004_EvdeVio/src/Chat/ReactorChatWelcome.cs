@@ -81,10 +81,10 @@ internal static class ReactorChatWelcome
 
     private static Element RecentChat(ChatThread thread, Action<string> onRecentPicked, bool disabled)
     {
-        // lastUsed is the short text shown in the row. resultLastUsed is the full local timestamp,
+        // lastUsed is the short text shown in the row. lastActive is the full local timestamp,
         // used only for help text and the tooltip, and is empty when UpdatedAt is null.
         var lastUsed = ChatWelcomePresentation.LastUsed(thread.UpdatedAt, DateTimeOffset.UtcNow);
-        var resultLastUsed = thread.UpdatedAt is { } updatedAt ? LocalizationHelper.Format("WorkspaceShell_SessionMenu_LastActiveFormat", updatedAt.ToLocalTime().ToString("g")) : "";
+        var lastActive = thread.UpdatedAt is { } updatedAt ? LocalizationHelper.Format("WorkspaceShell_SessionMenu_LastActiveFormat", updatedAt.ToLocalTime().ToString("g")) : "";
         return Choice(thread.DisplayTitle, "ChatRecent_" + thread.Id, () => onRecentPicked?.Invoke(thread.Id), !disabled && onRecentPicked != null, Grid(
             [GridSize.Star(1), GridSize.Auto],
             [GridSize.Auto],
@@ -92,7 +92,7 @@ internal static class ReactorChatWelcome
                 .Grid(0, 0, 1, 1).AutomationId("ChatRecentTitle_" + thread.Id),
             TextBlock(lastUsed).FontSize(12).Foreground(Theme.Ref("ChatSecondaryTextBrush")).Margin(lastUsed.Length > 0 ? 12 : 0, 0, 0, 0).HAlign(global::Microsoft.UI.Xaml.HorizontalAlignment.Right).VAlign(global::Microsoft.UI.Xaml.VerticalAlignment.Center)
                 .Grid(0, 1, 1, 1).AutomationId("ChatRecentTime_" + thread.Id)),
-            resultLastUsed)
+            lastActive)
             .Padding(12, 8).WithKey(thread.Id);
     }
 
