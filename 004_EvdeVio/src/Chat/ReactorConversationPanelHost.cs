@@ -584,7 +584,7 @@ internal sealed class ReactorConversationPanelHost : Component<ReactorConversati
     /// The slot is carried on the Tag of the hidden marker border each tab holds as content.
     /// </summary>
     private static string SlotOf(object item) =>
-        item is TabViewItem { Content: FrameworkElement { Tag: string } tag } ? (string)tag.Tag : null;
+        item is TabViewItem { Content: FrameworkElement { Tag: string } marker } ? (string)marker.Tag : null;
 
     private static void ApplyTabAppearance(TabView view)
     {
