@@ -118,7 +118,7 @@ namespace EvdeVio.Chat
                     GatewaySpeech.RequireAccess(client, epoch.Value);
                     // Empty or whitespace text is also reported as TextTooLong. The limit is 4096
                     // characters.
-                    if (string.IsNullOrWhiteSpace(text) || text.Length > 4096)
+                    if (string.IsNullOrWhiteSpace(text) || text.Length > GatewaySpeech.MaximumTextLength)
                         throw new GatewaySpeechException(GatewaySpeechFailure.TextTooLong);
                 }
                 catch (GatewaySpeechException ex)
@@ -150,7 +150,7 @@ namespace EvdeVio.Chat
                 // WaitAsync throws TimeoutException after 60 s, which is reported as TimedOut.
                 GatewaySpeechAudio audio = await client!.SynthesizeSpeechAsync(
                     text!, _voice(), epoch!.Value, token)
-                    .WaitAsync(TimeSpan.FromMilliseconds(60000), token)
+                    .WaitAsync(TimeSpan.FromMilliseconds(GatewaySpeech.SynthesisTimeoutMs), token)
                     .ConfigureAwait(false);
                 // Client, target or epoch may have changed while synthesis was awaited.
                 EnsureCurrent(operation, client, epoch.Value, target, cancellationToken);
@@ -168,7 +168,7 @@ namespace EvdeVio.Chat
                 try
                 {
                     // Playback is allowed up to 5 minutes.
-                    await playback.WaitAsync(TimeSpan.FromMilliseconds(300000), token)
+                    await playback.WaitAsync(TimeSpan.FromMilliseconds(GatewaySpeech.PlaybackTimeoutMs), token)
                         .ConfigureAwait(false);
                 }
                 catch (OperationCanceledException)
