@@ -98,7 +98,7 @@ internal sealed class ReactorConversationPanelHost : Component<ReactorConversati
         /// window.
         /// </summary>
         internal static double DividerAt(double extent, double width)
-            => Math.Clamp(Math.Min(extent, width - extent), 0, 12);
+            => Math.Clamp(Math.Min(extent, width - extent), 0, ChatConversationPanelState.DividerWidth);
     }
 
     private sealed class PanelInteraction : IDisposable
@@ -523,9 +523,9 @@ internal sealed class ReactorConversationPanelHost : Component<ReactorConversati
             var width = _state.EffectiveWidth(_viewportWidth());
             double? next = args.Key switch
             {
-                VirtualKey.Left => width + Direction * 16,
-                VirtualKey.Right => width - Direction * 16,
-                VirtualKey.Home => 280,
+                VirtualKey.Left => width + Direction * ChatConversationPanelState.ResizeStep,
+                VirtualKey.Right => width - Direction * ChatConversationPanelState.ResizeStep,
+                VirtualKey.Home => ChatConversationPanelState.MinimumPanelWidth,
                 VirtualKey.End => ChatConversationPanelState.MaximumWidthForViewport(_viewportWidth()),
                 _ => null
             };
@@ -959,10 +959,10 @@ internal sealed class ReactorConversationPanelHost : Component<ReactorConversati
         // During Split↔Expanded the conversation keeps its split width of width − 12 − panel
         // width, for example 1000 − 12 − 360 = 628. Pin clamps a negative result to 0.
         double? conversationPin = PanelAnimates(PanelMode.Split, PanelMode.Expanded)
-            ? width - 12 - state.EffectiveWidth(width)
+            ? width - ChatConversationPanelState.DividerWidth - state.EffectiveWidth(width)
             : PanelAnimates(PanelMode.Hidden, PanelMode.Expanded) ? width : null;
         var dividerColumn = animating
-            ? PanelWidthMotion.DividerAt(motion.Current.Current, width) : split ? 12 : 0;
+            ? PanelWidthMotion.DividerAt(motion.Current.Current, width) : split ? ChatConversationPanelState.DividerWidth : 0;
         var panelColumn = animating
             ? motion.Current.Current : split ? state.EffectiveWidth(width) : 0;
         var conversationShown = conversationVisible || animating;
