@@ -120,7 +120,7 @@ internal sealed class ToolActivityCard : Component<ToolActivityCardProps>
                 {
                     closeTimers.Current.Schedule(
                         "activity",
-                        TimeSpan.FromMilliseconds(240),
+                        TimeSpan.FromMilliseconds(ChatMotion.DisclosureCloseHoldMilliseconds),
                         () =>
                         {
                             // A later toggle or an identity change bumps closeVersion, so only the

@@ -190,7 +190,7 @@ internal sealed class ToolResultCard : Component<ToolResultCardProps>
                 var scheduledIdentityVersion = disclosureIdentityVersion.Current;
                 closingKeys.Current = state.Snapshot();
                 if (animate)
-                    closeTimers.Current.Schedule(key, TimeSpan.FromMilliseconds(240), () =>
+                    closeTimers.Current.Schedule(key, TimeSpan.FromMilliseconds(ChatMotion.DisclosureCloseHoldMilliseconds), () =>
                     {
                         // Ignored if the identity changed or a newer toggle of this key superseded
                         // this close version.
