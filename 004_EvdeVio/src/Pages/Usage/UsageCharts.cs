@@ -130,7 +130,7 @@ static class UsageCharts
             : null;
         // Later children draw on top. Grid lines and the baseline go under the bars, and the
         // average overlay goes last, above them.
-        var element = Grid(
+        return Grid(
             [GridSize.Px(AxisWidth), GridSize.Star(1)],
             [GridSize.Auto, GridSize.Auto],
             dailyAverageMark, axis.Grid(row: 1, column: 0, rowSpan: 1, columnSpan: 1),
@@ -144,7 +144,6 @@ static class UsageCharts
             ? UsageUi.F("Usage_DailyAverageFormat", axisLabel(helpAverage))
             : "")
             .AutomationId(automationId);
-        return element;
     }
 
     private static Element Bar(BarColumn column, double ceiling, string automationId,

@@ -253,7 +253,7 @@ internal static class UsageHeader
         // Max(3, 4) = 4.
         var rowCount = Math.Max(agentFilter ? queryRow + 1 : layout.Narrow ? 2 : 1,
             customRange ? datesRow + 1 : 1);
-        var row = Factories.Grid(
+        return Factories.Grid(
                 columnCount == 3
                     ? [GridSize.Auto, GridSize.Star(1), GridSize.Auto]
                     : layout.Narrow
@@ -283,7 +283,6 @@ internal static class UsageHeader
                         .Grid(datesRow, separateCustomRow ? 1 : 0, 1, separateCustomRow ? 1 : columnCount)
                         .AutomationId("UsageCustomDates").WithKey("dates") : null)
             .AutomationId("UsageFilterRow");
-        return row;
     }
 
     private static Element AgentMenu(UsagePageState state, UsagePageController controller)

@@ -169,14 +169,13 @@ internal static class UsageFormat
         // Taking the magnitude as a double avoids the overflow Math.Abs throws for long.MinValue,
         // and lets negative counts get the same suffixes; 1_240_000 shows as "1.2M".
         var abs = Math.Abs((double)tokens);
-        var text = abs switch
+        return abs switch
         {
             >= 1_000_000_000 => (tokens / 1_000_000_000d).ToString("0.#", culture) + "B",
             >= 1_000_000 => (tokens / 1_000_000d).ToString("0.#", culture) + "M",
             >= 1_000 => (tokens / 1_000d).ToString("0.#", culture) + "K",
             _ => tokens.ToString("N0", culture),
         };
-        return text;
     }
 
     public static string Count(long value, CultureInfo culture) => value.ToString("N0", culture);
