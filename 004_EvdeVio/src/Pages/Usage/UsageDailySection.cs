@@ -24,7 +24,7 @@ internal sealed class UsageDailySection : Component<UsageDailyProps>
         // The average line is drawn only when every day in a fully covered range has an exact,
         // priced and loaded value. Otherwise it is null and no line appears.
         var average = chart.Days.Count <= 0 || !chart.CoversRange || summary.Partial || chart.Days.Any(static day => day.Pending || day.LowerBound || day.MissingPrice) ? (double?)null : chart.Days.Average(static day => day.Value);
-        var metril = Factories.SelectorBar(
+        var metric = Factories.SelectorBar(
             [Factories.SelectorBarItem(UsageUi.S("Usage_Summary_EstimatedCost"), null), Factories.SelectorBarItem(UsageUi.S("Usage_Metric_Tokens"), null)],
             state.Metric == UsageMetric.Cost ? 0 : 1,
             index => Props.Controller.SetMetric(index == 0 ? UsageMetric.Cost : UsageMetric.Tokens))
@@ -35,7 +35,7 @@ internal sealed class UsageDailySection : Component<UsageDailyProps>
             .Margin(0)
             .WithKey("metric");
         var itemPadding = ThemeResource.Thickness("SelectorBarItemPadding");
-        metril = metril.Set(selector =>
+        metric = metric.Set(selector =>
         {
             foreach (var item in selector.Items)
             {
@@ -59,9 +59,9 @@ internal sealed class UsageDailySection : Component<UsageDailyProps>
             : [GridSize.Auto, GridSize.Star(1), GridSize.Auto],
             compact ? [GridSize.Auto, GridSize.Auto] : [GridSize.Auto],
             Factories.TextBlock(UsageUi.S("Usage_PerDay")).FontSize(16).FontWeight(FontWeights.SemiBold).VAlign(VerticalAlignment.Center).Margin(0).AutomationId("UsagePerDayTitle").Grid(row: 0, column: 0).WithKey("title"),
-            !compact ? metril.Grid(row: 0, column: 1) : null,
+            !compact ? metric.Grid(row: 0, column: 1) : null,
             view.Grid(row: 0, column: compact ? 1 : 2).WithKey("view-group"),
-            compact ? Factories.Grid([GridSize.Auto], [GridSize.Auto], metril.Grid(row: 0, column: 0)).Margin(0, 8, 0, 0).Grid(row: 1, column: 0, columnSpan: 2).AutomationId("UsageDailyMetricRow").WithKey("metric-row") : null);
+            compact ? Factories.Grid([GridSize.Auto], [GridSize.Auto], metric.Grid(row: 0, column: 0)).Margin(0, 8, 0, 0).Grid(row: 1, column: 0, columnSpan: 2).AutomationId("UsageDailyMetricRow").WithKey("metric-row") : null);
         // Today is taken in the filter's time zone, so the Today label matches how days are
         // bucketed.
         var today = DateOnly.FromDateTime(state.Filters.TimeZone == UsageTimeZoneMode.Utc ? DateTime.UtcNow : DateTime.Now);

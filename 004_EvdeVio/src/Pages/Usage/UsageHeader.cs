@@ -25,7 +25,7 @@ internal static class UsageHeader
         var summary = state.Dashboard?.Summary;
         // Unsupported or forbidden access replaces the cost with a title, and hides the actions
         // and the whole range row.
-        var estateState = state.Availability is UsageAvailability.Unsupported or UsageAvailability.Forbidden;
+        var accessUnavailable = state.Availability is UsageAvailability.Unsupported or UsageAvailability.Forbidden;
         var hasCost = summary?.CostKnown == true;
         // A zero total with unpriced entries shows the unpriced label rather than a misleading
         // zero. Any missing entries also mark the cost as a lower bound.
@@ -34,7 +34,7 @@ internal static class UsageHeader
             : summary!.Cost == 0 && summary.MissingCostEntries > 0
                 ? UsageUi.S("Usage_Overview_Unpriced")
                 : UsageUi.Cost(summary.Cost, summary.LowerBound || summary.MissingCostEntries > 0);
-        Element cost2Line = estateState
+        Element headline = accessUnavailable
             ? TextBlock(UsageUi.S(state.Availability == UsageAvailability.Unsupported
                 ? "Usage_Unsupported_Title" : "Usage_Forbidden_Title"))
                 .FontSize(14).FontWeight(FontWeights.SemiBold)
@@ -51,12 +51,12 @@ internal static class UsageHeader
         {
             // Wrapping keeps the headline in the stretching column and pins the partial chip to
             // its right.
-            cost2Line = Grid([GridSize.Star(1), GridSize.Auto], [GridSize.Auto],
-                cost2Line.Grid(0, 0),
+            headline = Grid([GridSize.Star(1), GridSize.Auto], [GridSize.Auto],
+                headline.Grid(0, 0),
                 UsageUi.Pill(UsageUi.S("Usage_PartialShort"), "UsageIncompleteChip")
                     .HelpText(incomplete).ToolTip(incomplete).Margin(8, 0, 0, 0).Grid(0, 1));
         }
-        var leftCaption = estateState
+        var leftCaption = accessUnavailable
             ? UsageUi.S(state.Availability == UsageAvailability.Unsupported
                 ? "Usage_Unsupported_Message" : "Usage_Forbidden_Message")
             : ContributorText(state);
@@ -74,11 +74,11 @@ internal static class UsageHeader
         // render.
         var mast = PageHero.Header(
             automationId: "UsageMast", glyph: "\uE9D2", title: UsageUi.S("Usage_Title"), titleAutomationId: "UsagePageMarker",
-            cost2Line.AutomationId("UsageHeadline"), left, estateState ? (Element)Empty() : actionModules.AutomationId("UsageMastActions"),
+            headline.AutomationId("UsageHeadline"), left, accessUnavailable ? (Element)Empty() : actionModules.AutomationId("UsageMastActions"),
             narrow: layout.Narrow, reducedMotion: !new global::Windows.UI.ViewManagement.UISettings().AnimationsEnabled,
             highContrast: highContrast, null, null, "usage", false);
         return VStack(16, mast,
-            estateState ? null : RangeRow(state, actions.Controller, layout)).AutomationId("UsageHeader");
+            accessUnavailable ? null : RangeRow(state, actions.Controller, layout)).AutomationId("UsageHeader");
     }
 
     public static string RangeWords(UsageFilters filters) => filters.Preset switch

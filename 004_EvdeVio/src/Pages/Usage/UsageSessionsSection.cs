@@ -122,12 +122,12 @@ internal static class UsageSessionsSection
         var session = props.Controller.State.Report?.Sessions.FirstOrDefault(r => r.Key == row.Key);
         // True only when the reported cost is zero and some entries lack a price. Such rows show
         // the unpriced label, matching the cost rule in Details.
-        var isPriced = session?.Usage?.Totals is { } priceTotals && priceTotals.TotalCost == 0 && priceTotals.MissingCostEntries > 0;
+        var unpriced = session?.Usage?.Totals is { } priceTotals && priceTotals.TotalCost == 0 && priceTotals.MissingCostEntries > 0;
         var cost = row.Computing
             ? UsageUi.S("Usage_Sessions_Computing")
             : session?.Usage is null || !session.Usage.Totals.HasValue("totalCost")
                 ? UsageUi.Dash
-                : isPriced
+                : unpriced
                     ? UsageUi.S("Usage_Overview_Unpriced")
                     : UsageUi.AnalysisCost(row.Cost, row.LowerBound || session.Usage.Totals.MissingCostEntries > 0);
         var tokens = session?.Usage is null ? UsageUi.Dash : UsageUi.ReportedTokens(session.Usage.Totals, "totalTokens", row.Tokens);
