@@ -123,8 +123,8 @@ internal static class GatewayConfigEnvelope
 
         // Taking two is enough to tell exactly one agent from several. Zero or more than one gives
         // null.
-        var markedDefaults = RosterAgents(config).Take(2).Select(agent => agent.Id).ToArray();
-        return markedDefaults.Length == 1 ? markedDefaults[0] : null;
+        var rosterIds = RosterAgents(config).Take(2).Select(agent => agent.Id).ToArray();
+        return rosterIds.Length == 1 ? rosterIds[0] : null;
     }
 
     /// <summary>

@@ -342,16 +342,16 @@ internal sealed class HubSearchController : IDisposable
             // A hit whose session also matches the query by its own metadata is listed under Chats
             // with its usual subtitle, not the snippet.
             var metadata = HubSearch.Find(new[] { item }, query, 5).Count > 0;
-            var one = string.Join(" ", hit.Snippet.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-            if (one.Length > 160)
+            var snippet = string.Join(" ", hit.Snippet.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+            if (snippet.Length > 160)
             {
                 // The cut keeps a surrogate pair whole. If position 159 starts a pair, only 159
                 // chars are kept. A 200-char snippet becomes 160 chars plus the ellipsis.
-                var cut = char.IsHighSurrogate(one[159]) ? 159 : 160;
-                one = one[..cut] + "…";
+                var cut = char.IsHighSurrogate(snippet[159]) ? 159 : 160;
+                snippet = snippet[..cut] + "…";
             }
             return item with { Group = metadata ? HubSearchGroup.Chats : HubSearchGroup.Messages,
-                Subtitle = metadata ? item.Subtitle : one, ServerMatch = true, Score = hit.Score };
+                Subtitle = metadata ? item.Subtitle : snippet, ServerMatch = true, Score = hit.Score };
         }).ToArray();
     }
 

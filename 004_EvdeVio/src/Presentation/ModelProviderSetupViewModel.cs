@@ -451,10 +451,10 @@ internal sealed class ModelProviderSetupViewModel : INotifyPropertyChanged
         if (!result.Done)
         {
             // A missing status counts as running.
-            var steps = result.Status is null or "running";
+            var running = result.Status is null or "running";
             // An unfinished result must be running. If it carries a step, that step needs an id, a
             // supported type, and a client, gateway or absent executor.
-            if (!steps || result.Step is { } step &&
+            if (!running || result.Step is { } step &&
                 (string.IsNullOrWhiteSpace(step.Id) || !SupportedStepTypes.Contains(step.Type, StringComparer.Ordinal) ||
                  step.Executor is not null and not ("client" or "gateway")))
             {

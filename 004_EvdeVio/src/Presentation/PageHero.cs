@@ -113,9 +113,9 @@ public static class PageHero
             // none.
             var left = column == 0 || span == 2 ? 0.0 : TileGap / 2;
             var right = span == 2 || column == columns - 1 ? 0.0 : TileGap / 2;
-            var margin = Tile(tiles[index], highContrast)
+            var tile = Tile(tiles[index], highContrast)
                 .Margin(left, row == 0 ? 0.0 : TileGap / 2, right, row == rows - 1 ? 0.0 : TileGap / 2);
-            children.Add(margin.Grid(row: row, column: column, rowSpan: 1, columnSpan: span)
+            children.Add(tile.Grid(row: row, column: column, rowSpan: 1, columnSpan: span)
                 .VAlign(VerticalAlignment.Stretch)
                 .WithKey(tiles[index].AutomationId));
         }
