@@ -24,7 +24,7 @@ internal sealed class HubSearchController : IDisposable
     private readonly Dictionary<string, string> _unavailable = new();
     private bool _open;
     private object? _owner;
-    private int _limit = 5;
+    private int _limit = HubSearch.GroupLimit;
     public HubSearchController(
         Func<HubSearchContext> capture,
         IUiDispatcher dispatcher,
@@ -51,7 +51,7 @@ internal sealed class HubSearchController : IDisposable
     {
         _owner = owner ?? this;
         _open = true;
-        _limit = 5;
+        _limit = HubSearch.GroupLimit;
         SetQuery("");
     }
 

@@ -106,9 +106,9 @@ public static class PageContentLayout
             // Padding sits inside Width, so add it on both sides to keep the content width exact.
             _column.Width = PageResponsiveLayout.ContentWidth(width) + (2 * horizontalPadding);
             // Caps the content at 1200; with 24 padding, MaxWidth is 1248.
-            _column.MaxWidth = 1200 + (2 * horizontalPadding);
+            _column.MaxWidth = PageResponsiveLayout.ContentMaxWidth + (2 * horizontalPadding);
             _column.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Center;
-            var padding = new Thickness(horizontalPadding, 4, horizontalPadding, 32);
+            var padding = new Thickness(horizontalPadding, PageResponsiveLayout.PaddingTop, horizontalPadding, PageResponsiveLayout.PaddingBottom);
             if (_column is Grid grid) grid.Padding = padding;
             else if (_column is StackPanel panel) panel.Padding = padding;
         }
