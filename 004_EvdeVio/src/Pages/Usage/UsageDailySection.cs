@@ -72,7 +72,7 @@ internal sealed class UsageDailySection : Component<UsageDailyProps>
         // costs below 1 show two decimals.
         var visual = table
             ? DailyTable(chart)
-            : UsageCharts.Columns(bars, chart.Ceiling, value => state.Metric == UsageMetric.Cost ? UsageFormat.Cost(value, UsageUi.Culture, value < 1 ? 2 : 0) : UsageFormat.Tokens((long)value, UsageUi.Culture), "UsageDailyChart", 180, average, Math.Min(36, Math.Max(1, (Props.Width - 56 - 32) / Math.Max(1, bars.Count) * .6)));
+            : UsageCharts.Columns(bars, chart.Ceiling, value => state.Metric == UsageMetric.Cost ? UsageFormat.Cost(value, UsageUi.Culture, value < 1 ? 2 : 0) : UsageFormat.Tokens((long)value, UsageUi.Culture), "UsageDailyChart", UsageCharts.PlotHeight, average, Math.Min(36, Math.Max(1, (Props.Width - UsageCharts.AxisWidth - 32) / Math.Max(1, bars.Count) * .6)));
         // This width is shared by the fact columns and the activity section.
         var width = Props.Width - 32d;
         var facts = UsageSections.Columns(UsagePageLayout.DailyFactColumns(width),

@@ -133,7 +133,7 @@ internal static class UsageExportFeedback
             // The dialog is capped at 560 and keeps 48 of margin inside the root. For example, a
             // root of 500 gives 452, and a root of 1000 gives 560. A root narrower than 48 gives a
             // negative value, so the body width below is clamped at 0.
-            double dialogWidth = Math.Min(560, size.Dialog - 48);
+            double dialogWidth = Math.Min(UsagePageLayout.DialogMaxWidth, size.Dialog - UsagePageLayout.DialogWindowInset);
             UseEffect(() =>
             {
                 ContentDialog? dialog = Props.Reference.Dialog;
@@ -220,7 +220,7 @@ internal static class UsageExportFeedback
     {
         // Below a width of 400 the label sits above its value. Otherwise the label gets a fixed
         // 120 px column.
-        bool stacked = width < 400;
+        bool stacked = width < UsagePageLayout.FactStackWidth;
         return Grid(stacked ? [GridSize.Star(1)] : [GridSize.Px(120), GridSize.Star(1)],
             stacked ? [GridSize.Auto, GridSize.Auto] : [GridSize.Auto],
             TextBlock(label).FontSize(12).Foreground(UsageUi.SecondaryText).Grid(row: 0, column: 0),

@@ -22,12 +22,12 @@ internal sealed class UsageSessionsList : Component<UsageSessionsListProps>
 
     public override Element Render()
     {
-        var (shown, setShown) = UseState(10);
+        var (shown, setShown) = UseState(UsageSessionsSection.PreviewRows);
         var state = Props.State;
         var sessions = Props.Sessions;
         var controller = Props.Props.Controller;
         // Changing start, end or query returns to the first ten rows; sort changes keep the count.
-        UseEffect(() => setShown(10),
+        UseEffect(() => setShown(UsageSessionsSection.PreviewRows),
             state.Filters.Start, state.Filters.End, state.Filters.Query);
         var rows = sessions.Rows;
         var visible = UsageInsights.VisibleSessions(sessions, shown, state.Detail?.Key);
@@ -113,7 +113,7 @@ internal sealed class UsageSessionsList : Component<UsageSessionsListProps>
                         .HelpText(UsageUi.S("Usage_LoadedSessions"))),
                 UsageUi.Note(UsageUi.F("Usage_Sessions_ShownLoadedFormat", UsageUi.Count(visible.Count),
                         UsageUi.Count(rows.Count))).AutomationId("UsageSessionsShownLoaded"),
-                Factories.VStack(4, [.. children]))
+                Factories.VStack(UsageSessionsSection.CardGap, [.. children]))
             .AutomationId("UsageSessions");
     }
 }

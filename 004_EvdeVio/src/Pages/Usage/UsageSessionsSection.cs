@@ -109,13 +109,13 @@ internal static class UsageSessionsSection
     /// gets a fixed 140 px column beside the value.
     /// </summary>
     private static Element DetailValue(string label, string value, string id, double width) => Factories.Grid(
-        width < 400 ? [GridSize.Star(1)] : [GridSize.Px(140), GridSize.Star(1)],
-        width < 400 ? [GridSize.Auto, GridSize.Auto] : [GridSize.Auto],
+        width < UsagePageLayout.FactStackWidth ? [GridSize.Star(1)] : [GridSize.Px(140), GridSize.Star(1)],
+        width < UsagePageLayout.FactStackWidth ? [GridSize.Auto, GridSize.Auto] : [GridSize.Auto],
         Factories.TextBlock(label).FontSize(12).Foreground(UsageUi.SecondaryText).Grid(row: 0, column: 0),
         Factories.TextBlock(value).FontSize(12).TextWrapping(TextWrapping.WrapWholeWords)
             .MaxLines(2).TextTrimming(TextTrimming.CharacterEllipsis).ToolTip(value)
-            .Margin(0, width < 400 ? 4 : 0, 0, 0).AutomationId(id + "Value")
-            .Grid(row: width < 400 ? 1 : 0, column: width < 400 ? 0 : 1));
+            .Margin(0, width < UsagePageLayout.FactStackWidth ? 4 : 0, 0, 0).AutomationId(id + "Value")
+            .Grid(row: width < UsagePageLayout.FactStackWidth ? 1 : 0, column: width < UsagePageLayout.FactStackWidth ? 0 : 1));
 
     internal static Element Row(UsageSessionRowView row, UsagePageProps props, UsagePageLayout layout)
     {

@@ -543,7 +543,7 @@ internal sealed class UsagePageController : IDisposable
         }
         // At most six automatic rechecks per reset. After that the page shows paused until Refresh
         // or a query change resets the counter.
-        if (_rechecks >= 6)
+        if (_rechecks >= UsageRefreshPolicy.MaxAutomaticRechecks)
         {
             Update(s => s with { AutoRefreshing = false, AutoRefreshPaused = true });
             return;

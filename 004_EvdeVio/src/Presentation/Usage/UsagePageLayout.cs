@@ -78,7 +78,7 @@ namespace EvdeVio.Presentation.Usage
 
         /// <summary>Columns for the activity tiles' fact grid at this column width.</summary>
         public static int ActivityColumns(double width) =>
-            PageResponsiveLayout.TileColumns(width, ActivityTileMinWidth, int.MaxValue, 12) >= 4
+            PageResponsiveLayout.TileColumns(width, ActivityTileMinWidth, int.MaxValue, PageResponsiveLayout.GapGroup) >= 4
                 ? 4
                 : 2;
     }
