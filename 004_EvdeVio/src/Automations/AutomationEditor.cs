@@ -585,14 +585,13 @@ internal sealed class AutomationEditor : Component<AutomationEditorProps>
                     // Switching presets keeps the current time (or the default time) and the
                     // current weekday. Both missing flags are cleared because the built expression
                     // always carries a time and a day.
-                    CronJobForm cleared = f.WithScheduleKind(CronScheduleKind.Cron) with
+                    return f.WithScheduleKind(CronScheduleKind.Cron) with
                     {
                         CronExpr = CronCalendar.Build(CalendarPatterns[index - 2].Pattern,
                             parsed?.Time ?? CronCalendar.DefaultTime, CronCalendar.WeeklyDay(f.CronExpr)),
                         ScheduleTimeMissing = false,
                         ScheduleDayMissing = false
                     };
-                    return cleared;
                 }, false);
         }, "AutomationEditorScheduleKind", enabled: true));
 

@@ -69,7 +69,6 @@ internal static class AutomationRunResult
         childElements.Add(run.DiagnosticsSummary is { Length: > 0 } diagnostics ? AutomationsVisuals.Secondary(diagnostics, 12) : null);
         childElements.Add(run.DeliverySuppressionReason is { Length: > 0 } suppression ? AutomationsVisuals.Secondary(t.Format("Runs_Suppressed", suppression), 12) : null);
         childElements.Add(run.DeliveryError is { Length: > 0 } deliveryError ? AutomationsVisuals.ErrorText(t.Format("Runs_DeliveryError", deliveryError), $"AutomationRunDeliveryError:{run.Key}") : null);
-        List<Element> footerBefore = childElements;
         List<Element> actions = new();
         // The preview falls back to the no-summary text, so the toggle is hidden only when that
         // text is blank as well.
@@ -79,7 +78,7 @@ internal static class AutomationRunResult
             Factories.VStack(8,
                 header,
                 rowPills,
-                Factories.VStack(4, footerBefore.ToArray()),
+                Factories.VStack(4, childElements.ToArray()),
                 actions.Count == 0 ? Factories.Empty() : Factories.HStack(4, actions.ToArray()))).Padding(0, 8, 0, 12).BorderBrush(Theme.CardStroke).BorderThickness(0, 0, 0, 1);
     }
 

@@ -1237,7 +1237,7 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
         var selected = state.AgentFilter is null
             ? 0
             : Array.IndexOf(agents.ToArray(), state.AgentFilter) + 1;
-        Element agentRail =
+        return
             ComboBox(options, selected, i =>
             {
                 // A negative index means the selection was cleared rather than chosen, so the
@@ -1251,6 +1251,5 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
                 .HAlign(HorizontalAlignment.Left).VAlign(VerticalAlignment.Center)
                 .AutomationName(t.Format("AgentFilterFor", t.AgentScope(state.AgentFilter)))
                 .AutomationId("AutomationsAgentFilter");
-        return agentRail;
     }
 }
