@@ -576,7 +576,7 @@ internal sealed class ReactorDashboardGallery : Component<DashboardGalleryProps>
         // Columns come from the content width with tiles at least 240 wide and 12 apart.
         var columns = PageResponsiveLayout.TileColumns(
             PageResponsiveLayout.ContentWidth(width), 240, int.MaxValue, 12);
-        var cards = Reactor.Factories.Grid(
+        return Reactor.Factories.Grid(
                 Enumerable.Repeat(GridSize.Star(1), columns).ToArray(),
                 Enumerable.Repeat(GridSize.Auto, (rows.Length + columns - 1) / columns).ToArray(),
                 rows.Select((row, index) =>
@@ -588,7 +588,6 @@ internal sealed class ReactorDashboardGallery : Component<DashboardGalleryProps>
             .Margin(0, 0, 0, 24)
             .AutomationName(LocalizationHelper.GetString("Dashboards_GalleryLabel"))
             .AutomationId("DashboardsCards");
-        return cards;
     }
 
     private static Element Card(DashboardGalleryProps props, DashboardSessionRow row,
