@@ -227,7 +227,7 @@ internal sealed class ReactorBoardView : Component<BoardViewProps>
         }
         // The button's own click does nothing because the attached flyout opens itself.
         return DashboardsStates.IconButton("\uE712", LocalizationHelper.GetString("Dashboards_MoreActions"), () => { }, "DashboardMoreActions")
-            .Set(button => ((Button)button).Flyout = menu);
+            .Set(button => button.Flyout = menu);
     }
 
     private static Element BoardHeader(
