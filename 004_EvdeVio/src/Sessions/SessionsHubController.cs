@@ -954,7 +954,7 @@ internal sealed class SessionsHubController
         // label sends no patch.
         if (trimmed == (row.Label ?? string.Empty).Trim()) return;
         if (!await GuardedAsync(T("UpdateFailed"),
-            _ => _.PatchAsync(row.Key, WorkspaceSessionMenu.RenamePatch(trimmed)),
+            operation => operation.PatchAsync(row.Key, WorkspaceSessionMenu.RenamePatch(trimmed)),
             requireCurrentRoster: true)) return;
         Update(s => s with
         {
@@ -984,8 +984,8 @@ internal sealed class SessionsHubController
         // The binding is captured so that Undo targets the connection the archive ran on, not a
         // later one.
         var binding = _binding;
-        if (!await GuardedAsync(T("ArchiveFailed"), _ =>
-            _.PatchAsync(row.Key, WorkspaceSessionMenu.ArchivePatch(true, row.SessionId)),
+        if (!await GuardedAsync(T("ArchiveFailed"), operation =>
+            operation.PatchAsync(row.Key, WorkspaceSessionMenu.ArchivePatch(true, row.SessionId)),
             binding, requireCurrentRoster: true)) return;
         CloseDetails(row.Key);
         var channel = SessionDisplayResolver.Resolve(row).Channel;
@@ -1011,7 +1011,7 @@ internal sealed class SessionsHubController
         // A pinned row comes back pinned.
         if (row.Pinned) patch.Pinned = true;
         if (await GuardedAsync(T("UndoFailed"),
-            _ => _.PatchAsync(row.Key, patch), binding,
+            operation => operation.PatchAsync(row.Key, patch), binding,
             requireCurrentRoster: true))
         {
             if (!IsCurrent(binding)) return;
@@ -1041,7 +1041,7 @@ internal sealed class SessionsHubController
     public async Task UnarchiveAsync(SessionInfo row, string title)
     {
         if (!await GuardedAsync(T("UnarchiveFailed"),
-            _ => _.PatchAsync(row.Key, WorkspaceSessionMenu.ArchivePatch(false, row.SessionId)),
+            operation => operation.PatchAsync(row.Key, WorkspaceSessionMenu.ArchivePatch(false, row.SessionId)),
             requireCurrentRoster: true)) return;
         ShowNotice(string.Empty, F("UnarchivedFormat", title), InfoBarSeverity.Success);
         await ReloadAsync(true);
