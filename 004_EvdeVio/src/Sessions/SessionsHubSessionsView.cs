@@ -741,14 +741,14 @@ internal static class SessionsHubSessionsView
         var color = SessionAppearance.NormalizeColor(row.Color);
         var icon = SessionAppearance.NormalizeIcon(row.Icon);
         var kind = SessionsHubProjection.DisplayKind(row);
-        var title1 = new List<Element>();
+        var titleLine = new List<Element>();
         Element? attention = null;
 
         if (icon is not null)
         {
-            title1.Add(SessionsHubView.Glyph(SessionsHubPresentation.IconGlyph(icon), 14, color is null ? Theme.SecondaryText : SessionsHubView.Strong(color)).VAlign(VerticalAlignment.Center));
+            titleLine.Add(SessionsHubView.Glyph(SessionsHubPresentation.IconGlyph(icon), 14, color is null ? Theme.SecondaryText : SessionsHubView.Strong(color)).VAlign(VerticalAlignment.Center));
         }
-        title1.Add(Factories.TextBlock(title).FontSize(14).FontWeight(row.Unread ? FontWeights.SemiBold : FontWeights.Normal).TextTrimming(TextTrimming.CharacterEllipsis).VAlign(VerticalAlignment.Center));
+        titleLine.Add(Factories.TextBlock(title).FontSize(14).FontWeight(row.Unread ? FontWeights.SemiBold : FontWeights.Normal).TextTrimming(TextTrimming.CharacterEllipsis).VAlign(VerticalAlignment.Center));
         if (SessionsHubPresentation.HasStoppedWithError(row))
         {
             var detail = string.IsNullOrWhiteSpace(row.LastRunError) ? T("NeedsAttentionFallback") : row.LastRunError!;
@@ -764,30 +764,30 @@ internal static class SessionsHubSessionsView
             // rendered a second time on its own line below.
             if (context.IsWide)
             {
-                title1.Add(attention!);
+                titleLine.Add(attention!);
                 attention = null;
             }
         }
         if (row.Pinned)
         {
-            title1.Add(SessionsHubView.Glyph("\uE718", 12, SessionsHubView.Strong("yellow")).VAlign(VerticalAlignment.Center));
+            titleLine.Add(SessionsHubView.Glyph("\uE718", 12, SessionsHubView.Strong("yellow")).VAlign(VerticalAlignment.Center));
         }
         if (row.Unread)
         {
-            title1.Add(SessionsHubView.Badge(T("Unread"), Theme.Accent, Theme.Ref("TextOnAccentFillColorPrimaryBrush"), $"SessionsHubUnread:{row.Key}"));
+            titleLine.Add(SessionsHubView.Badge(T("Unread"), Theme.Accent, Theme.Ref("TextOnAccentFillColorPrimaryBrush"), $"SessionsHubUnread:{row.Key}"));
         }
         if (row.Category is { } category && state.GroupBy != SessionsGroupBy.Classification)
         {
-            title1.Add(SessionsHubView.Pill(category, SessionAppearance.PaletteColor(category), "\uE8DA", null));
+            titleLine.Add(SessionsHubView.Pill(category, SessionAppearance.PaletteColor(category), "\uE8DA", null));
         }
         if (SessionsHubProjection.IsCloudWorker(row))
         {
-            title1.Add(SessionsHubView.Pill(SessionsHubPresentation.Placement(row.PlacementState), "purple", CloudGlyph, null));
+            titleLine.Add(SessionsHubView.Pill(SessionsHubPresentation.Placement(row.PlacementState), "purple", CloudGlyph, null));
         }
         // Only the All view marks archived rows. The same condition dims the header at 768.
         if (row.Archived && state.Filters.Status == SessionArchiveFilter.All)
         {
-            title1.Add(SessionsHubView.NeutralBadge(T("Archived")));
+            titleLine.Add(SessionsHubView.NeutralBadge(T("Archived")));
         }
 
         var meta = new List<Element>();
@@ -842,7 +842,7 @@ internal static class SessionsHubSessionsView
                 Leading(row, agent, resolvedDisplay.AgentId ?? row.Key, tone).Grid(0, 0),
                 Factories.VStack(
                         3,
-                        Factories.HStack(8, [.. title1]),
+                        Factories.HStack(8, [.. titleLine]),
                         attention is null ? Factories.Empty() : attention.HAlign(HorizontalAlignment.Left).Margin(0, 2, 0, 2),
                         Factories.HStack(6, [.. meta]))
                     .VAlign(VerticalAlignment.Center)
