@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using R = Microsoft.UI.Reactor.Factories;
-using XamlAutomationPeer = Microsoft.UI.Xaml.Automation.Peers.AutomationLandmarkType;
+using XamlLandmarkType = Microsoft.UI.Xaml.Automation.Peers.AutomationLandmarkType;
 using XamlTextWrapping = Microsoft.UI.Xaml.TextWrapping;
 using XamlWindows = Windows;
 
@@ -77,7 +77,7 @@ internal static class SessionsHubDetailsView
 
         return R.Border(R.VStack(16, blocks.ToArray()))
             .Padding(4, 4, 4, 8)
-            .Landmark(XamlAutomationPeer.Custom)
+            .Landmark(XamlLandmarkType.Custom)
             .AutomationId("SessionsHubDetails")
             .AutomationName(F("DetailsFor", title));
     }
