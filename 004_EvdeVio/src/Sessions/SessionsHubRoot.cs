@@ -168,7 +168,7 @@ internal sealed class SessionsHubRoot : Component<SessionsHubRootProps>
     {
         var state = context.State;
         var controller = context.Controller;
-        var (line, emphasis) = SessionsHubPresentation.MastCopy(state);
+        var (line, detail) = SessionsHubPresentation.MastCopy(state);
         var tabs = SelectorBar(
             new[] { SelectorBarItem(T("TabSessions"), (string?)null), SelectorBarItem(T("TabWorktrees"), (string?)null) },
             state.Tab == SessionsHubTab.Worktrees ? 1 : 0,
@@ -209,8 +209,8 @@ internal sealed class SessionsHubRoot : Component<SessionsHubRootProps>
             .TextWrapping(TextWrapping.WrapWholeWords)
             .MaxLines(2)
             .AutomationId("SessionsHubMastHeadline");
-        // A blank emphasis string leaves out the subtitle element.
-        var subtitle = string.IsNullOrWhiteSpace(emphasis) ? null : Factories.TextBlock(emphasis)
+        // A blank detail string leaves out the subtitle element.
+        var subtitle = string.IsNullOrWhiteSpace(detail) ? null : Factories.TextBlock(detail)
             .FontSize(12).Foreground(Theme.SecondaryText)
             .TextWrapping(TextWrapping.WrapWholeWords)
             .MaxLines(3)
