@@ -132,7 +132,7 @@ internal static class SessionsHubDetailsView
         var saveDisabled = state.CanMutateRows ? T("Save") : T("RosterNotCurrent");
         // A draft applies only when its key matches this row. Otherwise another row's unsaved text
         // would show here.
-        var draft = state.LabelDraft.Item1 == row.Key ? state.LabelDraft.Item2 : row.Label ?? "";
+        var draft = state.LabelDraft.Key == row.Key ? state.LabelDraft.Text : row.Label ?? "";
         // Both sides are compared trimmed. "Build " against "Build" is not dirty, so Save stays
         // disabled.
         var dirty = draft.Trim() != (row.Label ?? "").Trim();

@@ -382,8 +382,8 @@ internal static class SessionsHubSessionsView
         {
             var rows = group.Rows.Where(row => pageKeys.Contains(row.Key)).ToArray();
             // An empty classification group gets its own item only when grouping by
-            // classification, no filter narrows the list and the page's Item2 is 0.
-            var showsEmptyCurrentGroup = state.GroupBy == SessionsGroupBy.Classification && group.Rows.Count == 0 && page.Item2 == 0 && !state.Filters.IsNarrowed;
+            // classification, no filter narrows the list and the page's Index is 0.
+            var showsEmptyCurrentGroup = state.GroupBy == SessionsGroupBy.Classification && group.Rows.Count == 0 && page.Index == 0 && !state.Filters.IsNarrowed;
             if (rows.Length == 0 && !showsEmptyCurrentGroup)
             {
                 continue;
