@@ -195,7 +195,7 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
         }, store);
         UseEffect(() => {
             if (state.Notice is { } notice)
-                announce.Announce(t.Notice(notice).Item2, notice.IsError);
+                announce.Announce(t.Notice(notice).Message, notice.IsError);
         }, state.Notice?.Id ?? 0L);
         UseEffect(() =>
         {

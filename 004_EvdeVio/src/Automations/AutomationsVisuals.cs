@@ -142,7 +142,7 @@ internal static class AutomationsVisuals
         if (job.Schedule.IsWebManaged
             || (job.Schedule.Kind == CronScheduleKind.Cron
                 && CronCalendar.TryParse(job.Schedule.Expr) is not
-                    { Item1: CronCalendarPattern.Workdays or CronCalendarPattern.Weekends or CronCalendarPattern.Daily }))
+                    { Pattern: CronCalendarPattern.Workdays or CronCalendarPattern.Weekends or CronCalendarPattern.Daily }))
         {
             return true;
         }
