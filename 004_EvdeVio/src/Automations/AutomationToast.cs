@@ -59,7 +59,7 @@ internal sealed class AutomationToast : Component<AutomationToastProps>
             OnClosed = notice.IsError ? () => dismiss(notice.Id) : null,
         };
         return bar
-            .MaxWidth(480)
+            .MaxWidth(AutomationsVisuals.ToastMaxWidth)
             .AutomationName(message)
             .AutomationId(isLatest ? "AutomationsNotice" : $"AutomationToastMessage:{notice.Id}");
     }

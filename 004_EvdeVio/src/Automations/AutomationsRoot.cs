@@ -156,7 +156,7 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
         var twoColumns = PageResponsiveLayout.UseTwoColumns(contentWidth);
         // Dialog width leaves 24 on each side and is capped at 560. A window of 500 gives 452, one
         // of 1000 gives 560, and anything under 48 gives 0.
-        var dialogWidth = Math.Min(560d, Math.Max(0d, hostSize.WindowWidth - 48d));
+        var dialogWidth = Math.Min(AutomationsVisuals.DialogMaxWidth, Math.Max(0d, hostSize.WindowWidth - AutomationsVisuals.DialogWindowMargin));
         UseEffect(() =>
         {
             void Changed(object? _, AutomationsSnapshot snapshot) => setState(snapshot);
@@ -420,7 +420,7 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
                     change => ChangeEditor(editorNonce, change),
                     savedId => CloseEditor(editorNonce, savedId))
                 { Narrow = narrow })
-                .Height(640);
+                .Height(AutomationsVisuals.EditorHeight);
             // Closing the dialog any way other than a save reports a cancel, which stashes a
             // changed form as a draft.
             dialog = (ContentDialog("", editorContent.WithKey($"editor-{editorNonce}"), "")
@@ -492,7 +492,7 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
         var toastStack = VStack(8, toasts.Select((notice, i) =>
             Component<AutomationToast, AutomationToastProps>(new AutomationToastProps(notice, t, i == toasts.Length - 1, DismissToast))
                 .WithKey($"toast-{notice.Id}")).ToArray())
-            .HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Bottom).MaxWidth(480)
+            .HAlign(HorizontalAlignment.Center).VAlign(VerticalAlignment.Bottom).MaxWidth(AutomationsVisuals.ToastMaxWidth)
             .Margin(20)
             .Set(native => native.RequestedTheme = host.ActualTheme())
             .WithKey("toasts");
@@ -909,7 +909,7 @@ internal sealed class AutomationsRoot : Component<AutomationsRootProps>
         // from 820 up they sit side by side with a 320 minimum each.
         if (earlierRows.Count == 0)
             body = listElement;
-        else if (PageResponsiveLayout.Snap(width) < 820)
+        else if (PageResponsiveLayout.Snap(width) < AutomationsVisuals.AgendaColumnsMinWidth)
             body = VStack(16, listElement, VStack(8, earlierRows.ToArray())).AutomationId("AutomationsAgendaBody");
         else
             body = Grid([GridSize.Star(), GridSize.Star()], [GridSize.Auto],
