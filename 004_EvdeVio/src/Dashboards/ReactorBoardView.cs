@@ -522,12 +522,12 @@ internal sealed class ReactorBoardView : Component<BoardViewProps>
             // six columns and overflows its card.
             new BoardGridItem(
                 widget.Name,
-                stacked ? 12 : widget.SizeW,
+                stacked ? BoardGridLayout.Columns : widget.SizeW,
                 BoardGridLayout.EffectiveRows(
                     widget,
                     contentHeights.Current.TryGetValue(widget.Name, out var h) ? h : null,
-                    20),
-                widget.Position)), 20);
+                    BoardGridLayout.MaxItemRows),
+                widget.Position)), BoardGridLayout.MaxItemRows);
         // At least one row, even when layout yields none.
         var rowCount = Math.Max(
             1,
@@ -592,24 +592,24 @@ internal sealed class ReactorBoardView : Component<BoardViewProps>
                 .WithKey(widget.Name);
         }).ToArray();
 
-        var columns = Enumerable.Repeat(GridSize.Star(1), 12).ToArray();
+        var columns = Enumerable.Repeat(GridSize.Star(1), BoardGridLayout.Columns).ToArray();
         var rows = Enumerable.Range(0, rowCount)
             .Select(row => reportRows.Contains(row)
                 ? GridSize.Auto
-                : GridSize.Px(56))
+                : GridSize.Px(BoardGridLayout.RowHeight))
             .ToArray();
         return Grid(columns: columns, rows: rows, children: cells)
             .Set(grid =>
             {
                 tabPanels.Current[tabId] = grid;
-                grid.ColumnSpacing = 12;
-                grid.RowSpacing = 12;
+                grid.ColumnSpacing = BoardGridLayout.Gap;
+                grid.RowSpacing = BoardGridLayout.Gap;
                 // Each report owns its complete intrinsic height; fixed
                 // 56 px rows would clip only the row that carries it.
                 foreach (var row in reportRows)
                 {
                     // Keeps auto-sized report rows at least as tall as a fixed row.
-                    grid.RowDefinitions[row].MinHeight = 56;
+                    grid.RowDefinitions[row].MinHeight = BoardGridLayout.RowHeight;
                 }
             })
             .Stagger(TimeSpan.FromMilliseconds(reducedMotion ? 0 : 45))
