@@ -165,8 +165,8 @@ internal sealed class ReactorBoardView : Component<BoardViewProps>
             rows: [GridSize.Auto, GridSize.Auto, GridSize.Auto],
             children: rows.ToArray()))
             .Width(PageResponsiveLayout.ContentWidth(width) + 2 * horizontal)
-            .MaxWidth(1200 + 2 * horizontal)
-            .Padding(horizontal, Props.Embedded ? 12 : 4, horizontal, Props.Embedded ? 0 : 32)
+            .MaxWidth(PageResponsiveLayout.ContentMaxWidth + 2 * horizontal)
+            .Padding(horizontal, Props.Embedded ? 12 : PageResponsiveLayout.PaddingTop, horizontal, Props.Embedded ? 0 : PageResponsiveLayout.PaddingBottom)
             .HAlign(HorizontalAlignment.Center)
             .AutomationName(LocalizationHelper.GetString("Dashboards_BoardLabel"))
             .AutomationId("DashboardView");

@@ -271,8 +271,8 @@ internal sealed class ReactorDashboardGallery : Component<DashboardGalleryProps>
             sections.ToArray()))
             .Set(control => { focusRoot.Current = control; bindReturnFocusRoot.Current?.Invoke(control); })
             .Width(PageResponsiveLayout.ContentWidth(width) + 2 * PageResponsiveLayout.HorizontalPadding(PageResponsiveLayout.TierFor(width)))
-            .MaxWidth(1200 + 2 * PageResponsiveLayout.HorizontalPadding(PageResponsiveLayout.TierFor(width)))
-            .Padding(PageResponsiveLayout.HorizontalPadding(PageResponsiveLayout.TierFor(width)), 4, PageResponsiveLayout.HorizontalPadding(PageResponsiveLayout.TierFor(width)), 32)
+            .MaxWidth(PageResponsiveLayout.ContentMaxWidth + 2 * PageResponsiveLayout.HorizontalPadding(PageResponsiveLayout.TierFor(width)))
+            .Padding(PageResponsiveLayout.HorizontalPadding(PageResponsiveLayout.TierFor(width)), PageResponsiveLayout.PaddingTop, PageResponsiveLayout.HorizontalPadding(PageResponsiveLayout.TierFor(width)), PageResponsiveLayout.PaddingBottom)
             .HAlign(HorizontalAlignment.Center)
             .AutomationId("DashboardsGallery");
 

@@ -52,8 +52,8 @@ internal sealed class ReactorDisconnectedDashboards : Component<DashboardsRootPr
                                 ReactorDashboardGallery.Hero(state, state.AgentId, DashboardGallerySnapshot.Initial, () => { }, width, highContrast, reducedMotion),
                                 info))
                         .Width(PageResponsiveLayout.ContentWidth(width) + 2 * padding)
-                        .MaxWidth(1200 + 2 * padding)
-                        .Padding(padding, 4, padding, 32)
+                        .MaxWidth(PageResponsiveLayout.ContentMaxWidth + 2 * padding)
+                        .Padding(padding, PageResponsiveLayout.PaddingTop, padding, PageResponsiveLayout.PaddingBottom)
                         .HAlign(HorizontalAlignment.Center)))
             .Margin(0, state.TopInset, 0, 0)
             .AutomationId("DashboardsDisconnectedViewport")
