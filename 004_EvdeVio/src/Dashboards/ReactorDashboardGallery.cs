@@ -575,7 +575,7 @@ internal sealed class ReactorDashboardGallery : Component<DashboardGalleryProps>
         var now = DateTimeOffset.UtcNow;
         // Columns come from the content width with tiles at least 240 wide and 12 apart.
         var columns = PageResponsiveLayout.TileColumns(
-            PageResponsiveLayout.ContentWidth(width), 240, int.MaxValue, 12);
+            PageResponsiveLayout.ContentWidth(width), DashboardsPresentation.BoardTileMinWidth, int.MaxValue, 12);
         return Reactor.Factories.Grid(
                 Enumerable.Repeat(GridSize.Star(1), columns).ToArray(),
                 Enumerable.Repeat(GridSize.Auto, (rows.Length + columns - 1) / columns).ToArray(),
@@ -718,7 +718,7 @@ internal sealed class ReactorDashboardGallery : Component<DashboardGalleryProps>
     private static Element Skeleton(double width)
     {
         var columns = PageResponsiveLayout.TileColumns(
-            PageResponsiveLayout.ContentWidth(width), 240, int.MaxValue, 12);
+            PageResponsiveLayout.ContentWidth(width), DashboardsPresentation.BoardTileMinWidth, int.MaxValue, 12);
         var cards = Enumerable.Range(0, 6).Select(index =>
             Reactor.Factories.Border(Reactor.Factories.Empty())
                 .Height(CardHeight)
