@@ -115,10 +115,10 @@ internal static class DashboardsArt
         // The tiles fit the 150×96 design box. For example, the third tile spans x 64–134 and y
         // 48–90.
         return Factories.Canvas(
-                Tile(0, 22, 58, 46, 2, "\uE9F9", 4200, 3),
-                Tile(64, 6, 44, 36, 0, "\uE943", 3600, 4),
-                Tile(64, 48, 70, 42, 1, "\uE774", 4800, 3),
-                Tile(114, 0, 34, 34, 3, "\uE734", 3000, 5))
+                Tile(0, 22, 58, 46, DashboardHues.Purple, "\uE9F9", 4200, 3),
+                Tile(64, 6, 44, 36, DashboardHues.Blue, "\uE943", 3600, 4),
+                Tile(64, 48, 70, 42, DashboardHues.Teal, "\uE774", 4800, 3),
+                Tile(114, 0, 34, 34, DashboardHues.Pumpkin, "\uE734", 3000, 5))
             .Size(150 * scale, 96 * scale)
             .AccessibilityView(Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
     }

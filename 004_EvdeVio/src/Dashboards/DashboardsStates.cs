@@ -133,7 +133,7 @@ internal static class DashboardsStates
             null,
             false,
             null,
-            2);
+            DashboardHues.Purple);
 
     /// <summary>
     /// The label serves as both tooltip and automation name because the button shows only an icon.

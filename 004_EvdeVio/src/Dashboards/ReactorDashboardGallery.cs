@@ -491,7 +491,7 @@ internal sealed class ReactorDashboardGallery : Component<DashboardGalleryProps>
         var body = rows.IsEmpty
             ? DashboardsStates.Status("DashboardsNoResults", "\uE721",
                 LocalizationHelper.GetString("Dashboards_NoResults_Title"),
-                LocalizationHelper.GetString("Dashboards_NoResults_Detail"), null, false, null, 1)
+                LocalizationHelper.GetString("Dashboards_NoResults_Detail"), null, false, null, DashboardHues.Teal)
             : Cards(props, rows.Take(shown).ToImmutableArray(), fallback, reducedMotion, width);
         var fresh = new List<Element>();
         // Fresh today is taken from all rows, not the filtered ones, using local time so "today"
