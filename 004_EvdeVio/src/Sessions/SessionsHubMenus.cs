@@ -10,7 +10,7 @@ using static EvdeVio.Sessions.SessionsHubView;
 namespace EvdeVio.Sessions;
 
 /// Shared per-session menu. `internal` (not private): the expanded Sessions card's
-/// ⋯ menu in SessionsHubView reuses it verbatim rather than carrying a copy (ADR-0014).
+/// ⋯ menu in SessionsHubView reuses it verbatim rather than carrying a copy.
 internal static class SessionsHubMenus
 {
     public static MenuFlyoutItemBase[] SessionMenu(
@@ -31,7 +31,7 @@ internal static class SessionsHubMenus
         var items = new List<MenuFlyoutItemBase>
         {
             Item(T("OpenInChat"), "\uE8BD", () => controller.OpenInChat(row.Key), row.Kind != "global"),
-            // Opens the Usage dashboard focused on this session (ADR-0020): admins of
+            // Opens the Usage dashboard focused on this session: admins of
             // a gateway with operator.read open per-session detail, everyone else the
             // session summary. Not gated on the Sessions write permission — read-only.
             Item(LocalizationHelper.GetString("SessionsPage_OpenDashboard.Text"), "\uF246",
@@ -139,7 +139,7 @@ internal static class SessionsHubMenus
         SessionInfo row,
         string title)
     {
-        // ⋯ Move to group (ADR-0013): radio of the roster's known groups plus
+        // ⋯ Move to group: radio of the roster's known groups plus
         // "Remove from group", same control the session-tile context menu uses.
         yield return Factories.MenuSubItem(T("MoveToGroup"), GroupItems(context, row)) with
         {
@@ -147,7 +147,7 @@ internal static class SessionsHubMenus
         };
     }
 
-    // Stable group menu: known roster groups + "Remove from group" (ADR-0013).
+    // Stable group menu: known roster groups + "Remove from group".
     private static MenuFlyoutItemBase Radio(
         string text,
         string group,
