@@ -59,7 +59,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
         // column.
         var detailRow = Grid(layout.Stacked
             ? [GridSize.Star(1)]
-            : [GridSize.Px(340), GridSize.Px(32), GridSize.Star(1)],
+            : [GridSize.Px(SystemsLayout.CapabilitiesWidth), GridSize.Px(SystemsLayout.DetailsColumnGap), GridSize.Star(1)],
             layout.Stacked ? [GridSize.Auto, GridSize.Px(16), GridSize.Auto] : [GridSize.Auto],
             [capabilities.VAlign(VerticalAlignment.Top).Grid(0, 0),
             VStack(16, stats.ToArray()).Grid(layout.Stacked ? 2 : 0, layout.Stacked ? 0 : 2)]).AutomationId("SystemsDetailsGrid");

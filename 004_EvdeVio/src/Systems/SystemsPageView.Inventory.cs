@@ -67,7 +67,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
                             .Background(Theme.Ref(SystemsHue.ForKind(kind).Brush)).VCenter()
                             .AccessibilityView(Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw),
                         SectionHeading(heading))
-                    .Margin(4d, GroupHeadingTopMargin, 4d, 0d),
+                    .Margin(SectionHeadingInset, GroupHeadingTopMargin, SectionHeadingInset, 0d),
                 list)
             .WithKey(automationId);
     }
@@ -149,7 +149,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
             // the name, at row 1 and column 1, and swaps its left gap for a top gap. Otherwise it
             // sits in a fixed 180 px column.
             default:
-                return Factories.Grid([GridSize.Auto, GridSize.Star(1d), layout.CompactHeader ? GridSize.Auto : GridSize.Px(180d)],
+                return Factories.Grid([GridSize.Auto, GridSize.Star(1d), layout.CompactHeader ? GridSize.Auto : GridSize.Px(SystemsLayout.HeaderMetadataWidth)],
                         layout.CompactHeader ? new[] { GridSize.Auto, GridSize.Auto } : new[] { GridSize.Auto },
                         MachineAvatar(row, status, 36d, 18d).VCenter().Margin(0d, 0d, 12d, 0d).Grid(0, 0, 1, 1),
                         VStack(2d,

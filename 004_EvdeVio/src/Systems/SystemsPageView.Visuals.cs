@@ -249,7 +249,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
             var (width, setWidth) = UseState(0.0);
             return Rows(
                     Props.Tiles,
-                    PageResponsiveLayout.TileColumns(width, 160, int.MaxValue, GroupHeadingTopMargin),
+                    PageResponsiveLayout.TileColumns(width, SystemsLayout.StatTileMinWidth, int.MaxValue, GroupHeadingTopMargin),
                     stretchLastSingle: true)
                 .OnSizeChanged((_, args) => setWidth(args.NewSize.Width))
                 .AutomationId("SystemsStatRows");

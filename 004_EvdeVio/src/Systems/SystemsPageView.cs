@@ -211,9 +211,9 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
                         Banners(state, controller, actions, layout),
                         Body(state, controller, actions, setDialog, now, layout, visibleExpandedRows, setRowExpanded,
                              rowControls.Current, RegisterRow))
-                        .Width(PageResponsiveLayout.ContentWidth(layout.HostWidth)).MaxWidth(1200).HAlign(HorizontalAlignment.Center)
+                        .Width(PageResponsiveLayout.ContentWidth(layout.HostWidth)).MaxWidth(PageResponsiveLayout.ContentMaxWidth).HAlign(HorizontalAlignment.Center)
                         .AutomationId("SystemsContentColumn")
-                        .Margin(layout.PagePadding, 4, layout.PagePadding, 32)))
+                        .Margin(layout.PagePadding, PageResponsiveLayout.PaddingTop, layout.PagePadding, PageResponsiveLayout.PaddingBottom)))
                 with
                 {
                     // With horizontal scrolling off, the column width follows the viewport.
