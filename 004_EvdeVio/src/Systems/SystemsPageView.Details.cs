@@ -165,7 +165,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
         }
         var freshness = row.MeasuredAt is { } measured
             ? TextBlock(SystemsText.F("Stats_Sampled", SystemsText.CompactAge(measured, now))).TextWrapping(TextWrapping.WrapWholeWords).FontSize(12).Foreground(Theme.Ref("TextFillColorTertiaryBrush")).AutomationId("SystemsStatsSampled")
-            : (Element)Empty();
+            : Empty();
         // Last-known values use the secondary colour, and live values use the success colour.
         var liveness = lastKnown ? "TextFillColorSecondaryBrush" : "SystemFillColorSuccessBrush";
         var caption = HStack(4, Glyph(lastKnown ? "\uE823" : "\uE91F", 10).Foreground(Theme.Ref(liveness)), TextBlock(SystemsText.S(lastKnown ? "Stats_LastKnownBadge" : "Stats_LiveBadge")).FontSize(12).Foreground(Theme.Ref(liveness)));

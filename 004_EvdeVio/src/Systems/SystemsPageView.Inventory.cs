@@ -113,7 +113,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
         // Only the non-machine grid layout uses this block.
         var meta = VStack(4d, StatusBadge(status, statusLabel),
             issueSummary is null
-                ? (Microsoft.UI.Reactor.Core.Element)Factories.Empty()
+                ? Factories.Empty()
                 : Factories.TextBlock(issueSummary).FontSize(12d).TextWrapping(TextWrapping.Wrap)
                     .Foreground(Theme.Ref("TextFillColorSecondaryBrush"))
                     .ToolTip(issueLine ?? issueSummary)
@@ -136,7 +136,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
                             .AutomationName(SystemsText.F("Status_Name", statusLabel))
                             .AutomationId("SystemsMeta_" + row.Id),
                         issueSummary is null
-                            ? (Microsoft.UI.Reactor.Core.Element)Factories.Empty()
+                            ? Factories.Empty()
                             : Factories.TextBlock(issueSummary).FontSize(12d).TextWrapping(TextWrapping.Wrap)
                                 .Foreground(Theme.Ref("TextFillColorSecondaryBrush")).ToolTip(issueLine ?? issueSummary)
                                 .AutomationId("SystemsIssueSummary_" + row.Id),

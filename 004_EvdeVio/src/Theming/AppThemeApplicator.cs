@@ -124,7 +124,7 @@ internal sealed class AppThemeApplicator
         Microsoft.UI.Xaml.Application app = Microsoft.UI.Xaml.Application.Current!;
         List<ResourceDictionary> containers = [.. FluentThemeDictionary(app.Resources, AppModeThemeKey()) is { } owning
             ? [owning]
-            : new[] { (ResourceDictionary)app.Resources }];
+            : new[] { app.Resources }];
 
         foreach ((string Key, double Value) in ThemeResourceProjection.CornerRadii(
                      theme.PaletteFor(mode).Radii))
