@@ -136,8 +136,7 @@ public sealed partial class WorkspacePaneFooter : Microsoft.UI.Xaml.Controls.Use
     internal void ApplyConnection(string label, ConnectionStatusAccent accent)
     {
         _connectionLabel = label;
-        var style = BadgeStyle(accent);
-        OwnerAvatarStatusDot.Style = style;
+        OwnerAvatarStatusDot.Style = BadgeStyle(accent);
         ApplyOwnerHelpText();
         ApplyOwnerToolTip();
     }
@@ -259,10 +258,9 @@ public sealed partial class WorkspacePaneFooter : Microsoft.UI.Xaml.Controls.Use
     {
         if (_inbox is null || _inboxCommands is not { } commands) return;
 
-        var inbox = NotificationContent;
         // A fresh set of wrappers is built on every opening. Each one hides the flyout before
         // handing the action to the host.
-        inbox.Initialize(_inbox, new InboxViewCommands(
+        NotificationContent.Initialize(_inbox, new InboxViewCommands(
             route =>
             {
                 NotificationsFlyout.Hide();

@@ -121,7 +121,6 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
             request.Platform,
             SystemsText.S("Pairing_Message"),
             unavailableReason) ?? SystemsText.S("Pairing_Message");
-        var unavailableDetail = unavailableReason;
         var identity = Factories.Grid(
             columns: [GridSize.Star(1), GridSize.Auto],
             rows: [GridSize.Auto],
@@ -161,7 +160,7 @@ internal sealed partial class SystemsPageView : Component<SystemsPageProps>
             .HAlign(Microsoft.UI.Xaml.HorizontalAlignment.Stretch)
             .HorizontalContentAlignment(Microsoft.UI.Xaml.HorizontalAlignment.Stretch)
             .AutomationName(pairingAutomationName)
-            .HelpText(unavailableDetail)
+            .HelpText(unavailableReason)
             .AutomationId($"SystemsPairing_{request.Key}")
             .Set(control => rowControls[request.Key] = control)
             .WithKey($"pairing:{request.Key}");
