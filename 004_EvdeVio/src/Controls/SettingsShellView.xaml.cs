@@ -66,9 +66,9 @@ internal sealed partial class SettingsShellView : UserControl
     /// </summary>
     static SettingsShellView()
     {
-        const string ReadyPollMilliseconds = "SELVAVIA_ACCESSIBILITY_READY_SETTLE_MS";
+        const string SettleMillisecondsVariable = "SELVAVIA_ACCESSIBILITY_READY_SETTLE_MS";
         AccessibilityReadySettleTimeout = int.TryParse(
-            Environment.GetEnvironmentVariable(ReadyPollMilliseconds),
+            Environment.GetEnvironmentVariable(SettleMillisecondsVariable),
             out var configuredMilliseconds) && configuredMilliseconds > 0
             ? TimeSpan.FromMilliseconds(configuredMilliseconds)
             : TimeSpan.FromSeconds(5);

@@ -351,12 +351,12 @@ public sealed partial class WorkspacePaneFooter : Microsoft.UI.Xaml.Controls.Use
 
         // The gap sits before every button except the first one in its row or stack. It is a top
         // gap in the rail and a left gap otherwise.
-        Thickness verticalGap = rail ? new Thickness(0, ButtonGap, 0, 0) : new Thickness(ButtonGap, 0, 0, 0);
+        Thickness leadingGap = rail ? new Thickness(0, ButtonGap, 0, 0) : new Thickness(ButtonGap, 0, 0, 0);
         // The dashboard comes first in the rail and in the title bar, because the owner is
         // collapsed there.
-        DashboardButton.Margin = titleBar || rail ? new Thickness(0) : verticalGap;
-        NotificationsButton.Margin = verticalGap;
-        OwnerButton.Margin = rail ? verticalGap : new Thickness(0);
+        DashboardButton.Margin = titleBar || rail ? new Thickness(0) : leadingGap;
+        NotificationsButton.Margin = leadingGap;
+        OwnerButton.Margin = rail ? leadingGap : new Thickness(0);
 
         // Tab order follows the visual order of each layout.
         DashboardButton.TabIndex = rail ? 0 : 1;
