@@ -346,7 +346,7 @@ public sealed record CronJobForm
     }
 
     public bool SupportsAnnounce =>
-        PayloadKind == CronPayloadKind.AgentTurn || (SessionTarget == "main" && PayloadLocked);
+        PayloadKind == CronPayloadKind.AgentTurn || (SessionTarget != "main" && PayloadLocked);
 
     /// <summary>
     /// One error per field. A later check on the same field replaces an earlier one. For example,
