@@ -191,6 +191,7 @@ public sealed class CronTests
             Job("failed", CronScheduleKind.At, last: now.AddHours(-2), status: "error"),
             Job("yesterday", CronScheduleKind.At, last: now.AddHours(-11), status: "error"),
             Job("boot", CronScheduleKind.Boot),
+            Job("event", CronScheduleKind.Event),
         };
 
         var agenda = CronAgenda.Create(jobs, now, TimeZoneInfo.Utc);
@@ -199,7 +200,7 @@ public sealed class CronTests
             ["Running:run", "Hour:soon", "Today:later", "Tomorrow:tomorrow"],
             agenda.Groups.SelectMany(g => g.Jobs.Select(j => $"{g.Key}:{j.Id}")));
         Assert.Equal(["later", "soon"], agenda.Repeating.Select(j => j.Id));
-        Assert.Equal(["boot"], agenda.WaitingForEvents.Select(j => j.Id));
+        Assert.Equal(["boot", "event"], agenda.WaitingForEvents.Select(j => j.Id));
         Assert.Equal(["failed", "off"], agenda.EarlierToday.Select(j => j.Id));
     }
 

@@ -77,7 +77,7 @@ public sealed record CronAgenda(
             groups.ToArray(),
             scheduled.Where(j => !j.IsRunning && IsRepeating(j.Schedule)).ToArray(),
             scheduled.Where(j => !j.IsRunning
-                         && j.Schedule.Kind is CronScheduleKind.Hook or CronScheduleKind.Boot or CronScheduleKind.Startup).ToArray(),
+                         && j.Schedule.Kind is CronScheduleKind.Hook or CronScheduleKind.Boot or CronScheduleKind.Startup or CronScheduleKind.Event).ToArray(),
             jobs.Where(j => j.State.LastRunAtMs is { } last
                          && last <= now.ToUnixTimeMilliseconds()
                          && TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(last), zone).Date == today)
