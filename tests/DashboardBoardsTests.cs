@@ -100,4 +100,15 @@ public sealed class DashboardBoardsTests
         ui.Post(() => model.RetryWidget("plan"));
         await Wait.Eventually(() => model.Snapshot.TicketFailures.IsEmpty);
     }
+
+    /// <summary>Progress events for a global session name it bare, so its wire key carries no agent.</summary>
+    [Fact]
+    public void GlobalSessionsStayUnscopedAndAForeignMainAliasKeepsItsAgent()
+    {
+        var global = ProgressCardSessionIdentity.Resolve(new BoardSessionTarget("global", "ops"), null);
+        Assert.Equal(("global", "global"), (global.SessionKey, global.WireKey));
+
+        var foreign = ProgressCardSessionIdentity.Resolve(new BoardSessionTarget("main", "ops"), new BoardSessionDefaults("main", "main", "global"));
+        Assert.Equal("agent:ops:main", foreign.SessionKey);
+    }
 }

@@ -60,7 +60,7 @@ public static partial class ProgressCardSessionIdentity
         return new ProgressCardTarget(
             sessionKey,
             TryParseAgentSessionKey(sessionKey, out _, out _) ? null : resolvedAgent ?? agentId,
-            ScopedSessionArtifactKey(sessionKey, resolvedAgent ?? agentId));
+            isDead ? sessionKey : ScopedSessionArtifactKey(sessionKey, resolvedAgent ?? agentId));
     }
 
     /// <summary>Adapter-style equality: exact-grammar aliases compare equal.</summary>
@@ -292,7 +292,7 @@ public static partial class ProgressCardSessionIdentity
                 && canonicalAgent == livingAgent;
 
             // A foreign-agent alias keeps its own agent scope with the configured main key.
-            resolvedKey = IsGlobal(defaults!.MainSessionKey) ? "global"
+            resolvedKey = IsGlobal(defaults!.MainSessionKey) && canonicalAgent == defaultAgent ? "global"
                 : livingMainScoped ? NormalizeSessionKeyForComparison(livingMainKey!)
                 : AgentPrefix + canonicalAgent + ":" + mainKey;
         }
