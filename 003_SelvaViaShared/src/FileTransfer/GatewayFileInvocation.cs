@@ -95,5 +95,6 @@ internal sealed class GatewayFileInvocation : IAsyncDisposable
         _lifetime.Cancel();
         await Channel.DisposeAsync().ConfigureAwait(false);
         await _heartbeats.ConfigureAwait(false);
+        _lifetime.Dispose();
     }
 }
