@@ -233,7 +233,7 @@ internal sealed class AutomationsText(Func<string, string> lookup, Func<DateTime
     /// </summary>
     private static string Time(int hour, int minute) => new DateTime(2000, 1, 1, hour, minute, 0).ToString("t", CultureInfo.CurrentCulture);
 
-    public string DateTime(DateTimeOffset value) => value.ToLocalTime().ToString("g", CultureInfo.CurrentCulture);
+    public string DateTime(DateTimeOffset value) => TimeZoneInfo.ConvertTime(value, _timeZone).ToString("g", CultureInfo.CurrentCulture);
     public string DateTime(long ms) => DateTime(DateTimeOffset.FromUnixTimeMilliseconds(ms));
 
     public string Relative(long ms)
