@@ -31,7 +31,7 @@ public static class ChatSurfaceResolver
         ArgumentException.ThrowIfNullOrWhiteSpace(sessionKey);
         // Strips every existing session parameter so only one remains. For example,
         // "…/chat?x=1&session=a" becomes "…/chat?x=1".
-        var withoutSession = Regex.Replace(chatUrl, @"[&?]session=[^&]*", "");
+        var withoutSession = Regex.Replace(chatUrl, @"\?session=[^&]*(?:&session=[^&]*)*&(?!session=)|[&?]session=[^&]*", m => m.Value.EndsWith('&') ? "?" : "");
         // Append with "&" when a query remains, otherwise start one with "?".
         var separator = withoutSession.Contains('?') ? "&" : "?";
         // The key is percent-escaped, so "a/b" is sent as "a%2Fb".
