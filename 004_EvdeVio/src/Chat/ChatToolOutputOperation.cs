@@ -82,7 +82,7 @@ public sealed class ChatToolOutputOperation : IDisposable
         {
             // Only one load runs at a time, none starts once a result exists, and calls with an
             // outdated target or loader return.
-            if (_disposed || requested is null || requested != _target || !ReferenceEquals(requestedLoader, _loader) || _result is not null || _pending is not null)
+            if (_disposed || requested is null || requested != _target || !Equals(requestedLoader, _loader) || _result is not null || _pending is not null)
             {
                 return;
             }
@@ -119,7 +119,7 @@ public sealed class ChatToolOutputOperation : IDisposable
             }
             _pending = null;
             attempt.Dispose();
-            changed = _version == version && requested == _target && ReferenceEquals(requestedLoader, _loader) && _result is null;
+            changed = _version == version && requested == _target && Equals(requestedLoader, _loader) && _result is null;
             if (changed)
             {
                 _result = result;
