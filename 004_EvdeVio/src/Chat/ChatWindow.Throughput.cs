@@ -215,7 +215,7 @@ internal sealed class ChatThroughputTracker
             if (!_threads.TryGetValue(threadId, out var state)) return false;
             // A reporting run already recorded its tokens through ObserveRunUsage, so passing 0
             // just closes the segment without adding a sample.
-            recorded = state.RunReportsUsage ? RecordSegmentLocked(state, 0) : RecordSegmentLocked(state, outputTokens ?? 0);
+            recorded = state.RunReportsUsage ? RecordSegmentLocked(state, 0) : RecordSegmentLocked(state, outputTokens ?? (long)Math.Round(state.Characters / CharactersPerToken));
         }
         Changed?.Invoke(threadId);
         return recorded;
