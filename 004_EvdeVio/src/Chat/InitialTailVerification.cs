@@ -100,7 +100,8 @@ internal sealed class InitialTailVerification
         _settledFrames = 0;
         if (atBottom || !_tailGrew)
         {
-            return InitialTailVerdict.Wait;
+            Stop();
+            return InitialTailVerdict.Done;
         }
         // With MaxReissues 2, the third owed reissue reports Exhausted.
         if (_reissues >= MaxReissues)
