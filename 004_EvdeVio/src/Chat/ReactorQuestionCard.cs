@@ -81,7 +81,8 @@ internal sealed class ReactorQuestionCard : Component<ReactorQuestionCardProps>
         }
         // Clamps the index in case the current request has fewer questions than the stored index.
         // An empty Questions list gives index -1 and throws.
-        var question = request.Questions[Math.Min(currentIndex, request.Questions.Count - 1)];
+        currentIndex = Math.Min(currentIndex, request.Questions.Count - 1);
+        var question = request.Questions[currentIndex];
         var draft = drafts.Current[question.Id];
         var enabled = props.Connected && !props.Prompt.Submitting && !props.Prompt.NeedsRefresh;
         var canSubmit = ValidAnswers();
