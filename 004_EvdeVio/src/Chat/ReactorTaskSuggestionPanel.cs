@@ -68,7 +68,7 @@ internal sealed class ReactorTaskSuggestionPanel : Component<ReactorTaskSuggesti
             props.Coordinator.Changed += changed;
             drafts.Current.Publish(props.Coordinator.Snapshot(), setSnapshot);
             return () => props.Coordinator.Changed -= changed;
-        }, props.Coordinator);
+        }, props.Coordinator, props.SessionKey);
 
         snapshot = drafts.Current.Observe(snapshot);
         var cards = snapshot.Cards
@@ -78,7 +78,11 @@ internal sealed class ReactorTaskSuggestionPanel : Component<ReactorTaskSuggesti
             .ToArray();
         var identityNotice = snapshot.IdentityUnavailable &&
             snapshot.IdentityNoticeSession == Props.SessionKey;
-        if (cards.Length == 0 && !identityNotice) return Empty();
+        if (cards.Length == 0 && !identityNotice)
+        {
+            HandoffTaskFocus(compose.Current);
+            return Empty();
+        }
 
         // The panel gets at least 260 or 42% of the viewport, is capped at 320, and never goes
         // negative. With viewport 800 and reserved 500: available 336, limit 800-500-20=280, so
