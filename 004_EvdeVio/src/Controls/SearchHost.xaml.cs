@@ -143,9 +143,10 @@ public sealed partial class SearchHost : UserControl
         // Only the host that owns the controller renders; others keep what they last showed.
         if (_controller?.IsOwner(this) != true) return;
         var items = _controller.Results.Select(match => match.Item).ToArray();
-        // Appending is allowed only while the generation shown is still current; any other case
-        // takes the rebuild branch.
-        if (_revealingMore && _displayedGeneration == _controller.Generation)
+        // Appending is allowed only while the generation shown is still current and every item's
+        // group is already shown; any other case takes the rebuild branch.
+        if (_revealingMore && _displayedGeneration == _controller.Generation
+            && items.All(item => _displayedGroups.Any(group => group[0].Item.Group == item.Group)))
         {
             // Reveal the later items as a seamless continuation: each
             // displayed group receives the items after those it already holds.
