@@ -102,7 +102,9 @@ internal sealed class ReactorBoardView : Component<BoardViewProps>
                 Props.State.Schedule,
                 snapshot);
             model.Current = document;
-            document.Changed += next => setDelivery((next, Props.Client, Props.ConnectionRevision));
+            var documentClient = Props.Client;
+            var documentRevision = Props.ConnectionRevision;
+            document.Changed += next => setDelivery((next, documentClient, documentRevision));
             document.LoadAsync();
             return () =>
             {
