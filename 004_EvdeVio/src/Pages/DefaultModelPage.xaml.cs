@@ -44,6 +44,11 @@ public sealed partial class DefaultModelPage : Page
             _suppressSelection = true;
             DefaultModelSelector.SelectedItem = null;
             _suppressSelection = false;
+            if (_viewModel != null)
+            {
+                _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+                _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+            }
             RefreshFromViewModel();
         };
         Unloaded += (_, _) =>
