@@ -157,7 +157,14 @@ internal sealed class UsageContributorsSection : Component<UsageContributorsProp
                     UsageUi.F("Usage_OtherFormat", UsageUi.Count(otherItems.Count)),
                     Factories.VStack(4, otherItems.Select(Contributor).ToArray()),
                     expanded.Contains("$other") || otherItems.Any(item => expanded.Contains(item.Provider != null && kind == UsageContributorKind.Model ? item.Provider + "/" + item.Label : item.Label)),
-                    toggleOther)
+                    open =>
+                    {
+                        // Collapsing also collapses its rows, which would otherwise hold it open.
+                        if (!open)
+                            foreach (var item in otherItems)
+                                Toggle(item.Provider != null && kind == UsageContributorKind.Model ? item.Provider + "/" + item.Label : item.Label, false);
+                        toggleOther(open);
+                    })
                 .WithKey("other"));
         if (children.Count == 0)
             children.Add(UsageUi.Note(UsageUi.S("Usage_Overview_NoAgentData")).WithKey("empty"));
