@@ -29,11 +29,13 @@ internal static class GatewayConfigEnvelope
     {
         // A "parsed" copy wins over "config" when both exist. Falling back to the envelope itself
         // is what lets a flat config through.
-        config = envelope.TryGetProperty("parsed", out var parsed)
-            ? parsed
-            : envelope.TryGetProperty("config", out var configProp)
-                ? configProp
-                : envelope;
+        config = envelope.ValueKind != JsonValueKind.Object
+            ? envelope
+            : envelope.TryGetProperty("parsed", out var parsed)
+                ? parsed
+                : envelope.TryGetProperty("config", out var configProp)
+                    ? configProp
+                    : envelope;
         baseHash = null;
         if (envelope.ValueKind != JsonValueKind.Object)
         {
