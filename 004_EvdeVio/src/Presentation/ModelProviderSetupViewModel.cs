@@ -288,7 +288,7 @@ internal sealed class ModelProviderSetupViewModel : INotifyPropertyChanged
         Notify();
         await RunLoginRequestAsync(login, () => login.StartAsync(option.Id));
         // Polling continues for as long as the gateway owns the current step.
-        await PollGatewayStepsAsync();
+        await PollGatewayStepsAsync(login);
     }
 
     public async Task SubmitLoginAnswerAsync(string stepId, JsonElement? value)
@@ -311,7 +311,7 @@ internal sealed class ModelProviderSetupViewModel : INotifyPropertyChanged
         ClearLoginError();
         Notify();
         await RunLoginRequestAsync(login, () => login.NextAsync(stepId, value));
-        await PollGatewayStepsAsync();
+        await PollGatewayStepsAsync(login);
     }
 
     public async Task RefreshLoginAsync()
@@ -328,7 +328,7 @@ internal sealed class ModelProviderSetupViewModel : INotifyPropertyChanged
         Notify();
         // A null step id and value ask for the current state without answering a step.
         await RunLoginRequestAsync(login, () => login.NextAsync(null, null));
-        await PollGatewayStepsAsync();
+        await PollGatewayStepsAsync(login);
     }
 
     public async Task CancelLoginAsync()
@@ -409,10 +409,9 @@ internal sealed class ModelProviderSetupViewModel : INotifyPropertyChanged
         }
     }
 
-    private async Task PollGatewayStepsAsync()
+    /// <summary>The loop stops once this session is replaced or ended.</summary>
+    private async Task PollGatewayStepsAsync(IModelProviderLogin login)
     {
-        // Captured so the loop stops once this session is replaced or ended.
-        var login = _login;
         try
         {
             // Polls only while the gateway owns the step: no step yet, a progress step, or a
