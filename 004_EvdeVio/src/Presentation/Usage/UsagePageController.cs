@@ -457,6 +457,7 @@ internal sealed class UsagePageController : IDisposable
             result = await client.GetSessionsUsageAsync(filters.ToOverviewQuery(), 30000, token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException or System.Text.Json.JsonException) { result = UsageReadResult<SessionsUsageReport>.Failed(ex.Message); }
         _post(() =>
         {
             // The generation check drops a completion that was superseded or cancelled after its
@@ -643,6 +644,7 @@ internal sealed class UsagePageController : IDisposable
             result = await client.GetSessionsUsageAsync(query, 30000, token).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
+        catch (Exception ex) when (ex is InvalidOperationException or FormatException or System.Text.Json.JsonException) { result = UsageReadResult<SessionsUsageReport>.Failed(ex.Message); }
         _post(() =>
         {
             // The key check drops a result for a session that was closed or replaced while the
