@@ -152,7 +152,7 @@ internal sealed class AutomationDetail : Component<AutomationDetailProps>
                             : Empty()
                         : AutomationsVisuals.Secondary(t["Runs_Loading"]),
                 VStack(8, runs.Take(3).Select((run, index) =>
-                        (Element)AutomationRunResult.Render(
+                        AutomationRunResult.Render(
                             host, run, expandedRun == run.Key,
                             () => setExpandedRun(expandedRun == run.Key ? null : run.Key),
                             index)

@@ -63,7 +63,7 @@ public sealed partial class UsagePage : Page, ISettingsPageContentInset
             null,
             CurrentApp.UsageProviderReads);
         var (openSession, startCost) = UsageHandoffs.For(
-            (IAppCommands)CurrentApp,
+            CurrentApp,
             sessionKey => CurrentApp.PendingChatSessionKey = sessionKey);
         // Captured once so the export workflow's currency check matches only this mount's
         // controller; after Teardown or a remount, results for it are dropped.
