@@ -416,7 +416,7 @@ internal sealed class ModelProviderSetupViewModel : INotifyPropertyChanged
         {
             // Polls only while the gateway owns the step: no step yet, a progress step, or a
             // gateway executor. A client step stops polling and waits for the user.
-            while (login is not null && ReferenceEquals(_login, login) &&
+            while (ReferenceEquals(_login, login) &&
                 LoginActive && LoginPhase == GatewayAiSetupPhase.Waiting && IsGatewayOwned(LoginStep))
             {
                 if (_loginClock.Elapsed > LoginSessionTimeout)
